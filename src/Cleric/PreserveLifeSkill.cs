@@ -1,5 +1,4 @@
 using System;
-using Champions_of_Elatt.Core;
 using Champions_of_Elatt.Paladin;
 using TinyHelper;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Champions_of_Elatt.Core;
 using Champions_of_Elatt.Paladin;
 using TinyHelper;
 using UnityEngine;

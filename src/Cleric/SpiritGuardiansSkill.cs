@@ -92,7 +92,7 @@ public static class SpiritGuardiansSkill
     /// <summary>
     /// Projectile prefab used for the orbiting spirits.
     /// </summary>
-    public const SL_ShootProjectile.ProjectilePrefabs Projectile = SL_ShootProjectile.ProjectilePrefabs.RitualDaggerProjectile;
+    public const SL_ShootProjectile.ProjectilePrefabs Visual = SL_ShootProjectile.ProjectilePrefabs.RitualDaggerProjectile;
 
     /// <summary>
     /// Master switch: when false no companion is spawned.
@@ -102,7 +102,7 @@ public static class SpiritGuardiansSkill
     /// <summary>
     /// Projectile prefab whose visual stands in for the companion.
     /// </summary>
-    public const SL_ShootProjectile.ProjectilePrefabs CompanionProjectile = SL_ShootProjectile.ProjectilePrefabs.RuffledWildflower;
+    public const SL_ShootProjectile.ProjectilePrefabs CompanionCharm = SL_ShootProjectile.ProjectilePrefabs.RuffledWildflower;
 
     /// <summary>
     /// Multiplier on the prefab's localScale.

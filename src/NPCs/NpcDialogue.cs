@@ -320,7 +320,7 @@ internal static class NpcDialogue
         return node;
     }
 
-    public static void ChainNodes(Graph graph, Node[] nodes)
+    public static void ChainNodes(Graph graph, params Node[] nodes)
     {
         Node previous = null;
         foreach (Node node in nodes)

@@ -252,10 +252,10 @@ namespace Champions_of_Elatt.Quests
             Fighting = false;
             Set(_wonSignature, WonEventUID);
             var who = RitualPerformer.Performer;
-            if (who == RitualPerformer.Who.Nobody)
+            if (who == RitualPerformer.Who.Unknown)
                 Plugin.Log?.LogError("[Conflux] The battle was won but NOBODY is recorded as having performed the rite - the journal cannot branch correctly. See RitualPerformer.");
             Plugin.Log?.LogMessage("[Conflux] The battle was WON - the rite was performed by " + RitualPerformer.Describe() + ".");
-            // Passes true unless Caber performed the rite, Nobody included.
+            // Passes true unless Caber performed the rite, Unknown included.
             RelicHunterQuest.NoticeBattleWon(who != RitualPerformer.Who.Caber);
 
             QuestDirector.Run(ClearTheChamberRoutine());

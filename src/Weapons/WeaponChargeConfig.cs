@@ -90,10 +90,10 @@ namespace Champions_of_Elatt.Weapons
 
         public GameObject ProjectileTemplate;
         /// <summary>
-        /// Ready when there is a payload, or, with no payload, once a projectile template has been
-        /// set.
+        /// Ready when the payload is a burst, or, for a projectile payload, once a projectile
+        /// template has been set.
         /// </summary>
-        public bool IsReady => Payload != ChargePayload.None || ProjectileTemplate != null;
+        public bool IsReady => Payload != ChargePayload.Projectile || ProjectileTemplate != null;
 
         public DamageList BuildDamageList()
         {

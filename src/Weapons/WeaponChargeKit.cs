@@ -41,14 +41,14 @@ namespace Champions_of_Elatt.Weapons
         /// Lifetime defaults to 6 seconds; a null atFeet leaves the choice to the user of this
         /// value.
         /// </summary>
-        public ChargeVFX(string name, Color? tint = null, float delay = 0f, float lifetime = 6f, bool faceWielder = false, float forwardOffset = 0f, bool? atFeet = null, float height = 0f, string[] hideParts = null, bool hideMeshParts = false, bool diagnose = false, bool forceEmission = false)
+        public ChargeVFX(string name, Color? tint = null, float delay = 0f, float lifetime = 6f, bool faceWielder = false, float forward = 0f, bool? atFeet = null, float height = 0f, string[] hideParts = null, bool hideMeshParts = false, bool diagnose = false, bool forceEmission = false, bool loop = false, bool applyScaling = false)
         {
             Name = name;
             Tint = tint;
             Delay = delay;
             Lifetime = lifetime;
             FaceWielder = faceWielder;
-            ForwardOffset = forwardOffset;
+            ForwardOffset = forward;
             AtFeet = atFeet;
             Height = height;
             HideParts = hideParts;

@@ -1,0 +1,55 @@
+// The start: does the mod loader's, the content loader's and the game's part, and no more.
+using System.IO;
+using BepInEx;
+using Champions_of_Elatt;
+using HarmonyLib;
+using SideLoader;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class Game
+    {
+        public const string MainMenuScene = "MainMenu_Empty";
+
+        // The mod loader: lays out BepInEx/config under the root and creates the plug-in (Awake runs);
+        // then the content loader reads the packs beside the plug-in's DLL and raises OnPacksLoaded.
+        public static Plugin Boot(string bepInExRoot)
+        {
+            Paths.SetRoot(bepInExRoot);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            ResourcesPrefabManager.Instance.Load();
+            GameObject manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            Plugin plugin = manager.AddComponent<Plugin>();
+            SLHostEntry.LoadPacks(Path.GetDirectoryName(typeof(Plugin).Assembly.Location));
+            return plugin;
+        }
+
+        public static void LoadMainMenu()
+        {
+            SceneManager.LoadScene(MainMenuScene);
+            Engine.Frame();
+        }
+
+        // The game: loads a gameplay scene with a local player, then marks loading done.
+        public static Character EnterGameplay(string scene)
+        {
+            NetworkLevelLoader.Instance.SetLoading(true);
+            SceneManager.LoadScene(scene);
+            Character player = Character.Create("Player", Vector3.zero, true, Character.Factions.Player);
+            Engine.Frame();
+            NetworkLevelLoader.Instance.SetLoading(false);
+            Engine.Frame();
+            return player;
+        }
+
+        // Ends a run so another can boot in the same process.
+        public static void Shutdown()
+        {
+            new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
+            Engine.Reset();
+        }
+    }
+}

@@ -1,0 +1,297 @@
+// Stand-in for the game's own assembly (the Character component: identity, damage, blocking, casting) so the plug-in can run here.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Character : Photon.MonoBehaviour
+{
+    public enum SpellCastModifier { Normal, Immobilized, Mobile, Attack }
+
+    [SerializeField] private string m_name = "Character";
+    [SerializeField] private UID m_uid;
+    private bool m_isDead;
+    private CharacterStats m_stats;
+    private StatusEffectManager m_statusEffectMngr;
+    private TargetingSystem m_targetingSystem;
+    private bool m_registered;
+
+    public Factions Faction = Factions.NONE;
+    public bool NoFall;
+    public bool IsAI;
+    public bool Blocking;
+    public bool Countering;
+    public bool Sheathed = true;
+    public bool QuestStatusImmunity;
+    public bool IsUndyingDead;
+    public Vector3 WantedPosition;
+    public SpellCastType CurrentSpellCast = SpellCastType.NONE;
+    internal bool localPlayer;
+    internal bool inputBlocked;
+    internal int lastAttackType = -1;
+
+    public event Action OnDeath;
+
+    public string Name => m_name;
+    public UID UID
+    {
+        get
+        {
+            if (m_uid.IsNull)
+            {
+                m_uid = UID.Generate();
+            }
+            return m_uid;
+        }
+    }
+
+    public bool Alive => !m_isDead;
+    public bool IsDead => m_isDead;
+    public bool IsLocalPlayer => localPlayer;
+    public bool IsPhotonPlayerLocal => !PhotonNetwork.inRoom || localPlayer || PhotonNetwork.isMasterClient;
+    public bool Initialized => m_registered;
+    public bool IsLateInitDone => m_registered;
+    public bool AnimatorInitialized => Animator != null;
+    public Vector3 CenterPosition => transform.position + Vector3.up;
+    public CharacterStats Stats => m_stats != null ? m_stats : (m_stats = GetComponent<CharacterStats>());
+    public StatusEffectManager StatusEffectMngr => m_statusEffectMngr != null ? m_statusEffectMngr : (m_statusEffectMngr = GetComponentInChildren<StatusEffectManager>(true));
+    public CharacterInventory Inventory => GetComponent<CharacterInventory>();
+    public TargetingSystem TargetingSystem => m_targetingSystem != null ? m_targetingSystem : (m_targetingSystem = GetComponentInChildren<TargetingSystem>(true));
+    public CharacterControl CharacterControl => GetComponentInChildren<CharacterControl>(true);
+    public CharacterUI CharacterUI { get; internal set; }
+    public Animator Animator => GetComponentInChildren<Animator>(true);
+    public CharacterController CharacterController => GetComponent<CharacterController>();
+    public CharacterVisuals Visuals => GetComponentInChildren<CharacterVisuals>(true);
+    public Transform CharacterFXs => transform;
+    public Weapon CurrentWeapon => Inventory != null && Inventory.Equipment != null ? Inventory.Equipment.GetEquippedItem(EquipmentSlot.EquipmentSlotIDs.RightHand) as Weapon : null;
+    public Equipment LeftHandEquipment => Inventory != null && Inventory.Equipment != null ? Inventory.Equipment.GetEquippedItem(EquipmentSlot.EquipmentSlotIDs.LeftHand) : null;
+    public Weapon LeftHandWeapon => LeftHandEquipment as Weapon;
+    public bool ShieldEquipped => LeftHandWeapon != null && LeftHandWeapon.Type == Weapon.WeaponType.Shield;
+
+    internal static Character Create(string _name, Vector3 _position, bool _localPlayer, Factions _faction)
+    {
+        GameObject go = new GameObject(_name);
+        go.transform.position = _position;
+        Character c = go.AddComponent<Character>();
+        c.m_name = _name;
+        c.localPlayer = _localPlayer;
+        c.IsAI = !_localPlayer;
+        c.Faction = _faction;
+        if (c.GetComponent<CharacterStats>() == null)
+        {
+            go.AddComponent<CharacterStats>();
+        }
+        if (c.GetComponentInChildren<StatusEffectManager>(true) == null)
+        {
+            go.AddComponent<StatusEffectManager>();
+        }
+        if (c.GetComponentInChildren<TargetingSystem>(true) == null)
+        {
+            go.AddComponent<TargetingSystem>();
+        }
+        if (c.Inventory == null)
+        {
+            go.AddComponent<CharacterInventory>();
+        }
+        if (_localPlayer)
+        {
+            c.CharacterUI = go.AddComponent<CharacterUI>();
+            go.AddComponent<NodeCanvas.DialogueTrees.DialogueActor>().SetName(_name);
+        }
+        c.Register();
+        return c;
+    }
+
+    internal void Register()
+    {
+        if (!m_registered)
+        {
+            m_registered = true;
+            CharacterManager.Instance.AddCharacter(this);
+        }
+    }
+
+    private void Start()
+    {
+        Register();
+    }
+
+    private void OnDestroy()
+    {
+        if (m_registered && CharacterManager.Instance != null)
+        {
+            CharacterManager.Instance.RemoveCharacter(this);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void LateUpdate()
+    {
+    }
+
+    public void SetName(string _name)
+    {
+        m_name = _name;
+        name = _name;
+    }
+
+    public bool IsAlly(Character _otherCharacter)
+    {
+        return _otherCharacter != null && _otherCharacter.Faction == Faction;
+    }
+
+    public void Teleport(Vector3 _pos, Quaternion _rot)
+    {
+        transform.position = _pos;
+        transform.rotation = _rot;
+        WantedPosition = _pos;
+    }
+
+    public void BlockInput(bool _block)
+    {
+        inputBlocked = _block;
+    }
+
+    public void CastSpell(SpellCastType _type, GameObject _castSource, SpellCastModifier _modifier = SpellCastModifier.Immobilized, int _sheatheRequired = 1, float _mobileCastMoveMult = -1f)
+    {
+        CurrentSpellCast = _type;
+    }
+
+    public void ForceCastSpell(SpellCastType _type, GameObject _castSource, SpellCastModifier _modifier = SpellCastModifier.Immobilized, int _sheatheRequired = 1, float _mobileCastMoveMult = -1f)
+    {
+        CurrentSpellCast = _type;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartAttack(int _type, int _id)
+    {
+        lastAttackType = _type;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NextAttack(int _type, int _id)
+    {
+        lastAttackType = _type;
+    }
+
+    public void ReceiveHit(UnityEngine.Object _damageSource, DamageList _damage, Vector3 _hitDir, Vector3 _hitPoint, float _angle, float _angleDir, Character _dealerChar, float _knockBack, bool _hitInventory = true)
+    {
+        if (m_isDead || _damage == null)
+        {
+            return;
+        }
+        if (Blocking && _angle <= 90f)
+        {
+            Weapon w = _damageSource as Weapon;
+            if (w != null)
+            {
+                ReceiveBlock(w, _damage, _hitDir, _angle, _angleDir, _dealerChar, _knockBack);
+            }
+            else
+            {
+                ReceiveBlock(_damageSource as MonoBehaviour, _damage.TotalDamage, _hitDir, _angle, _angleDir, _dealerChar, _knockBack);
+            }
+            return;
+        }
+        DamageList reduced = _damage.Clone();
+        if (Stats != null)
+        {
+            Stats.ApplyResistances(reduced);
+        }
+        ReceiveDamage(reduced.TotalDamage, _hitDir, true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReceiveBlock(MonoBehaviour _weapon, float _damage, Vector3 _hitDir, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
+    {
+        if (Stats != null)
+        {
+            Stats.AffectStamina(-_damage * 0.5f);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReceiveBlock(Weapon _weapon, DamageList _damage, Vector3 _hitDir, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
+    {
+        if (Stats != null && _damage != null)
+        {
+            Stats.AffectStamina(-_damage.TotalDamage * 0.5f);
+        }
+    }
+
+    public void ReceiveDamage(float _damage, Vector3 _hitVec, bool _syncIfClient)
+    {
+        if (m_isDead || Stats == null)
+        {
+            return;
+        }
+        Stats.ReceiveDamage(_damage);
+        if (Stats.CurrentHealth <= 0f)
+        {
+            Die(_hitVec, false);
+        }
+    }
+
+    public void Die(Vector3 _hitVec, bool _loadedDead = false)
+    {
+        if (m_isDead)
+        {
+            return;
+        }
+        m_isDead = true;
+        if (Stats != null)
+        {
+            Stats.SetHealthZero();
+        }
+        OnDeath?.Invoke();
+    }
+
+    public void Resurrect(string _statusToAdd, bool _rezEffects)
+    {
+        m_isDead = false;
+        if (Stats != null)
+        {
+            Stats.RestoreAfterResurrect();
+        }
+        if (!string.IsNullOrEmpty(_statusToAdd) && StatusEffectMngr != null)
+        {
+            StatusEffectMngr.AddStatusEffect(_statusToAdd);
+        }
+    }
+
+    [PunRPC]
+    public void SendResurrect(bool _rezEffects, string _statusToAdd, bool _fromHost)
+    {
+        Resurrect(_statusToAdd, _rezEffects);
+    }
+}
+
+public partial class CharacterVisuals : MonoBehaviour
+{
+}
+
+public partial class CharacterUI : MonoBehaviour
+{
+    // A dialogue is in progress for this UI while an open tree was started by its character.
+    public bool IsDialogueInProgress => NodeCanvas.DialogueTrees.DialogueTree.running.Exists(t => t.instigator != null && t.instigator.transform == transform);
+
+    public void ShowInfoNotification(string _text)
+    {
+        Debug.Log("[Notification] " + _text);
+    }
+}
+
+public partial class TargetingSystem : MonoBehaviour
+{
+    public Character.Factions[] TargetableFactions = new Character.Factions[0];
+    public Character LockedCharacter;
+
+    public bool IsTargetable(Character _character)
+    {
+        return _character != null && System.Array.IndexOf(TargetableFactions, _character.Faction) >= 0;
+    }
+
+    public void ReleaseTarget()
+    {
+        LockedCharacter = null;
+    }
+}
