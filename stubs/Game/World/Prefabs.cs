@@ -23,6 +23,26 @@ public partial class ResourcesPrefabManager
     public void Load()
     {
         m_loaded = true;
+        Resources.Register("editor/templates/TrainerTemplate", MakeNpcTemplate("TrainerTemplate", typeof(Trainer)));
+        Resources.Register("editor/templates/MerchantTemplate", MakeNpcTemplate("MerchantTemplate", typeof(Merchant)));
+    }
+
+    // The game's NPC templates: a dialogue tree with the NPC as its actor, the interaction that
+    // starts it, and the trainer or merchant it serves.
+    private static GameObject MakeNpcTemplate(string name, Type role)
+    {
+        GameObject root = new GameObject(name);
+        Object.DontDestroyOnLoad(root);
+        root.AddComponent(role);
+        GameObject dialogue = new GameObject("Dialogue");
+        dialogue.transform.SetParent(root.transform);
+        NodeCanvas.DialogueTrees.DialogueActor actor = dialogue.AddComponent<NodeCanvas.DialogueTrees.DialogueActor>();
+        dialogue.AddComponent<NodeCanvas.DialogueTrees.DialogueTreeController>().MakeTree(actor);
+        GameObject npc = new GameObject("NPC");
+        npc.transform.SetParent(root.transform);
+        npc.AddComponent<NPCInteraction>();
+        npc.AddComponent<DialogueStarter>();
+        return root;
     }
 
     public Item GetItemPrefab(int _itemID)
