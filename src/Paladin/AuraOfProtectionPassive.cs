@@ -196,7 +196,7 @@ namespace Champions_of_Elatt.Paladin
             ShootBlast sb = new SL_ShootBlast
             {
                 CastPosition = Shooter.CastPositionType.Local,
-                TargetType = Shooter.TargetTypes.Enemies,
+                TargetType = Shooter.TargetTypes.Allies,
                 TransformName = "ShooterTransform",
                 BaseBlast = SL_ShootBlast.BlastPrefabs.OvenBomb,
                 Radius = AuraRadius,

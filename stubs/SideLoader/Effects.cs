@@ -396,6 +396,11 @@ namespace SideLoader
             {
                 go.AddComponent(type);
             }
+            if (component == "Projectile")
+            {
+                // The game's projectiles are physics bodies.
+                go.AddComponent<Rigidbody>().useGravity = false;
+            }
             cache[key] = go;
             return go;
         }

@@ -24,6 +24,7 @@ namespace SideLoader
         public EditBehaviours EffectBehaviour = EditBehaviours.Override;
         public SL_EffectTransform[] EffectTransforms;
         public SL_ItemExtension[] ItemExtensions;
+        public SL_ItemVisual ItemVisuals;
 
         public void ApplyTemplate()
         {
@@ -72,6 +73,7 @@ namespace SideLoader
             {
                 ext.ApplyToItem(item);
             }
+            ItemVisuals?.Apply(item, SL.GetSLPack(SLPackName));
             ApplyIcons(item);
         }
 
@@ -141,6 +143,97 @@ namespace SideLoader
         {
             base.ApplyToItem(item);
             if (IsSideQuest != null) Reflect.Set(item, IsSideQuest.Value, "IsSideQuest");
+        }
+    }
+
+    // The item's own visual: the named prefab from one of the pack's asset bundles, else a copy of
+    // the cloned item's visual (a blank placeholder when the game has none). Linked for the item
+    // and registered under a path of its own.
+    public class SL_ItemVisual
+    {
+        public string Prefab_AssetBundle;
+        public string Prefab_Name;
+
+        internal void Apply(Item item, SLPack pack)
+        {
+            Transform source = null;
+            if (!string.IsNullOrEmpty(Prefab_AssetBundle))
+            {
+                if (pack != null && pack.AssetBundles.TryGetValue(Prefab_AssetBundle, out AssetBundle bundle) && bundle != null)
+                {
+                    source = bundle.LoadAsset<GameObject>(Prefab_Name)?.transform;
+                }
+                else
+                {
+                    SL.LogWarning("SL_ItemVisual for " + item.ItemID + ": the pack has no asset bundle '" + Prefab_AssetBundle + "'.");
+                }
+            }
+            if (source == null)
+            {
+                source = item.GetItemVisual(false);
+            }
+            GameObject visual = source != null ? UnityEngine.Object.Instantiate(source.gameObject) : new GameObject();
+            visual.name = source != null ? source.name : item.gameObject.name + "_Visual";
+            if (visual.GetComponent<ItemVisual>() == null) visual.AddComponent<ItemVisual>();
+            visual.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(visual);
+            string path = "SLPack/" + item.ItemID + "/" + visual.name;
+            item.VisualPrefabPath = path;
+            ResourcesPrefabManager.Instance.RegisterItemVisual(path, visual.transform);
+            CustomItemVisuals.GetOrAddLink(item.ItemID).ItemVisuals = visual.transform;
+        }
+    }
+
+    public class SL_Equipment : SL_Item
+    {
+        public EquipmentSlot.EquipmentSlotIDs? EquipSlot;
+
+        internal override void ApplyToItem(Item item)
+        {
+            base.ApplyToItem(item);
+            if (EquipSlot != null && item is Equipment equipment) equipment.EquipSlot = EquipSlot.Value;
+        }
+    }
+
+    public class SL_Armor : SL_Equipment
+    {
+    }
+
+    public class SL_Bag : SL_Equipment
+    {
+    }
+
+    public class SL_Weapon : SL_Equipment
+    {
+        public Weapon.WeaponType? WeaponType;
+
+        internal override void ApplyToItem(Item item)
+        {
+            base.ApplyToItem(item);
+            if (WeaponType != null && item is Weapon weapon) weapon.Type = WeaponType.Value;
+        }
+    }
+
+    public class SL_RecipeItem : SL_Item
+    {
+    }
+
+    // A crafting recipe, registered with the game's recipe manager under its UID.
+    public class SL_Recipe
+    {
+        public string UID;
+
+        public void ApplyTemplate()
+        {
+            if (string.IsNullOrEmpty(UID))
+            {
+                SL.LogWarning("SL_Recipe has no UID; it is not registered.");
+                return;
+            }
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.UID = UID;
+            recipe.name = UID;
+            RecipeManager.RegisterRecipe(recipe);
         }
     }
 

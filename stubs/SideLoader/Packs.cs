@@ -1,4 +1,4 @@
-// Stand-in for SideLoader so the plug-in can run here: reads a plug-in folder's SideLoader/ pack (XML templates, textures, bundles).
+// Stand-in for SideLoader so the plug-in can run here: reads a plug-in folder's SideLoader/ pack (XML templates, recipes, textures, bundles).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,6 +58,13 @@ namespace SideLoader.Model
                     }
                 }
             }
+            foreach (string file in Files(dir, "Recipes", "*.xml"))
+            {
+                if (Load(file, typeof(SL_Recipe)) is SL_Recipe recipe)
+                {
+                    pack.Templates.Add(recipe);
+                }
+            }
             foreach (string file in Files(dir, "Characters", "*.xml"))
             {
                 if (Load(file, typeof(SL_Character)) is SL_Character character)
@@ -81,6 +88,10 @@ namespace SideLoader.Model
                 else if (template is SL_Character character)
                 {
                     character.ApplyTemplate();
+                }
+                else if (template is SL_Recipe recipe)
+                {
+                    recipe.ApplyTemplate();
                 }
             }
         }

@@ -28,6 +28,8 @@ public partial class Character : Photon.MonoBehaviour
     internal bool localPlayer;
     internal bool inputBlocked;
     internal int lastAttackType = -1;
+    // Lowered by the impact of each hit taken, less impact resistance.
+    internal float stability = 100f;
 
     public event Action OnDeath;
 
@@ -196,6 +198,7 @@ public partial class Character : Photon.MonoBehaviour
         if (Stats != null)
         {
             Stats.ApplyResistances(reduced);
+            stability = Mathf.Max(0f, stability - _knockBack * Mathf.Clamp01(1f - Stats.GetStat("ImpactResistance").CurrentValue * 0.01f));
         }
         ReceiveDamage(reduced.TotalDamage, _hitDir, true);
     }

@@ -172,6 +172,14 @@ public partial class Projectile
         m_age = 0f;
         m_flying = true;
         m_hit.Clear();
+        // A shot is fired from an inactive (pooled or template) copy: shooting brings it live.
+        gameObject.SetActive(true);
+        // A projectile with a body flies by its velocity, which others may steer after the shot.
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body != null)
+        {
+            body.velocity = m_direction * _force;
+        }
     }
 
     protected virtual void Update()
@@ -183,7 +191,8 @@ public partial class Projectile
         m_firstUpdate = false;
         float dt = Time.deltaTime;
         m_age += dt;
-        transform.position = transform.position + m_direction * (m_force * dt);
+        Rigidbody body = GetComponent<Rigidbody>();
+        transform.position = transform.position + (body != null ? body.velocity * dt : m_direction * (m_force * dt));
         List<Character> near = new List<Character>();
         CharacterManager.Instance.FindCharactersInRange(transform.position, Radius + 0.5f, ref near);
         foreach (Character c in near)

@@ -251,12 +251,17 @@ public partial class PunctualDamage
             DealBlock(_affectedCharacter);
             return;
         }
-        _affectedCharacter.ReceiveHit(this, m_tempList, dir, _affectedCharacter.CenterPosition, 180f, 0f, owner, Knockback, true);
+        _affectedCharacter.ReceiveHit(this, m_tempList, dir, _affectedCharacter.CenterPosition, 180f, 0f, owner, BuildKnockback(), true);
     }
 
     internal virtual DamageList BuildDamage(Character _target)
     {
         return new DamageList(Damages);
+    }
+
+    internal virtual float BuildKnockback()
+    {
+        return Knockback;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -283,6 +288,14 @@ public partial class WeaponDamage
             list.Add(wd);
         }
         return list;
+    }
+
+    // The hit's impact: the held weapon's impact times WeaponKnockbackMult, on top of Knockback.
+    internal override float BuildKnockback()
+    {
+        Character owner = OwnerCharacter;
+        Weapon w = owner != null ? owner.CurrentWeapon : null;
+        return Knockback + (w != null ? w.Impact * WeaponKnockbackMult : 0f);
     }
 }
 

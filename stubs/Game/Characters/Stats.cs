@@ -297,7 +297,7 @@ public partial class CharacterStats
             int i = (int)d.Type;
             if (i >= 0 && i < m_damageResistance.Length)
             {
-                d.Damage *= Mathf.Clamp01(1f - m_damageResistance[i].CurrentValue * 0.01f);
+                d.Damage *= Mathf.Max(0f, 1f - m_damageResistance[i].CurrentValue * 0.01f); // a negative resistance raises the damage
             }
         }
     }

@@ -169,6 +169,7 @@ public partial class Weapon : Equipment
 
     public WeaponType Type;
     public DamageList Damage;
+    internal float Impact;
     private List<ImbueStack> m_imbueStack = new List<ImbueStack>();
 
     public bool Imbued => m_imbueStack.Count > 0;

@@ -25,6 +25,12 @@ public partial class ResourcesPrefabManager
         m_loaded = true;
         Resources.Register("editor/templates/TrainerTemplate", MakeNpcTemplate("TrainerTemplate", typeof(Trainer)));
         Resources.Register("editor/templates/MerchantTemplate", MakeNpcTemplate("MerchantTemplate", typeof(Merchant)));
+        // The game's passive-skill template the packs clone their passives from: a PassiveSkill,
+        // so its clones apply their "Passive" effects when learned.
+        GetOrCreateItemPrefab(8205280, typeof(PassiveSkill));
+        // The game's own statuses the plug-in's skills add by identifier.
+        GetOrCreateStatusPrefab("Burn", typeof(StatusEffect));
+        GetOrCreateStatusPrefab("Hampered", typeof(StatusEffect));
     }
 
     // The game's NPC templates: a dialogue tree with the NPC as its actor, the interaction that
@@ -145,6 +151,11 @@ public partial class ResourcesPrefabManager
         item = (Item)go.AddComponent(kind != null && typeof(Item).IsAssignableFrom(kind) ? kind : typeof(Item));
         item.ItemID = itemID;
         item.SetNames(go.name, null);
+        // A game item carries its stats (value, weight); skills and quests have none.
+        if (!(item is Skill) && !(item is Quest))
+        {
+            go.AddComponent<ItemStats>();
+        }
         if (item is Bag bag)
         {
             _ = bag.Container;
