@@ -202,11 +202,13 @@ namespace Tests
         }
 
         [Fact]
-        public void Revitalize_raises_a_fallen_ally_and_clears_most_of_their_burnt_health()
+        public void Revitalize_raises_a_fallen_ally_clears_most_of_their_burnt_health_and_buffs_living_allies_only()
         {
             Character caster = Make("Revit Caster", new Vector3(1300f, 0f, 0f));
             Character fallen = Make("Revit Fallen", new Vector3(1310f, 0f, 0f), player: false);
             Character foe = Character.Create("Revit Foe", new Vector3(1290f, 0f, 0f), false, Character.Factions.Bandits);
+            Character ally = Make("Revit Ally", new Vector3(1303f, 0f, 0f), player: false);
+            Character livingFoe = Character.Create("Revit Living Foe", new Vector3(1297f, 0f, 0f), false, Character.Factions.Bandits);
             try
             {
                 foe.ReceiveDamage(1000f, Vector3.zero, true);
@@ -225,10 +227,13 @@ namespace Tests
                 Assert.Equal(fallen.Stats.ActiveMaxHealth * RevitalizeSkill.ReviveHealthPercent, fallen.Stats.CurrentHealth, 3);
                 Assert.Equal(100f * RevitalizeSkill.ReviveStaminaPercent, fallen.Stats.CurrentStamina, 3);
                 Assert.True(foe.IsDead);
+                // The delivery blast buffs the living allies in reach, never a foe.
+                Assert.True(ally.StatusEffectMngr.HasStatusEffect("Revitalize"));
+                Assert.False(livingFoe.StatusEffectMngr.HasStatusEffect("Revitalize"));
             }
             finally
             {
-                Gone(caster, fallen, foe);
+                Gone(caster, fallen, foe, ally, livingFoe);
             }
         }
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Champions_of_Elatt.NPCs;
 using SideLoader;
 using UnityEngine;
+using static Champions_of_Elatt.NPCs.SL_DialogueTrainer;
 
 namespace Champions_of_Elatt.Cleric
 {
@@ -64,30 +65,13 @@ namespace Champions_of_Elatt.Cleric
                         Row(2, Slot(1, SpiritualWeaponSkill.SpiritualWeaponID, AdvancedCost),
                                Slot(2, SanctuarySkill.SanctuaryID, AdvancedCost),
                                Slot(3, SpiritGuardiansSkill.SpiritGuardiansID, AdvancedCost)),
-                        Row(3, Breakthrough(2, RevitalizeSkill.RevitalizeID)),
+                        Row(3, Breakthrough(2, RevitalizeSkill.RevitalizeID, BreakthroughCost)),
                         Row(4, Slot(1, BlessedConduitPassive.ID, UpgradeCost),
                                Slot(2, AuraOfVitalityPassive.ID, UpgradeCost),
                                Slot(3, DivineMomentumPassive.ID, UpgradeCost)),
                     }
                 },
             }.ApplyTemplate();
-        }
-
-        private static SL_SkillRow Row(int index, params SL_SkillSlot[] slots)
-        {
-            return new SL_SkillRow { RowIndex = index, Slots = new List<SL_BaseSkillSlot>(slots) };
-        }
-
-        private static SL_SkillSlot Slot(int column, int skillID, int cost)
-        {
-            return new SL_SkillSlot { ColumnIndex = column, SkillID = skillID, SilverCost = cost };
-        }
-
-        private static SL_SkillSlot Breakthrough(int column, int skillID)
-        {
-            var slot = Slot(column, skillID, BreakthroughCost);
-            slot.Breakthrough = true;
-            return slot;
         }
     }
 }

@@ -1,36 +1,33 @@
 using System.Collections.Generic;
-using System.Reflection;
 using HarmonyLib;
 
 namespace Champions_of_Elatt.Cleric
 {
     /// <summary>
     /// Marks Revitalize's delivery blast. The blast keeps the template's target type, so the
-    /// patch below lets its payload land only on the caster's allies.
+    /// patch below sends a marked blast's payload to the caster's living allies in its radius
+    /// instead; the caster has its own copy of the buff and is left out.
     /// </summary>
     public class RevitalizeBlastMarker : UnityEngine.MonoBehaviour
     {
-        [HarmonyPatch]
+        [HarmonyPatch(typeof(ShootBlast), nameof(ShootBlast.ActivateLocally))]
         public static class AllyOnlyPatch
         {
-            private static IEnumerable<MethodBase> TargetMethods()
+            private static bool Prefix(ShootBlast __instance, Character _affectedCharacter)
             {
-                // Only payload types the blast carries; a type that does not declare its own
-                // ActivateLocally is left out rather than failing the patch.
-                foreach (System.Type t in new[] { typeof(AddStatusEffect), typeof(AffectStamina), typeof(AffectMana) })
-                {
-                    MethodInfo m = AccessTools.DeclaredMethod(t, "ActivateLocally");
-                    if (m != null) yield return m;
-                }
-            }
+                if (__instance.BaseBlast == null || __instance.BaseBlast.GetComponent<RevitalizeBlastMarker>() == null) return true;
+                Character caster = __instance.OwnerCharacter != null ? __instance.OwnerCharacter : _affectedCharacter;
+                if (caster == null) return false;
 
-            private static bool Prefix(Effect __instance, object[] __args)
-            {
-                if (__instance == null || __instance.GetComponentInParent<RevitalizeBlastMarker>() == null) return true;
-                Character hit = __args != null && __args.Length > 0 ? __args[0] as Character : null;
-                Character owner = __instance.OwnerCharacter;
-                if (hit == null || owner == null || hit == owner) return true;
-                return owner.IsAlly(hit);
+                var near = new List<Character>();
+                CharacterManager.Instance.FindCharactersInRange(caster.CenterPosition, RevitalizeSkill.Radius, ref near);
+                Effect[] payload = __instance.BaseBlast.GetComponentsInChildren<Effect>(true);
+                foreach (Character ally in near)
+                {
+                    if (ally == null || ally == caster || !ally.Alive || !caster.IsAlly(ally)) continue;
+                    foreach (Effect effect in payload) effect.ActivateLocally(ally, new object[0]);
+                }
+                return false;
             }
         }
     }

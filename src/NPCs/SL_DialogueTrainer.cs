@@ -40,6 +40,27 @@ namespace Champions_of_Elatt.NPCs
         [XmlIgnore]
         public string GreetingAudioBundle;
 
+        /// <summary>A row of a trainer's skill tree.</summary>
+        internal static SL_SkillRow Row(int index, params SL_SkillSlot[] slots)
+        {
+            return new SL_SkillRow { RowIndex = index, Slots = new List<SL_BaseSkillSlot>(slots) };
+        }
+
+        /// <summary>A slot; a requirement is the (row, column) of the skill it builds on.</summary>
+        internal static SL_SkillSlot Slot(int column, int skillID, int cost, Vector2? requires = null)
+        {
+            var slot = new SL_SkillSlot { ColumnIndex = column, SkillID = skillID, SilverCost = cost };
+            if (requires.HasValue) slot.RequiredSkillSlot = requires.Value;
+            return slot;
+        }
+
+        internal static SL_SkillSlot Breakthrough(int column, int skillID, int cost)
+        {
+            var slot = Slot(column, skillID, cost);
+            slot.Breakthrough = true;
+            return slot;
+        }
+
         public override void ApplyToCharacter(Character character, bool loadingFromSave)
         {
             Plugin.Log?.LogMessage($"[NpcPerf] {NpcPerf.Role} ARRIVED trainer '{Name}' (frame {Time.frameCount})");

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Champions_of_Elatt.NPCs;
 using SideLoader;
 using UnityEngine;
+using static Champions_of_Elatt.NPCs.SL_DialogueTrainer;
 
 namespace Champions_of_Elatt.Paladin
 {
@@ -66,33 +67,13 @@ namespace Champions_of_Elatt.Paladin
                         Row(2, Slot(1, VowOfEmnitySkill.VowOfEmnityID, AdvancedCost),
                                Slot(2, ProtectionFromEvilAndGoodPassive.ProtectionFromEvilAndGoodID, AdvancedCost),
                                Slot(3, AuraOfProtectionPassive.AuraOfProtectionID, AdvancedCost)),
-                        Row(3, Breakthrough(2, SacredWeaponSkill.SacredWeaponID)),
+                        Row(3, Breakthrough(2, SacredWeaponSkill.SacredWeaponID, BreakthroughCost)),
                         Row(4, Slot(1, SearingSmitePassive.SearingSmiteID, UpgradeCost, new Vector2(1, 1)),
                                Slot(2, SanctifiedHandsPassive.SanctifiedHandsID, UpgradeCost, new Vector2(1, 2)),
                                Slot(3, WrathfulSmitePassive.WrathfulSmiteID, UpgradeCost, new Vector2(1, 1))),
                     }
                 },
             }.ApplyTemplate();
-        }
-
-        private static SL_SkillRow Row(int index, params SL_SkillSlot[] slots)
-        {
-            return new SL_SkillRow { RowIndex = index, Slots = new List<SL_BaseSkillSlot>(slots) };
-        }
-
-        /// <summary>A slot; a requirement is the (row, column) of the skill it builds on.</summary>
-        private static SL_SkillSlot Slot(int column, int skillID, int cost, Vector2? requires = null)
-        {
-            var slot = new SL_SkillSlot { ColumnIndex = column, SkillID = skillID, SilverCost = cost };
-            if (requires.HasValue) slot.RequiredSkillSlot = requires.Value;
-            return slot;
-        }
-
-        private static SL_SkillSlot Breakthrough(int column, int skillID)
-        {
-            var slot = Slot(column, skillID, BreakthroughCost);
-            slot.Breakthrough = true;
-            return slot;
         }
     }
 }
