@@ -31,16 +31,7 @@ namespace Tests
             SceneManager.LoadScene(scene);
             Engine.Frame();
             NetworkLevelLoader.Instance.SetLoading(false);
-            Play(5f);
-        }
-
-        // Play at 60 fps: the build queue and the spawn pacing hold back on slower frames.
-        private static void Play(float seconds)
-        {
-            float step = Engine.Step;
-            Engine.Step = 1f / 60f;
-            try { Engine.Tick(seconds); }
-            finally { Engine.Step = step; }
+            Engine.Tick(5f);
         }
 
         private static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
@@ -55,11 +46,11 @@ namespace Tests
 
             NpcSpawnManager.Despawn(LeftPriestNpc.UID);
             QuestDirector.RefreshPlacements();
-            Play(3f);
+            Engine.Tick(3f);
             Assert.Null(Npc(LeftPriestNpc.UID));
 
             NpcSpawnManager.RespawnAll();
-            Play(3f);
+            Engine.Tick(3f);
             Assert.True(Vector3.Distance(mark, Npc(LeftPriestNpc.UID).transform.position) < 0.01f);
         }
 
@@ -77,13 +68,13 @@ namespace Tests
                 Visit("AntiqueField");
                 Assert.Null(Npc(CandleKnightNpc.UID));
                 NpcSpawnManager.RespawnAll();
-                Play(3f);
+                Engine.Tick(3f);
                 Assert.Null(Npc(CandleKnightNpc.UID));
             }
             finally
             {
                 RelicHunterQuest.ResetForTesting();
-                Play(3f);
+                Engine.Tick(3f);
             }
             Assert.NotNull(Npc(CandleKnightNpc.UID));
         }
@@ -137,7 +128,7 @@ namespace Tests
             try
             {
                 RelicHunterQuest.Accept();
-                Play(3f);
+                Engine.Tick(3f);
                 Assert.Equal(1, RelicHunterQuest.Stage);
                 Assert.Equal(QuestStage.Stage1_ManaStation, QuestDevSettings.Stage.Value);
                 // Caber leaves the shrine behind the fade.
@@ -162,7 +153,7 @@ namespace Tests
             finally
             {
                 RelicHunterQuest.ResetForTesting();
-                Play(3f);
+                Engine.Tick(3f);
             }
         }
 
@@ -174,7 +165,7 @@ namespace Tests
             try
             {
                 QuestDevSettings.Stage.Value = QuestStage.Stage2_Conflux_RelicHunt;
-                Play(3f);
+                Engine.Tick(3f);
                 Assert.Equal(2, RelicHunterQuest.Stage);
                 Assert.True(Journal(ReclaimedJournalID).GetComponent<QuestProgress>().IsCompleted);
                 Assert.NotNull(Journal(RelicHuntJournalID));
@@ -182,7 +173,7 @@ namespace Tests
                 Assert.Null(Npc(CandleKnightNpc.UID));
 
                 QuestDevSettings.ResetQuest.Value = true;
-                Play(3f);
+                Engine.Tick(3f);
                 Assert.False(QuestDevSettings.ResetQuest.Value);
                 Assert.Equal(0, RelicHunterQuest.Stage);
                 Assert.Equal(QuestStage.Stage0_AntiqueField, QuestDevSettings.Stage.Value);
@@ -193,7 +184,7 @@ namespace Tests
             finally
             {
                 RelicHunterQuest.ResetForTesting();
-                Play(3f);
+                Engine.Tick(3f);
             }
         }
 
@@ -213,7 +204,7 @@ namespace Tests
             try
             {
                 kine.GetComponentInChildren<NPCInteraction>().Activate(game.Player);
-                Play(0.1f);
+                Engine.Tick(0.1f);
             }
             finally
             {
@@ -226,11 +217,11 @@ namespace Tests
             // shelf is rolled again.
             pouch.ContainedSilver = 0;
             EnvironmentConditions.AdvanceGameTime(6 * 24);
-            Play(1f);
+            Engine.Tick(1f);
             Assert.Equal(0, pouch.ContainedSilver);
             Assert.True(sword != null);
             EnvironmentConditions.AdvanceGameTime(24);
-            Play(1f);
+            Engine.Tick(1f);
             Assert.InRange(pouch.ContainedSilver, 2200, 3000);
             Assert.True(sword == null);
             Assert.Single(pouch.GetContainedItems(), i => i.ItemID == witchsSword);
@@ -248,17 +239,17 @@ namespace Tests
                 // The donor body stands in the chamber's scene, where the harvest finds it.
                 Character donor = Character.Create("EliteImmaculate", new Vector3(-300f, -19.95f, -85f), false, Character.Factions.NONE);
                 QuestDevSettings.SpawnAmbush.Value = true;
-                Play(5f);
+                Engine.Tick(5f);
                 Character shape = Assert.Single(RitualEnemySpawner.Spawned);
                 Assert.True(Vector3.Distance(RitualEnemySpawner.Spots[0].Position, shape.transform.position) < 0.5f);
                 Assert.False(RitualEnemySpawner.AllDead);
 
                 QuestDirector.Run(ConfluxBattle.UnleashAfterDelay());
-                Play(ConfluxBattle.UnleashDelay + 1f);
+                Engine.Tick(ConfluxBattle.UnleashDelay + 1f);
                 Assert.True(ConfluxBattle.Fighting);
 
                 QuestDevSettings.KillAmbush.Value = true;
-                Play(1f);
+                Engine.Tick(1f);
                 Assert.True(RitualEnemySpawner.AllDead);
                 Assert.True(ConfluxBattle.WasWon);
                 Assert.Equal(6, RelicHunterQuest.Stage);
@@ -268,7 +259,7 @@ namespace Tests
                 RitualEnemySpawner.DespawnAll();
                 RelicHunterQuest.ResetForTesting();
                 // The won chamber is cleared after its pause; that ends here, not in a later test.
-                Play(ConfluxBattle.VictoryPauseSeconds + 2f);
+                Engine.Tick(ConfluxBattle.VictoryPauseSeconds + 2f);
                 Visit("AntiqueField");
             }
         }

@@ -18,7 +18,7 @@ namespace UnityEngine
             public Action action;
         }
 
-        public static float Step { get; set; } = 1f / 30f;
+        public static float Step { get; set; } = 1f / 60f;
 
         internal static readonly List<GameObject> gameObjects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
