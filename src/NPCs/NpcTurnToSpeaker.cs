@@ -55,7 +55,9 @@ namespace Champions_of_Elatt.NPCs
             if (!CoopDialogueRelay.StoryUIDs.Contains(uid)) return false;
             if (ConfluxConfrontation.Phase != ConfluxConfrontation.ScriptedPhase.None) return true;
             if (ConfluxBattle.Fighting) return true;
-            if (SacrificeScene.Standing || SacrificeScene.FarewellRunning) return true;
+            // Standing is never cleared once a closing scene is laid out, so it only counts at the
+            // sacrifice stage: a finished or reset questline leaves nobody owned by it.
+            if ((SacrificeScene.Standing && RelicHunterQuest.Stage == 6) || SacrificeScene.FarewellRunning) return true;
 
             if (uid != CandleKnightNpc.UID) return false;
             return ConfluxBattle.WasLost || MonsoonScene.Owns;

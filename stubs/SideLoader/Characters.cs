@@ -194,7 +194,9 @@ namespace SideLoader
                 root = new GameObject("AI").transform;
                 root.SetParent(character.transform, false);
             }
-            CharacterAI ai = root.GetComponent<CharacterAI>() ?? root.gameObject.AddComponent<CharacterAI>();
+            // The brain sits on the character itself (the plug-in reads it with GetComponent);
+            // its states live under the "AI" child.
+            CharacterAI ai = character.GetComponent<CharacterAI>() ?? character.gameObject.AddComponent<CharacterAI>();
             Reflect.Set(ai, CanDodge, "CanDodge");
             Reflect.Set(ai, CanBlock, "CanBlock");
             Reflect.Set(ai, ForceNonCombat, "ForceNonCombat");

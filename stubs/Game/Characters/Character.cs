@@ -117,6 +117,14 @@ public partial class Character : Photon.MonoBehaviour
         Register();
     }
 
+    // A copy is a new character: the registration flag is not serialized, so Instantiate does
+    // not carry it over and the copy registers itself when it starts.
+    internal override void OnCloned()
+    {
+        base.OnCloned();
+        m_registered = false;
+    }
+
     private void OnDestroy()
     {
         if (m_registered && CharacterManager.Instance != null)

@@ -51,6 +51,16 @@ public partial class Stat
         m_multStack.Remove(_source);
         Update();
     }
+
+    // A stat of its own with the same value and stacks, for a copied character.
+    internal Stat Copy()
+    {
+        Stat s = new Stat(m_baseValue);
+        foreach (KeyValuePair<string, float> kv in m_rawStack) s.m_rawStack[kv.Key] = kv.Value;
+        foreach (KeyValuePair<string, float> kv in m_multStack) s.m_multStack[kv.Key] = kv.Value;
+        s.Update();
+        return s;
+    }
 }
 
 public partial class CharacterStats
@@ -66,7 +76,7 @@ public partial class CharacterStats
     [SerializeField] private Stat[] m_damageResistance = NewStats(0f);
     [SerializeField] private Stat m_attackSpeed = new Stat(1f);
     private float[] m_totalDamageAttack = new float[(int)DamageType.Types.Count];
-    private readonly Dictionary<string, Stat> m_statsByTag = new Dictionary<string, Stat>();
+    private Dictionary<string, Stat> m_statsByTag = new Dictionary<string, Stat>();
     private readonly List<string> m_statusImmunities = new List<string>();
     private float m_health = -1f;
     private float m_stamina = -1f;
@@ -75,6 +85,26 @@ public partial class CharacterStats
     private float m_burntStamina;
     private float m_burntMana;
     private int m_manaPoint;
+
+    // Instantiate gives the copy stats of its own, as Unity's serialization does, so a change to
+    // one character's stats never reaches the character it was copied from or its other copies.
+    internal override void OnCloned()
+    {
+        base.OnCloned();
+        m_maxHealthStat = m_maxHealthStat.Copy();
+        m_maxStamina = m_maxStamina.Copy();
+        m_maxManaStat = m_maxManaStat.Copy();
+        m_healthRegen = m_healthRegen.Copy();
+        m_staminaRegen = m_staminaRegen.Copy();
+        m_manaRegen = m_manaRegen.Copy();
+        m_statusEffectBuildUpResistance = m_statusEffectBuildUpResistance.Copy();
+        m_attackSpeed = m_attackSpeed.Copy();
+        m_damageTypesModifier = System.Array.ConvertAll(m_damageTypesModifier, s => s.Copy());
+        m_damageResistance = System.Array.ConvertAll(m_damageResistance, s => s.Copy());
+        var byTag = new Dictionary<string, Stat>();
+        foreach (KeyValuePair<string, Stat> kv in m_statsByTag) byTag[kv.Key] = kv.Value.Copy();
+        m_statsByTag = byTag;
+    }
 
     private static Stat[] NewStats(float _value)
     {

@@ -242,6 +242,11 @@ public partial class StatusEffectManager : MonoBehaviour
         {
             return null;
         }
+        // A character at 100% or more status build-up resistance takes no status at all.
+        if (owner.Stats != null && owner.Stats.GetStatusBuildUpModifier(_statusEffect.IdentifierName) <= 0f)
+        {
+            return null;
+        }
         if (_statusEffect.RequiredStatus != null && GetStatusEffectOfName(_statusEffect.RequiredStatus.IdentifierName) == null)
         {
             return null;
