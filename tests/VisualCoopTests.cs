@@ -314,16 +314,14 @@ namespace Tests
         private static Material ArmourMaterial()
         {
             Transform visual = CustomItemVisuals.GetItemVisualLink(ResourcesPrefabManager.Instance.GetItemPrefab(ArmourID)).ItemVisuals;
-            Transform mesh = visual.Find("Mesh");
-            if (mesh == null)
+            Renderer mesh = visual.GetComponentInChildren<Renderer>(true); // the model copied from the base item
+            if (mesh.sharedMaterial.name != "mat_cha_virginarmor")
             {
-                mesh = new GameObject("Mesh").transform;
-                mesh.SetParent(visual);
                 var mat = new Material(Shader.Find("Custom/Main Set/Main Standard")) { name = "mat_cha_virginarmor" };
                 mat.SetTexture("_MainTex", new Texture2D(4, 4) { name = "virginarmor_d" });
-                mesh.gameObject.AddComponent<MeshRenderer>().sharedMaterial = mat;
+                mesh.sharedMaterial = mat;
             }
-            return mesh.GetComponent<MeshRenderer>().sharedMaterial;
+            return mesh.sharedMaterial;
         }
 
         [Fact]
@@ -358,7 +356,7 @@ namespace Tests
             var armour = (Equipment)ItemManager.Instance.GenerateItem(ArmourID);
             wearer.Inventory.EquipItem(armour);
             // The game hands the worn copy a material instance of its own.
-            MeshRenderer worn = armour.CurrentVisual.GetComponentsInChildren<MeshRenderer>(true).Single();
+            Renderer worn = armour.CurrentVisual.GetComponentsInChildren<Renderer>(true).Single();
             worn.sharedMaterial = new Material(template);
             Assert.NotSame(template, worn.sharedMaterial);
 

@@ -95,6 +95,12 @@ public partial class CharacterManager
 
     internal void RemoveCharacter(Character _char)
     {
+        // Only this character's own entry: a newer character spawned under the same UID before
+        // this one's end-of-frame destroy keeps its registration.
+        if (m_characters.TryGetValue(_char.UID, out Character registered) && !ReferenceEquals(registered, _char))
+        {
+            return;
+        }
         m_characters.Remove(_char.UID);
         foreach (KeyValuePair<int, string> kv in new List<KeyValuePair<int, string>>(m_playerCharacters))
         {

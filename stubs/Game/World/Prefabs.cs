@@ -160,12 +160,38 @@ public partial class ResourcesPrefabManager
         {
             _ = bag.Container;
         }
+        // Worn equipment other than weapons has a model: a skinned mesh in its material, on the
+        // ground visual and on the special (worn) one.
+        if (item is Equipment && !(item is Weapon))
+        {
+            string material = MODEL_MATERIALS.TryGetValue(itemID, out string known) ? known : "mat_" + itemID;
+            item.VisualPrefabPath = RegisterPlainVisual(itemID + "_Visual", material);
+            item.SpecialVisualPrefabDefaultPath = RegisterPlainVisual(itemID + "_SpecialVisual", material);
+        }
         if (item is Quest)
         {
             go.AddComponent<QuestProgress>();
         }
         RegisterItem(item);
         return item;
+    }
+
+    // The material of the game's own models for the items the plug-in reads one from.
+    private static readonly Dictionary<int, string> MODEL_MATERIALS = new Dictionary<int, string>
+    {
+        { 3200040, "mat_cha_beggarMaleArmorSummonedGhost" },
+    };
+
+    private string RegisterPlainVisual(string name, string material)
+    {
+        GameObject visual = NewPrefabObject(name);
+        visual.AddComponent<ItemVisual>();
+        GameObject model = new GameObject("Model");
+        model.transform.SetParent(visual.transform);
+        model.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
+        string path = "Items/" + name;
+        RegisterItemVisual(path, visual.transform);
+        return path;
     }
 
     internal StatusEffect GetOrCreateStatusPrefab(string identifier, Type kind)
