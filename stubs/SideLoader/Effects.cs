@@ -190,6 +190,16 @@ namespace SideLoader
         public Vector3 LocalPositionAdd;
         public Shooter.TargetTypes TargetType;
         public string TransformName = "ShooterTransform";
+
+        // The shooter's own copy of its base prefab: inactive and kept across scene loads.
+        protected static GameObject PersistentCopy(GameObject source)
+        {
+            GameObject copy = UnityEngine.Object.Instantiate(source);
+            copy.name = source.name;
+            copy.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(copy);
+            return copy;
+        }
     }
 
     public class SL_ShootBlast : SL_Shooter
@@ -232,10 +242,7 @@ namespace SideLoader
             {
                 return;
             }
-            GameObject copy = UnityEngine.Object.Instantiate(source);
-            copy.name = source.name;
-            copy.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(copy);
+            GameObject copy = PersistentCopy(source);
             Component blast = copy.GetComponent(Placeholders.GameType("Blast"));
             Reflect.Set(blast, Radius, "Radius");
             Reflect.Set(blast, RefreshTime, "RefreshTime");
@@ -302,10 +309,7 @@ namespace SideLoader
             {
                 return;
             }
-            GameObject copy = UnityEngine.Object.Instantiate(source);
-            copy.name = source.name;
-            copy.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(copy);
+            GameObject copy = PersistentCopy(source);
             Component projectile = copy.GetComponent(Placeholders.GameType("Projectile"));
             Reflect.Set(projectile, Lifespan, "Lifespan");
             Reflect.Set(projectile, Unblockable, "Unblockable");

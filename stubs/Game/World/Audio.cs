@@ -25,7 +25,14 @@ public partial class GlobalAudioManager : MonoBehaviour
         SFX_SKILL_ElemantalProjectileIce_Impact03,
         SFX_SKILL_ElemantalProjectileWind_Impact01,
         SFX_SKILL_ElemantalProjectileWind_Impact02,
-        SFX_SKILL_ShieldCharge_Whoosh
+        SFX_SKILL_ShieldCharge_Whoosh,
+        LOC_EXCL_Immac03,
+        LOC_EXCL_Immac05,
+        LOC_EXCL_LichListen04,
+        LOC_EXCL_LichListen05,
+        LOC_EXCL_Mumble_QuietWoman01,
+        LOC_EXCL_Mumble_QuietWoman02,
+        LOC_EXCL_Mumble_QuietWoman03
     }
 
     public static string[] VOLUME_EXPOSED_KEYS = { "MasterVolume", "MusicVolume", "SFXVolume", "AmbienceVolume" };

@@ -30,7 +30,8 @@ public partial class ResourcesPrefabManager
         GetOrCreateItemPrefab(8205280, typeof(PassiveSkill));
         // The game's own statuses the plug-in's skills add by identifier.
         GetOrCreateStatusPrefab("Burn", typeof(StatusEffect));
-        GetOrCreateStatusPrefab("Hampered", typeof(StatusEffect));
+        // Hampered is a timed debuff in the game, not a permanent one.
+        GetOrCreateStatusPrefab("Hampered", typeof(StatusEffect)).StatusData.LifeSpan = 20f;
     }
 
     // The game's NPC templates: a dialogue tree with the NPC as its actor, the interaction that
@@ -205,6 +206,8 @@ public partial class ResourcesPrefabManager
         status = (StatusEffect)go.AddComponent(kind != null && typeof(StatusEffect).IsAssignableFrom(kind) ? kind : typeof(StatusEffect));
         FieldInfo f = typeof(StatusEffect).GetField("m_identifierName", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
         f?.SetValue(status, identifier);
+        // The game's own statuses show a display name; here it is their identifier.
+        typeof(StatusEffect).GetField("m_nameLocKey", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(status, identifier);
         RegisterStatus(status, identifier);
         return status;
     }
