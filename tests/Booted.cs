@@ -60,6 +60,22 @@ namespace Tests
         }
     }
 
+    // What the tests do as the game: teach a skill as a trainer's reward does, and remove characters.
+    public static class World
+    {
+        public static Skill Learn(Character c, int skillID)
+        {
+            c.Inventory.ReceiveSkillReward(skillID);
+            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
+        }
+
+        public static void Gone(params Character[] cs)
+        {
+            foreach (Character c in cs) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
+            UnityEngine.Engine.Frame();
+        }
+    }
+
     [CollectionDefinition("game")]
     public class GameCollection : ICollectionFixture<Booted>
     {

@@ -1,6 +1,7 @@
 using Champions_of_Elatt.Cleric;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -24,18 +25,6 @@ namespace Tests
             return c;
         }
 
-        private static T Learn<T>(Character c, int id) where T : Skill
-        {
-            c.Inventory.ReceiveSkillReward(id);
-            return (T)c.Inventory.SkillKnowledge.GetItemFromItemID(id);
-        }
-
-        private static void Gone(params Character[] cs)
-        {
-            foreach (Character c in cs) Object.Destroy(c.gameObject);
-            Engine.Frame();
-        }
-
         [Fact]
         public void Shield_of_Faith_is_refused_without_a_boon_and_grants_the_guard_of_the_last_boon()
         {
@@ -45,7 +34,7 @@ namespace Tests
             try
             {
                 cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Cool", typeof(StatusEffect)), null);
-                Skill shield = Learn<Skill>(caster, ShieldOfFaithSkill.ShieldOfFaithID);
+                Skill shield = Learn(caster, ShieldOfFaithSkill.ShieldOfFaithID);
                 Engine.Tick(2.1f); // past the notice's 2 s real-time cooldown
 
                 int seen = game.Log.Length;
@@ -82,11 +71,11 @@ namespace Tests
             Character foe = Character.Create("Mana Foe", new Vector3(1103f, 0f, 0f), false, Character.Factions.Bandits);
             try
             {
-                Learn<Skill>(caster, BlessedConduitPassive.ID);
-                Learn<Skill>(caster, AuraOfVitalityPassive.ID);
-                Learn<Skill>(caster, DivineMomentumPassive.ID);
-                Skill bless = Learn<Skill>(caster, BlessedSkill.BlessedID);
-                Skill preserve = Learn<Skill>(caster, PreserveLifeSkill.PreserveLifeID);
+                Learn(caster, BlessedConduitPassive.ID);
+                Learn(caster, AuraOfVitalityPassive.ID);
+                Learn(caster, DivineMomentumPassive.ID);
+                Skill bless = Learn(caster, BlessedSkill.BlessedID);
+                Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
                 Engine.Frame();
                 ally.Stats.AffectHealth(-50f);
 
@@ -124,7 +113,7 @@ namespace Tests
             Character caster = Make("Stack Caster", new Vector3(1150f, 0f, 0f));
             try
             {
-                Learn<Skill>(caster, AuraOfVitalityPassive.ID);
+                Learn(caster, AuraOfVitalityPassive.ID);
                 Engine.Frame();
 
                 caster.Stats.AffectMana(-ManaPassiveRegen.MinSpellCost / 2f); // a burn, not a spell
@@ -151,7 +140,7 @@ namespace Tests
             Character caster = Make("Preserve Caster", new Vector3(1200f, 0f, 0f));
             try
             {
-                Skill preserve = Learn<Skill>(caster, PreserveLifeSkill.PreserveLifeID);
+                Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
                 caster.Stats.AffectHealth(-40f);
                 caster.Stats.AffectStamina(-40f);
 
@@ -186,7 +175,7 @@ namespace Tests
                     c.Stats.AffectHealth(-50f);
                 }
                 caster.Stats.AffectHealth(-40f);
-                Skill preserve = Learn<Skill>(caster, PreserveLifeSkill.PreserveLifeID);
+                Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
 
                 Assert.True(preserve.TryActivate());
                 Engine.Tick(2f);
@@ -212,7 +201,7 @@ namespace Tests
             try
             {
                 foe.ReceiveDamage(1000f, Vector3.zero, true);
-                Skill revitalize = Learn<Skill>(caster, RevitalizeSkill.RevitalizeID);
+                Skill revitalize = Learn(caster, RevitalizeSkill.RevitalizeID);
                 fallen.Stats.AffectBurnt(0, 40f);
                 fallen.ReceiveDamage(1000f, Vector3.zero, true);
                 Assert.True(fallen.IsDead);
@@ -244,7 +233,7 @@ namespace Tests
             Character ally = Make("Guide Ally", new Vector3(1403f, 0f, 0f), player: false);
             try
             {
-                Skill bless = Learn<Skill>(caster, BlessedSkill.BlessedID);
+                Skill bless = Learn(caster, BlessedSkill.BlessedID);
                 Assert.True(bless.TryActivate());
                 Assert.Equal(95f, caster.Stats.CurrentMana);
                 Assert.True(caster.StatusEffectMngr.HasStatusEffect(SharedGuidanceStatusEffect.Identifier));
@@ -278,7 +267,7 @@ namespace Tests
             caster.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             try
             {
-                Skill guardians = Learn<Skill>(caster, SpiritGuardiansSkill.SpiritGuardiansID);
+                Skill guardians = Learn(caster, SpiritGuardiansSkill.SpiritGuardiansID);
                 Assert.True(guardians.TryActivate());
                 Assert.True(caster.StatusEffectMngr.HasStatusEffect(SpiritGuardiansStatusEffect.BuffIdentifier));
 
@@ -309,7 +298,7 @@ namespace Tests
             {
                 c.Stats.GetStat("Detectability").BaseValue = 100f;
                 c.Stats.GetStat("VisualDetectability").BaseValue = 100f;
-                Learn<Skill>(c, SanctuarySkill.SanctuaryID);
+                Learn(c, SanctuarySkill.SanctuaryID);
                 Engine.Frame();
                 Assert.Equal(85f, c.Stats.GetStat("Detectability").CurrentValue, 3);
                 Assert.Equal(85f, c.Stats.GetStat("VisualDetectability").CurrentValue, 3);

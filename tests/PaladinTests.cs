@@ -5,6 +5,7 @@ using Champions_of_Elatt.Spellblade;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.World;
 
 namespace Tests
 {
@@ -23,11 +24,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (Character c in made)
-            {
-                if (c != null) Object.Destroy(c.gameObject);
-            }
-            Engine.Frame();
+            Gone(made.ToArray());
         }
 
         private Character Make(string name, Vector3 offset, Character.Factions faction = Character.Factions.Player)
@@ -39,12 +36,6 @@ namespace Tests
             c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
-        }
-
-        private static Skill Learn(Character c, int skillID)
-        {
-            c.Inventory.ReceiveSkillReward(skillID);
-            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
         // The game's one-handed mace: 20 physical damage and 10 impact.

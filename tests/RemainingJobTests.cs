@@ -15,6 +15,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.World;
 
 namespace Tests
 {
@@ -51,12 +52,6 @@ namespace Tests
             c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
-        }
-
-        private static Skill Learn(Character c, int skillID)
-        {
-            c.Inventory.ReceiveSkillReward(skillID);
-            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
         // A dialogue tree running the given action nodes one after another, as NodeCanvas does.

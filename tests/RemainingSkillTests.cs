@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.World;
 
 namespace Tests
 {
@@ -23,11 +24,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (Character c in made)
-            {
-                if (c != null) Object.Destroy(c.gameObject);
-            }
-            Engine.Frame();
+            Gone(made.ToArray());
         }
 
         // A character away from every other test's, with 100 mana, who sees bandits as foes.
@@ -40,12 +37,6 @@ namespace Tests
             c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
-        }
-
-        private static Skill Learn(Character c, int skillID)
-        {
-            c.Inventory.ReceiveSkillReward(skillID);
-            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
         private static StatusEffect Give(Character c, string identifier)

@@ -5,6 +5,7 @@ using Champions_of_Elatt.Paladin;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.World;
 
 namespace Tests
 {
@@ -19,11 +20,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (Character c in made)
-            {
-                if (c != null) Object.Destroy(c.gameObject);
-            }
-            Engine.Frame();
+            Gone(made.ToArray());
         }
 
         // A character facing +Z with 100 mana, far from every other test's characters.
@@ -36,12 +33,6 @@ namespace Tests
             c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
-        }
-
-        private static Skill Learn(Character c, int skillID)
-        {
-            c.Inventory.ReceiveSkillReward(skillID);
-            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
         private static Character[] SummonsOf(Character owner)

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.World;
 
 namespace Tests
 {
@@ -27,11 +28,7 @@ namespace Tests
         public void Dispose()
         {
             PhotonNetwork.LeaveTestRoom();
-            foreach (Character c in made)
-            {
-                if (c != null) Object.Destroy(c.gameObject);
-            }
-            Engine.Frame();
+            Gone(made.ToArray());
         }
 
         // A character of the player's side with mana, away from everyone else.
@@ -44,12 +41,6 @@ namespace Tests
             c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
-        }
-
-        private static Skill Learn(Character c, int skillID)
-        {
-            c.Inventory.ReceiveSkillReward(skillID);
-            return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
         // The game's scene change with the player carried over.

@@ -6,6 +6,7 @@ using Champions_of_Elatt.NPCs;
 using Champions_of_Elatt.Weapons;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -109,12 +110,6 @@ namespace Tests
             Engine.Press(key);
             Engine.Frame();
             Engine.Release(key);
-            Engine.Frame();
-        }
-
-        private static void Gone(params Character[] cs)
-        {
-            foreach (Character c in cs) Object.Destroy(c.gameObject);
             Engine.Frame();
         }
 
