@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Champions_of_Elatt.Paladin;
 using Champions_of_Elatt.Spellblade;
 using UnityEngine;
@@ -160,19 +161,32 @@ namespace Tests
             Assert.Equal(100f - 50f * (1f - CompelDuelStatusEffect.LightningResistance * 0.01f), near.Stats.CurrentHealth, 3);
         }
 
+        // Divine Sense summons the game's soul item (8000000) up to 20 m around its caster, only
+        // when a soul spot lies within 20 m; its buff applies either way.
         [Fact]
-        public void Divine_Sense_gives_its_caster_the_ethereal_resistance_buff()
+        public void Divine_Sense_buffs_its_caster_and_summons_the_soul_item_only_near_a_soul_spot()
         {
-            Character paladin = Make("Seer", Vector3.zero);
-            Skill sense = Learn(paladin, DivineSenseSkill.DivineSenseID);
+            Character far = Make("Seer", Vector3.zero);
+            Character near = Make("Finder", Vector3.right * 100f);
+            var spot = new GameObject("SoulSpot");
+            spot.AddComponent<SoulSpot>().transform.position = Here + Vector3.right * 81f;
+            Func<Item[]> souls = () => Object.FindObjectsOfType<Item>().Where(i => i.ItemID == 8000000).ToArray();
+            Item[] before = souls();
 
-            Assert.True(sense.TryActivate());
-
-            StatusEffect buff = paladin.StatusEffectMngr.GetStatusEffectOfName(DivineSenseStatusEffect.Identifier);
+            Assert.True(Learn(far, DivineSenseSkill.DivineSenseID).TryActivate());
+            Assert.Empty(souls().Except(before));
+            StatusEffect buff = far.StatusEffectMngr.GetStatusEffectOfName(DivineSenseStatusEffect.Identifier);
             Assert.NotNull(buff);
             Assert.Equal(DivineSenseStatusEffect.Lifespan, buff.RemainingLifespan);
-            paladin.ReceiveHit(null, new DamageList(DamageType.Types.Ethereal, 100f), Vector3.forward, paladin.CenterPosition, 180f, 0f, null, 0f);
-            Assert.Equal(DivineSenseStatusEffect.EtherealResistance, paladin.Stats.CurrentHealth, 3);
+            far.ReceiveHit(null, new DamageList(DamageType.Types.Ethereal, 100f), Vector3.forward, far.CenterPosition, 180f, 0f, null, 0f);
+            Assert.Equal(DivineSenseStatusEffect.EtherealResistance, far.Stats.CurrentHealth, 3);
+
+            Assert.True(Learn(near, DivineSenseSkill.DivineSenseID).TryActivate());
+            Item soul = Assert.Single(souls().Except(before));
+            Assert.InRange(Vector3.Distance(soul.transform.position, near.transform.position), 0f, 20.01f);
+            Assert.True(near.StatusEffectMngr.HasStatusEffect(DivineSenseStatusEffect.Identifier));
+            Object.Destroy(soul.gameObject);
+            Object.Destroy(spot);
         }
 
         [Fact]

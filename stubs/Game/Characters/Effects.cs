@@ -44,7 +44,7 @@ public partial class Effect
 
     internal void Activate(Character _target, Character _caster)
     {
-        if (UseOnce && m_used)
+        if ((UseOnce && m_used) || !EffectCondition.AllMet(transform, _target != null ? _target : _caster))
         {
             return;
         }
@@ -78,6 +78,56 @@ public partial class Effect
             }
         }
     }
+}
+
+// The game's effect conditions: components on an effect transform; that transform's effects run
+// only while every one of its conditions is met.
+public partial class EffectCondition : MonoBehaviour
+{
+    internal static bool AllMet(Transform _effectTransform, Character _affectedCharacter)
+    {
+        foreach (EffectCondition c in _effectTransform.GetComponents<EffectCondition>())
+        {
+            if (c != null && c.enabled && !c.CheckIsValid(_affectedCharacter))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    protected virtual bool CheckIsValid(Character _affectedCharacter)
+    {
+        return true;
+    }
+}
+
+// Met when a soul spot lies within Distance of the affected character.
+public partial class ProximitySoulSpotCondition : EffectCondition
+{
+    public float Distance = 20f;
+
+    protected override bool CheckIsValid(Character _affectedCharacter)
+    {
+        if (_affectedCharacter == null)
+        {
+            return false;
+        }
+        Vector3 pos = _affectedCharacter.transform.position;
+        foreach (SoulSpot spot in FindObjectsOfType<SoulSpot>())
+        {
+            if (Vector3.Distance(spot.transform.position, pos) <= Distance)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+}
+
+// A soul spot in the world: a scene object Reveal Soul's summon looks for.
+public partial class SoulSpot : MonoBehaviour
+{
 }
 
 public partial class AddStatusEffect
@@ -462,7 +512,9 @@ public partial class Summon : Effect
         {
             offset = Vector3.zero;
         }
-        Transform t = Instantiate(SummonedPrefab.gameObject).transform;
+        // A world-scene item is generated as a world item (with its UID); anything else is a copy.
+        Item item = SummonMode == InstantiationManagement.WorldSceneItem ? SummonedPrefab.GetComponent<Item>() : null;
+        Transform t = item != null ? ItemManager.Instance.GenerateItem(item.ItemID).transform : Instantiate(SummonedPrefab.gameObject).transform;
         t.gameObject.SetActive(true);
         t.position = caster.transform.position + offset;
         if (SameDirectionAsSummoner)

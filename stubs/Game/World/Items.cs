@@ -35,7 +35,7 @@ public partial class EffectSynchronizer : MonoBehaviour
     {
         foreach (Effect e in root.GetComponentsInChildren<Effect>())
         {
-            if (e != null && e.enabled)
+            if (e != null && e.enabled && EffectCondition.AllMet(e.transform, target))
             {
                 e.ActivateLocally(target, new object[0]);
             }

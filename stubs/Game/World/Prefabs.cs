@@ -28,6 +28,8 @@ public partial class ResourcesPrefabManager
         // The game's passive-skill template the packs clone their passives from: a PassiveSkill,
         // so its clones apply their "Passive" effects when learned.
         GetOrCreateItemPrefab(8205280, typeof(PassiveSkill));
+        // The game's soul item that Reveal Soul summons into the world: a plain item.
+        GetOrCreateItemPrefab(8000000, typeof(Item));
         // The game's own statuses the plug-in's skills add by identifier.
         GetOrCreateStatusPrefab("Burn", typeof(StatusEffect));
         // Hampered is a timed debuff in the game, not a permanent one.
