@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using NodeCanvas.DialogueTrees;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Tests
@@ -31,6 +36,52 @@ namespace Tests
         public void Dispose()
         {
             Host.Game.Shutdown();
+        }
+
+        // The game's scene change with the player carried over: loading, then done, then a few
+        // seconds of play so the arrival routines and the NPC builds finish.
+        public void Visit(string scene)
+        {
+            UnityEngine.Object.DontDestroyOnLoad(Player.gameObject);
+            NetworkLevelLoader.Instance.SetLoading(true);
+            SceneManager.LoadScene(scene);
+            Engine.Frame();
+            NetworkLevelLoader.Instance.SetLoading(false);
+            Engine.Tick(5f);
+        }
+
+        // Talks to an NPC for a while, picking the named options in turn (each must be offered);
+        // returns the lines heard.
+        public List<string> Talk(Character npc, float seconds, params string[] picks)
+        {
+            var queue = new Queue<string>(picks);
+            Action<MultipleChoiceRequestInfo> onMenu = info =>
+            {
+                string pick = queue.Dequeue();
+                info.SelectOption(info.options.Single(o => o.Key.text == pick).Value);
+            };
+            DialogueTree.OnMultipleChoiceRequest += onMenu;
+            try
+            {
+                return World.Listen(() =>
+                {
+                    npc.GetComponentInChildren<NPCInteraction>().Activate(Player);
+                    Engine.Tick(seconds);
+                });
+            }
+            finally
+            {
+                DialogueTree.OnMultipleChoiceRequest -= onMenu;
+                Assert.Empty(queue);
+            }
+        }
+
+        public void Discard(params int[] itemIDs)
+        {
+            foreach (int id in itemIDs)
+                foreach (Item item in Player.Inventory.GetOwnedItems(id))
+                    ItemManager.Instance.DestroyItem(item.UID);
+            Engine.Frame();
         }
 
         private sealed class Tee : TextWriter
@@ -69,10 +120,24 @@ namespace Tests
             return (Skill)c.Inventory.SkillKnowledge.GetItemFromItemID(skillID);
         }
 
+        public static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
+
+        // Every line the dialogues speak while the action runs, each read and continued on the
+        // next frame, as a player would.
+        public static List<string> Listen(Action act)
+        {
+            var lines = new List<string>();
+            Action<SubtitlesRequestInfo> onLine = info => { lines.Add(info.statement.text); Engine.nextFrame.Add(info.Continue); };
+            DialogueTree.OnSubtitlesRequest += onLine;
+            try { act(); }
+            finally { DialogueTree.OnSubtitlesRequest -= onLine; }
+            return lines;
+        }
+
         public static void Gone(params Character[] cs)
         {
             foreach (Character c in cs) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
-            UnityEngine.Engine.Frame();
+            Engine.Frame();
         }
     }
 

@@ -7,6 +7,7 @@ using NodeCanvas.DialogueTrees;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -22,24 +23,10 @@ namespace Tests
             this.game = game;
         }
 
-        // The game's scene change with the player carried over: loading, then done, then a few
-        // seconds of play so the arrival routines and the NPC builds finish.
-        private void Visit(string scene)
-        {
-            Object.DontDestroyOnLoad(game.Player.gameObject);
-            NetworkLevelLoader.Instance.SetLoading(true);
-            SceneManager.LoadScene(scene);
-            Engine.Frame();
-            NetworkLevelLoader.Instance.SetLoading(false);
-            Engine.Tick(5f);
-        }
-
-        private static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
-
         [Fact]
         public void A_despawned_NPC_stays_away_for_the_visit_and_RespawnAll_puts_it_back_on_its_mark()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Vector3 mark = new Vector3(1575.091f, 26.769f, 725.41f); // LeftPriestNpc's placement
             Assert.True(Vector3.Distance(mark, Npc(LeftPriestNpc.UID).transform.position) < 0.01f);
             Assert.NotNull(Npc(MerchantNpc.UID));
@@ -58,14 +45,14 @@ namespace Tests
         public void A_placement_in_no_real_scene_keeps_Caber_away_even_on_a_fresh_arrival()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Assert.True(Vector3.Distance(CandleKnightNpc.ShrinePosition, Npc(CandleKnightNpc.UID).transform.position) < 0.01f);
 
             try
             {
                 // The battle lost: Caber is dead, his placement names no scene.
                 ConfluxBattle.DebugMarkLost();
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
                 Assert.Null(Npc(CandleKnightNpc.UID));
                 NpcSpawnManager.RespawnAll();
                 Engine.Tick(3f);
@@ -82,7 +69,7 @@ namespace Tests
         [Fact]
         public void Talking_to_the_Paladin_trainer_asks_a_question_then_reaches_the_training()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character trainer = Npc(PaladinTrainer.UID);
             var lines = new List<string>();
             var menus = new List<string[]>();
@@ -124,7 +111,7 @@ namespace Tests
         public void Accepting_the_quest_holds_stage_1_in_quest_events_through_a_reload_and_rebuilds_the_journal()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             try
             {
                 RelicHunterQuest.Accept();
@@ -141,7 +128,7 @@ namespace Tests
                 Quest entry = Journal(ReclaimedJournalID);
                 knowledge.RemoveItem(entry);
                 Object.Destroy(entry.gameObject);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
 
                 Assert.Equal(1, RelicHunterQuest.Stage);
                 Assert.Null(Npc(CandleKnightNpc.UID));
@@ -161,7 +148,7 @@ namespace Tests
         public void The_dev_settings_jump_the_stage_and_reset_the_questline_when_changed_at_runtime()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             try
             {
                 QuestDevSettings.Stage.Value = QuestStage.Stage2_Conflux_RelicHunt;
@@ -192,7 +179,7 @@ namespace Tests
         public void The_merchant_shelf_survives_the_shop_opening_and_is_rolled_again_after_seven_days()
         {
             const int witchsSword = -1963; // stocked at 100%
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character kine = Npc(MerchantNpc.UID);
             Merchant merchant = kine.GetComponentInChildren<Merchant>();
             ItemContainer pouch = merchant.MerchantPouch;
@@ -233,7 +220,7 @@ namespace Tests
             RelicHunterQuest.ResetForTesting();
             RelicHunterQuest.SetStage(4);
             RitualPerformer.Record(RitualPerformer.Who.Player);
-            Visit(RitualEnemySpawner.Scene);
+            game.Visit(RitualEnemySpawner.Scene);
             try
             {
                 // The donor body stands in the chamber's scene, where the harvest finds it.
@@ -260,7 +247,7 @@ namespace Tests
                 RelicHunterQuest.ResetForTesting();
                 // The won chamber is cleared after its pause; that ends here, not in a later test.
                 Engine.Tick(ConfluxBattle.VictoryPauseSeconds + 2f);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
     }

@@ -3,6 +3,7 @@ using Champions_of_Elatt.NPCs;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -17,19 +18,6 @@ namespace Tests
             this.game = game;
         }
 
-        // The game's scene change with the player carried over (as in NpcQuestTests).
-        private void Visit(string scene)
-        {
-            Object.DontDestroyOnLoad(game.Player.gameObject);
-            NetworkLevelLoader.Instance.SetLoading(true);
-            SceneManager.LoadScene(scene);
-            Engine.Frame();
-            NetworkLevelLoader.Instance.SetLoading(false);
-            Engine.Tick(5f);
-        }
-
-        private static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
-
         [Fact]
         public void The_wandering_cleric_spawns_with_her_settings_equips_her_off_hand_and_keeps_Discipline()
         {
@@ -38,7 +26,7 @@ namespace Tests
             var offHand = (Equipment)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(5110040, typeof(Equipment));
             offHand.EquipSlot = EquipmentSlot.EquipmentSlotIDs.LeftHand;
             ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Discipline", typeof(StatusEffect));
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
 
             Character cleric = Npc(WanderingClericNpc.UID);
             Assert.True(Vector3.Distance(new Vector3(1566.000f, 27.195f, 720.616f), cleric.transform.position) < 0.01f);
@@ -72,7 +60,7 @@ namespace Tests
         [Fact]
         public void The_wandering_paladin_uses_his_skills_only_on_a_hostile_in_melee_reach()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character paladin = Npc(WanderingPaladinNpc.UID);
             // His skills with a cooldown show when they were used (a pick every 5 s, at random
             // among the ready ones, half of them these two).
@@ -127,7 +115,7 @@ namespace Tests
                 Engine.Tick(5f);
                 Assert.True(EnemyTemplates.Has(LurkerEncounters.EmercarShellHorror));
 
-                Visit("AntiqueField_Dungeon8");
+                game.Visit("AntiqueField_Dungeon8");
                 Character shape = lurker.Live;
                 Assert.NotNull(shape);
                 Assert.Same(shape, CharacterManager.Instance.Characters.Values.Single(c => c.name.StartsWith(LurkerEncounters.SpawnPrefix)));
@@ -138,14 +126,14 @@ namespace Tests
                 shape.ReceiveDamage(100000f, Vector3.down, true);
                 Engine.Tick(1f);
                 Assert.True(LurkerEncounters.HasBeenKilled(lurker));
-                Visit("AntiqueField_Dungeon8");
+                game.Visit("AntiqueField_Dungeon8");
                 Assert.Null(lurker.Live);
                 Assert.DoesNotContain(CharacterManager.Instance.Characters.Values, c => c.name.StartsWith(LurkerEncounters.SpawnPrefix));
             }
             finally
             {
                 LurkerEncounters.ResetAll();
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
             Assert.False(LurkerEncounters.HasBeenKilled(lurker));
         }
@@ -153,7 +141,7 @@ namespace Tests
         [Fact]
         public void A_guest_joining_the_host_takes_the_mod_NPCs_away_keeps_an_arrival_empty_and_brings_them_back()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Assert.NotNull(Npc(LeftPriestNpc.UID));
             PhotonNetwork.JoinTestRoom(1);
             try
@@ -164,7 +152,7 @@ namespace Tests
                 Assert.Null(Npc(MerchantNpc.UID));
 
                 // A scene arrival while the guest loads places nothing either.
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
                 Assert.Null(Npc(LeftPriestNpc.UID));
 
                 // Twelve seconds after the load settles, they are back.
@@ -183,7 +171,7 @@ namespace Tests
         public void In_a_room_the_host_relays_a_story_NPC_conversation_with_its_voice_and_reply_but_not_a_trainer_one()
         {
             Champions_of_Elatt.Quests.RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             PhotonNetwork.JoinTestRoom(1);
             try
             {
@@ -300,7 +288,7 @@ namespace Tests
             Champions_of_Elatt.Quests.RelicHunterQuest.ResetForTesting();
             Champions_of_Elatt.Quests.RelicHunterQuest.SetStage(4);
             Champions_of_Elatt.Quests.RitualPerformer.Record(Champions_of_Elatt.Quests.RitualPerformer.Who.Player);
-            Visit(RitualEnemySpawner.Scene);
+            game.Visit(RitualEnemySpawner.Scene);
             Character.Create("EliteImmaculate", new Vector3(-300f, -19.95f, -85f), false, Character.Factions.NONE);
             Champions_of_Elatt.Quests.QuestDevSettings.SpawnAmbush.Value = true;
             Engine.Tick(5f);
@@ -311,13 +299,13 @@ namespace Tests
         {
             RitualEnemySpawner.DespawnAll();
             Champions_of_Elatt.Quests.RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
         }
 
         [Fact]
         public void The_merchant_pouch_is_saved_under_the_character_and_merchant_and_restored_after_a_reload()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character kine = Npc(MerchantNpc.UID);
             ItemContainer pouch = kine.GetComponentInChildren<Merchant>().MerchantPouch;
             // The player buys the first stack and the merchant's purse changes.
@@ -333,7 +321,7 @@ namespace Tests
             Assert.Equal("1234", record[3]);
 
             // Back in the area: a new merchant, the same shelf and purse.
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             ItemContainer restored = Npc(MerchantNpc.UID).GetComponentInChildren<Merchant>().MerchantPouch;
             Assert.NotSame(pouch, restored);
             Assert.Equal(1234, restored.ContainedSilver);

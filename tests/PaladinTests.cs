@@ -201,6 +201,7 @@ namespace Tests
 
             Assert.Equal(100f - 2f * 20f * 0.95f, paladin.Stats.CurrentHealth, 3);
         }
+
         [Fact]
         public void Aura_of_Protection_pulses_its_buff_onto_allies_in_range_while_they_stay_there()
         {
@@ -222,6 +223,7 @@ namespace Tests
             Assert.False(ally.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
             Assert.True(paladin.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
         }
+
         [Fact]
         public void Sacred_Weapon_shares_a_parried_infusion_with_armed_allies_only_once_learned()
         {

@@ -6,6 +6,7 @@ using NodeCanvas.DialogueTrees;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -21,63 +22,6 @@ namespace Tests
             this.game = game;
         }
 
-        // The game's scene change with the player carried over, then a few seconds of play.
-        private void Visit(string scene)
-        {
-            Object.DontDestroyOnLoad(game.Player.gameObject);
-            NetworkLevelLoader.Instance.SetLoading(true);
-            SceneManager.LoadScene(scene);
-            Engine.Frame();
-            NetworkLevelLoader.Instance.SetLoading(false);
-            Engine.Tick(5f);
-        }
-
-        private static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
-
-        private void Discard(int itemID)
-        {
-            foreach (Item item in game.Player.Inventory.GetOwnedItems(itemID))
-                ItemManager.Instance.DestroyItem(item.UID);
-            Engine.Frame();
-        }
-
-        // Every line the dialogues speak while the action runs, each read and continued on the
-        // next frame, as a player would.
-        private static List<string> Listen(System.Action act)
-        {
-            var lines = new List<string>();
-            System.Action<SubtitlesRequestInfo> onLine = info => { lines.Add(info.statement.text); Engine.nextFrame.Add(info.Continue); };
-            DialogueTree.OnSubtitlesRequest += onLine;
-            try { act(); }
-            finally { DialogueTree.OnSubtitlesRequest -= onLine; }
-            return lines;
-        }
-
-        // Talks to an NPC for a while, picking the named options in turn; returns the lines heard.
-        private List<string> Talk(Character npc, float seconds, params string[] picks)
-        {
-            var queue = new Queue<string>(picks);
-            System.Action<MultipleChoiceRequestInfo> onMenu = info =>
-            {
-                string pick = queue.Dequeue();
-                info.SelectOption(info.options.Single(o => o.Key.text == pick).Value);
-            };
-            DialogueTree.OnMultipleChoiceRequest += onMenu;
-            try
-            {
-                return Listen(() =>
-                {
-                    npc.GetComponentInChildren<NPCInteraction>().Activate(game.Player);
-                    Engine.Tick(seconds);
-                });
-            }
-            finally
-            {
-                DialogueTree.OnMultipleChoiceRequest -= onMenu;
-                Assert.Empty(queue);
-            }
-        }
-
         private const int MaceID = -1951;
 
         // The questline's saved "closed" record.
@@ -87,8 +31,8 @@ namespace Tests
         public void A_relic_first_held_after_arrival_is_recorded_and_its_herald_rises_in_front_and_thanks_the_player()
         {
             RelicRestoration.ResetAll();
-            Discard(MaceID);
-            Visit("AntiqueField");
+            game.Discard(MaceID);
+            game.Visit("AntiqueField");
             RelicHeralds.Herald velia = RelicHeralds.ForRelic("mace");
             try
             {
@@ -116,7 +60,7 @@ namespace Tests
             finally
             {
                 RelicHeralds.DismissAllImmediately();
-                Discard(MaceID);
+                game.Discard(MaceID);
                 RelicRestoration.ResetAll();
             }
         }
@@ -128,7 +72,7 @@ namespace Tests
             game.Player.Inventory.ReceiveItemReward(MaceID, 1, false);
             try
             {
-                List<string> lines = Listen(() => Visit("AntiqueField"));
+                List<string> lines = Listen(() => game.Visit("AntiqueField"));
                 Assert.True(RelicRestoration.IsRestored(MaceID));
                 Assert.Empty(lines);
                 Assert.Null(Npc(RelicHeralds.ForRelic("mace").UID));
@@ -136,15 +80,16 @@ namespace Tests
             finally
             {
                 RelicHeralds.DismissAllImmediately();
-                Discard(MaceID);
+                game.Discard(MaceID);
                 RelicRestoration.ResetAll();
             }
         }
+
         [Fact]
         public void An_escorting_Caber_follows_the_player_drops_a_fight_beyond_the_leash_and_is_brought_up_when_left_far_behind()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character player = game.Player;
             Character caber = Npc(CandleKnightNpc.UID);
             AISWander wander = caber.GetComponentInChildren<AISWander>(true);
@@ -185,11 +130,12 @@ namespace Tests
                 Engine.Tick(1f);
             }
         }
+
         [Fact]
         public void A_downed_Caber_gets_up_at_half_health_after_three_seconds_but_stays_down_on_a_sixth_fall_within_a_minute()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             // The loop guard's minute is counted from the first revive after a minute of play.
             if (Time.time < 61f) Engine.Tick(61f - Time.time);
             Character caber = Npc(CandleKnightNpc.UID);
@@ -218,11 +164,12 @@ namespace Tests
                 Engine.Tick(3f);
             }
         }
+
         [Fact]
         public void The_stasis_roots_a_held_character_renews_its_status_past_the_lifespan_and_lets_go_on_release()
         {
             RelicHunterQuest.ResetForTesting();
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character caber = Npc(CandleKnightNpc.UID);
             CharacterAI ai = caber.GetComponent<CharacterAI>();
             Stat attackSpeed = caber.Stats.GetStat("AttackSpeed");
@@ -257,6 +204,7 @@ namespace Tests
                 caber.Teleport(spot, caber.transform.rotation);
             }
         }
+
         [Fact]
         public void Walking_into_the_chamber_after_the_rite_opens_the_confrontation_calls_the_heralds_and_blesses_the_player()
         {
@@ -268,7 +216,7 @@ namespace Tests
             Vector3 start = player.transform.position;
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 Character caber = Npc(CandleKnightNpc.UID);
                 // Just outside the trigger radius nothing happens.
                 player.Teleport(ConfluxConfrontation.TriggerPoint + Vector3.right * (ConfluxConfrontation.TriggerRadius + 1f), Quaternion.identity);
@@ -307,9 +255,10 @@ namespace Tests
                 ConfluxBattle.DebugMarkLost();
                 RelicHunterQuest.ResetForTesting();
                 player.Teleport(start, Quaternion.identity);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
+
         [Fact]
         public void After_Caber_performed_the_rite_the_vigil_over_his_body_passes_the_blade_to_the_player_and_closes_the_questline()
         {
@@ -320,7 +269,7 @@ namespace Tests
             Vector3 start = player.transform.position;
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 SacrificeScene.BuildInBackground();
                 Engine.Tick(5f);
                 Assert.True(SacrificeScene.BuildFinished);
@@ -343,12 +292,13 @@ namespace Tests
             finally
             {
                 RelicHeralds.DismissAllImmediately();
-                Discard(SacrificeScene.BodyBladeID);
+                game.Discard(SacrificeScene.BodyBladeID);
                 RelicHunterQuest.ResetForTesting();
                 player.Teleport(start, Quaternion.identity);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
+
         [Fact]
         public void Past_the_sacrifice_Caber_waits_in_Monsoon_only_if_the_player_performed_the_rite_wanders_there_and_answers_how_he_is()
         {
@@ -357,11 +307,11 @@ namespace Tests
             try
             {
                 RitualPerformer.Record(RitualPerformer.Who.Caber);
-                Visit(MonsoonScene.Scene);
+                game.Visit(MonsoonScene.Scene);
                 Assert.Null(Npc(CandleKnightNpc.UID));
 
                 RitualPerformer.Record(RitualPerformer.Who.Player);
-                Visit(MonsoonScene.Scene);
+                game.Visit(MonsoonScene.Scene);
                 Character caber = Npc(CandleKnightNpc.UID);
                 Assert.True(Vector3.Distance(MonsoonScene.CaberPosition, caber.transform.position) < 0.01f);
                 AISWander wander = caber.GetComponentInChildren<AISWander>(true);
@@ -369,15 +319,16 @@ namespace Tests
                 Assert.Equal(MonsoonScene.WanderRadius, wander.Range);
                 Assert.Equal(MonsoonScene.WanderSpeed, wander.SpeedModif);
 
-                List<string> lines = Talk(caber, 1f, MonsoonScene.PlayerQuestion);
+                List<string> lines = game.Talk(caber, 1f, MonsoonScene.PlayerQuestion);
                 Assert.Equal(new[] { MonsoonScene.Greeting }.Concat(MonsoonScene.Answer), lines);
             }
             finally
             {
                 RelicHunterQuest.ResetForTesting();
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
+
         [Fact]
         public void After_a_lost_battle_Caber_lies_in_the_chamber_and_walking_up_to_him_speaks_once_passes_his_blade_and_closes_the_questline()
         {
@@ -389,7 +340,7 @@ namespace Tests
             Vector3 start = player.transform.position;
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 Character body = Npc(CandleKnightNpc.UID);
                 Assert.True(body.IsDead);
                 Assert.True(Vector3.Distance(ConfluxAftermath.BodyPosition, body.transform.position) < 0.01f);
@@ -403,19 +354,20 @@ namespace Tests
                 Assert.True(Closed);
 
                 // Back in the chamber later: he is not laid out again and says nothing more.
-                Visit("AntiqueField");
-                lines = Listen(() => Visit(RitualEnemySpawner.Scene));
+                game.Visit("AntiqueField");
+                lines = Listen(() => game.Visit(RitualEnemySpawner.Scene));
                 Assert.Null(Npc(CandleKnightNpc.UID));
                 Assert.Empty(lines);
             }
             finally
             {
-                Discard(ConfluxBattle.ExaltedBladeID);
+                game.Discard(ConfluxBattle.ExaltedBladeID);
                 RelicHunterQuest.ResetForTesting();
                 player.Teleport(start, Quaternion.identity);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
+
         [Fact]
         public void Handing_Caber_the_restored_catalyst_and_standing_guard_has_him_perform_the_rite_at_the_leyline_forge_the_blade_and_speak_after()
         {
@@ -426,7 +378,7 @@ namespace Tests
             Vector3 start = player.transform.position;
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 Character caber = Npc(CandleKnightNpc.UID);
                 // The game's own sword, restored: not part of the pack.
                 var prefab = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(catalyst, typeof(Weapon));
@@ -434,7 +386,7 @@ namespace Tests
                 player.Inventory.ReceiveItemReward(catalyst, 1, true);
                 var giver = (SL_QuestGiver)SideLoader.CustomCharacters.Templates[CandleKnightNpc.UID];
 
-                Talk(caber, 2f, giver.RestoredCatalystLabel, giver.StandWithYouLabel);
+                game.Talk(caber, 2f, giver.RestoredCatalystLabel, giver.StandWithYouLabel);
                 Assert.Equal(RitualPerformer.Who.Caber, RitualPerformer.Performer);
                 Assert.Equal(0, player.Inventory.ItemCount(catalyst));
                 Assert.Equal(1, caber.Inventory.ItemCount(catalyst));
@@ -455,11 +407,11 @@ namespace Tests
             }
             finally
             {
-                Discard(catalyst);
+                game.Discard(catalyst);
                 RitualEnemySpawner.DespawnAll();
                 RelicHunterQuest.ResetForTesting();
                 player.Teleport(start, Quaternion.identity);
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
             }
         }
     }

@@ -6,6 +6,7 @@ using NodeCanvas.DialogueTrees;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -35,28 +36,6 @@ namespace Tests
         };
 
         private SL_QuestGiver Caber => (SL_QuestGiver)SideLoader.CustomCharacters.Templates[CandleKnightNpc.UID];
-
-        private static Character Npc(string uid) => CharacterManager.Instance.GetCharacter(uid);
-
-        // The game's scene change with the player carried over, then a few seconds of play.
-        private void Visit(string scene)
-        {
-            Object.DontDestroyOnLoad(game.Player.gameObject);
-            NetworkLevelLoader.Instance.SetLoading(true);
-            SceneManager.LoadScene(scene);
-            Engine.Frame();
-            NetworkLevelLoader.Instance.SetLoading(false);
-            Engine.Tick(5f);
-        }
-
-        private void Discard(params int[] itemIDs)
-        {
-            foreach (int id in itemIDs)
-                foreach (Item item in game.Player.Inventory.GetOwnedItems(id))
-                    ItemManager.Instance.DestroyItem(item.UID);
-            Engine.Frame();
-        }
-
         // The Gavel the player found before this talk (its herald already spoke when it was first held).
         private void GiveFoundGavel()
         {
@@ -74,48 +53,13 @@ namespace Tests
             return entry?.IsCompleted;
         }
 
-        private static List<string> Listen(System.Action act)
-        {
-            var lines = new List<string>();
-            System.Action<SubtitlesRequestInfo> onLine = info => { lines.Add(info.statement.text); Engine.nextFrame.Add(info.Continue); };
-            DialogueTree.OnSubtitlesRequest += onLine;
-            try { act(); }
-            finally { DialogueTree.OnSubtitlesRequest -= onLine; }
-            return lines;
-        }
-
-        // Talks to an NPC, picking the named options in turn (each must be offered); the lines heard.
-        private List<string> Talk(Character npc, float seconds, params string[] picks)
-        {
-            var queue = new Queue<string>(picks);
-            System.Action<MultipleChoiceRequestInfo> onMenu = info =>
-            {
-                string pick = queue.Dequeue();
-                info.SelectOption(info.options.Single(o => o.Key.text == pick).Value);
-            };
-            DialogueTree.OnMultipleChoiceRequest += onMenu;
-            try
-            {
-                return Listen(() =>
-                {
-                    npc.GetComponentInChildren<NPCInteraction>().Activate(game.Player);
-                    Engine.Tick(seconds);
-                });
-            }
-            finally
-            {
-                DialogueTree.OnMultipleChoiceRequest -= onMenu;
-                Assert.Empty(queue);
-            }
-        }
-
         private void Cleanup(Vector3 playerAt)
         {
-            Discard(RecordIDs.Append(GavelID).ToArray());
+            game.Discard(RecordIDs.Append(GavelID).ToArray());
             RelicRestoration.ResetAll();
             RelicHunterQuest.ResetForTesting();
             game.Player.Teleport(playerAt, Quaternion.identity);
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
         }
 
         [Theory]
@@ -125,11 +69,11 @@ namespace Tests
         {
             Vector3 start = game.Player.transform.position;
             RelicHunterQuest.ResetForTesting();
-            Discard(RecordIDs.Append(GavelID).ToArray());
-            Visit("AntiqueField");
+            game.Discard(RecordIDs.Append(GavelID).ToArray());
+            game.Visit("AntiqueField");
             try
             {
-                List<string> lines = Talk(Npc(CandleKnightNpc.UID), 10f, AllQuestions.Append(sendOff).ToArray());
+                List<string> lines = game.Talk(Npc(CandleKnightNpc.UID), 10f, AllQuestions.Append(sendOff).ToArray());
                 Engine.Tick(3f);
 
                 Assert.Equal(Caber.SendOffs.Single(s => s.Prompt == sendOff).Response, lines.Last());
@@ -155,24 +99,24 @@ namespace Tests
         {
             Vector3 start = game.Player.transform.position;
             RelicHunterQuest.ResetForTesting();
-            Discard(GavelID);
+            game.Discard(GavelID);
             try
             {
                 // The pledge taken at the shrine; Caber leaves for the station.
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
                 RelicHunterQuest.CompleteIntroConversation(false, true);
                 Engine.Tick(3f);
-                Visit(CandleKnightNpc.DepartedScene);
+                game.Visit(CandleKnightNpc.DepartedScene);
                 Character caber = Npc(CandleKnightNpc.UID);
                 Assert.True(Vector3.Distance(CandleKnightNpc.DepartedPosition, caber.transform.position) < 0.01f);
 
-                List<string> first = Talk(caber, 3f, Caber.WaitHereLabel);
+                List<string> first = game.Talk(caber, 3f, Caber.WaitHereLabel);
                 Assert.Equal(Caber.DungeonGreeting, first[0]);
                 Assert.True(RelicHunterQuest.HasMetAtDungeon);
                 Assert.True(Line(ReclaimedJournalID,
                     "Take the mana train and meet Paladin Caber at the Compromised Mana Transfer Station."));
 
-                List<string> again = Talk(caber, 3f, Caber.WaitHereLabel);
+                List<string> again = game.Talk(caber, 3f, Caber.WaitHereLabel);
                 Assert.Equal(Caber.DungeonGreetingAgain, again[0]);
                 Assert.Equal(1, RelicHunterQuest.Stage);
             }
@@ -189,16 +133,16 @@ namespace Tests
         {
             Vector3 start = game.Player.transform.position;
             RelicHunterQuest.ResetForTesting();
-            Discard(RecordIDs.Append(GavelID).ToArray());
+            game.Discard(RecordIDs.Append(GavelID).ToArray());
             try
             {
                 // The pledge held the records back; the farewell gave them at the intro.
-                Visit("AntiqueField");
+                game.Visit("AntiqueField");
                 RelicHunterQuest.CompleteIntroConversation(!pledged, pledged);
                 Engine.Tick(3f);
-                Visit(CandleKnightNpc.DepartedScene);
+                game.Visit(CandleKnightNpc.DepartedScene);
                 GiveFoundGavel();
-                List<string> lines = Talk(Npc(CandleKnightNpc.UID), 6f, Caber.FoundItLabel);
+                List<string> lines = game.Talk(Npc(CandleKnightNpc.UID), 6f, Caber.FoundItLabel);
                 Engine.Tick(3f);
 
                 Assert.Equal(Caber.FoundItLines.Append(pledged ? Caber.ClosingPledged : Caber.ClosingUnpledged), lines.Skip(1));
@@ -221,12 +165,12 @@ namespace Tests
         {
             Vector3 start = game.Player.transform.position;
             RelicHunterQuest.ResetForTesting();
-            Discard(RecordIDs.Append(GavelID).ToArray());
-            Visit("AntiqueField");
+            game.Discard(RecordIDs.Append(GavelID).ToArray());
+            game.Visit("AntiqueField");
             GiveFoundGavel();
             try
             {
-                List<string> lines = Talk(Npc(CandleKnightNpc.UID), 10f, AllQuestions.Append(Caber.AlreadyFoundLabel).ToArray());
+                List<string> lines = game.Talk(Npc(CandleKnightNpc.UID), 10f, AllQuestions.Append(Caber.AlreadyFoundLabel).ToArray());
                 Engine.Tick(3f);
 
                 Assert.Equal(Caber.FoundItLines.Append(Caber.ClosingPledged), lines.TakeLast(3));
@@ -252,15 +196,15 @@ namespace Tests
             try
             {
                 foreach (var relic in RelicRestoration.Relics.Take(3)) RelicRestoration.SetRestored(relic, true);
-                Visit(CandleKnightNpc.ConfluxScene);
+                game.Visit(CandleKnightNpc.ConfluxScene);
                 Character caber = Npc(CandleKnightNpc.UID);
 
-                List<string> lines = Talk(caber, 3f, Caber.ConfluxNoLabel);
+                List<string> lines = game.Talk(caber, 3f, Caber.ConfluxNoLabel);
                 Assert.Equal(new[] { Caber.ConfluxGreeting, Caber.ConfluxNoLine }, lines);
                 Assert.Equal(2, RelicHunterQuest.Stage);
 
                 RelicRestoration.SetRestored(RelicRestoration.Relics[3], true);
-                lines = Talk(caber, 6f, Caber.ConfluxYesLabel);
+                lines = game.Talk(caber, 6f, Caber.ConfluxYesLabel);
                 Assert.Equal(Caber.ConfluxYesLines, lines.Skip(1));
                 Assert.Equal(3, RelicHunterQuest.Stage);
                 Assert.True(Line(RelicHuntJournalID, "Bring the four restored weapons to Paladin Caber at the leyline beneath Conflux Mountain."));
@@ -285,7 +229,7 @@ namespace Tests
             RitualPerformer.Record(RitualPerformer.Who.Caber);
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 QuestDirector.Run(ConfluxBattle.UnleashAfterDelay());
                 Engine.Tick(ConfluxBattle.UnleashDelay + 1f);
                 Assert.True(ConfluxBattle.Fighting);
@@ -313,7 +257,7 @@ namespace Tests
             {
                 if (player.IsDead) player.Resurrect(null, false);
                 ConfluxBattle.DestroyCombatBarrier();
-                Discard(ConfluxBattle.ExaltedBladeID);
+                game.Discard(ConfluxBattle.ExaltedBladeID);
                 Cleanup(start);
             }
         }
@@ -326,10 +270,10 @@ namespace Tests
             RelicHunterQuest.ResetForTesting();
             RelicHunterQuest.SetStage(6);
             RitualPerformer.Record(RitualPerformer.Who.Player);
-            Discard(SacrificeScene.EverlightID, SacrificeScene.BackpackID);
+            game.Discard(SacrificeScene.EverlightID, SacrificeScene.BackpackID);
             try
             {
-                Visit(RitualEnemySpawner.Scene);
+                game.Visit(RitualEnemySpawner.Scene);
                 SacrificeScene.BuildInBackground();
                 Engine.Tick(5f);
                 Assert.True(SacrificeScene.BuildFinished);
@@ -353,7 +297,7 @@ namespace Tests
             finally
             {
                 RelicHeralds.DismissAllImmediately();
-                Discard(SacrificeScene.EverlightID, SacrificeScene.BackpackID);
+                game.Discard(SacrificeScene.EverlightID, SacrificeScene.BackpackID);
                 Cleanup(start);
             }
         }
@@ -361,7 +305,7 @@ namespace Tests
         [Fact]
         public void Talking_to_the_merchant_strikes_his_chatter_gesture_and_frees_him_once_the_talk_is_over()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character kine = Npc(MerchantNpc.UID);
             Character.SpellCastType during = Character.SpellCastType.NONE;
             System.Action<SubtitlesRequestInfo> onLine = info => { during = kine.CurrentSpellCast; Engine.nextFrame.Add(info.Continue); };

@@ -43,17 +43,6 @@ namespace Tests
             return c;
         }
 
-        // The game's scene change with the player carried over.
-        private void Visit(string scene)
-        {
-            Object.DontDestroyOnLoad(game.Player.gameObject);
-            NetworkLevelLoader.Instance.SetLoading(true);
-            SceneManager.LoadScene(scene);
-            Engine.Frame();
-            NetworkLevelLoader.Instance.SetLoading(false);
-            Engine.Tick(5f);
-        }
-
         // A relayed RPC arriving on the partner's machine: the same view runs it there.
         private static void Arrive(SentRpc rpc) => PhotonView.Find(rpc.ViewID).ExecuteLocally(rpc.MethodName, rpc.Args);
 
@@ -184,7 +173,7 @@ namespace Tests
         [Fact]
         public void Caber_arrives_with_his_companion_vitals_full_and_only_the_skills_that_resolve()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character caber = CharacterManager.Instance.GetCharacter(CandleKnightNpc.UID);
             Assert.NotNull(caber);
             Assert.Equal(CandleKnightNpc.CompanionHealth, caber.Stats.ActiveMaxHealth, 3);
@@ -206,7 +195,7 @@ namespace Tests
         [Fact]
         public void The_damage_keeper_repairs_a_companions_zeroed_damage_multipliers_within_a_second()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Character caber = CharacterManager.Instance.GetCharacter(CandleKnightNpc.UID);
             var multipliers = (Stat[])At.GetField(caber.Stats, "m_damageTypesModifier");
             Engine.Tick(1.1f);
@@ -241,7 +230,7 @@ namespace Tests
             Assert.Same(tree, learned.SkillTreeIcon);
             Assert.Same(icon, At.GetField<Item>(learned, "m_itemIcon"));
 
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             Assert.Same(tree, prefab.SkillTreeIcon);
             Assert.Same(icon, At.GetField<Item>(prefab, "m_itemIcon"));
         }
@@ -277,7 +266,7 @@ namespace Tests
         [Fact]
         public void The_ambient_ghost_stands_at_its_spot_in_Antique_Field_and_the_watchdog_brings_it_back_and_restarts_it()
         {
-            Visit("AntiqueField");
+            game.Visit("AntiqueField");
             GameObject ghost = Ambient();
             Assert.NotNull(ghost);
             Assert.Equal(new Vector3(1580.966f, 30.0985f, 730.7558f), ghost.transform.position);
