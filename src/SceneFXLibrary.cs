@@ -143,7 +143,7 @@ namespace Champions_of_Elatt
         }
 
         /// <summary>An inactive copy that outlives its scene, at the origin with no parent.</summary>
-        private static GameObject Keep(GameObject original, string name)
+        internal static GameObject Keep(GameObject original, string name)
         {
             // Copied while switched off, so the copy's components do not wake in the donor's
             // world; the original is put back as it was.

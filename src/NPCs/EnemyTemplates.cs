@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
 
 namespace Champions_of_Elatt.NPCs
 {
@@ -125,22 +124,13 @@ namespace Champions_of_Elatt.NPCs
         }
 
         /// <summary>
-        /// An inactive copy that outlives its scene, at the origin with no parent. Copied while
-        /// switched off, so nothing on the copy wakes in the donor's world; the original is put
-        /// back as it was.
+        /// The scene library's inactive copy that outlives its scene, also turned to face the
+        /// world's axes.
         /// </summary>
         private static GameObject Keep(GameObject original, string body)
         {
-            bool wasActive = original.activeSelf;
-            original.SetActive(false);
-            GameObject copy = Object.Instantiate(original);
-            original.SetActive(wasActive);
-
-            copy.name = body;
-            copy.transform.SetParent(null, false);
-            copy.transform.position = Vector3.zero;
+            GameObject copy = SceneFXLibrary.Keep(original, body);
             copy.transform.rotation = Quaternion.identity;
-            Object.DontDestroyOnLoad(copy);
             return copy;
         }
 
