@@ -13,10 +13,22 @@ namespace Host
     {
         public const string MainMenuScene = "MainMenu_Empty";
 
+        // The game's build: its scenes that the plug-in names (gameplay, donor and effect scenes).
+        public static readonly string[] BuildScenes =
+        {
+            MainMenuScene, "AntiqueField", "AntiqueField_Dungeon4", "AntiqueField_Dungeon8", "Monsoon",
+            "Chersonese_Dungeon4_CommonPath", "Hallowed_Dungeon1", "Abrassar_Dungeon4", "Emercar_Dungeon3",
+            "EmercarDungeonsBosses",
+        };
+
         // The mod loader: lays out BepInEx/config under the root and creates the plug-in (Awake runs);
         // then the content loader reads the packs beside the plug-in's DLL and raises OnPacksLoaded.
         public static Plugin Boot(string bepInExRoot)
         {
+            foreach (string scene in BuildScenes)
+            {
+                SceneManager.AddToBuild(scene);
+            }
             Paths.SetRoot(bepInExRoot);
             Directory.CreateDirectory(Paths.ConfigPath);
             ResourcesPrefabManager.Instance.Load();

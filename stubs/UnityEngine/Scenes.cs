@@ -87,12 +87,18 @@ namespace UnityEngine.SceneManagement
 
         internal static Entry Get(int handle) => all.TryGetValue(handle, out Entry e) ? e : null;
 
-        private static Entry Create(string name)
+        // The build's scene list: what the game declares, and any other scene once it is loaded.
+        internal static void AddToBuild(string name)
         {
             if (!buildNames.Contains(name, StringComparer.OrdinalIgnoreCase) && name.Length > 0)
             {
                 buildNames.Add(name);
             }
+        }
+
+        private static Entry Create(string name)
+        {
+            AddToBuild(name);
             Entry e = new Entry { handle = ++nextHandle, name = name, loaded = true };
             scenes.Add(e);
             all[e.handle] = e;
