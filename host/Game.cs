@@ -13,7 +13,7 @@ namespace Host
     {
         public const string MainMenuScene = "MainMenu_Empty";
 
-        // The game's build: its scenes that the plug-in names (gameplay, donor and effect scenes).
+        // The game's build: its scenes that the plug-in names (gameplay, quest, donor and effect scenes).
         public static readonly string[] BuildScenes =
         {
             MainMenuScene, "AntiqueField", "AntiqueField_Dungeon4", "AntiqueField_Dungeon8", "Monsoon",
