@@ -74,6 +74,13 @@ namespace Champions_of_Elatt
                 + (unresolved.Count > 0 ? ", unresolved: " + string.Join(", ", unresolved.ToArray()) : "") + ".");
         }
 
+        /// <summary>Shows the group here and on every other client.</summary>
+        public static void Show(string group)
+        {
+            ShowLocal(group);
+            CoopVFX.SceneFXShow(group);
+        }
+
         /// <summary>Fades the group out here and on every other client.</summary>
         public static void Hide(string group, float fadeSeconds)
         {

@@ -19,8 +19,11 @@ namespace Tests
         private const int MaceID = 2000010;
         private readonly List<Character> made = new List<Character>();
 
+        private readonly Booted game;
+
         public PaladinTests(Booted game)
         {
+            this.game = game;
         }
 
         public void Dispose()
@@ -222,6 +225,31 @@ namespace Tests
             Engine.Tick(AuraOfProtectionPassive.BuffLifespan + 0.5f);
             Assert.False(ally.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
             Assert.True(paladin.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
+        }
+
+        // AuraOfProtectionCarrierRefresh: the local player who lost the Source gets it back, however
+        // many of this machine's NPCs update before them.
+        [Fact]
+        public void A_player_who_lost_the_Aura_of_Protection_Source_gets_it_back_with_the_scenes_NPCs_about()
+        {
+            Character player = game.Player;
+            Skill aura = Learn(player, AuraOfProtectionPassive.AuraOfProtectionID);
+            try
+            {
+                Engine.Tick(1f);
+                player.StatusEffectMngr.RemoveStatusWithIdentifierName(AuraOfProtectionStatusEffect.CarrierIdentifier);
+                Assert.False(player.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.CarrierIdentifier));
+
+                Engine.Tick(4.5f);
+                Assert.True(player.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.CarrierIdentifier));
+            }
+            finally
+            {
+                player.Inventory.SkillKnowledge.RemoveItem(aura);
+                player.StatusEffectMngr.RemoveStatusWithIdentifierName(AuraOfProtectionStatusEffect.CarrierIdentifier);
+                player.StatusEffectMngr.RemoveStatusWithIdentifierName(AuraOfProtectionStatusEffect.BuffIdentifier);
+                Engine.Frame();
+            }
         }
 
         [Fact]

@@ -259,6 +259,63 @@ namespace Tests
             }
         }
 
+        // RitesOfAscensionRitual, RitualDirector, RitualEnemySpawner, SceneFX: the player's own rite
+        // turns the catalyst into the Exalted Blade in their hands; the ambush placed after it
+        // raises the Conflux scenery, relayed for a guest to build, and the blessing fades it.
+        [Fact]
+        public void The_players_rite_forges_the_blade_in_their_hands_and_the_Conflux_scenery_stands_until_the_blessing()
+        {
+            RelicHunterQuest.ResetForTesting();
+            RelicHunterQuest.SetStage(3);
+            Character player = game.Player;
+            Vector3 start = player.transform.position;
+            try
+            {
+                game.Visit(RitualEnemySpawner.Scene);
+                Character seeker = Character.Create("Rite Seeker", Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RitualPosition, true, Character.Factions.Player);
+                ((Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(2000150, typeof(Weapon))).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand; // TEMP
+                Skill rites = Learn(seeker, Champions_of_Elatt.Paladin.RitesOfAscensionSkill.RitesOfAscensionID);
+                seeker.Inventory.ReceiveItemReward(Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RequiredWeaponID, 1, true);
+                int seen = game.Log.Length;
+                Assert.True(rites.TryActivate());
+                Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + 5f);
+
+                Assert.Equal(ConfluxBattle.ExaltedBladeID, seeker.CurrentWeapon.ItemID);
+                Assert.Equal(4, RelicHunterQuest.Stage);
+                Assert.Contains("[SceneFX] 'Conflux' shown", game.Log.Substring(seen));
+                Gone(seeker);
+
+                // Walking into the chamber: Elatt's blessing fades the scenery out.
+                player.Teleport(ConfluxConfrontation.TriggerPoint + Vector3.left * (ConfluxConfrontation.TriggerRadius - 1f), Quaternion.identity);
+                seen = game.Log.Length;
+                Listen(() => Engine.Tick(12f));
+                Assert.True(ConfluxConfrontation.HasPlayed);
+                Assert.Contains("[SceneFX] 'Conflux' hidden", game.Log.Substring(seen));
+
+                // In a room the show goes to the others, whose machine builds the group from it.
+                PhotonNetwork.JoinTestRoom(1);
+                Champions_of_Elatt.SceneFX.Show("Conflux");
+                SentRpc show = Assert.Single(PhotonNetwork.SentRpcs, r => r.MethodName == "RPC_SceneFXShow");
+                Assert.Equal(PhotonTargets.Others, show.Target);
+                Champions_of_Elatt.SceneFX.HideLocal("Conflux", 0f);
+                seen = game.Log.Length;
+                PhotonView.Find(show.ViewID).ExecuteLocally(show.MethodName, show.Args);
+                Assert.Contains("[SceneFX] 'Conflux' shown", game.Log.Substring(seen));
+            }
+            finally
+            {
+                PhotonNetwork.LeaveTestRoom();
+                RelicHeralds.DismissAllImmediately();
+                player.StatusEffectMngr.RemoveStatusWithIdentifierName("ElattImmaculateImpactWard");
+                ConfluxBattle.DestroyCombatBarrier();
+                ConfluxBattle.DebugMarkLost();
+                RitualEnemySpawner.DespawnAll();
+                RelicHunterQuest.ResetForTesting();
+                player.Teleport(start, Quaternion.identity);
+                game.Visit("AntiqueField");
+            }
+        }
+
         [Fact]
         public void After_Caber_performed_the_rite_the_vigil_over_his_body_passes_the_blade_to_the_player_and_closes_the_questline()
         {
@@ -401,6 +458,7 @@ namespace Tests
                 Assert.Equal(4, RelicHunterQuest.Stage);
                 Assert.True(RelicHunterQuest.HasRiteDone);
                 Assert.Equal(0, caber.Inventory.ItemCount(catalyst));
+                Assert.Equal(ConfluxBattle.ExaltedBladeID, caber.CurrentWeapon.ItemID);
                 // Then, beside the player, he speaks the aftermath once.
                 Assert.Equal(giver.AftermathLines, lines);
                 Assert.True(RelicHunterQuest.HasAftermathPlayed);

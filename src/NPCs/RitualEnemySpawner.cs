@@ -182,6 +182,8 @@ namespace Champions_of_Elatt.NPCs
 
             Plugin.Log?.LogMessage("[Ambush] Placed " + placed + " enemy/enemies, dormant until woken"
                 + (lacking > 0 ? "; " + lacking + " spot(s) left empty for want of a body." : "."));
+            // The ritual site's scenery stands with the ambush, here and for every guest.
+            SceneFX.Show("Conflux");
         }
 
         private static List<string> MissingBodies()

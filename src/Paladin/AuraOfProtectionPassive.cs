@@ -318,7 +318,7 @@ namespace Champions_of_Elatt.Paladin
         private static void Postfix(Character __instance)
         {
             // Only the local player is checked; other characters are never given the Source here.
-            if (!__instance.IsPhotonPlayerLocal)
+            if (!__instance.IsLocalPlayer)
                 return;
 
             // One shared timer across all LateUpdate calls, so at most one check every 2 seconds.

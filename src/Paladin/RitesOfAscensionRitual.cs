@@ -8,8 +8,8 @@ namespace Champions_of_Elatt.Paladin
 {
     /// <summary>
     /// The rite itself, whoever performs it: a timed run of steps around the performer, after
-    /// which the catalyst is consumed, the performer is branded with Ascendant's Mark and
-    /// Completed is raised. A performer who dies mid-rite completes nothing.
+    /// which the catalyst is consumed into the Exalted Blade in the performer's hands, the
+    /// performer is branded with Ascendant's Mark and Completed is raised. A performer who dies mid-rite completes nothing.
     /// </summary>
     public static class RitesOfAscensionRitual
     {
@@ -103,6 +103,9 @@ namespace Champions_of_Elatt.Paladin
             }
 
             int consumed = DestroyEveryCatalyst(performer);
+            // The consumed catalyst becomes the Exalted Blade in the performer's hands.
+            if (consumed > 0)
+                performer.Inventory.EquipInstantiate(ResourcesPrefabManager.Instance.GetItemPrefab(ConfluxBattle.ExaltedBladeID) as Equipment);
             AscendantsMarkPassive.Apply(performer);
             Plugin.Log?.LogMessage("[Rites] " + performer.Name + " completed the rite (" + consumed + " catalyst(s) consumed).");
             Completed?.Invoke(performer);
