@@ -248,15 +248,22 @@ namespace Tests
             }
             finally
             {
-                RelicHeralds.DismissAllImmediately();
-                player.StatusEffectMngr.RemoveStatusWithIdentifierName("ElattImmaculateImpactWard");
-                // The unleashed fight ends here (the reset clears the loss with the rest).
-                ConfluxBattle.DestroyCombatBarrier();
-                ConfluxBattle.DebugMarkLost();
-                RelicHunterQuest.ResetForTesting();
-                player.Teleport(start, Quaternion.identity);
-                game.Visit("AntiqueField");
+                EndTheConfrontation(start);
             }
+        }
+
+        // The unleashed fight ends here (the reset clears the loss with the rest), and the player
+        // goes back to Antique Field.
+        private void EndTheConfrontation(Vector3 start)
+        {
+            RelicHeralds.DismissAllImmediately();
+            game.Player.StatusEffectMngr.RemoveStatusWithIdentifierName("ElattImmaculateImpactWard");
+            ConfluxBattle.DestroyCombatBarrier();
+            ConfluxBattle.DebugMarkLost();
+            RitualEnemySpawner.DespawnAll();
+            RelicHunterQuest.ResetForTesting();
+            game.Player.Teleport(start, Quaternion.identity);
+            game.Visit("AntiqueField");
         }
 
         // RitesOfAscensionRitual, RitualDirector, RitualEnemySpawner, SceneFX: the player's own rite
@@ -305,14 +312,7 @@ namespace Tests
             finally
             {
                 PhotonNetwork.LeaveTestRoom();
-                RelicHeralds.DismissAllImmediately();
-                player.StatusEffectMngr.RemoveStatusWithIdentifierName("ElattImmaculateImpactWard");
-                ConfluxBattle.DestroyCombatBarrier();
-                ConfluxBattle.DebugMarkLost();
-                RitualEnemySpawner.DespawnAll();
-                RelicHunterQuest.ResetForTesting();
-                player.Teleport(start, Quaternion.identity);
-                game.Visit("AntiqueField");
+                EndTheConfrontation(start);
             }
         }
 
