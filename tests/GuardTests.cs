@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Champions_of_Elatt;
 using Champions_of_Elatt.Cleric;
@@ -175,6 +177,41 @@ namespace Tests
             }
             // Outside the herald set, the Oathbound Hood keeps its own.
             Assert.DoesNotContain(RenderersOf(-1908).SelectMany(r => r.sharedMaterials), m => m == ghost);
+        }
+
+        // ---------------------------------------------------------------------------------------
+        // ItemVisualReapply (at pack load, on the Thermal Spear)
+        // ---------------------------------------------------------------------------------------
+
+        [Fact]
+        public void The_Thermal_Spear_takes_its_bundle_model_and_a_pack_whose_bundle_lacks_it_leaves_the_spear_as_cloned()
+        {
+            Assert.Contains("[VisualReapply] Item -1953 (Thermal Spear): replaced", game.Log);
+
+            // A copy of the plug-in's folder whose thermalspear bundle holds another model, started
+            // as the game would start it.
+            string from = Path.GetDirectoryName(typeof(Host.Game).Assembly.Location);
+            string run = Path.Combine(Path.GetTempPath(), "elatt-run-" + System.Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(run, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(file, to);
+            }
+            File.WriteAllText(Path.Combine(run, "SideLoader", "AssetBundles", "thermalspear"), "BrokenSpear\n");
+            var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(run, "Host.dll") + "\" AntiqueField 0")
+            {
+                WorkingDirectory = run,
+                RedirectStandardOutput = true,
+            };
+            using Process host = Process.Start(start);
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Directory.Delete(run, true);
+
+            Assert.Equal(0, host.ExitCode);
+            Assert.Contains("[VisualReapply] Bundle 'thermalspear' has no prefab 'ThermalSpear'. Assets in it: BrokenSpear", output);
+            Assert.DoesNotContain("[VisualReapply] Item -1953", output);
         }
     }
 }

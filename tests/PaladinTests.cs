@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Lay_on_Hands_heals_its_caster_a_flat_amount_on_the_base_cooldown()
+        public void Lay_on_Hands_heals_its_caster_a_flat_amount_on_the_base_cooldown_and_plays_its_sound()
         {
             Character paladin = Make("Healer", Vector3.zero);
             Skill lay = Learn(paladin, LayOnHandsSkill.LayOnHandsID);
@@ -103,6 +103,10 @@ namespace Tests
             paladin.Stats.AffectStamina(-50f);
 
             Assert.True(lay.TryActivate());
+            // The sound comes from the pack's layonhandsaudio bundle and plays on the caster.
+            AudioSource sound = paladin.GetComponentInChildren<AudioSource>(true);
+            Assert.Equal(LayOnHandsSoundEffect.PrefabName, sound.clip.name);
+            Assert.True(sound.isPlaying);
 
             Assert.Equal(50f + LayOnHandsSkill.BaseHealthRestore, paladin.Stats.CurrentHealth, 3);
             Assert.Equal(50f + LayOnHandsSkill.BaseStaminaRestore, paladin.Stats.CurrentStamina, 3);

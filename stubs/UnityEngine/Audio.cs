@@ -1,4 +1,8 @@
 // Stand-in for UnityEngine so the plug-in can run here: audio clips, sources and listeners (nothing is heard), asset bundles.
+// A bundle file is a blank placeholder in plain text, one asset per line: the asset's name, then the components a
+// GameObject asset of that name carries (`LayOnHandsSound AudioSource`); an AudioSource carries a blank clip of the
+// asset's name, 1 s long. Asked for a held name, a bundle answers with a blank asset of the asked type (GameObject,
+// AudioClip, Texture2D), else null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -63,13 +67,10 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
+        private const float ClipLength = 1f;
         private static readonly List<AssetBundle> loaded = new List<AssetBundle>();
-        internal readonly Dictionary<string, Object> contents = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-
-        internal void Add(string assetName, Object asset)
-        {
-            contents[assetName] = asset;
-        }
+        private readonly Dictionary<string, string[]> held = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<Object> made = new List<Object>();
 
         public static AssetBundle LoadFromFile(string path)
         {
@@ -78,47 +79,67 @@ namespace UnityEngine
                 return null;
             }
             AssetBundle b = new AssetBundle { name = Path.GetFileName(path) };
+            foreach (string line in File.ReadAllLines(path))
+            {
+                string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length > 0)
+                {
+                    b.held[words[0]] = words.Skip(1).ToArray();
+                }
+            }
             loaded.Add(b);
             return b;
         }
 
         public T LoadAsset<T>(string name) where T : Object
         {
-            if (contents.TryGetValue(name, out Object o) && o is T t)
+            if (name == null || !held.TryGetValue(name, out string[] components))
             {
-                return t;
+                return null;
             }
-            T blank = null;
+            T asset = made.OfType<T>().FirstOrDefault(o => o && string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase));
+            if (asset != null)
+            {
+                return asset;
+            }
             if (typeof(T) == typeof(GameObject))
             {
                 GameObject g = new GameObject(name);
                 g.SetActive(false);
                 DontDestroyOnLoad(g);
-                blank = g as T;
+                foreach (string component in components)
+                {
+                    Component c = g.AddComponent(typeof(Component).Assembly.GetType("UnityEngine." + component, true));
+                    if (c is AudioSource source)
+                    {
+                        source.clip = new AudioClip { name = name, length = ClipLength };
+                    }
+                }
+                asset = g as T;
             }
             else if (typeof(T) == typeof(AudioClip) || typeof(T) == typeof(Texture2D))
             {
-                blank = (T)(typeof(T) == typeof(AudioClip) ? (Object)new AudioClip { name = name } : new Texture2D(2, 2) { name = name });
+                asset = (T)(typeof(T) == typeof(AudioClip) ? (Object)new AudioClip { name = name, length = ClipLength } : new Texture2D(2, 2) { name = name });
             }
-            if (blank != null)
+            if (asset != null)
             {
-                contents[name] = blank;
+                made.Add(asset);
             }
-            return blank;
+            return asset;
         }
 
         public T[] LoadAllAssets<T>() where T : Object
         {
-            return contents.Values.OfType<T>().Where(o => o).ToArray();
+            return held.Keys.Select(LoadAsset<T>).Where(o => o != null).ToArray();
         }
 
-        public string[] GetAllAssetNames() => contents.Keys.ToArray();
+        public string[] GetAllAssetNames() => held.Keys.ToArray();
 
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects)
             {
-                foreach (Object o in contents.Values)
+                foreach (Object o in made)
                 {
                     Destroy(o);
                 }
