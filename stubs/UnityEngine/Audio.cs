@@ -93,7 +93,7 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object
         {
-            if (name == null || !held.TryGetValue(name, out string[] components))
+            if (!held.TryGetValue(name, out string[] components))
             {
                 return null;
             }
