@@ -227,7 +227,7 @@ namespace Tests
                 Character donor = Character.Create("EliteImmaculate", new Vector3(-300f, -19.95f, -85f), false, Character.Factions.NONE);
                 QuestDevSettings.SpawnAmbush.Value = true;
                 Engine.Tick(5f);
-                Character shape = Assert.Single(RitualEnemySpawner.Spawned);
+                Character shape = RitualEnemySpawner.Spawned.First(); // the body at the first spot; other bodies held may stand too
                 Assert.True(Vector3.Distance(RitualEnemySpawner.Spots[0].Position, shape.transform.position) < 0.5f);
                 Assert.False(RitualEnemySpawner.AllDead);
 

@@ -21,11 +21,6 @@ namespace Tests
         [Fact]
         public void The_wandering_cleric_spawns_with_her_settings_equips_her_off_hand_and_keeps_Discipline()
         {
-            // The game's own off-hand (a lexicon) and Discipline status, which the registry here
-            // only holds once registered.
-            var offHand = (Equipment)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(5110040, typeof(Equipment));
-            offHand.EquipSlot = EquipmentSlot.EquipmentSlotIDs.LeftHand;
-            ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Discipline", typeof(StatusEffect));
             game.Visit("AntiqueField");
 
             Character cleric = Npc(WanderingClericNpc.UID);

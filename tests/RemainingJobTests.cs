@@ -350,8 +350,8 @@ namespace Tests
             Assert.Matches(@"\[Preload\] Heralds: \d+ visual\(s\) of " + heraldGear + " item", game.Log);
             int effects = DivineSmiteVFXEffect.AllNames().Count() + DivineSmiteEnemyVFXEffect.AllNames().Count();
             Assert.Contains("[SkillVFX] Preload complete - " + effects + " effect name(s)", game.Log);
-            // The warm-up copies under the map are gone.
-            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.parent == null && t.position.y <= -9999f);
+            // The warm-up copies under the map are gone (the status auras parked there stay).
+            Assert.DoesNotContain(Object.FindObjectsOfType<ItemVisual>(), v => v.transform.parent == null && v.transform.position.y <= -9999f);
 
             // Another return to play, after the next scene load, warms nothing again.
             Object.DontDestroyOnLoad(game.Player.gameObject);

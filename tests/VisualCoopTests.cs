@@ -171,7 +171,27 @@ namespace Tests
         // ---------------------------------------------------------------------------------------
 
         [Fact]
-        public void Caber_arrives_with_his_companion_vitals_full_and_only_the_skills_that_resolve()
+        public void The_priests_and_the_merchant_wear_the_games_gear_in_its_slots_and_the_merchant_his_lit_pack()
+        {
+            game.Visit("AntiqueField");
+            Engine.Tick(3f); // the merchant's pack goes on a moment after he appears
+            int Worn(string uid, EquipmentSlot.EquipmentSlotIDs slot) =>
+                Npc(uid).Inventory.Equipment.GetEquippedItem(slot).ItemID;
+            foreach (string priest in new[] { LeftPriestNpc.UID, RightPriestNpc.UID })
+            {
+                Assert.Equal(3000063, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Helmet));
+                Assert.Equal(3000060, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Chest));
+                Assert.Equal(3000062, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Foot));
+            }
+            Assert.Equal(3000042, Worn(MerchantNpc.UID, EquipmentSlot.EquipmentSlotIDs.Helmet));
+            Assert.Equal(3000070, Worn(MerchantNpc.UID, EquipmentSlot.EquipmentSlotIDs.Chest));
+            var pack = (Bag)Npc(MerchantNpc.UID).Inventory.Equipment.GetEquippedItem(EquipmentSlot.EquipmentSlotIDs.Back);
+            Assert.Equal(5300041, pack.ItemID);
+            Assert.IsAssignableFrom<FueledContainer>(Assert.Single(pack.Container.GetContainedItems(), i => i.ItemID == 5100020));
+        }
+
+        [Fact]
+        public void Caber_arrives_with_his_companion_vitals_full_and_his_listed_and_named_skills_once_each()
         {
             game.Visit("AntiqueField");
             Character caber = CharacterManager.Instance.GetCharacter(CandleKnightNpc.UID);
@@ -184,12 +204,12 @@ namespace Tests
             Assert.Equal(caber.Stats.ActiveMaxMana, caber.Stats.CurrentMana, 3);
             Assert.NotNull(caber.GetComponent<CompanionDamageKeeper>());
 
-            // The named skill no loaded skill carries is dropped; the literal IDs stay, once each.
+            // The literal IDs and the skill found by its name, once each.
             List<int> skills = caber.GetComponent<WanderingNpcCombat>().SkillIDs;
             Assert.DoesNotContain(0, skills);
             Assert.Equal(skills.Distinct().Count(), skills.Count);
             Assert.Contains(DivineSmiteSkill.DivineSmiteID, skills);
-            Assert.Equal(0, BaseGameSkills.IdOf("The Technique"));
+            Assert.Contains(BaseGameSkills.IdOf("The Technique"), skills);
         }
 
         [Fact]
@@ -246,7 +266,7 @@ namespace Tests
             {
                 Assert.False(blade.HasDefaultIcon);
                 // A game item with no link keeps the game's answer.
-                Item plain = ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(4100550, typeof(Item));
+                Item plain = ItemManager.Instance.GenerateItem(2000265);
                 Assert.True(plain.HasDefaultIcon);
             }
             finally
@@ -290,18 +310,11 @@ namespace Tests
 
         private const int ArmourID = -1800;
 
-        // The armour's own mesh in its pack visual, with its texture, as the game's model has it.
+        // The armour's own mesh in its pack visual, copied from the game's model.
         private static Material ArmourMaterial()
         {
             Transform visual = CustomItemVisuals.GetItemVisualLink(ResourcesPrefabManager.Instance.GetItemPrefab(ArmourID)).ItemVisuals;
-            Renderer mesh = visual.GetComponentInChildren<Renderer>(true); // the model copied from the base item
-            if (mesh.sharedMaterial.name != "mat_cha_virginarmor")
-            {
-                var mat = new Material(Shader.Find("Custom/Main Set/Main Standard")) { name = "mat_cha_virginarmor" };
-                mat.SetTexture("_MainTex", new Texture2D(4, 4) { name = "virginarmor_d" });
-                mesh.sharedMaterial = mat;
-            }
-            return mesh.sharedMaterial;
+            return visual.GetComponentInChildren<Renderer>(true).sharedMaterial;
         }
 
         [Fact]
@@ -348,61 +361,22 @@ namespace Tests
         // ItemVisualCleanup (the pack-load steps on The Exalted Blade and the stripped prop)
         // ---------------------------------------------------------------------------------------
 
-        private static ParticleSystem Emitter(Transform parent, string name)
-        {
-            ParticleSystem ps = new GameObject(name).AddComponent<ParticleSystem>();
-            ps.gameObject.AddComponent<ParticleSystemRenderer>();
-            ps.transform.SetParent(parent);
-            return ps;
-        }
-
         [Fact]
-        public void The_Exalted_Blade_takes_only_the_Meteoric_Swords_emitters_the_config_filter_names()
+        public void The_worn_Exalted_Blade_shows_only_the_Meteoric_Swords_emitters_the_config_filter_names()
         {
-            // The Meteoric Sword's own visual: its blade, one fire emitter with the orbs and the
-            // core bursts, and a spark emitter.
-            var meteoric = ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(2000265, typeof(Weapon));
-            var source = new GameObject("MeteoricSword_Visual");
-            source.SetActive(false);
-            Object.DontDestroyOnLoad(source);
-            new GameObject("Blade").AddComponent<MeshRenderer>().transform.SetParent(source.transform);
-            Transform fire = new GameObject("FireParticles").transform;
-            fire.SetParent(source.transform);
-            Emitter(fire, "FireParticlesEmber");
-            ParticleSystem core = Emitter(fire, "FireParticlesLargeCore");
-            Emitter(source.transform, "Sparks");
-            meteoric.VisualPrefabPath = "tests/2000265";
-            ResourcesPrefabManager.Instance.RegisterItemVisual(meteoric.VisualPrefabPath, source.transform);
-            Transform blade = CustomItemVisuals.GetItemVisualLink(ResourcesPrefabManager.Instance.GetItemPrefab(-1961)).ItemVisuals;
-            int before = blade.childCount;
+            Character wielder = Make("Blade Wielder", Vector3.zero);
+            var blade = (Equipment)ItemManager.Instance.GenerateItem(Champions_of_Elatt.Weapons.WeaponCharges.ExaltedBladeID);
+            wielder.Inventory.EquipItem(blade);
             string filter = Plugin.ExaltedBladeVfxFilter.Value;
-            try
-            {
-                // The pack-load step, with the filter from the config.
-                ItemVisualCleanup.CopyParticles(2000265, -1961, Plugin.ExaltedBladeVfxFilter.Value, null, null, null);
-                Transform[] copies = Enumerable.Range(before, blade.childCount - before).Select(blade.GetChild).ToArray();
-                Transform copy = Assert.Single(copies);
-                ParticleSystem[] kept = copy.GetComponentsInChildren<ParticleSystem>(true);
-                Assert.True(kept.Single(p => p.name.StartsWith("FireParticlesEmber")).emission.enabled);
-                ParticleSystem silenced = kept.Single(p => p.name.StartsWith("FireParticlesLargeCore"));
-                Assert.False(silenced.emission.enabled);
-                Assert.False(silenced.GetComponent<ParticleSystemRenderer>().enabled);
-                Assert.True(core.emission.enabled); // the real sword keeps its own
 
-                // An empty filter takes every emitter child whole.
-                Plugin.ExaltedBladeVfxFilter.Value = "";
-                int mid = blade.childCount;
-                ItemVisualCleanup.CopyParticles(2000265, -1961, Plugin.ExaltedBladeVfxFilter.Value, null, null, null);
-                Assert.Equal(2, blade.childCount - mid);
-                Assert.All(Enumerable.Range(mid, 2).Select(blade.GetChild).SelectMany(t => t.GetComponentsInChildren<ParticleSystem>(true)),
-                    p => Assert.True(p.emission.enabled));
-            }
-            finally
-            {
-                Plugin.ExaltedBladeVfxFilter.Value = filter;
-                for (int i = blade.childCount - 1; i >= before; i--) Object.Destroy(blade.GetChild(i).gameObject);
-                Engine.Frame();
-            }
+            ParticleSystem[] all = blade.CurrentVisual.GetComponentsInChildren<ParticleSystem>(true);
+            ParticleSystem[] shown = all.Where(p => p.emission.enabled && p.GetComponent<ParticleSystemRenderer>().enabled).ToArray();
+            Assert.NotEmpty(shown);
+            Assert.All(shown, p => Assert.Contains(filter, p.name, System.StringComparison.OrdinalIgnoreCase));
+            Assert.Contains(all, p => !p.name.Contains(filter)); // the sword's other emitters came along silenced
+            // The game's own sword keeps all of its emitters.
+            Transform meteoric = ResourcesPrefabManager.Instance.GetItemPrefab(2000265).GetItemVisual(false);
+            Assert.All(meteoric.GetComponentsInChildren<ParticleSystem>(true), p => Assert.True(p.emission.enabled));
         }
 
         [Fact]

@@ -190,6 +190,24 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void Lightreaver_Halberd_primed_wave_sets_HolyBlaze_on_the_enemy_it_hits()
+        {
+            WeaponChargeConfig cfg = WeaponCharge.ForWeapon(WeaponCharges.LightreaverHalberdID);
+            var (wielder, foe, weapon) = Arm(cfg.BaseId, new Vector3(2250f, 0f, 0f));
+            try
+            {
+                LandHits(weapon, foe, cfg.MaxStacks);
+                foreach (char s in "LLH") { wielder.StartAttack(s == 'L' ? Light : Heavy, 0); Engine.Frame(); }
+                Engine.Tick(WeaponCharges.GigasWave.FireDelay + 1.5f);
+                Assert.True(foe.StatusEffectMngr.HasStatusEffect("HolyBlaze"));
+            }
+            finally
+            {
+                Gone(wielder, foe);
+            }
+        }
+
         // Whether a primed charge is spent by the given swing order (L light, H heavy, '.' a 1.2 s pause).
         [Theory]
         [InlineData(WeaponCharges.ExaltedBladeID, ".H", true)]
@@ -383,42 +401,24 @@ namespace Tests
         }
 
         [Fact]
-        public void The_enchantment_watcher_adds_the_Exalted_Blade_to_Redemption_once_the_recipe_is_loaded()
+        public void The_enchantment_watcher_opens_each_paired_recipe_to_its_items_once()
         {
-            var blade = ResourcesPrefabManager.Instance.GetItemPrefab(WeaponCharges.ExaltedBladeID)
-                ?? ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(WeaponCharges.ExaltedBladeID, typeof(Weapon));
-            var redemption = ScriptableObject.CreateInstance<EnchantmentRecipe>();
-            redemption.RecipeID = 90;
-            redemption.CompatibleEquipments.EquipmentTag = new TagSourceSelector { Tag = new Tag { TagName = "Sword" } };
-            RecipeManager.RegisterEnchantmentRecipe(redemption);
-            Assert.False(redemption.CompatibleEquipments.Match(blade));
-
-            // The plug-in starts its watcher at pack load; one started now sees the recipe at once.
-            var host = new GameObject("Enchant Watch");
-            try
+            Engine.Tick(2.1f); // later retries must not add them again
+            foreach (EnchantmentCompatibility.Pairing pairing in EnchantmentCompatibility.Pairings)
             {
-                host.AddComponent<EnchantmentCompatibilityWatcher>();
-                Engine.Tick(2.1f); // later retries must not add it again
-                var entry = Assert.Single(redemption.CompatibleEquipments.CompatibleEquipments);
-                Assert.Same(blade, entry.SpecificIngredient);
-                Assert.True(redemption.CompatibleEquipments.Match(blade));
-            }
-            finally
-            {
-                Object.Destroy(host);
-                Engine.Frame();
+                EnchantmentRecipe recipe = RecipeManager.Instance.GetEnchantmentRecipes().Single(r => r.RecipeID == pairing.RecipeID);
+                foreach (int id in pairing.ItemIDs)
+                {
+                    Item item = ResourcesPrefabManager.Instance.GetItemPrefab(id);
+                    Assert.True(recipe.CompatibleEquipments.Match(item));
+                    Assert.Single(recipe.CompatibleEquipments.CompatibleEquipments, e => e.SpecificIngredient == item);
+                }
             }
         }
 
         [Fact]
         public void Carrying_the_Watcher_talisman_opens_the_eyes_on_the_player_and_dropping_it_closes_them()
         {
-            if (ResourcesPrefabManager.Instance.GetItemPrefab(WatcherEyesTalisman.ItemID) == null)
-                ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(WatcherEyesTalisman.ItemID, typeof(Equipment));
-            var eyes = new GameObject("GhostEyes"); // the game's loaded eye effect
-            eyes.SetActive(false);
-            Object.DontDestroyOnLoad(eyes);
-            eyes.AddComponent<VFXSystem>();
             Character carrier = Character.Create("Eye Carrier", new Vector3(3000f, 0f, 0f), true, Character.Factions.Player);
             try
             {
@@ -433,7 +433,6 @@ namespace Tests
             }
             finally
             {
-                Object.Destroy(eyes);
                 Gone(carrier);
             }
         }

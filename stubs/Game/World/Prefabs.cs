@@ -34,6 +34,7 @@ public partial class ResourcesPrefabManager
         GetOrCreateStatusPrefab("Burn", typeof(StatusEffect));
         // Hampered is a timed debuff in the game, not a permanent one.
         GetOrCreateStatusPrefab("Hampered", typeof(StatusEffect)).StatusData.LifeSpan = 20f;
+        LoadContent();
     }
 
     // The game's NPC templates: a dialogue tree with the NPC as its actor, the interaction that
@@ -163,9 +164,9 @@ public partial class ResourcesPrefabManager
         {
             _ = bag.Container;
         }
-        // Worn equipment other than weapons has a model: a skinned mesh in its material, on the
-        // ground visual and on the special (worn) one.
-        if (item is Equipment && !(item is Weapon))
+        // Worn equipment has a model: a skinned mesh in its material, on the ground visual and on
+        // the special (worn) one.
+        if (item is Equipment)
         {
             string material = MODEL_MATERIALS.TryGetValue(itemID, out string known) ? known : "mat_" + itemID;
             item.VisualPrefabPath = RegisterPlainVisual(itemID + "_Visual", material);
@@ -183,6 +184,7 @@ public partial class ResourcesPrefabManager
     private static readonly Dictionary<int, string> MODEL_MATERIALS = new Dictionary<int, string>
     {
         { 3200040, "mat_cha_beggarMaleArmorSummonedGhost" },
+        { 3000060, "mat_cha_virginarmor" },
     };
 
     private string RegisterPlainVisual(string name, string material)

@@ -1,0 +1,290 @@
+// Stand-in for the game's own assembly (the base game's content the plug-in names: items, skills, statuses, effects, enchantment recipes and the creatures its scenes hold) so the plug-in can run here.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Slot = EquipmentSlot.EquipmentSlotIDs;
+using WType = Weapon.WeaponType;
+
+public partial class ResourcesPrefabManager
+{
+    // One of the game's items: its kind, where it is worn, its weapon class, its name (where the
+    // plug-in's text gives one), its stack size and the particle emitters its visual holds, each
+    // list under one child of the visual.
+    private sealed class GameItem
+    {
+        internal int ID;
+        internal Type Kind;
+        internal Slot Slot;
+        internal WType Type;
+        internal string Name;
+        internal int Stack = 1;
+        internal string[] Emitters;
+    }
+
+    private static GameItem Worn(int id, Type kind, Slot slot, string name = null, WType type = WType.Sword_1H, params string[] emitters)
+    {
+        return new GameItem { ID = id, Kind = kind, Slot = slot, Type = type, Name = name, Emitters = emitters };
+    }
+
+    private static GameItem Plain(int id, string name, int stack = 1, Type kind = null)
+    {
+        return new GameItem { ID = id, Kind = kind ?? typeof(Item), Name = name, Stack = stack };
+    }
+
+    private static readonly string[] Ember = { "FireParticlesEmber" };
+    private const int StackSize = 99;
+
+    private static readonly GameItem[] GAME_ITEMS =
+    {
+        // Weapons and shields: the sources of the plug-in's clones and particle copies, the
+        // catalyst swords of the rite, and what the NPCs carry.
+        Worn(2000010, typeof(Weapon), Slot.RightHand),
+        Worn(2000140, typeof(Weapon), Slot.RightHand),
+        Worn(2000150, typeof(Weapon), Slot.RightHand),
+        Worn(2000151, typeof(Weapon), Slot.RightHand),
+        Worn(2000265, typeof(Weapon), Slot.RightHand, "Meteoric Sword", WType.Sword_1H, "FireParticlesEmber", "FireParticlesLargeCore"),
+        Worn(2020010, typeof(Weapon), Slot.RightHand, null, WType.Mace_1H),
+        Worn(2020115, typeof(Weapon), Slot.RightHand, null, WType.Mace_1H, Ember),
+        Worn(2020330, typeof(Weapon), Slot.RightHand, null, WType.Mace_1H, "Particles"),
+        Worn(2120125, typeof(Weapon), Slot.RightHand, null, WType.Mace_2H, Ember),
+        Worn(2130021, typeof(Weapon), Slot.RightHand, null, WType.Spear_2H, "Particles"),
+        Worn(2130265, typeof(Weapon), Slot.RightHand, null, WType.Spear_2H, Ember),
+        Worn(2140060, typeof(Weapon), Slot.RightHand, null, WType.Halberd_2H, "Particles"),
+        Worn(2150095, typeof(Weapon), Slot.RightHand, null, WType.Halberd_2H, Ember),
+        Worn(2300050, typeof(Weapon), Slot.LeftHand, null, WType.Shield),
+        Worn(5110040, typeof(Equipment), Slot.LeftHand, "Karla's Whistle"),
+        // Armour.
+        Worn(3000042, typeof(Equipment), Slot.Helmet, "Bombadier's Snub Nose"),
+        Worn(3000060, typeof(Equipment), Slot.Chest),
+        Worn(3000062, typeof(Equipment), Slot.Foot),
+        Worn(3000063, typeof(Equipment), Slot.Helmet),
+        Worn(3000070, typeof(Equipment), Slot.Chest, "Mercenary's Tunic"),
+        Worn(3200040, typeof(Equipment), Slot.Chest),
+        // Backpacks and lanterns.
+        Worn(5300041, typeof(Bag), Slot.Back, "Heavy Pack"),
+        Worn(5380003, typeof(Bag), Slot.Back, "Explorer pack"),
+        Plain(5100020, "Lantern", 1, typeof(FueledContainer)),
+        Plain(5100500, "Andra's Lantern", 1, typeof(FueledContainer)),
+        // The merchant's goods.
+        Plain(2150000, "Thorned Pelt"),
+        Plain(4300010, "Pemmican", StackSize),
+        Plain(4300060, "Roasted Meat", StackSize),
+        Plain(4300290, "Tequila Blossom", StackSize),
+        Plain(4300310, "Tequila Sweet", StackSize),
+        Plain(5000224, "Decay Trap", StackSize),
+        Plain(5000302, "Cureroot", StackSize),
+        Plain(5010200, "Torch"),
+        Plain(5110105, "Humities Earring"),
+        Plain(6000130, "Piraye's Shoes"),
+        Plain(6300030, "Mercenary Bullet", StackSize),
+    };
+
+    // The game's skills the plug-in teaches, copies or checks for, by ID, kind and name. The weapon
+    // skills Spiritual Weapon copies strike with the held weapon's damage and have a cooldown.
+    private static readonly (int ID, Type Kind, string Name)[] GAME_SKILLS =
+    {
+        (8100290, typeof(AttackSkill), "Puncture"),
+        (8100300, typeof(AttackSkill), "Execution"),
+        (8100310, typeof(AttackSkill), "Juggernaut"),
+        (8100320, typeof(AttackSkill), "Moon Swipe"),
+        (8100370, typeof(AttackSkill), "Feral Strikes"),
+        (8100520, typeof(AttackSkill), "Moment of Truth"),
+        (8100561, typeof(AttackSkill), "Splitter"),
+        (8100020, typeof(Skill), null),
+        (8100190, typeof(Skill), null),
+        (8100250, typeof(Skill), null),
+        (8100251, typeof(Skill), null),
+        (8100252, typeof(Skill), null),
+        (8100350, typeof(Skill), null),
+        (8100400, typeof(Skill), "The Technique"),
+        (8200100, typeof(Skill), "Infuse Light"),
+        (8200110, typeof(Skill), "Rage"),
+        (8200120, typeof(Skill), "Discipline"),
+        (8200130, typeof(Skill), "Warm"),
+        (8200140, typeof(Skill), "Cool"),
+        (8200170, typeof(Skill), "Mist"),
+        (8200190, typeof(Skill), "Possessed"),
+        (8200310, typeof(Skill), null),
+        (8205090, typeof(Skill), null),
+    };
+
+    private const float WeaponSkillCooldown = 30f;
+
+    // The game's statuses the plug-in applies, borrows from or looks for, with their preset IDs
+    // (0: none).
+    private static readonly (string Identifier, int PresetID)[] GAME_STATUSES =
+    {
+        ("Runic Protection", 1017), ("Runic Protection Amplified", 1018), ("Runic Lantern", 1015), ("Runic Lantern Amplified", 1016),
+        ("Runic Heal Amplified", 1014), ("Egoth Runes", 0),
+        ("Rage", 18), ("Discipline", 19), ("Warm", 20), ("Cool", 21), ("Mist", 22), ("Bless", 23), ("Possessed", 24),
+        ("Rage Amplified", 0), ("Discipline Amplified", 0), ("Warm Amplified", 0), ("Cool Amplified", 0),
+        ("Mist Amplified", 0), ("Bless Amplified", 0), ("Possessed Amplified", 0),
+        ("Prime", 563), ("Unerring Read", 562), ("Force Bubble", 57), ("Energized", 0),
+        ("Elatt's Sanctuary", 0),
+        ("Slow Down", 42), ("Confusion", 25), ("HolyBlaze", 614),
+        ("Burning", 0), ("Chill", 0), ("Cripple", 0), ("Haunted", 0), ("Curse", 0), ("Doom", 0),
+    };
+
+    // The game's weapon imbues the plug-in hands out by preset ID.
+    private static readonly (int PresetID, string Name)[] GAME_IMBUES =
+    {
+        (216, "Shield Imbue"),
+        (219, "Divine Light Imbue"),
+    };
+
+    // The enchantment recipes the plug-in opens to its items, by ID and name.
+    private static readonly (int ID, string Name)[] GAME_ENCHANTMENTS =
+    {
+        (5, "Favorable Wind"), (12, "Winter's Cruelty"), (13, "Foggy Memories"), (29, "Spirit of Monsoon"),
+        (38, "Isolated Rumination"), (43, "Unsuspected Strength"), (45, "Unwavering Determination"), (47, "War Memento"),
+        (48, "Elatt's Sanctity (armour)"), (49, "Elatt's Sanctity (helmet)"), (50, "Elatt's Sanctity (boots)"),
+        (65, "Cocoon (armour)"), (66, "Cocoon (helmet)"), (67, "Cocoon (boots)"),
+        (71, "Economy (helmet)"), (72, "Economy (boots)"), (73, "Economy (armour)"),
+        (74, "Formless Material (armour)"), (75, "Formless Material (helmet)"), (76, "Formless Material (boots)"),
+        (88, "Rainbow Hex"), (90, "Redemption"), (91, "Weightless"),
+        (93, "Stabilizing Forces (armour)"), (94, "Stabilizing Forces (helmet)"), (96, "Order and Discipline"),
+    };
+
+    // The creatures the game's scenes hold (name in the scene; UID where the scene fixes one).
+    private static readonly (string Scene, string Name, string UID)[] SCENE_CREATURES =
+    {
+        ("EmercarDungeonsBosses", "EliteImmaculate", null),
+        ("AntiqueField_Dungeon4", "ImmaculateMace", null),
+        ("AntiqueField_Dungeon4", "ImmaculateSword", null),
+        ("Emercar_Dungeon3", "IlluminatorHorror (1)", null),
+        ("Emercar_Dungeon3", "IlluminatorHorror (2)", null),
+        ("Emercar_Dungeon3", "IlluminatorHorror (3)", null),
+        ("Emercar_Dungeon3", "IlluminatorHorror (4)", null),
+        ("Emercar_Dungeon3", "ShellHorror", "NIxgJCDhDE2HlcU1YhW0Ww"),
+        ("Emercar_Dungeon3", "ShellHorror (2)", null),
+        ("Emercar_Dungeon3", "ShellHorror (3)", null),
+    };
+
+    private static GameObject s_ghostEyes;
+
+    private void LoadContent()
+    {
+        foreach (GameItem g in GAME_ITEMS)
+        {
+            Item item = GetOrCreateItemPrefab(g.ID, g.Kind);
+            item.SetNames(g.Name, null);
+            item.MaxStackAmount = g.Stack;
+            if (item is Equipment equipment)
+            {
+                equipment.EquipSlot = g.Slot;
+            }
+            if (item is Weapon weapon)
+            {
+                weapon.Type = g.Type;
+            }
+            Transform visual = GetItemVisualPrefab(item.VisualPrefabPath);
+            if (g.Emitters != null && g.Emitters.Length > 0 && visual != null && visual.Find(g.Emitters[0]) == null && visual.Find("FireParticles") == null)
+            {
+                Transform holder = g.Emitters.Length > 1 ? NewChild("FireParticles", visual) : visual;
+                foreach (string emitter in g.Emitters)
+                {
+                    NewEmitter(emitter, holder);
+                }
+            }
+        }
+        foreach (var s in GAME_SKILLS)
+        {
+            if (GetItemPrefab(s.ID) != null)
+            {
+                continue;
+            }
+            Item skill = GetOrCreateItemPrefab(s.ID, s.Kind);
+            skill.SetNames(s.Name, null);
+            if (skill is AttackSkill attack)
+            {
+                attack.Cooldown = WeaponSkillCooldown;
+                NewChild("HitEffects", skill.transform).gameObject.AddComponent<WeaponDamage>();
+            }
+        }
+        foreach (var s in GAME_STATUSES)
+        {
+            if (GetStatusEffectPrefab(s.Identifier) != null)
+            {
+                continue;
+            }
+            StatusEffect status = GetOrCreateStatusPrefab(s.Identifier, typeof(StatusEffect));
+            GameObject fx = NewPrefabObject(s.Identifier + "_FX");
+            NewEmitter("Particles", fx.transform);
+            status.FXPrefab = fx.transform;
+            if (s.PresetID != 0)
+            {
+                status.gameObject.AddComponent<EffectPreset>().PresetID = s.PresetID;
+                RegisterEffectPreset(status.GetComponent<EffectPreset>());
+            }
+        }
+        foreach (var i in GAME_IMBUES)
+        {
+            GetOrCreateEffectPreset(i.PresetID, typeof(ImbueEffectPreset)).gameObject.name = i.Name;
+        }
+        foreach (var e in GAME_ENCHANTMENTS)
+        {
+            if (RecipeManager.Instance.GetEnchantmentRecipes().Exists(r => r != null && r.RecipeID == e.ID))
+            {
+                continue;
+            }
+            EnchantmentRecipe recipe = ScriptableObject.CreateInstance<EnchantmentRecipe>();
+            recipe.RecipeID = e.ID;
+            recipe.name = e.Name;
+            RecipeManager.RegisterEnchantmentRecipe(recipe);
+        }
+        // The game's loaded eye effect, a VFX system resolved by its name.
+        if (s_ghostEyes == null)
+        {
+            s_ghostEyes = NewPrefabObject("GhostEyes");
+            s_ghostEyes.AddComponent<VFXSystem>();
+            NewEmitter("Particles", s_ghostEyes.transform);
+        }
+        SceneManager.sceneLoaded -= PlaceCreatures;
+        SceneManager.sceneLoaded += PlaceCreatures;
+    }
+
+    // A scene, once loaded, holds its creatures before anything else hears of it.
+    private static void PlaceCreatures(Scene scene, LoadSceneMode mode)
+    {
+        foreach (var c in SCENE_CREATURES)
+        {
+            if (string.Equals(c.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
+            {
+                Character.Resident(c.Name, c.UID, scene);
+            }
+        }
+    }
+
+    private static Transform NewChild(string name, Transform parent)
+    {
+        Transform t = new GameObject(name).transform;
+        t.SetParent(parent, false);
+        return t;
+    }
+
+    private static void NewEmitter(string name, Transform parent)
+    {
+        Transform t = NewChild(name, parent);
+        t.gameObject.AddComponent<ParticleSystem>();
+        t.gameObject.AddComponent<ParticleSystemRenderer>();
+    }
+}
+
+public partial class Character
+{
+    // A creature standing in a scene, with the UID the scene gives it (a fresh one when null).
+    internal static Character Resident(string _name, string _uid, Scene _scene)
+    {
+        Character c = Create(_name, Vector3.zero, false, Factions.Monsters);
+        if (_uid != null)
+        {
+            CharacterManager.Instance.RemoveCharacter(c);
+            c.m_uid = new UID(_uid);
+            CharacterManager.Instance.AddCharacter(c);
+        }
+        c.gameObject.sceneHandle = _scene.handle;
+        return c;
+    }
+}
