@@ -33,7 +33,7 @@ namespace Tests
             Character cool = Make("SoF Cool Ally", new Vector3(998f, 0f, 0f));
             try
             {
-                cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Cool", typeof(StatusEffect)), null);
+                cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Cool"), null);
                 Skill shield = Learn(caster, ShieldOfFaithSkill.ShieldOfFaithID);
                 Engine.Tick(2.1f); // past the notice's 2 s real-time cooldown
 
@@ -42,7 +42,7 @@ namespace Tests
                 Assert.Contains(ShieldOfFaithRequirements.NoBoonMessage, game.Log.Substring(seen));
                 Assert.Equal(100f, caster.Stats.CurrentMana);
 
-                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Warm", typeof(StatusEffect)), null);
+                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Warm"), null);
                 Engine.Tick(0.5f); // LastBoonWatch notes the boon
                 Assert.Equal("Warm", LastBoonWatch.For(caster));
 
@@ -240,12 +240,12 @@ namespace Tests
                 Engine.Frame(); // the driver records what the caster already holds
 
                 // Warm from a potion or an item: no cast of its skill, so nothing is shared.
-                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Warm", typeof(StatusEffect)), null);
+                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Warm"), null);
                 Engine.Frame();
                 Assert.False(ally.StatusEffectMngr.HasStatusEffect("Warm"));
                 Assert.True(caster.StatusEffectMngr.HasStatusEffect(SharedGuidanceStatusEffect.Identifier));
 
-                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Force Bubble", typeof(StatusEffect)), null);
+                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Force Bubble"), null);
                 Engine.Frame();
 
                 Assert.True(ally.StatusEffectMngr.HasStatusEffect("Force Bubble"));

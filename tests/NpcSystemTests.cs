@@ -102,10 +102,6 @@ namespace Tests
                 NetworkLevelLoader.Instance.SetLoading(true);
                 SceneManager.LoadScene(LurkerEncounters.EmercarShellHorrorScene);
                 Engine.Frame();
-                Character donor = Character.Create("ShellHorror_NIxgJCDhDE2HlcU1YhW0Ww", new Vector3(5f, 0f, 5f), false, Character.Factions.Monsters);
-                CharacterManager.Instance.RemoveCharacter(donor);
-                SideLoader.At.SetField(donor, "m_uid", new UID(LurkerEncounters.EmercarShellHorrorUID));
-                CharacterManager.Instance.AddCharacter(donor);
                 NetworkLevelLoader.Instance.SetLoading(false);
                 Engine.Tick(5f);
                 Assert.True(EnemyTemplates.Has(LurkerEncounters.EmercarShellHorror));

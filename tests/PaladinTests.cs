@@ -260,8 +260,6 @@ namespace Tests
         {
             Character c = Make(name, Vector3.zero);
             int catalyst = RitesOfAscensionRequirements.RequiredWeaponID;
-            var prefab = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(catalyst, typeof(Weapon));
-            prefab.EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
             c.Inventory.ReceiveItemReward(catalyst, 2, true);
             Assert.Equal(2, c.Inventory.GetOwnedItems(catalyst).Count);
             return c;

@@ -380,9 +380,6 @@ namespace Tests
             {
                 game.Visit(RitualEnemySpawner.Scene);
                 Character caber = Npc(CandleKnightNpc.UID);
-                // The game's own sword, restored: not part of the pack.
-                var prefab = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(catalyst, typeof(Weapon));
-                prefab.EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
                 player.Inventory.ReceiveItemReward(catalyst, 1, true);
                 var giver = (SL_QuestGiver)SideLoader.CustomCharacters.Templates[CandleKnightNpc.UID];
 

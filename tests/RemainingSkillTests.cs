@@ -87,8 +87,6 @@ namespace Tests
             Character seeker = Make("Rite Seeker", spot, player: true);
             Object.DontDestroyOnLoad(seeker.gameObject);
             Skill rites = Learn(seeker, RitesOfAscensionSkill.RitesOfAscensionID);
-            var catalyst = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(RitesOfAscensionRequirements.RequiredWeaponID, typeof(Weapon));
-            catalyst.EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
             string Attempt()
             {
                 Engine.Tick(2.1f); // past the notice's 2 s real-time cooldown
@@ -171,7 +169,6 @@ namespace Tests
             Character ally = Make("Proof Ally", at + Vector3.right * 2f);
             // The game's Warm boon skill.
             int warmSkillID = SharedGuidanceTrigger.Find("Warm").RequiresSkillID;
-            ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(warmSkillID, typeof(Skill));
             Skill warmSkill = Learn(caster, warmSkillID);
             void Primed()
             {

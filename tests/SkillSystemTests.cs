@@ -107,9 +107,6 @@ namespace Tests
         [Fact]
         public void A_fighting_Spiritual_Weapon_uses_its_spear_only_skills_one_at_a_time()
         {
-            // The game's weapon skills carry cooldowns; the summon is taught copies of these.
-            foreach (SpiritualWeaponSkills.Def def in SpiritualWeaponSkills.Skills)
-                ((Skill)ResourcesPrefabManager.Instance.GetItemPrefab(def.NewID)).Cooldown = 30f;
             Character cleric = Make("Spirit Warden", new Vector3(7200f, 0f, 0f));
             Character foe = Make("Spirit Foe", new Vector3(7200f, 0f, 8f), Character.Factions.Bandits);
             Assert.True(Learn(cleric, SpiritualWeaponSkill.SpiritualWeaponID).TryActivate());

@@ -147,7 +147,13 @@ public partial class ResourcesPrefabManager
         (93, "Stabilizing Forces (armour)"), (94, "Stabilizing Forces (helmet)"), (96, "Order and Discipline"),
     };
 
-    // The creatures the game's scenes hold (name in the scene; UID where the scene fixes one).
+    // The creatures the game's scenes hold (name in the scene; UID where the scene fixes one),
+    // and the effects they carry among their character FX.
+    private static readonly Dictionary<string, string[]> CREATURE_FX = new Dictionary<string, string[]>
+    {
+        { "EliteImmaculate", new[] { "BlockFX" } },
+    };
+
     private static readonly (string Scene, string Name, string UID)[] SCENE_CREATURES =
     {
         ("EmercarDungeonsBosses", "EliteImmaculate", null),
@@ -252,7 +258,11 @@ public partial class ResourcesPrefabManager
         {
             if (string.Equals(c.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
             {
-                Character.Resident(c.Name, c.UID, scene);
+                Character creature = Character.Resident(c.Name, c.UID, scene);
+                foreach (string fx in CREATURE_FX.TryGetValue(c.Name, out string[] named) ? named : new string[0])
+                {
+                    NewEmitter(fx, creature.CharacterFXs);
+                }
             }
         }
     }
