@@ -81,8 +81,9 @@ public partial class ResourcesPrefabManager
         Plain(6300030, "Mercenary Bullet", StackSize),
     };
 
-    // The game's skills the plug-in teaches, copies or checks for, by ID, kind and name. The weapon
-    // skills Spiritual Weapon copies strike with the held weapon's damage and have a cooldown.
+    // The game's skills the plug-in teaches, copies or checks for, by ID, kind and name (those it
+    // knows by name alone carry IDs of their own here). The weapon skills Spiritual Weapon copies
+    // strike with the held weapon's damage and have a cooldown.
     private static readonly (int ID, Type Kind, string Name)[] GAME_SKILLS =
     {
         (8100290, typeof(AttackSkill), "Puncture"),
@@ -99,6 +100,7 @@ public partial class ResourcesPrefabManager
         (8100252, typeof(Skill), null),
         (8100350, typeof(Skill), null),
         (8100400, typeof(Skill), "The Technique"),
+        (8100410, typeof(Skill), "Vicious Cycle"),
         (8200100, typeof(Skill), "Infuse Light"),
         (8200110, typeof(Skill), "Rage"),
         (8200120, typeof(Skill), "Discipline"),
@@ -125,6 +127,10 @@ public partial class ResourcesPrefabManager
         ("Elatt's Sanctuary", 0),
         ("Slow Down", 42), ("Confusion", 25), ("HolyBlaze", 614),
         ("Burning", 0), ("Chill", 0), ("Cripple", 0), ("Haunted", 0), ("Curse", 0), ("Doom", 0),
+        ("Bleeding", 0), ("Bleeding +", 0), ("Poisoned", 0), ("Poisoned +", 0), ("Food Poisoned", 0), ("Food Poisoned +", 0),
+        ("Hallowed Marsh Poison Lvl1", 0), ("Hallowed Marsh Poison Lvl2", 0),
+        ("Aetherbomb", 0), ("Breathless", 0), ("Crippled", 0), ("Despirited", 0), ("Dizzy", 0), ("Drawback", 0),
+        ("Elemental Vulnerability", 0), ("Panic", 0), ("Sapped", 0), ("Status Build up Resistance Down", 0), ("Weaken", 0),
     };
 
     // The game's weapon imbues the plug-in hands out by preset ID.
