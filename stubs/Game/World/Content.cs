@@ -10,8 +10,8 @@ using WType = Weapon.WeaponType;
 public partial class ResourcesPrefabManager
 {
     // One of the game's items: its kind, where it is worn, its weapon class, its name (where the
-    // plug-in's text gives one), its stack size and the particle emitters its visual holds, each
-    // list under one child of the visual.
+    // plug-in's text gives one), its stack size and the particle emitters its visual holds
+    // (several share one fire child, as the Meteoric Sword's do).
     private sealed class GameItem
     {
         internal int ID;
@@ -136,7 +136,7 @@ public partial class ResourcesPrefabManager
     // The game's weapon imbues the plug-in hands out by preset ID.
     private static readonly (int PresetID, string Name)[] GAME_IMBUES =
     {
-        (216, "Shield Imbue"),
+        (216, "Plain Shield Imbue"),
         (219, "Divine Light Imbue"),
     };
 
@@ -153,13 +153,13 @@ public partial class ResourcesPrefabManager
         (93, "Stabilizing Forces (armour)"), (94, "Stabilizing Forces (helmet)"), (96, "Order and Discipline"),
     };
 
-    // The creatures the game's scenes hold (name in the scene; UID where the scene fixes one),
-    // and the effects they carry among their character FX.
+    // The effects creatures carry among their character FX.
     private static readonly Dictionary<string, string[]> CREATURE_FX = new Dictionary<string, string[]>
     {
         { "EliteImmaculate", new[] { "BlockFX" } },
     };
 
+    // The creatures the game's scenes hold (name in the scene; UID where the scene fixes one).
     private static readonly (string Scene, string Name, string UID)[] SCENE_CREATURES =
     {
         ("EmercarDungeonsBosses", "EliteImmaculate", null),
@@ -192,7 +192,7 @@ public partial class ResourcesPrefabManager
                 weapon.Type = g.Type;
             }
             Transform visual = GetItemVisualPrefab(item.VisualPrefabPath);
-            if (g.Emitters != null && g.Emitters.Length > 0 && visual != null && visual.Find(g.Emitters[0]) == null && visual.Find("FireParticles") == null)
+            if (g.Emitters?.Length > 0 && visual != null && visual.GetComponentInChildren<ParticleSystem>(true) == null)
             {
                 Transform holder = g.Emitters.Length > 1 ? NewChild("FireParticles", visual) : visual;
                 foreach (string emitter in g.Emitters)
