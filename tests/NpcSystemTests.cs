@@ -21,11 +21,6 @@ namespace Tests
         [Fact]
         public void The_wandering_cleric_spawns_with_her_settings_equips_her_off_hand_and_keeps_Discipline()
         {
-            // The game's own off-hand (a lexicon) and Discipline status, which the registry here
-            // only holds once registered.
-            var offHand = (Equipment)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(5110040, typeof(Equipment));
-            offHand.EquipSlot = EquipmentSlot.EquipmentSlotIDs.LeftHand;
-            ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Discipline", typeof(StatusEffect));
             game.Visit("AntiqueField");
 
             Character cleric = Npc(WanderingClericNpc.UID);
@@ -107,10 +102,6 @@ namespace Tests
                 NetworkLevelLoader.Instance.SetLoading(true);
                 SceneManager.LoadScene(LurkerEncounters.EmercarShellHorrorScene);
                 Engine.Frame();
-                Character donor = Character.Create("ShellHorror_NIxgJCDhDE2HlcU1YhW0Ww", new Vector3(5f, 0f, 5f), false, Character.Factions.Monsters);
-                CharacterManager.Instance.RemoveCharacter(donor);
-                SideLoader.At.SetField(donor, "m_uid", new UID(LurkerEncounters.EmercarShellHorrorUID));
-                CharacterManager.Instance.AddCharacter(donor);
                 NetworkLevelLoader.Instance.SetLoading(false);
                 Engine.Tick(5f);
                 Assert.True(EnemyTemplates.Has(LurkerEncounters.EmercarShellHorror));
