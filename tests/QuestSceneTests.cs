@@ -280,7 +280,6 @@ namespace Tests
             {
                 game.Visit(RitualEnemySpawner.Scene);
                 Character seeker = Character.Create("Rite Seeker", Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RitualPosition, true, Character.Factions.Player);
-                ((Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(2000150, typeof(Weapon))).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand; // TEMP
                 Skill rites = Learn(seeker, Champions_of_Elatt.Paladin.RitesOfAscensionSkill.RitesOfAscensionID);
                 seeker.Inventory.ReceiveItemReward(Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RequiredWeaponID, 1, true);
                 int seen = game.Log.Length;

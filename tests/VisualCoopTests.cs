@@ -258,21 +258,12 @@ namespace Tests
         [Fact]
         public void A_pack_item_whose_icon_lives_in_its_SideLoader_link_does_not_report_the_default_icon()
         {
+            // The pack's own icon for the blade, read at start.
             Item blade = ItemManager.Instance.GenerateItem(Champions_of_Elatt.Weapons.WeaponCharges.ExaltedBladeID);
-            Assert.True(blade.HasDefaultIcon); // linked, but no icon of its own
-            CustomItemVisuals.ItemVisualsLink link = CustomItemVisuals.GetItemVisualLink(blade);
-            link.ItemIcon = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
-            try
-            {
-                Assert.False(blade.HasDefaultIcon);
-                // A game item with no link keeps the game's answer.
-                Item plain = ItemManager.Instance.GenerateItem(2000265);
-                Assert.True(plain.HasDefaultIcon);
-            }
-            finally
-            {
-                link.ItemIcon = null;
-            }
+            Assert.False(blade.HasDefaultIcon);
+            // A game item with no link keeps the game's answer.
+            Item plain = ItemManager.Instance.GenerateItem(2000265);
+            Assert.True(plain.HasDefaultIcon);
         }
 
         // ---------------------------------------------------------------------------------------

@@ -89,7 +89,6 @@ namespace SideLoader
             if (File.Exists(icon))
             {
                 Sprite sprite = CustomTextures.CreateSprite(CustomTextures.LoadTexture(icon, false, false), CustomTextures.SpriteBorderTypes.ItemIcon);
-                Reflect.Set(item, sprite, "ItemIcon", "m_itemIcon");
                 CustomItemVisuals.GetOrAddLink(item.ItemID).ItemIcon = sprite;
             }
             string treeIcon = Path.Combine(dir, "skillicon.png");
