@@ -13,6 +13,10 @@ namespace Host
     {
         public const string MainMenuScene = "MainMenu_Empty";
 
+        // How long the player stays on the main menu before picking a save: long enough for the
+        // menu-time work (the plug-in's fetch at the menu, its audio guards) to run.
+        public const float MenuSeconds = 15f;
+
         // The game's build: its scenes that the plug-in names (gameplay, quest, donor and effect scenes).
         public static readonly string[] BuildScenes =
         {
@@ -39,10 +43,12 @@ namespace Host
             return plugin;
         }
 
+        // The game: the main menu, where the player waits MenuSeconds before going on.
         public static void LoadMainMenu()
         {
             SceneManager.LoadScene(MainMenuScene);
             Engine.Frame();
+            Engine.Tick(MenuSeconds);
         }
 
         // The game: loads a gameplay scene with a local player, then marks loading done.

@@ -23,6 +23,8 @@ namespace Tests
         {
             Assert.Contains("Hello world from Champions of Elat 1.0.0!", game.Log);
             Assert.DoesNotContain("[Startup]", game.Log);
+            // The player waited at the main menu long enough for the fetch made there.
+            Assert.Contains("[Ambush] Menu fetch done", game.Log);
             // Every component Awake adds is on the plug-in's object.
             string[] added = { "VFXTester", "TrainerDebug", "NpcSpawner", "EnemyTemplateHarvester", "LastBoonWatch",
                 "ManaPassiveRegen", "WeaponChargeDriver", "GraftedVisuals", "RigidVisualScaler", "GuideOfWindsAuraWatcher" };
