@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Talking_to_the_Paladin_trainer_asks_a_question_then_reaches_the_training()
+        public void Talking_to_the_Paladin_trainer_asks_a_question_then_reaches_the_training_that_sells_skills_for_silver_in_order()
         {
             game.Visit("AntiqueField");
             Character trainer = Npc(PaladinTrainer.UID);
@@ -99,7 +99,27 @@ namespace Tests
             Assert.Equal(new[] { "Teach me the ways of the Paladin.", "What is a Paladin?" }, menus[0]);
             // The follow-up menu leaves out the question just asked.
             Assert.Equal(new[] { "Teach me the ways of the Paladin." }, menus[1]);
-            Assert.Same(game.Player, trainer.GetComponentInChildren<Trainer>().LastStudent);
+            Trainer training = trainer.GetComponentInChildren<Trainer>();
+            Assert.Same(game.Player, training.LastStudent);
+
+            // At the training: Divine Smite costs 50 silver; Searing Smite needs Divine Smite first.
+            var knowledge = game.Player.Inventory.SkillKnowledge;
+            foreach (int id in new[] { DivineSmiteSkill.DivineSmiteID, SearingSmitePassive.SearingSmiteID })
+                if (knowledge.GetItemFromItemID(id) is Item known) knowledge.RemoveItem(known);
+            ItemContainer pouch = game.Player.Inventory.Pouch;
+            pouch.ContainedSilver = 49;
+            Assert.False(training.Buy(DivineSmiteSkill.DivineSmiteID));
+            Assert.Equal(49, pouch.ContainedSilver);
+            pouch.ContainedSilver = 1000;
+            Assert.False(training.Buy(SearingSmitePassive.SearingSmiteID));
+            Assert.Equal(1000, pouch.ContainedSilver);
+            Assert.False(knowledge.IsItemLearned(SearingSmitePassive.SearingSmiteID));
+            Assert.False(knowledge.IsItemLearned(DivineSmiteSkill.DivineSmiteID));
+
+            Assert.True(training.Buy(DivineSmiteSkill.DivineSmiteID));
+            Assert.Equal(950, pouch.ContainedSilver);
+            Assert.True(knowledge.IsItemLearned(DivineSmiteSkill.DivineSmiteID));
+            pouch.ContainedSilver = 0;
         }
 
         private const int ReclaimedJournalID = -1890;

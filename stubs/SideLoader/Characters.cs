@@ -1,4 +1,4 @@
-// Stand-in for SideLoader so the plug-in can run here: character templates, their spawning and the template registry.
+// Stand-in for SideLoader so the plug-in can run here: character templates, their spawning, trainers' skill trees and the template registry.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -226,25 +226,40 @@ namespace SideLoader
             trainer.transform.position = character.transform.position;
             if (SkillTree != null)
             {
-                SkillTree.ApplyTemplate();
+                SkillTree.ApplyTemplate(trainer.GetComponentInChildren<Trainer>(true));
             }
         }
     }
 
-    // A trainer's skill tree: rows of slots teaching skills by ID for a silver cost.
+    // A trainer's skill tree: rows of slots teaching skills by ID for a silver cost, bound to the
+    // trainer that teaches it.
     public class SL_SkillTree
     {
         public string UID;
         public string Name;
         public List<SL_SkillRow> SkillRows = new List<SL_SkillRow>();
 
-        internal static readonly Dictionary<string, SL_SkillTree> Trees = new Dictionary<string, SL_SkillTree>();
-
-        internal void ApplyTemplate()
+        internal void ApplyTemplate(Trainer trainer)
         {
-            if (!string.IsNullOrEmpty(UID))
+            if (trainer == null)
             {
-                Trees[UID] = this;
+                SL.LogWarning("SL_SkillTree '" + UID + "': no trainer to bind it to.");
+                return;
+            }
+            trainer.Slots.Clear();
+            foreach (SL_SkillRow row in SkillRows)
+            {
+                foreach (SL_BaseSkillSlot baseSlot in row.Slots)
+                {
+                    if (baseSlot is SL_SkillSlot slot)
+                    {
+                        trainer.Slots.Add(new Trainer.Slot
+                        {
+                            Row = row.RowIndex, Column = slot.ColumnIndex, SkillID = slot.SkillID, SilverCost = slot.SilverCost,
+                            Breakthrough = slot.Breakthrough, Requires = slot.RequiredSkillSlot,
+                        });
+                    }
+                }
             }
         }
     }

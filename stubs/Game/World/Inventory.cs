@@ -355,6 +355,8 @@ public partial class CharacterKnowledge : MonoBehaviour
 
 public partial class CharacterSkillKnowledge : CharacterKnowledge
 {
+    // Spent on a trainer's breakthrough slots.
+    internal int BreakthroughPoints = 1;
 }
 
 public partial class CharacterQuestKnowledge : CharacterKnowledge

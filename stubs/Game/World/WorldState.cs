@@ -1,4 +1,5 @@
 // Stand-in for the game's own assembly (global objects, load state, game time, menus, merchants, trainers, NPC interaction) so the plug-in can run here.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -173,11 +174,59 @@ public partial class Merchant : MonoBehaviour
 
 public partial class Trainer : MonoBehaviour
 {
+    // A slot of the trainer's skill tree; Requires is the (row, column) of the slot it builds on,
+    // zero for none.
+    internal sealed class Slot
+    {
+        internal int Row;
+        internal int Column;
+        internal int SkillID;
+        internal int SilverCost;
+        internal bool Breakthrough;
+        internal Vector2 Requires;
+    }
+
+    internal readonly List<Slot> Slots = new List<Slot>();
+
     internal Character LastStudent { get; private set; }
 
     internal void Show(Character _student)
     {
         LastStudent = _student;
+    }
+
+    // The student buys the slot teaching a skill: refused when it is not taught here or already
+    // known, its required slot is not learnt, the silver in the pouch falls short or, for a
+    // breakthrough, no breakthrough point is left; else the silver (and point) is taken and the
+    // skill taught.
+    internal bool Buy(int skillID)
+    {
+        Slot slot = Slots.Find(s => s.SkillID == skillID);
+        CharacterInventory inventory = LastStudent != null ? LastStudent.Inventory : null;
+        if (slot == null || inventory == null || inventory.SkillKnowledge.IsItemLearned(skillID))
+        {
+            return false;
+        }
+        if (slot.Requires != Vector2.zero)
+        {
+            Slot required = Slots.Find(s => s.Row == (int)slot.Requires.x && s.Column == (int)slot.Requires.y);
+            if (required == null || !inventory.SkillKnowledge.IsItemLearned(required.SkillID))
+            {
+                return false;
+            }
+        }
+        CharacterSkillKnowledge knowledge = inventory.SkillKnowledge;
+        if (inventory.Pouch.ContainedSilver < slot.SilverCost || (slot.Breakthrough && knowledge.BreakthroughPoints < 1))
+        {
+            return false;
+        }
+        inventory.Pouch.ContainedSilver -= slot.SilverCost;
+        if (slot.Breakthrough)
+        {
+            knowledge.BreakthroughPoints--;
+        }
+        inventory.ReceiveSkillReward(skillID);
+        return true;
     }
 }
 
