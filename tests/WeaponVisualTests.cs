@@ -250,6 +250,7 @@ namespace Tests
             var (wearer, helm) = WearHelm("Graft Wearer", new Vector3(2500f, 0f, 0f));
             try
             {
+                Assert.True(helm.CurrentVisual.gameObject.activeInHierarchy);
                 Transform bevor = Assert.Single(Grafts(helm));
                 Assert.Same(helm.CurrentVisual.transform, bevor.parent);
                 Assert.Equal(Vector3.one * 1.18f, bevor.localScale);

@@ -139,7 +139,9 @@ public partial class Item : EffectSynchronizer
                 Transform visual = GetItemVisual(false);
                 if (visual != null)
                 {
+                    // The registered visual is an inactive prefab; the worn copy shows.
                     Transform copy = Object.Instantiate(visual, transform);
+                    copy.gameObject.SetActive(true);
                     m_currentVisual = copy.GetComponent<ItemVisual>() ?? copy.gameObject.AddComponent<ItemVisual>();
                 }
             }
