@@ -222,6 +222,8 @@ namespace Tests
             Engine.Tick(AuraOfProtectionPassive.BuffLifespan + 0.5f);
             Assert.False(ally.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
             Assert.True(paladin.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
+            // Each pulse's blast is gone once it has hit: none piles up.
+            Assert.DoesNotContain(Object.FindObjectsOfType<Blast>(), b => b.ownerCharacter == paladin);
         }
 
         [Fact]

@@ -109,6 +109,7 @@ public partial class Blast
     public bool IgnoreShooter;
     public bool DontPlayHitSound;
     internal Character ownerCharacter;
+    // Negative until shot; a blast shot with lifespan 0 is gone once it has hit.
     private float m_lifespan = -1f;
 
     public void Shoot(Vector3 _pos, Vector3 _dir, float _lifespan)
@@ -123,7 +124,7 @@ public partial class Blast
 
     private void Update()
     {
-        if (m_lifespan > 0f)
+        if (m_lifespan >= 0f)
         {
             m_lifespan -= Time.deltaTime;
             if (m_lifespan <= 0f)
