@@ -1,3 +1,4 @@
+using System.Linq;
 using Champions_of_Elatt.Cleric;
 using UnityEngine;
 using Xunit;
@@ -158,7 +159,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Preserve_Life_sends_its_mote_to_an_injured_ally_instead_of_the_caster()
+        public void Preserve_Life_sends_its_four_motes_to_an_injured_ally_instead_of_the_caster()
         {
             Character caster = Make("Mote Caster", new Vector3(1250f, 0f, 0f));
             Character ally = Make("Mote Ally", new Vector3(1260f, 0f, 0f), player: false);
@@ -178,9 +179,11 @@ namespace Tests
                 Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
 
                 Assert.True(preserve.TryActivate());
+                Assert.Equal(4, Object.FindObjectsOfType<Projectile>().Count(p => p.OwnerCharacter == caster && p.GetComponent<PreserveLifeProjectile>() != null));
                 Engine.Tick(2f);
 
-                Assert.Equal(50f + 50f * PreserveLifeSkill.HealMissingHealthPct, ally.Stats.CurrentHealth, 3);
+                // Each mote heals its share of what is still missing.
+                Assert.Equal(100f - 50f * Mathf.Pow(1f - PreserveLifeSkill.HealMissingHealthPct, 4), ally.Stats.CurrentHealth, 3);
                 Assert.Equal(50f, foe.Stats.CurrentHealth);
                 Assert.Equal(60f, caster.Stats.CurrentHealth);
             }

@@ -457,6 +457,8 @@ public partial class ShootProjectile : Shooter
     public TargetMode TargetingMode = TargetMode.None;
     public float ProjectileForce = 10f;
     public bool DontFindTargetSelf;
+    // The shots it declares: one projectile each.
+    internal int ProjectileShotCount = 1;
 
     public override void ActivateLocally(Character _affectedCharacter, object[] _infos)
     {
@@ -465,8 +467,6 @@ public partial class ShootProjectile : Shooter
         {
             return;
         }
-        Projectile p = Instantiate(BaseProjectile.gameObject).GetComponent<Projectile>();
-        p.gameObject.SetActive(true);
         List<Character.Factions> targets = new List<Character.Factions>();
         foreach (Character.Factions f in System.Enum.GetValues(typeof(Character.Factions)))
         {
@@ -476,8 +476,13 @@ public partial class ShootProjectile : Shooter
                 targets.Add(f);
             }
         }
-        p.Setup(this, 0, targets.ToArray(), null);
-        p.Shoot(caster.CenterPosition, caster.transform.forward, Vector3.zero, ProjectileForce, caster, "");
+        for (int i = 0; i < Mathf.Max(1, ProjectileShotCount); i++)
+        {
+            Projectile p = Instantiate(BaseProjectile.gameObject).GetComponent<Projectile>();
+            p.gameObject.SetActive(true);
+            p.Setup(this, i, targets.ToArray(), null);
+            p.Shoot(caster.CenterPosition, caster.transform.forward, Vector3.zero, ProjectileForce, caster, "");
+        }
     }
 }
 
