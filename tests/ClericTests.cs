@@ -27,7 +27,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Shield_of_Faith_is_refused_without_a_boon_and_grants_the_guard_of_the_last_boon()
+        public void Shield_of_Faith_is_refused_without_a_boon_or_a_drawn_weapon_and_grants_the_guard_of_the_last_boon()
         {
             Character caster = Make("SoF Caster", new Vector3(1000f, 0f, 0f));
             Character ally = Make("SoF Ally", new Vector3(1002f, 0f, 0f), player: false);
@@ -37,6 +37,7 @@ namespace Tests
                 cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Cool", typeof(StatusEffect)), null);
                 Skill shield = Learn(caster, ShieldOfFaithSkill.ShieldOfFaithID);
                 Engine.Tick(2.1f); // past the notice's 2 s real-time cooldown
+                caster.Sheathed = false; // the weapon drawn, as the cast needs
 
                 int seen = game.Log.Length;
                 Assert.False(shield.TryActivate());
@@ -47,6 +48,11 @@ namespace Tests
                 Engine.Tick(0.5f); // LastBoonWatch notes the boon
                 Assert.Equal("Warm", LastBoonWatch.For(caster));
 
+                // Sheathed again, the weapon must be drawn first.
+                caster.Sheathed = true;
+                Assert.False(shield.TryActivate());
+                Assert.Equal(100f, caster.Stats.CurrentMana);
+                caster.Sheathed = false;
                 Assert.True(shield.TryActivate());
                 Engine.Tick(1f); // the allies' grant follows after AllyGrantDelay
                 Assert.Equal(90f, caster.Stats.CurrentMana);

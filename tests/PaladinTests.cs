@@ -39,7 +39,7 @@ namespace Tests
             return c;
         }
 
-        // The game's one-handed mace: 20 physical damage and 10 impact.
+        // The game's one-handed mace, drawn: 20 physical damage and 10 impact.
         private static void EquipMace(Character c)
         {
             var mace = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(MaceID, typeof(Weapon));
@@ -48,6 +48,7 @@ namespace Tests
             mace.Damage = new DamageList(DamageType.Types.Physical, 20f);
             mace.Impact = 10f;
             c.Inventory.ReceiveItemReward(MaceID, 1, true);
+            c.Sheathed = false;
         }
 
         [Fact]

@@ -15,6 +15,8 @@ public partial class Skill : Item
     public float DurabilityCost;
     public float DurabilityCostPercent;
     public Weapon.WeaponType[] RequiredWeaponTypes = new Weapon.WeaponType[0];
+    // 2: the weapon must be drawn to cast.
+    internal int CastSheathRequired;
     public Sprite SkillTreeIcon;
     private ActivationCondition[] m_additionalConditions = new ActivationCondition[0];
     private float m_lastActivationTime = -99999f;
@@ -35,6 +37,10 @@ public partial class Skill : Item
             return false;
         }
         if (!ItemWorld.HasResources(owner, ManaCost, StaminaCost, HealthCost))
+        {
+            return false;
+        }
+        if (CastSheathRequired == 2 && owner.Sheathed)
         {
             return false;
         }
