@@ -139,6 +139,7 @@ namespace Tests
             // The loop guard's minute is counted from the first revive after a minute of play.
             if (Time.time < 61f) Engine.Tick(61f - Time.time);
             Character caber = Npc(CandleKnightNpc.UID);
+            int seen = game.Log.Length;
             try
             {
                 Assert.Equal(CandleKnightNpc.CompanionHealth, caber.Stats.ActiveMaxHealth);
@@ -151,6 +152,8 @@ namespace Tests
                     Assert.True(caber.Alive);
                     Assert.Equal(CandleKnightNpc.CompanionHealth / 2f, caber.Stats.CurrentHealth, 0.01f);
                 }
+                // Raised through the game's resurrect call, not the fallback.
+                Assert.DoesNotContain("SendResurrect RPC failed", game.Log.Substring(seen));
                 caber.ReceiveDamage(10000f, Vector3.down, true);
                 Engine.Tick(10f);
                 Assert.True(caber.IsDead);

@@ -94,6 +94,11 @@ public partial class Character : Photon.MonoBehaviour
         {
             go.AddComponent<CharacterInventory>();
         }
+        // Its network view, owned by the machine that made it; its RPCs (SendResurrect) go through it.
+        if (c.photonView == null)
+        {
+            go.AddComponent<PhotonView>().viewID = PhotonNetwork.AllocateViewID();
+        }
         if (_localPlayer)
         {
             c.CharacterUI = go.AddComponent<CharacterUI>();
