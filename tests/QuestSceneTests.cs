@@ -86,7 +86,7 @@ namespace Tests
         }
 
         [Fact]
-        public void An_escorting_Caber_follows_the_player_drops_a_fight_beyond_the_leash_and_is_brought_up_when_left_far_behind()
+        public void An_escorting_Caber_drops_a_fight_beyond_the_leash_to_follow_and_is_brought_up_when_left_far_behind()
         {
             RelicHunterQuest.ResetForTesting();
             game.Visit("AntiqueField");
@@ -104,18 +104,18 @@ namespace Tests
                 Assert.Equal(QuestEscort.FollowOffset, wander.FollowOffset);
                 Assert.True(wander.enabled);
 
-                // The player runs 25 m off while Caber fights: he drops the fight but stays put.
+                // The player runs 25 m off while Caber fights: he drops the fight and sets off after him.
                 caber.TargetingSystem.LockedCharacter = foe;
                 Vector3 caberAt = caber.transform.position;
                 player.Teleport(caberAt + Vector3.forward * 25f, Quaternion.identity);
                 Engine.Tick(1.1f);
                 Assert.Null(caber.TargetingSystem.LockedCharacter);
-                Assert.Equal(caberAt, caber.transform.position);
+                Assert.True(Vector3.Distance(player.transform.position, caber.transform.position) < 24f);
 
                 // 40 m away he is brought up to just behind the player.
                 player.Teleport(caberAt + Vector3.forward * 40f, Quaternion.identity);
                 Engine.Tick(1.1f);
-                Assert.True(Vector3.Distance(player.transform.position - player.transform.forward, caber.transform.position) < 0.01f);
+                Assert.True(Vector3.Distance(player.transform.position, caber.transform.position) < 2f);
 
                 RelicHunterQuest.EndEscort();
                 Assert.False(QuestEscort.IsEscorting(CandleKnightNpc.UID));
@@ -237,7 +237,9 @@ namespace Tests
                     ConfluxConfrontation.Narration, ConfluxConfrontation.NarrationSecond, ConfluxConfrontation.ElattBlessing,
                     ConfluxConfrontation.CaberClosing,
                 }, lines);
-                // Caber took his mark at the altar, the four heralds theirs; the blessing fell on the player.
+                // Caber walks on to his mark at the altar and takes it, the four heralds theirs; the
+                // blessing fell on the player.
+                Engine.Tick(10f);
                 Assert.True(Vector3.Distance(ConfluxConfrontation.CaberMark, caber.transform.position) < 0.01f);
                 foreach (ConfluxConfrontation.HeraldSpot spot in ConfluxConfrontation.HeraldSpots)
                 {
@@ -395,9 +397,13 @@ namespace Tests
                 Assert.Equal(1, caber.Inventory.ItemCount(catalyst));
                 Assert.True(caber.Inventory.SkillKnowledge.IsItemLearned(Champions_of_Elatt.Paladin.RitesOfAscensionSkill.RitesOfAscensionID));
 
-                // He goes to the leyline and performs the rite; the player waits beside the spot.
+                // He walks to the leyline and performs the rite; the player waits beside the spot.
                 player.Teleport(RitualDirector.RitualSpot + Vector3.right * 2f, Quaternion.identity);
-                Engine.Tick(10f);
+                float away = Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position);
+                Engine.Tick(1f);
+                float nearer = Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position);
+                Assert.True(nearer < away - 2f && nearer > RitualDirector.ArriveRadius);
+                Engine.Tick(9f);
                 Assert.True(Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position) < 0.01f);
                 Assert.Equal(3, RelicHunterQuest.Stage);
                 List<string> lines = Listen(() => Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + RitualDirector.AftermathStartDelay));

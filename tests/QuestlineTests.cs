@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void The_first_talk_at_the_station_gets_the_full_speech_and_records_the_meeting_later_talks_the_short_greeting()
+        public void The_first_talk_at_the_station_gets_the_full_speech_and_records_the_meeting_later_talks_the_short_greeting_and_Lets_go_has_him_follow()
         {
             Vector3 start = game.Player.transform.position;
             RelicHunterQuest.ResetForTesting();
@@ -116,9 +116,17 @@ namespace Tests
                 Assert.True(Line(ReclaimedJournalID,
                     "Take the mana train and meet Paladin Caber at the Compromised Mana Transfer Station."));
 
-                List<string> again = game.Talk(caber, 3f, Caber.WaitHereLabel);
+                List<string> again = game.Talk(caber, 3f, Caber.LetsGoLabel);
                 Assert.Equal(Caber.DungeonGreetingAgain, again[0]);
                 Assert.Equal(1, RelicHunterQuest.Stage);
+
+                // Told "Let's go", he walks after the player to his place at the player's flank.
+                game.Player.Teleport(caber.transform.position + Vector3.forward * 10f, Quaternion.identity);
+                Engine.Tick(1f);
+                Vector3 flank = game.Player.transform.position + QuestEscort.FollowOffset;
+                Assert.InRange(Vector3.Distance(flank, caber.transform.position), 1f, 9f);
+                Engine.Tick(3f);
+                Assert.True(Vector3.Distance(flank, caber.transform.position) < 0.01f);
             }
             finally
             {

@@ -197,6 +197,10 @@ namespace SideLoader
             // The brain sits on the character itself (the plug-in reads it with GetComponent);
             // its states live under the "AI" child.
             CharacterAI ai = character.GetComponent<CharacterAI>() ?? character.gameObject.AddComponent<CharacterAI>();
+            if (ai.NavMeshAgent == null)
+            {
+                character.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            }
             Reflect.Set(ai, CanDodge, "CanDodge");
             Reflect.Set(ai, CanBlock, "CanBlock");
             Reflect.Set(ai, ForceNonCombat, "ForceNonCombat");

@@ -77,6 +77,7 @@ namespace UnityEngine
                 }
             }
             Each(live, "Update");
+            AI.NavMeshAgent.Step(Time.deltaTime);
             foreach (Coroutine c in coroutines.ToArray())
             {
                 c.Tick();

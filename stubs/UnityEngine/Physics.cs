@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine so the plug-in can run here: colliders, bodies, overlap queries by distance, animators and navigation agents (data only).
+// Stand-in for UnityEngine so the plug-in can run here: colliders, bodies, overlap queries by distance, animators (data only) and navigation agents walking straight to their destination.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -177,6 +177,8 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
+        // The agents on their way to a destination; the engine moves them each frame.
+        private static readonly List<NavMeshAgent> walking = new List<NavMeshAgent>();
         private Vector3 dest;
 
         public float speed { get; set; } = 3.5f;
@@ -184,13 +186,51 @@ namespace UnityEngine.AI
         public Vector3 destination
         {
             get { return dest; }
-            set { dest = value; }
+            set { SetDestination(value); }
         }
 
         public bool SetDestination(Vector3 target)
         {
             dest = target;
+            if (!walking.Contains(this))
+            {
+                walking.Add(this);
+            }
             return isActiveAndEnabled;
+        }
+
+        internal void ResetPath()
+        {
+            walking.Remove(this);
+        }
+
+        // Each enabled agent on its way moves toward its destination at its speed, in a straight
+        // line (there is no mesh to path on), and stops there.
+        internal static void Step(float deltaTime)
+        {
+            foreach (NavMeshAgent agent in walking.ToArray())
+            {
+                if (!agent)
+                {
+                    walking.Remove(agent);
+                    continue;
+                }
+                if (!agent.isActiveAndEnabled)
+                {
+                    continue;
+                }
+                Vector3 to = agent.dest - agent.transform.position;
+                float step = agent.speed * deltaTime;
+                if (to.magnitude <= step)
+                {
+                    agent.transform.position = agent.dest;
+                    walking.Remove(agent);
+                }
+                else
+                {
+                    agent.transform.position += to.normalized * step;
+                }
+            }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (character control and AI: plain data, no navigation) so the plug-in can run here.
+// Stand-in for the game's own assembly (character control and AI: plain data, but for walking to a destination and following) so the plug-in can run here.
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -62,11 +62,14 @@ public partial class CharacterAI : CharacterControl
     public void StopMovement()
     {
         Destination = transform.position;
+        NavMeshAgent?.ResetPath();
     }
 
+    // Its agent walks it there.
     public void SetDestination(Vector3 _destination, bool _forced)
     {
         Destination = _destination;
+        NavMeshAgent?.SetDestination(_destination);
     }
 
     public void UseSkill(Skill _skill)
@@ -97,6 +100,20 @@ public partial class AISWander : AIState
     public float SpeedModif = 1f;
     public bool WanderFar;
     public float RefreshTime = 0.5f;
+    private float m_nextRefresh;
+
+    // Following, it sends its character to FollowOffset in the followed one's frame every
+    // RefreshTime, unless he is fighting.
+    private void Update()
+    {
+        CharacterAI ai = GetComponentInParent<CharacterAI>();
+        if (m_wanderType != WanderType.Follow || FollowTransform == null || ai == null || ai.IsFighting || Time.time < m_nextRefresh)
+        {
+            return;
+        }
+        m_nextRefresh = Time.time + RefreshTime;
+        ai.SetDestination(FollowTransform.position + FollowTransform.rotation * FollowOffset, false);
+    }
 }
 
 public partial class AIRoot : MonoBehaviour
