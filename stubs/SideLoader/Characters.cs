@@ -245,11 +245,6 @@ namespace SideLoader
 
         internal void ApplyTemplate(Trainer trainer)
         {
-            if (trainer == null)
-            {
-                SL.LogWarning("SL_SkillTree '" + UID + "': no trainer to bind it to.");
-                return;
-            }
             trainer.Slots.Clear();
             foreach (SL_SkillRow row in SkillRows)
             {

@@ -203,20 +203,14 @@ public partial class Trainer : MonoBehaviour
     {
         Slot slot = Slots.Find(s => s.SkillID == skillID);
         CharacterInventory inventory = LastStudent != null ? LastStudent.Inventory : null;
-        if (slot == null || inventory == null || inventory.SkillKnowledge.IsItemLearned(skillID))
+        CharacterSkillKnowledge knowledge = inventory != null ? inventory.SkillKnowledge : null;
+        if (slot == null || knowledge == null || knowledge.IsItemLearned(skillID))
         {
             return false;
         }
-        if (slot.Requires != Vector2.zero)
-        {
-            Slot required = Slots.Find(s => s.Row == (int)slot.Requires.x && s.Column == (int)slot.Requires.y);
-            if (required == null || !inventory.SkillKnowledge.IsItemLearned(required.SkillID))
-            {
-                return false;
-            }
-        }
-        CharacterSkillKnowledge knowledge = inventory.SkillKnowledge;
-        if (inventory.Pouch.ContainedSilver < slot.SilverCost || (slot.Breakthrough && knowledge.BreakthroughPoints < 1))
+        Slot required = Slots.Find(s => s.Row == (int)slot.Requires.x && s.Column == (int)slot.Requires.y);
+        if ((slot.Requires != Vector2.zero && (required == null || !knowledge.IsItemLearned(required.SkillID)))
+            || inventory.Pouch.ContainedSilver < slot.SilverCost || (slot.Breakthrough && knowledge.BreakthroughPoints < 1))
         {
             return false;
         }
