@@ -1,3 +1,4 @@
+using System.Linq;
 using Champions_of_Elatt.Cleric;
 using UnityEngine;
 using Xunit;
@@ -26,7 +27,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Shield_of_Faith_is_refused_without_a_boon_and_grants_the_guard_of_the_last_boon()
+        public void Shield_of_Faith_is_refused_without_a_boon_or_a_drawn_weapon_and_grants_the_guard_of_the_last_boon()
         {
             Character caster = Make("SoF Caster", new Vector3(1000f, 0f, 0f));
             Character ally = Make("SoF Ally", new Vector3(1002f, 0f, 0f), player: false);
@@ -36,6 +37,7 @@ namespace Tests
                 cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Cool"), null);
                 Skill shield = Learn(caster, ShieldOfFaithSkill.ShieldOfFaithID);
                 Engine.Tick(2.1f); // past the notice's 2 s real-time cooldown
+                caster.Sheathed = false; // the weapon drawn, as the cast needs
 
                 int seen = game.Log.Length;
                 Assert.False(shield.TryActivate());
@@ -46,6 +48,11 @@ namespace Tests
                 Engine.Tick(0.5f); // LastBoonWatch notes the boon
                 Assert.Equal("Warm", LastBoonWatch.For(caster));
 
+                // Sheathed again, the weapon must be drawn first.
+                caster.Sheathed = true;
+                Assert.False(shield.TryActivate());
+                Assert.Equal(100f, caster.Stats.CurrentMana);
+                caster.Sheathed = false;
                 Assert.True(shield.TryActivate());
                 Engine.Tick(1f); // the allies' grant follows after AllyGrantDelay
                 Assert.Equal(90f, caster.Stats.CurrentMana);
@@ -158,7 +165,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Preserve_Life_sends_its_mote_to_an_injured_ally_instead_of_the_caster()
+        public void Preserve_Life_sends_its_four_motes_to_an_injured_ally_instead_of_the_caster()
         {
             Character caster = Make("Mote Caster", new Vector3(1250f, 0f, 0f));
             Character ally = Make("Mote Ally", new Vector3(1260f, 0f, 0f), player: false);
@@ -178,9 +185,11 @@ namespace Tests
                 Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
 
                 Assert.True(preserve.TryActivate());
+                Assert.Equal(4, Object.FindObjectsOfType<Projectile>().Count(p => p.OwnerCharacter == caster && p.GetComponent<PreserveLifeProjectile>() != null));
                 Engine.Tick(2f);
 
-                Assert.Equal(50f + 50f * PreserveLifeSkill.HealMissingHealthPct, ally.Stats.CurrentHealth, 3);
+                // Each mote heals its share of what is still missing.
+                Assert.Equal(100f - 50f * Mathf.Pow(1f - PreserveLifeSkill.HealMissingHealthPct, 4), ally.Stats.CurrentHealth, 3);
                 Assert.Equal(50f, foe.Stats.CurrentHealth);
                 Assert.Equal(60f, caster.Stats.CurrentHealth);
             }

@@ -42,7 +42,7 @@ namespace Tests
             return c;
         }
 
-        // The game's one-handed mace: 20 physical damage and 10 impact.
+        // The game's one-handed mace, drawn: 20 physical damage and 10 impact.
         private static void EquipMace(Character c)
         {
             var mace = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(MaceID, typeof(Weapon));
@@ -51,6 +51,7 @@ namespace Tests
             mace.Damage = new DamageList(DamageType.Types.Physical, 20f);
             mace.Impact = 10f;
             c.Inventory.ReceiveItemReward(MaceID, 1, true);
+            c.Sheathed = false;
         }
 
         [Fact]
@@ -229,6 +230,8 @@ namespace Tests
             Engine.Tick(AuraOfProtectionPassive.BuffLifespan + 0.5f);
             Assert.False(ally.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
             Assert.True(paladin.StatusEffectMngr.HasStatusEffect(AuraOfProtectionStatusEffect.BuffIdentifier));
+            // Each pulse's blast is gone once it has hit: none piles up.
+            Assert.DoesNotContain(Object.FindObjectsOfType<Blast>(), b => b.ownerCharacter == paladin);
         }
 
         // AuraOfProtectionCarrierRefresh: the local player who lost the Source gets it back, however
