@@ -250,7 +250,7 @@ namespace Tests
                 Engine.Tick(1.1f);
                 PhotonNetwork.SentRpcs.Clear();
                 Character shape = StageAmbush();
-                SentRpc announce = Assert.Single(PhotonNetwork.SentRpcs, r => r.MethodName == "RPC_SpawnAmbushEnemy");
+                SentRpc announce = PhotonNetwork.SentRpcs.First(r => r.MethodName == "RPC_SpawnAmbushEnemy");
                 Assert.Equal(PhotonTargets.Others, announce.Target);
                 Assert.Equal(new object[] { 0, "EliteImmaculate", shape.UID.ToString() }, announce.Args.Take(3));
                 Assert.Single((int[])announce.Args[3]);
@@ -261,7 +261,7 @@ namespace Tests
                 Engine.Tick(10f);
                 Assert.DoesNotContain(PhotonNetwork.SentRpcs, r => r.MethodName == "RPC_SpawnAmbushEnemy");
                 Engine.Tick(8f);
-                SentRpc[] replays = PhotonNetwork.SentRpcs.Where(r => r.MethodName == "RPC_SpawnAmbushEnemy").ToArray();
+                SentRpc[] replays = PhotonNetwork.SentRpcs.Where(r => r.MethodName == "RPC_SpawnAmbushEnemy" && (int)r.Args[0] == 0).ToArray();
                 Assert.Equal(PhotonNetwork.playerList.Where(p => !p.IsLocal), replays.Select(r => r.TargetPlayer));
                 Assert.All(replays, r => Assert.Equal(announce.Args, r.Args));
             }
@@ -272,18 +272,18 @@ namespace Tests
             }
         }
 
-        // The ambush at the Conflux Chamber, placed as the rite leaves it, from the donor body
-        // standing in the chamber's scene.
+        // The ambush at the Conflux Chamber, placed as the rite leaves it, from the bodies the
+        // menu fetch cached; its first spot is the Immaculate's shape.
         private Character StageAmbush()
         {
             Champions_of_Elatt.Quests.RelicHunterQuest.ResetForTesting();
             Champions_of_Elatt.Quests.RelicHunterQuest.SetStage(4);
             Champions_of_Elatt.Quests.RitualPerformer.Record(Champions_of_Elatt.Quests.RitualPerformer.Who.Player);
             game.Visit(RitualEnemySpawner.Scene);
-            Character.Create("EliteImmaculate", new Vector3(-300f, -19.95f, -85f), false, Character.Factions.NONE);
             Champions_of_Elatt.Quests.QuestDevSettings.SpawnAmbush.Value = true;
-            Engine.Tick(5f);
-            return Assert.Single(RitualEnemySpawner.Spawned);
+            for (int i = 0; i < 30 && RitualEnemySpawner.Spawned.Count < RitualEnemySpawner.Spots.Length; i++) Engine.Tick(1f);
+            Assert.Equal(RitualEnemySpawner.Spots.Length, RitualEnemySpawner.Spawned.Count);
+            return RitualEnemySpawner.Spawned[0];
         }
 
         private void EndAmbush()

@@ -289,11 +289,11 @@ namespace Tests
                 seeker.Inventory.ReceiveItemReward(Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RequiredWeaponID, 1, true);
                 int seen = game.Log.Length;
                 Assert.True(rites.TryActivate());
-                Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + 5f);
+                Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + 20f);
 
                 Assert.Equal(ConfluxBattle.ExaltedBladeID, seeker.CurrentWeapon.ItemID);
                 Assert.Equal(4, RelicHunterQuest.Stage);
-                Assert.Contains("[SceneFX] 'Conflux' shown", game.Log.Substring(seen));
+                Assert.Contains("[SceneFX] 'Conflux' shown: " + ConfluxScenery.Entries().Length + " effect(s).", game.Log.Substring(seen));
                 Gone(seeker);
 
                 // Walking into the chamber: Elatt's blessing fades the scenery out.

@@ -174,6 +174,17 @@ public partial class ResourcesPrefabManager
         ("Emercar_Dungeon3", "ShellHorror (3)", null),
     };
 
+    // The effect props the game's scenes hold as placed objects (the plug-in copies them out).
+    private static readonly (string Scene, string Name)[] SCENE_PROPS =
+    {
+        ("EmercarDungeonsBosses", "FX_Smoke_Corruption_A"),
+        ("EmercarDungeonsBosses", "FX_Barrier_Wall_A"),
+        ("EmercarDungeonsBosses", "FX_Fissure_Corruption_A"),
+        ("EmercarDungeonsBosses", "FX_Fissure_Corruption_B"),
+        ("EmercarDungeonsBosses", "FX_Fissure_Corruption_C"),
+        ("EmercarDungeonsBosses", "FX_Fissure_Corruption_D"),
+    };
+
     private static GameObject s_ghostEyes;
 
     private void LoadContent()
@@ -257,9 +268,17 @@ public partial class ResourcesPrefabManager
         SceneManager.sceneLoaded += PlaceCreatures;
     }
 
-    // A scene, once loaded, holds its creatures before anything else hears of it.
+    // A scene, once loaded, holds its props and creatures before anything else hears of it.
     private static void PlaceCreatures(Scene scene, LoadSceneMode mode)
     {
+        foreach (var p in SCENE_PROPS)
+        {
+            if (string.Equals(p.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
+            {
+                GameObject prop = new GameObject(p.Name) { sceneHandle = scene.handle };
+                NewEmitter("Particles", prop.transform);
+            }
+        }
         foreach (var c in SCENE_CREATURES)
         {
             if (string.Equals(c.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
@@ -290,10 +309,17 @@ public partial class ResourcesPrefabManager
 
 public partial class Character
 {
-    // A creature standing in a scene, with the UID the scene gives it (a fresh one when null).
+    // A creature standing in a scene, with the UID the scene gives it (a fresh one when null),
+    // and its AI: the brain and agent on it, a wander state under its "AI" child.
     internal static Character Resident(string _name, string _uid, Scene _scene)
     {
         Character c = Create(_name, Vector3.zero, false, Factions.Monsters);
+        c.IsAI = true;
+        c.gameObject.AddComponent<CharacterAI>();
+        c.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        GameObject ai = new GameObject("AI");
+        ai.transform.SetParent(c.transform, false);
+        ai.AddComponent<AISWander>();
         if (_uid != null)
         {
             CharacterManager.Instance.RemoveCharacter(c);
