@@ -373,30 +373,17 @@ namespace Tests
         [Fact]
         public void Stripping_the_props_physics_removes_its_visuals_bodies_and_solid_colliders_but_keeps_triggers()
         {
+            // At pack load, on the prop cloned from the game's world prop 6000040.
             Item prop = ResourcesPrefabManager.Instance.GetItemPrefab(-1950);
-            Rigidbody own = prop.gameObject.GetComponent<Rigidbody>() ?? prop.gameObject.AddComponent<Rigidbody>();
             Transform visual = CustomItemVisuals.GetItemVisualLink(prop).ItemVisuals;
-            var part = new GameObject("Part");
-            part.transform.SetParent(visual);
-            part.AddComponent<Rigidbody>();
-            Collider solid = part.AddComponent<BoxCollider>();
-            Collider trigger = part.AddComponent<SphereCollider>();
-            trigger.isTrigger = true;
-            try
-            {
-                // The pack-load step.
-                ItemVisualCleanup.StripPhysics(-1950);
-                Engine.Frame();
-                Assert.Null(part.GetComponent<Rigidbody>());
-                Assert.False(solid.enabled);
-                Assert.True(trigger.enabled);
-                Assert.True(own != null);
-            }
-            finally
-            {
-                Object.Destroy(part);
-                Engine.Frame();
-            }
+            Assert.Empty(visual.GetComponentsInChildren<Rigidbody>(true));
+            Collider[] colliders = visual.GetComponentsInChildren<Collider>(true);
+            Assert.Equal(2, colliders.Length);
+            Assert.All(colliders, c => Assert.Equal(c.isTrigger, c.enabled));
+            // The item's own body and the game's prop stay as they were.
+            Assert.NotNull(prop.GetComponent<Rigidbody>());
+            Item source = ResourcesPrefabManager.Instance.GetItemPrefab(6000040);
+            Assert.NotNull(ResourcesPrefabManager.Instance.GetItemVisualPrefab(source.VisualPrefabPath).GetComponent<Rigidbody>());
         }
     }
 }

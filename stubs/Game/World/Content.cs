@@ -212,6 +212,18 @@ public partial class ResourcesPrefabManager
                 }
             }
         }
+        // The game's world prop that the plug-in's physics-stripped prop is cloned from: a body on
+        // the item, and on its visual a body, a solid collider and a trigger.
+        Item prop = GetOrCreateItemPrefab(6000040, typeof(Item));
+        if (prop.VisualPrefabPath == null)
+        {
+            prop.gameObject.AddComponent<Rigidbody>();
+            prop.VisualPrefabPath = RegisterPlainVisual("6000040_Visual", "mat_6000040");
+            GameObject propVisual = GetItemVisualPrefab(prop.VisualPrefabPath).gameObject;
+            propVisual.AddComponent<Rigidbody>();
+            propVisual.AddComponent<BoxCollider>();
+            propVisual.AddComponent<SphereCollider>().isTrigger = true;
+        }
         foreach (var s in GAME_SKILLS)
         {
             if (GetItemPrefab(s.ID) != null)
