@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Champions_of_Elatt;
 using Champions_of_Elatt.NPCs;
 using Champions_of_Elatt.Weapons;
@@ -21,17 +20,10 @@ namespace Tests
             this.game = game;
         }
 
-        // The weapon of a registered charge, generated and equipped in the wielder's right hand.
-        // Until the pack carries the item, its prefab is made here as the pack would, and the
-        // charge's on-hit stack builder is attached by the plug-in's own registration step.
+        // The weapon of a registered charge from the pack (its on-hit stack builder attached at
+        // pack load), generated and equipped in the wielder's right hand.
         private static Weapon EquipCharged(Character wielder, WeaponChargeConfig cfg)
         {
-            if (ResourcesPrefabManager.Instance.GetItemPrefab(cfg.WeaponItemID) == null)
-            {
-                var prefab = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(cfg.WeaponItemID, typeof(Weapon));
-                prefab.EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
-                typeof(WeaponCharge).GetMethod("AttachOnHitEffect", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cfg });
-            }
             var weapon = (Weapon)ItemManager.Instance.GenerateItem(cfg.WeaponItemID);
             wielder.Inventory.EquipItem(weapon);
             return weapon;
@@ -60,26 +52,6 @@ namespace Tests
 
         private static bool Primed(Character c, WeaponChargeConfig cfg) => c.StatusEffectMngr.HasStatusEffect(cfg.BaseId + "_" + cfg.MaxStacks);
 
-        // An equipment prefab with a visual of its own, made as the pack would give it when the
-        // pack does not carry it yet. True when it had to be made here.
-        private static bool PackItem(int id, EquipmentSlot.EquipmentSlotIDs slot)
-        {
-            var rpm = ResourcesPrefabManager.Instance;
-            if (rpm.GetItemPrefab(id) != null) return false;
-            var prefab = (Equipment)rpm.GetOrCreateItemPrefab(id, typeof(Equipment));
-            prefab.EquipSlot = slot;
-            prefab.VisualPrefabPath = "tests/" + id;
-            var visual = new GameObject(id + "_Visual");
-            visual.SetActive(false);
-            Object.DontDestroyOnLoad(visual);
-            visual.AddComponent<ItemVisual>();
-            var mesh = new GameObject("Mesh");
-            mesh.transform.SetParent(visual.transform);
-            mesh.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Main Set/Main Standard"));
-            rpm.RegisterItemVisual(prefab.VisualPrefabPath, visual.transform);
-            return true;
-        }
-
         private static Equipment Wear(Character c, int id)
         {
             var item = (Equipment)ItemManager.Instance.GenerateItem(id);
@@ -93,8 +65,6 @@ namespace Tests
         // A wearer of the Resplendent Helm, its bevor graft template built at pack load.
         private static (Character wearer, Equipment helm) WearHelm(string name, Vector3 at)
         {
-            PackItem(HelmID, EquipmentSlot.EquipmentSlotIDs.Helmet);
-            if (PackItem(BevorID, EquipmentSlot.EquipmentSlotIDs.Helmet)) GraftedVisuals.BuildTemplates();
             Character wearer = Character.Create(name, at, false, Character.Factions.Player);
             Equipment helm = Wear(wearer, HelmID);
             Engine.Tick(0.3f); // one graft sync
@@ -243,6 +213,7 @@ namespace Tests
         {
             const int weaponID = -900001;
             var cfg = new WeaponChargeConfig { BaseId = "Test Dud Bolt", WeaponDisplayName = "Dud", WeaponItemID = weaponID, Projectile = SideLoader.SL_ShootProjectile.ProjectilePrefabs.None };
+            ((Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(weaponID, typeof(Weapon))).EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
             WeaponCharge.Register(cfg);
             Assert.False(cfg.IsReady);
             Assert.True(WeaponCharge.ForWeapon(WeaponCharges.ExaltedBladeID).IsReady); // a burst needs no template
@@ -292,7 +263,6 @@ namespace Tests
         [Fact]
         public void A_worn_Resplendent_Sword_is_scaled_by_its_correction_once_and_not_again_on_later_passes()
         {
-            PackItem(-1922, EquipmentSlot.EquipmentSlotIDs.RightHand);
             Character wearer = Character.Create("Scaled Sword Wearer", new Vector3(2600f, 0f, 0f), false, Character.Factions.Player);
             try
             {
