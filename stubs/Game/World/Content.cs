@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (the base game's content the plug-in names: items, skills, statuses, effects, enchantment recipes and the creatures its scenes hold) so the plug-in can run here.
+// Stand-in for the game's own assembly (the base game's content the plug-in names: items, skills, statuses, effects, enchantment recipes, and the creatures and effect props its scenes hold) so the plug-in can run here.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
