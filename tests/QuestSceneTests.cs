@@ -271,9 +271,10 @@ namespace Tests
             game.Visit("AntiqueField");
         }
 
-        // RitesOfAscensionRitual, RitualDirector, RitualEnemySpawner, SceneFX: the player's own rite
-        // turns the catalyst into the Exalted Blade in their hands; the ambush placed after it
-        // raises the Conflux scenery, relayed for a guest to build, and the blessing fades it.
+        // RitesOfAscensionRitual, RitualDirector, RitualEnemySpawner, SceneFX: in a room, the
+        // player's own rite turns the catalyst into the Exalted Blade in their hands; the ambush
+        // placed after it raises the Conflux scenery here and for the guest, and the blessing
+        // fades it.
         [Fact]
         public void The_players_rite_forges_the_blade_in_their_hands_and_the_Conflux_scenery_stands_until_the_blessing()
         {
@@ -281,19 +282,26 @@ namespace Tests
             RelicHunterQuest.SetStage(3);
             Character player = game.Player;
             Vector3 start = player.transform.position;
+            PhotonNetwork.JoinTestRoom(1);
             try
             {
+                Engine.Tick(15f); // the guest's join settles and the NPCs are back
                 game.Visit(RitualEnemySpawner.Scene);
                 Character seeker = Character.Create("Rite Seeker", Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RitualPosition, true, Character.Factions.Player);
                 Skill rites = Learn(seeker, Champions_of_Elatt.Paladin.RitesOfAscensionSkill.RitesOfAscensionID);
                 seeker.Inventory.ReceiveItemReward(Champions_of_Elatt.Paladin.RitesOfAscensionRequirements.RequiredWeaponID, 1, true);
                 int seen = game.Log.Length;
+                PhotonNetwork.SentRpcs.Clear();
                 Assert.True(rites.TryActivate());
                 Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + 20f);
 
                 Assert.Equal(ConfluxBattle.ExaltedBladeID, seeker.CurrentWeapon.ItemID);
                 Assert.Equal(4, RelicHunterQuest.Stage);
-                Assert.Contains("[SceneFX] 'Conflux' shown: " + ConfluxScenery.Entries().Length + " effect(s).", game.Log.Substring(seen));
+                string shown = "[SceneFX] 'Conflux' shown: " + ConfluxScenery.Entries().Length + " effect(s).";
+                Assert.Contains(shown, game.Log.Substring(seen));
+                SentRpc show = Assert.Single(PhotonNetwork.SentRpcs, r => r.MethodName == "RPC_SceneFXShow");
+                Assert.Equal(PhotonTargets.Others, show.Target);
+                Assert.Equal(new object[] { "Conflux" }, show.Args);
                 Gone(seeker);
 
                 // Walking into the chamber: Elatt's blessing fades the scenery out.
@@ -303,15 +311,10 @@ namespace Tests
                 Assert.True(ConfluxConfrontation.HasPlayed);
                 Assert.Contains("[SceneFX] 'Conflux' hidden", game.Log.Substring(seen));
 
-                // In a room the show goes to the others, whose machine builds the group from it.
-                PhotonNetwork.JoinTestRoom(1);
-                Champions_of_Elatt.SceneFX.Show("Conflux");
-                SentRpc show = Assert.Single(PhotonNetwork.SentRpcs, r => r.MethodName == "RPC_SceneFXShow");
-                Assert.Equal(PhotonTargets.Others, show.Target);
-                Champions_of_Elatt.SceneFX.HideLocal("Conflux", 0f);
+                // The guest's machine builds the scenery from the show it received.
                 seen = game.Log.Length;
                 PhotonView.Find(show.ViewID).ExecuteLocally(show.MethodName, show.Args);
-                Assert.Contains("[SceneFX] 'Conflux' shown", game.Log.Substring(seen));
+                Assert.Contains(shown, game.Log.Substring(seen));
             }
             finally
             {
