@@ -9,7 +9,8 @@ namespace Champions_of_Elatt.Paladin
     /// <summary>
     /// The rite itself, whoever performs it: a timed run of steps around the performer, after
     /// which the catalyst is consumed into the Exalted Blade in the performer's hands, the
-    /// performer is branded with Ascendant's Mark and Completed is raised. A performer who dies mid-rite completes nothing.
+    /// performer is branded with Ascendant's Mark and Completed is raised. A performer who dies
+    /// mid-rite completes nothing.
     /// </summary>
     public static class RitesOfAscensionRitual
     {
