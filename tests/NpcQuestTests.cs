@@ -243,8 +243,7 @@ namespace Tests
             game.Visit(RitualEnemySpawner.Scene);
             try
             {
-                // The donor body stands in the chamber's scene, where the harvest finds it.
-                Character donor = Character.Create("EliteImmaculate", new Vector3(-300f, -19.95f, -85f), false, Character.Factions.NONE);
+                // The bodies were cached by the fetch at the main menu.
                 QuestDevSettings.SpawnAmbush.Value = true;
                 Engine.Tick(5f);
                 Character shape = RitualEnemySpawner.Spawned.First(); // the body at the first spot; other bodies held may stand too

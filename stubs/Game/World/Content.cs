@@ -250,8 +250,9 @@ public partial class ResourcesPrefabManager
             status.FXPrefab = fx.transform;
             if (s.PresetID != 0)
             {
-                status.gameObject.AddComponent<EffectPreset>().PresetID = s.PresetID;
-                RegisterEffectPreset(status.GetComponent<EffectPreset>());
+                EffectPreset preset = status.gameObject.AddComponent<EffectPreset>();
+                preset.PresetID = s.PresetID;
+                RegisterEffectPreset(preset);
             }
         }
         foreach (var i in GAME_IMBUES)
@@ -276,12 +277,12 @@ public partial class ResourcesPrefabManager
             s_ghostEyes.AddComponent<VFXSystem>();
             NewEmitter("Particles", s_ghostEyes.transform);
         }
-        SceneManager.sceneLoaded -= PlaceCreatures;
-        SceneManager.sceneLoaded += PlaceCreatures;
+        SceneManager.sceneLoaded -= PlaceSceneContent;
+        SceneManager.sceneLoaded += PlaceSceneContent;
     }
 
     // A scene, once loaded, holds its props and creatures before anything else hears of it.
-    private static void PlaceCreatures(Scene scene, LoadSceneMode mode)
+    private static void PlaceSceneContent(Scene scene, LoadSceneMode mode)
     {
         foreach (var p in SCENE_PROPS)
         {
