@@ -44,9 +44,19 @@ namespace Tests
                 Assert.Contains(ShieldOfFaithRequirements.NoBoonMessage, game.Log.Substring(seen));
                 Assert.Equal(100f, caster.Stats.CurrentMana);
 
-                caster.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Warm"), null);
+                // The game's boon skills: each cast puts its boon on the caster.
+                Skill warm = Learn(caster, SharedGuidanceTrigger.Find("Warm").RequiresSkillID);
+                Assert.True(warm.TryActivate());
                 Engine.Tick(0.5f); // LastBoonWatch notes the boon
                 Assert.Equal("Warm", LastBoonWatch.For(caster));
+                Assert.True(Learn(caster, SharedGuidanceTrigger.Find("Cool").RequiresSkillID).TryActivate());
+                Engine.Tick(1.5f);
+                Assert.Equal("Cool", LastBoonWatch.For(caster));
+                // Warm received again, still held, is the last boon once more.
+                seen = game.Log.Length;
+                Assert.True(warm.TryActivate());
+                Engine.Tick(0.5f);
+                Assert.Contains("[LastBoon] SoF Caster received 'Warm'", game.Log.Substring(seen));
 
                 // Sheathed again, the weapon must be drawn first.
                 caster.Sheathed = true;

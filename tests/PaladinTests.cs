@@ -16,7 +16,8 @@ namespace Tests
         // Far from the player and from each other test's characters, so range searches find only
         // this test's own.
         private static readonly Vector3 Here = new Vector3(5000f, 0f, 0f);
-        private const int MaceID = 2000010;
+        private const int MaceID = 2020010;
+        private const int ShieldID = 2300050;
         private readonly List<Character> made = new List<Character>();
 
         private readonly Booted game;
@@ -42,16 +43,12 @@ namespace Tests
             return c;
         }
 
-        // The game's one-handed mace, drawn: 20 physical damage and 10 impact.
-        private static void EquipMace(Character c)
+        // The game's one-handed mace, drawn.
+        private static Weapon EquipMace(Character c)
         {
-            var mace = (Weapon)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(MaceID, typeof(Weapon));
-            mace.EquipSlot = EquipmentSlot.EquipmentSlotIDs.RightHand;
-            mace.Type = Weapon.WeaponType.Mace_1H;
-            mace.Damage = new DamageList(DamageType.Types.Physical, 20f);
-            mace.Impact = 10f;
             c.Inventory.ReceiveItemReward(MaceID, 1, true);
             c.Sheathed = false;
+            return c.CurrentWeapon;
         }
 
         [Fact]
@@ -59,13 +56,14 @@ namespace Tests
         {
             Character paladin = Make("Smiter", Vector3.zero);
             Character foe = Make("Smitten", Vector3.forward, Character.Factions.Bandits);
-            EquipMace(paladin);
+            Weapon mace = EquipMace(paladin);
+            float damage = mace.Damage.TotalDamage, impact = mace.Impact;
             Skill smite = Learn(paladin, DivineSmiteSkill.DivineSmiteID);
 
             Assert.True(smite.TryActivate());
             smite.SynchronizeEffects(EffectSynchronizer.EffectCategories.Hit, foe);
-            Assert.Equal(100f - 20f * DivineSmiteSkill.DamageMultiplier, foe.Stats.CurrentHealth, 3);
-            Assert.Equal(100f - 10f * DivineSmiteSkill.ImpactMultiplier, foe.stability, 3);
+            Assert.Equal(100f - damage * DivineSmiteSkill.DamageMultiplier, foe.Stats.CurrentHealth, 3);
+            Assert.Equal(100f - impact * DivineSmiteSkill.ImpactMultiplier, foe.stability, 3);
             Assert.False(foe.StatusEffectMngr.HasStatusEffect(DivineSmiteSkill.HamperedIdentifiers[0]));
 
             Learn(paladin, WrathfulSmitePassive.WrathfulSmiteID);
@@ -73,8 +71,8 @@ namespace Tests
             Assert.True(smite.TryActivate());
             smite.SynchronizeEffects(EffectSynchronizer.EffectCategories.Hit, foe);
             // Same damage again; the impact is the wrathful multiplier plus its extra.
-            Assert.Equal(100f - 2f * 20f * DivineSmiteSkill.DamageMultiplier, foe.Stats.CurrentHealth, 3);
-            Assert.Equal(100f - 10f * (DivineSmiteSkill.WrathfulImpactMultiplier + DivineSmiteSkill.WrathfulExtraImpact), foe.stability, 3);
+            Assert.Equal(100f - 2f * damage * DivineSmiteSkill.DamageMultiplier, foe.Stats.CurrentHealth, 3);
+            Assert.Equal(100f - impact * (DivineSmiteSkill.WrathfulImpactMultiplier + DivineSmiteSkill.WrathfulExtraImpact), foe.stability, 3);
             Assert.True(foe.StatusEffectMngr.HasStatusEffect(DivineSmiteSkill.HamperedIdentifiers[0]));
             Assert.False(foe.StatusEffectMngr.HasStatusEffect(DivineSmiteSkill.ScorchedIdentifier));
         }
@@ -135,19 +133,21 @@ namespace Tests
         }
 
         [Fact]
-        public void Sanctified_Hands_lengthens_the_cooldown_and_heals_a_share_of_what_is_missing()
+        public void Sanctified_Hands_lengthens_the_cooldown_heals_a_share_of_what_is_missing_and_cures_a_cold()
         {
             Character paladin = Make("Saint", Vector3.zero);
             Skill lay = Learn(paladin, LayOnHandsSkill.LayOnHandsID);
             Learn(paladin, SanctifiedHandsPassive.SanctifiedHandsID);
             paladin.Stats.AffectHealth(-50f);
             paladin.Stats.AffectStamina(-50f);
+            var cold = (Disease)paladin.StatusEffectMngr.AddStatusEffect("Cold");
 
             Assert.True(lay.TryActivate());
 
             Assert.Equal(LayOnHandsSkill.SanctifiedCooldown, lay.Cooldown);
             Assert.Equal(50f + 50f * LayOnHandsSkill.HealMissingHealthPct, paladin.Stats.CurrentHealth, 3);
             Assert.Equal(50f + 50f * LayOnHandsSkill.HealMissingStaminaPct, paladin.Stats.CurrentStamina, 3);
+            Assert.True(cold.IsReceding);
         }
 
         [Fact]
@@ -170,14 +170,13 @@ namespace Tests
         }
 
         // Divine Sense summons the game's soul item (8000000) up to 20 m around its caster, only
-        // when a soul spot lies within 20 m; its buff applies either way.
+        // when a soul spot (the scene's own) lies within 20 m; its buff applies either way.
         [Fact]
         public void Divine_Sense_buffs_its_caster_and_summons_the_soul_item_only_near_a_soul_spot()
         {
             Character far = Make("Seer", Vector3.zero);
-            Character near = Make("Finder", Vector3.right * 100f);
-            var spot = new GameObject("SoulSpot");
-            spot.AddComponent<SoulSpot>().transform.position = Here + Vector3.right * 81f;
+            Vector3 spot = Object.FindObjectOfType<SoulSpot>().transform.position;
+            Character near = Make("Finder", spot + Vector3.right * 19f - Here);
             Func<Item[]> souls = () => Object.FindObjectsOfType<Item>().Where(i => i.ItemID == 8000000).ToArray();
             Item[] before = souls();
 
@@ -194,7 +193,6 @@ namespace Tests
             Assert.InRange(Vector3.Distance(soul.transform.position, near.transform.position), 0f, 20.01f);
             Assert.True(near.StatusEffectMngr.HasStatusEffect(DivineSenseStatusEffect.Identifier));
             Object.Destroy(soul.gameObject);
-            Object.Destroy(spot);
         }
 
         [Fact]
@@ -267,17 +265,7 @@ namespace Tests
             EquipMace(paladin);
             EquipMace(ally);
             // The game's Mace Infusion: a successful parry imbues the main hand.
-            var preset = (ImbueEffectPreset)ResourcesPrefabManager.Instance.GetOrCreateEffectPreset(208, typeof(ImbueEffectPreset));
-            var infusion = (CounterAbsorbSkill)ResourcesPrefabManager.Instance.GetOrCreateItemPrefab(SacredWeaponAbsorb.Absorbers[0].SkillID, typeof(CounterAbsorbSkill));
-            if (infusion.GetComponentInChildren<ImbueWeapon>(true) == null)
-            {
-                var block = new GameObject("BlockEffects");
-                block.transform.SetParent(infusion.transform);
-                ImbueWeapon imbue = block.AddComponent<ImbueWeapon>();
-                imbue.ImbuedEffect = preset;
-                imbue.Lifespan = 60f;
-            }
-            var parry = (CounterAbsorbSkill)Learn(paladin, infusion.ItemID);
+            var parry = (CounterAbsorbSkill)Learn(paladin, SacredWeaponAbsorb.Absorbers[0].SkillID);
 
             Assert.True(parry.CounterSuccess(new object[0]));
             Engine.Tick(0.5f);
@@ -287,8 +275,16 @@ namespace Tests
             Learn(paladin, SacredWeaponSkill.SacredWeaponID);
             Assert.True(parry.CounterSuccess(new object[0]));
             Engine.Tick(0.5f);
-            Assert.Equal(preset.PresetID, ally.CurrentWeapon.FirstImbue.ImbuedEffectPrefab.PresetID);
+            Assert.Equal(paladin.CurrentWeapon.FirstImbue.ImbuedEffectPrefab.PresetID, ally.CurrentWeapon.FirstImbue.ImbuedEffectPrefab.PresetID);
             Assert.InRange(ally.CurrentWeapon.FirstImbue.RemainingLifespan, 58f, 60f);
+
+            // The game's Shield Infusion imbues the shield, and the ally's shield takes it.
+            paladin.Inventory.ReceiveItemReward(ShieldID, 1, true);
+            ally.Inventory.ReceiveItemReward(ShieldID, 1, true);
+            var shieldParry = (CounterAbsorbSkill)Learn(paladin, SacredWeaponAbsorb.Absorbers[1].SkillID);
+            Assert.True(shieldParry.CounterSuccess(new object[0]));
+            Engine.Tick(0.5f);
+            Assert.Equal(paladin.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID, ally.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID);
         }
 
         private Character Performer(string name)

@@ -167,31 +167,24 @@ namespace Tests
             var at = new Vector3(8400f, 0f, 0f);
             Character caster = Make("Proof Caster", at, player: true);
             Character ally = Make("Proof Ally", at + Vector3.right * 2f);
-            // The game's Warm boon skill.
-            int warmSkillID = SharedGuidanceTrigger.Find("Warm").RequiresSkillID;
-            Skill warmSkill = Learn(caster, warmSkillID);
-            void Primed()
-            {
-                Give(caster, SharedGuidanceStatusEffect.Identifier);
-                Engine.Frame(); // the driver's baseline
-            }
-            void CastThenBoon(float wait)
-            {
-                caster.StatusEffectMngr.RemoveStatusWithIdentifierName("Warm");
-                Engine.Frame();
-                Assert.True(warmSkill.TryActivate());
-                Engine.Tick(wait);
-                Give(caster, "Warm");
-                Engine.Frame();
-            }
+            // The game's Warm boon skill: a cast puts Warm on the caster.
+            Skill warmSkill = Learn(caster, SharedGuidanceTrigger.Find("Warm").RequiresSkillID);
+            Assert.True(warmSkill.TryActivate());
+            Assert.True(caster.StatusEffectMngr.HasStatusEffect("Warm"));
 
-            Primed();
-            CastThenBoon(BoonSkillWatch.ProofSeconds + 0.5f);
+            // Primed past the cast's window, a Warm renewed by a potion is not mirrored.
+            Engine.Tick(BoonSkillWatch.ProofSeconds + 0.5f);
+            Give(caster, SharedGuidanceStatusEffect.Identifier);
+            Engine.Frame(); // the driver's baseline
+            Give(caster, "Warm");
+            Engine.Frame();
             Assert.False(ally.StatusEffectMngr.HasStatusEffect("Warm"));
             Assert.True(caster.StatusEffectMngr.HasStatusEffect(SharedGuidanceStatusEffect.Identifier));
 
+            // A cast renews it within the window: mirrored, and the primer spent.
             Engine.Tick(SharedGuidanceTrigger.FireRepeatWindowSeconds);
-            CastThenBoon(BoonSkillWatch.ProofSeconds - 1f);
+            Assert.True(warmSkill.TryActivate());
+            Engine.Frame();
             Assert.True(ally.StatusEffectMngr.HasStatusEffect("Warm"));
             Assert.False(caster.StatusEffectMngr.HasStatusEffect(SharedGuidanceStatusEffect.Identifier));
         }
@@ -209,8 +202,7 @@ namespace Tests
             var hampered = new Dictionary<Character, StatusEffect>();
             foreach (Character c in new[] { caster, ally, far }) hampered[c] = Give(c, "Hampered");
             // A timed status that is not on the list.
-            ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab("Sunburn", typeof(StatusEffect)).StatusData.LifeSpan = 20f;
-            StatusEffect burn = Give(ally, "Sunburn");
+            StatusEffect burn = Give(ally, "Poisoned");
             float hamperedLeft = hampered[ally].RemainingLifespan, burnLeft = burn.RemainingLifespan;
             Assert.True(hamperedLeft > 10f);
 

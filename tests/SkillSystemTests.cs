@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A_Shockguard_block_jolts_a_foe_just_ahead_once_per_cooldown()
+        public void A_Shockguard_block_jolts_a_foe_just_ahead_once_per_cooldown_and_a_Warguard_block_lengthens_Rage()
         {
             var at = new Vector3(7400f, 0f, 0f);
             Character cleric = Make("Shock Warder", at);
@@ -197,6 +197,15 @@ namespace Tests
             Engine.Tick(ShieldVariantBlock.CooldownSeconds + 0.1f);
             cleric.ReceiveHit(null, new DamageList(DamageType.Types.Physical, 10f), Vector3.back, cleric.CenterPosition, 0f, 0f, foe, 0f);
             Assert.Equal(100f - 2f * shock.BlockDamage, foe.Stats.CurrentHealth, 3);
+
+            // Warguard feeds the Rage the game's Rage skill gave: a block lengthens it.
+            cleric.StatusEffectMngr.RemoveStatusWithIdentifierName("Shockguard");
+            Ward(cleric, "Warguard");
+            Assert.True(Learn(cleric, SharedGuidanceTrigger.Find("Rage").RequiresSkillID).TryActivate());
+            StatusEffect rage = cleric.StatusEffectMngr.GetStatusEffectOfName("Rage");
+            float left = rage.RemainingLifespan;
+            cleric.ReceiveHit(null, new DamageList(DamageType.Types.Physical, 10f), Vector3.back, cleric.CenterPosition, 0f, 0f, foe, 0f);
+            Assert.Equal(left + ShieldVariants.Find("Warguard").SelfBoonExtendSeconds, rage.RemainingLifespan, 3);
         }
 
         [Fact]
@@ -228,35 +237,28 @@ namespace Tests
             Object.Destroy(claw.gameObject);
         }
 
-        // One of the game's afflictions, with its authored duration.
-        private static StatusEffect Affliction(string identifier, float lifespan)
-        {
-            StatusEffect prefab = ResourcesPrefabManager.Instance.GetOrCreateStatusPrefab(identifier, typeof(StatusEffect));
-            prefab.StatusData.LifeSpan = lifespan;
-            return prefab;
-        }
-
         [Fact]
-        public void Lay_on_Hands_downgrades_a_severe_bleed_keeping_its_time_even_through_full_resistance_and_halves_a_plain_poison()
+        public void Lay_on_Hands_downgrades_a_severe_poison_keeping_its_time_even_through_full_resistance_and_halves_a_plain_one()
         {
-            Character paladin = Make("Afflicted", new Vector3(7600f, 0f, 0f));
-            Skill lay = Learn(paladin, LayOnHandsSkill.LayOnHandsID);
-            paladin.StatusEffectMngr.AddStatusEffect(Affliction("Bleeding +", 60f), null);
-            paladin.StatusEffectMngr.AddStatusEffect(Affliction("Poisoned", 40f), null);
-            Affliction("Bleeding", 30f);
-            paladin.Stats.GetStat("StatusEffectBuildUpResistance").BaseValue = 100f;
-            paladin.Stats.GetStat("StatusEffectBuildUpResistance").Update();
+            Character severe = Make("Afflicted", new Vector3(7600f, 0f, 0f));
+            Character plain = Make("Ailing", new Vector3(7610f, 0f, 0f));
+            severe.StatusEffectMngr.AddStatusEffect("Poisoned +");
+            StatusEffect poison = plain.StatusEffectMngr.AddStatusEffect("Poisoned");
+            severe.Stats.GetStat("StatusEffectBuildUpResistance").BaseValue = 100f;
+            severe.Stats.GetStat("StatusEffectBuildUpResistance").Update();
+            Engine.Tick(10f);
+            float left = poison.RemainingLifespan;
 
-            Assert.True(lay.TryActivate());
+            Assert.True(Learn(severe, LayOnHandsSkill.LayOnHandsID).TryActivate());
+            Assert.True(Learn(plain, LayOnHandsSkill.LayOnHandsID).TryActivate());
             Engine.Tick(0.5f);
 
-            Assert.False(paladin.StatusEffectMngr.HasStatusEffect("Bleeding +"));
-            StatusEffect bleed = paladin.StatusEffectMngr.GetStatusEffectOfName("Bleeding");
-            Assert.NotNull(bleed);
-            Assert.InRange(bleed.RemainingLifespan, 59f, 60f); // the severe bleed's 60 s, not the plain one's 30
-            Assert.InRange(paladin.StatusEffectMngr.GetStatusEffectOfName("Poisoned").RemainingLifespan, 19f, 20f);
+            Assert.False(severe.StatusEffectMngr.HasStatusEffect("Poisoned +"));
+            // The severe poison's time left, not a fresh poison's.
+            Assert.InRange(severe.StatusEffectMngr.GetStatusEffectOfName("Poisoned").RemainingLifespan, left - 1f, left);
+            Assert.Equal(left / 2f - 0.5f, poison.RemainingLifespan, 1);
             // The gate is lifted for the downgrade only.
-            Assert.Null(paladin.StatusEffectMngr.AddStatusEffect(Affliction("Bleeding +", 60f), null));
+            Assert.Null(severe.StatusEffectMngr.AddStatusEffect("Poisoned +"));
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (the base game's content the plug-in names: items, skills, statuses, effects, enchantment recipes, and the creatures and effect props its scenes hold) so the plug-in can run here.
+// Stand-in for the game's own assembly (the base game's content the plug-in names: items, skills, statuses, effects, enchantment recipes, and the creatures, effect props and soul spot its scenes hold) so the plug-in can run here.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -35,6 +35,9 @@ public partial class ResourcesPrefabManager
 
     private static readonly string[] Ember = { "FireParticlesEmber" };
     private const int StackSize = 99;
+    // What each of the game's weapons strikes for (the pack's weapons cloned from them inherit it).
+    private const float WeaponBaseDamage = 20f;
+    private const float WeaponBaseImpact = 10f;
 
     private static readonly GameItem[] GAME_ITEMS =
     {
@@ -93,6 +96,8 @@ public partial class ResourcesPrefabManager
         (8100370, typeof(AttackSkill), "Feral Strikes"),
         (8100520, typeof(AttackSkill), "Moment of Truth"),
         (8100561, typeof(AttackSkill), "Splitter"),
+        (8100270, typeof(CounterAbsorbSkill), "Mace Infusion"),
+        (8100330, typeof(CounterAbsorbSkill), "Shield Infusion"),
         (8100020, typeof(Skill), null),
         (8100190, typeof(Skill), null),
         (8100250, typeof(Skill), null),
@@ -114,28 +119,56 @@ public partial class ResourcesPrefabManager
 
     private const float WeaponSkillCooldown = 30f;
 
-    // The game's statuses the plug-in applies, borrows from or looks for, with their preset IDs
-    // (0: none).
-    private static readonly (string Identifier, int PresetID)[] GAME_STATUSES =
+    // The game's boon skills: a cast puts their boon on the caster.
+    private static readonly Dictionary<int, string> BOON_SKILLS = new Dictionary<int, string>
     {
-        ("Runic Protection", 1017), ("Runic Protection Amplified", 1018), ("Runic Lantern", 1015), ("Runic Lantern Amplified", 1016),
-        ("Runic Heal Amplified", 1014), ("Egoth Runes", 0),
-        ("Rage", 18), ("Discipline", 19), ("Warm", 20), ("Cool", 21), ("Mist", 22), ("Bless", 23), ("Possessed", 24),
-        ("Rage Amplified", 0), ("Discipline Amplified", 0), ("Warm Amplified", 0), ("Cool Amplified", 0),
-        ("Mist Amplified", 0), ("Bless Amplified", 0), ("Possessed Amplified", 0),
-        ("Prime", 563), ("Unerring Read", 562), ("Force Bubble", 57), ("Energized", 0),
-        ("Elatt's Sanctuary", 0),
-        ("Slow Down", 42), ("Confusion", 25), ("HolyBlaze", 614),
-        ("Burning", 0), ("Chill", 0), ("Cripple", 0), ("Haunted", 0), ("Curse", 0), ("Doom", 0),
-        ("Bleeding", 0), ("Bleeding +", 0), ("Poisoned", 0), ("Poisoned +", 0), ("Food Poisoned", 0), ("Food Poisoned +", 0),
-        ("Hallowed Marsh Poison Lvl1", 0), ("Hallowed Marsh Poison Lvl2", 0),
-        ("Aetherbomb", 0), ("Breathless", 0), ("Crippled", 0), ("Despirited", 0), ("Dizzy", 0), ("Drawback", 0),
-        ("Elemental Vulnerability", 0), ("Panic", 0), ("Sapped", 0), ("Status Build up Resistance Down", 0), ("Weaken", 0),
+        { 8200110, "Rage" }, { 8200120, "Discipline" }, { 8200130, "Warm" }, { 8200140, "Cool" }, { 8200170, "Mist" }, { 8200190, "Possessed" },
     };
 
-    // The game's weapon imbues the plug-in hands out by preset ID.
+    // The game's infusion counters: a successful parry imbues the hand with the preset.
+    private static readonly Dictionary<int, (int PresetID, Weapon.WeaponSlot Slot)> INFUSION_SKILLS = new Dictionary<int, (int, Weapon.WeaponSlot)>
+    {
+        { 8100270, (208, Weapon.WeaponSlot.MainHand) },
+        { 8100330, (213, Weapon.WeaponSlot.OffHand) },
+    };
+
+    // The game's statuses the plug-in applies, borrows from or looks for, with their preset IDs
+    // (0: none) and lifespans (-1: permanent).
+    private const float BoonTime = 240f;
+    private const float AfflictionTime = 60f;
+    private const float DiseaseTime = 600f;
+
+    private static readonly (string Identifier, int PresetID, float Lifespan)[] GAME_STATUSES =
+    {
+        ("Runic Protection", 1017, BoonTime), ("Runic Protection Amplified", 1018, BoonTime), ("Runic Lantern", 1015, BoonTime),
+        ("Runic Lantern Amplified", 1016, BoonTime), ("Runic Heal Amplified", 1014, BoonTime), ("Egoth Runes", 0, -1f),
+        ("Rage", 18, BoonTime), ("Discipline", 19, BoonTime), ("Warm", 20, BoonTime), ("Cool", 21, BoonTime), ("Mist", 22, BoonTime),
+        ("Bless", 23, BoonTime), ("Possessed", 24, BoonTime),
+        ("Rage Amplified", 0, BoonTime), ("Discipline Amplified", 0, BoonTime), ("Warm Amplified", 0, BoonTime), ("Cool Amplified", 0, BoonTime),
+        ("Mist Amplified", 0, BoonTime), ("Bless Amplified", 0, BoonTime), ("Possessed Amplified", 0, BoonTime),
+        ("Prime", 563, BoonTime), ("Unerring Read", 562, BoonTime), ("Force Bubble", 57, BoonTime), ("Energized", 0, BoonTime),
+        ("Elatt's Sanctuary", 0, BoonTime),
+        ("Slow Down", 42, AfflictionTime), ("Confusion", 25, AfflictionTime), ("HolyBlaze", 614, AfflictionTime),
+        ("Burning", 0, AfflictionTime), ("Chill", 0, AfflictionTime), ("Cripple", 0, AfflictionTime), ("Haunted", 0, AfflictionTime),
+        ("Curse", 0, AfflictionTime), ("Doom", 0, AfflictionTime), ("Bleeding", 0, AfflictionTime), ("Bleeding +", 0, AfflictionTime),
+        ("Poisoned", 0, AfflictionTime), ("Poisoned +", 0, AfflictionTime), ("Food Poisoned", 0, AfflictionTime),
+        ("Food Poisoned +", 0, AfflictionTime), ("Hallowed Marsh Poison Lvl1", 0, AfflictionTime), ("Hallowed Marsh Poison Lvl2", 0, AfflictionTime),
+        ("Aetherbomb", 0, AfflictionTime), ("Breathless", 0, AfflictionTime), ("Crippled", 0, AfflictionTime), ("Despirited", 0, AfflictionTime),
+        ("Dizzy", 0, AfflictionTime), ("Drawback", 0, AfflictionTime), ("Elemental Vulnerability", 0, AfflictionTime), ("Panic", 0, AfflictionTime),
+        ("Sapped", 0, AfflictionTime), ("Status Build up Resistance Down", 0, AfflictionTime), ("Weaken", 0, AfflictionTime),
+    };
+
+    // The game's diseases (those Lay on Hands cures), by identifier; each runs out after DiseaseTime.
+    private static readonly string[] GAME_DISEASES =
+    {
+        "Cold", "Indigestion", "Infection", "Ambraine Withdrawal", "Hive Infestation", "Leywilt", "Meeka Fever", "The Hunch",
+    };
+
+    // The game's weapon imbues the plug-in hands out or shares from a parry, by preset ID.
     private static readonly (int PresetID, string Name)[] GAME_IMBUES =
     {
+        (208, "Greater Ethereal Imbue"),
+        (213, "Ethereal Shield Imbue"),
         (216, "Plain Shield Imbue"),
         (219, "Divine Light Imbue"),
     };
@@ -185,7 +218,20 @@ public partial class ResourcesPrefabManager
         ("EmercarDungeonsBosses", "FX_Fissure_Corruption_D"),
     };
 
-    private static GameObject s_ghostEyes;
+    // The soul spots the game's scenes hold (Reveal Soul's summon looks for one near its caster).
+    private static readonly (string Scene, Vector3 Position)[] SCENE_SOUL_SPOTS =
+    {
+        ("AntiqueField", new Vector3(10f, 0f, 10f)),
+    };
+
+    // The game's loaded effects the plug-in plays by name: VFX systems resolved by their names.
+    private static readonly string[] LOADED_EFFECTS =
+    {
+        "GhostEyes", "HolyBlazeVFX", "JinxProjectile_VFXScorch", "DispersionFire", "DispersionBolt", "DispersionLight",
+        "GongStrikeLight", "GargoyleHolyExplosion", "Lightblast_HolyLight_Quest",
+    };
+
+    private static readonly Dictionary<string, GameObject> s_loadedEffects = new Dictionary<string, GameObject>();
 
     private void LoadContent()
     {
@@ -201,6 +247,8 @@ public partial class ResourcesPrefabManager
             if (item is Weapon weapon)
             {
                 weapon.Type = g.Type;
+                weapon.Damage = new DamageList(DamageType.Types.Physical, WeaponBaseDamage);
+                weapon.Impact = WeaponBaseImpact;
             }
             Transform visual = GetItemVisualPrefab(item.VisualPrefabPath);
             if (g.Emitters?.Length > 0 && visual != null && visual.GetComponentInChildren<ParticleSystem>(true) == null)
@@ -224,6 +272,18 @@ public partial class ResourcesPrefabManager
             propVisual.AddComponent<BoxCollider>();
             propVisual.AddComponent<SphereCollider>().isTrigger = true;
         }
+        foreach (var s in GAME_STATUSES)
+        {
+            NewGameStatus(s.Identifier, typeof(StatusEffect), s.PresetID, s.Lifespan);
+        }
+        foreach (string d in GAME_DISEASES)
+        {
+            NewGameStatus(d, typeof(Disease), 0, DiseaseTime);
+        }
+        foreach (var i in GAME_IMBUES)
+        {
+            GetOrCreateEffectPreset(i.PresetID, typeof(ImbueEffectPreset)).gameObject.name = i.Name;
+        }
         foreach (var s in GAME_SKILLS)
         {
             if (GetItemPrefab(s.ID) != null)
@@ -237,27 +297,16 @@ public partial class ResourcesPrefabManager
                 attack.Cooldown = WeaponSkillCooldown;
                 NewChild("HitEffects", skill.transform).gameObject.AddComponent<WeaponDamage>();
             }
-        }
-        foreach (var s in GAME_STATUSES)
-        {
-            if (GetStatusEffectPrefab(s.Identifier) != null)
+            if (BOON_SKILLS.TryGetValue(s.ID, out string boon))
             {
-                continue;
+                NewChild("ActivationEffects", skill.transform).gameObject.AddComponent<AddStatusEffect>().Status = GetStatusEffectPrefab(boon);
             }
-            StatusEffect status = GetOrCreateStatusPrefab(s.Identifier, typeof(StatusEffect));
-            GameObject fx = NewPrefabObject(s.Identifier + "_FX");
-            NewEmitter("Particles", fx.transform);
-            status.FXPrefab = fx.transform;
-            if (s.PresetID != 0)
+            if (INFUSION_SKILLS.TryGetValue(s.ID, out var infusion))
             {
-                EffectPreset preset = status.gameObject.AddComponent<EffectPreset>();
-                preset.PresetID = s.PresetID;
-                RegisterEffectPreset(preset);
+                ImbueWeapon imbue = NewChild("BlockEffects", skill.transform).gameObject.AddComponent<ImbueWeapon>();
+                imbue.ImbuedEffect = (ImbueEffectPreset)GetEffectPreset(infusion.PresetID);
+                imbue.AffectSlot = infusion.Slot;
             }
-        }
-        foreach (var i in GAME_IMBUES)
-        {
-            GetOrCreateEffectPreset(i.PresetID, typeof(ImbueEffectPreset)).gameObject.name = i.Name;
         }
         foreach (var e in GAME_ENCHANTMENTS)
         {
@@ -270,20 +319,50 @@ public partial class ResourcesPrefabManager
             recipe.name = e.Name;
             RecipeManager.RegisterEnchantmentRecipe(recipe);
         }
-        // The game's loaded eye effect, a VFX system resolved by its name.
-        if (s_ghostEyes == null)
+        foreach (string name in LOADED_EFFECTS)
         {
-            s_ghostEyes = NewPrefabObject("GhostEyes");
-            s_ghostEyes.AddComponent<VFXSystem>();
-            NewEmitter("Particles", s_ghostEyes.transform);
+            if (!s_loadedEffects.TryGetValue(name, out GameObject effect) || effect == null)
+            {
+                s_loadedEffects[name] = effect = NewPrefabObject(name);
+                effect.AddComponent<VFXSystem>();
+                NewEmitter("Particles", effect.transform);
+            }
         }
         SceneManager.sceneLoaded -= PlaceSceneContent;
         SceneManager.sceneLoaded += PlaceSceneContent;
     }
 
-    // A scene, once loaded, holds its props and creatures before anything else hears of it.
+    // One of the game's statuses, with its effect, preset and lifespan, unless it is there already.
+    private void NewGameStatus(string identifier, Type kind, int presetID, float lifespan)
+    {
+        if (GetStatusEffectPrefab(identifier) != null)
+        {
+            return;
+        }
+        StatusEffect status = GetOrCreateStatusPrefab(identifier, kind);
+        status.StatusData.LifeSpan = lifespan;
+        GameObject fx = NewPrefabObject(identifier + "_FX");
+        NewEmitter("Particles", fx.transform);
+        status.FXPrefab = fx.transform;
+        if (presetID != 0)
+        {
+            EffectPreset preset = status.gameObject.AddComponent<EffectPreset>();
+            preset.PresetID = presetID;
+            RegisterEffectPreset(preset);
+        }
+    }
+
+    // A scene, once loaded, holds its props, creatures and soul spots before anything else hears
+    // of it.
     private static void PlaceSceneContent(Scene scene, LoadSceneMode mode)
     {
+        foreach (var spot in SCENE_SOUL_SPOTS)
+        {
+            if (string.Equals(spot.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
+            {
+                new GameObject("SoulSpot") { sceneHandle = scene.handle }.AddComponent<SoulSpot>().transform.position = spot.Position;
+            }
+        }
         foreach (var p in SCENE_PROPS)
         {
             if (string.Equals(p.Scene, scene.name, StringComparison.OrdinalIgnoreCase))
