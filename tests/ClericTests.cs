@@ -32,6 +32,9 @@ namespace Tests
             Character caster = Make("SoF Caster", new Vector3(1000f, 0f, 0f));
             Character ally = Make("SoF Ally", new Vector3(1002f, 0f, 0f), player: false);
             Character cool = Make("SoF Cool Ally", new Vector3(998f, 0f, 0f));
+            Character foe = Character.Create("SoF Foe", new Vector3(1000f, 0f, 1.5f), false, Character.Factions.Bandits);
+            Weapon sword = new GameObject("Sword").AddComponent<Weapon>();
+            caster.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             try
             {
                 cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Cool"), null);
@@ -63,10 +66,25 @@ namespace Tests
                 // One whose own last boon earns a guard takes that one instead.
                 Assert.True(cool.StatusEffectMngr.HasStatusEffect("Frostguard"));
                 Assert.False(cool.StatusEffectMngr.HasStatusEffect("Flameguard"));
+
+                // The caster wears the guard's aura, and blocking a foe's sword swing bursts
+                // Burning build-up onto him.
+                bool Aura() => caster.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("Flameguard_Layer"));
+                Assert.True(Aura());
+                caster.Blocking = true;
+                seen = game.Log.Length;
+                caster.ReceiveHit(sword, new DamageList(DamageType.Types.Physical, 10f), Vector3.back, caster.CenterPosition, 0f, 0f, foe, 0f);
+                Assert.Contains("SoF Caster blocked with Flameguard - caught 1 enemy(ies) within 2m for +33 Burning.", game.Log.Substring(seen));
+
+                // Once the guard is over, so is its aura.
+                Engine.Tick(ShieldVariants.Find("Flameguard").Lifespan);
+                Assert.False(caster.StatusEffectMngr.HasStatusEffect("Flameguard"));
+                Assert.False(Aura());
             }
             finally
             {
-                Gone(caster, ally, cool);
+                Object.Destroy(sword.gameObject);
+                Gone(caster, ally, cool, foe);
             }
         }
 
@@ -168,19 +186,12 @@ namespace Tests
         public void Preserve_Life_sends_its_four_motes_to_an_injured_ally_instead_of_the_caster()
         {
             Character caster = Make("Mote Caster", new Vector3(1250f, 0f, 0f));
-            Character ally = Make("Mote Ally", new Vector3(1260f, 0f, 0f), player: false);
+            Character ally = Make("Mote Ally", new Vector3(1253f, 0f, 0f), player: false);
             Character foe = Character.Create("Mote Foe", new Vector3(1255f, 0f, 3f), false, Character.Factions.Bandits);
             try
             {
-                foreach (Character c in new[] { ally, foe })
-                {
-                    // The game's characters carry a locking point the targeting finds them by.
-                    var point = new GameObject("LockingPoint");
-                    point.transform.SetParent(c.transform, false);
-                    point.AddComponent<SphereCollider>();
-                    point.AddComponent<LockingPoint>();
-                    c.Stats.AffectHealth(-50f);
-                }
+                ally.Stats.AffectHealth(-50f);
+                foe.Stats.AffectHealth(-50f);
                 caster.Stats.AffectHealth(-40f);
                 Skill preserve = Learn(caster, PreserveLifeSkill.PreserveLifeID);
 

@@ -80,37 +80,22 @@ namespace Tests
         // CharacterCreationGuard
         // ---------------------------------------------------------------------------------------
 
-        // One appearance control on the creation screen: the display with its selector and arrows.
-        private CharacterCreationDisplay Control(CharacterCreationPanel panel, string field, int min, int max, bool useMax)
-        {
-            var go = new GameObject(field);
-            go.transform.SetParent(panel.transform);
-            CharacterCreationDisplay display = go.AddComponent<CharacterCreationDisplay>();
-            display.MinLimit = min;
-            display.MaxLimit = max;
-            display.UseMaxLimit = useMax;
-            IntSelector selector = go.AddComponent<IntSelector>();
-            selector.IncreaseButton = new GameObject("Up").AddComponent<Button>();
-            selector.DecreaseButton = new GameObject("Down").AddComponent<Button>();
-            selector.IncreaseButton.gameObject.AddComponent<EventTrigger>();
-            selector.DecreaseButton.gameObject.AddComponent<EventTrigger>();
-            At.SetField(display, "m_intSelector", selector);
-            At.SetField(panel, field, display);
-            return display;
-        }
+        // One appearance control of the creation panel.
+        private static CharacterCreationDisplay Control(CharacterCreationPanel panel, string field) =>
+            (CharacterCreationDisplay)At.GetField(panel, field);
 
         [Fact]
         public void Opening_character_creation_repairs_stuck_ranges_switches_controls_on_and_drives_a_dead_arrow_once()
         {
             CharacterVisualsPresets presets = CharacterManager.CharacterVisualsPresets;
-            presets.MHeadsWhite = Enumerable.Range(0, 8).Select(i => new GameObject("Head" + i)).ToArray();
-            presets.Hairs = Enumerable.Range(0, 12).Select(i => new GameObject("Hair" + i)).ToArray();
-            presets.HairMaterials = Enumerable.Range(0, 6).Select(i => new Material(Shader.Find("Standard"))).ToArray();
             var panel = new GameObject("CharacterCreationPanel").AddComponent<CharacterCreationPanel>();
             made.Add(panel);
-            CharacterCreationDisplay face = Control(panel, "m_faceSelector", 1, 1, true);   // cannot move
-            CharacterCreationDisplay hair = Control(panel, "m_hairStyleSelector", 1, 5, true); // fine as it is
-            CharacterCreationDisplay colour = Control(panel, "m_hairColorSelector", 0, 0, false); // no max at all
+            CharacterCreationDisplay face = Control(panel, "m_faceSelector");
+            CharacterCreationDisplay hair = Control(panel, "m_hairStyleSelector");
+            CharacterCreationDisplay colour = Control(panel, "m_hairColorSelector");
+            (face.MinLimit, face.MaxLimit) = (1, 1); // cannot move
+            (hair.MinLimit, hair.MaxLimit) = (1, 3); // fine as it is
+            (colour.MinLimit, colour.MaxLimit, colour.UseMaxLimit) = (0, 0, false); // no max at all
             face.interactable = false;
             var faceSelector = (IntSelector)At.GetField(face, "m_intSelector");
             faceSelector.interactable = false;
@@ -118,13 +103,17 @@ namespace Tests
             faceSelector.DecreaseButton.GetComponent<EventTrigger>().enabled = false;
             // The increase arrow's game handler works; the decrease arrow's points at nothing.
             faceSelector.IncreaseButton.onClick.AddListener(() => faceSelector.ChangeValue(1));
+            int seen = game.Log.Length;
             try
             {
                 panel.Show();
 
-                Assert.Equal((1, 8, true, true), (face.MinLimit, face.MaxLimit, face.UseMinLimit, face.UseMaxLimit));
-                Assert.Equal((1, 5), (hair.MinLimit, hair.MaxLimit));
-                Assert.Equal((1, 6, true), (colour.MinLimit, colour.MaxLimit, colour.UseMaxLimit));
+                // Every selector is read off the panel and checked against the presets.
+                Assert.Contains("[Ambush] m_faceSelector: Min=1 Max=1", game.Log.Substring(seen));
+                Assert.DoesNotContain("could not be read off the creation panel", game.Log.Substring(seen));
+                Assert.Equal((1, presets.MHeadsWhite.Length, true, true), (face.MinLimit, face.MaxLimit, face.UseMinLimit, face.UseMaxLimit));
+                Assert.Equal((1, 3), (hair.MinLimit, hair.MaxLimit));
+                Assert.Equal((1, presets.HairMaterials.Length, true), (colour.MinLimit, colour.MaxLimit, colour.UseMaxLimit));
                 Assert.True(face.interactable);
                 Assert.True(faceSelector.interactable);
                 Assert.True(faceSelector.IncreaseButton.interactable);

@@ -179,6 +179,10 @@ namespace Tests
                 Npc(uid).Inventory.Equipment.GetEquippedItem(slot).ItemID;
             foreach (string priest in new[] { LeftPriestNpc.UID, RightPriestNpc.UID })
             {
+                // The story NPCs stand with their over-head bar switched off.
+                CharacterBarManager bar = Npc(priest).GetComponent<CharacterBarManager>();
+                Assert.False(bar.enabled);
+                Assert.Null(bar.BarDisplayPrefab);
                 Assert.Equal(3000063, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Helmet));
                 Assert.Equal(3000060, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Chest));
                 Assert.Equal(3000062, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Foot));

@@ -391,19 +391,23 @@ namespace Tests
         public void Carrying_the_Watcher_talisman_opens_the_eyes_on_the_player_and_dropping_it_closes_them()
         {
             Character carrier = Character.Create("Eye Carrier", new Vector3(3000f, 0f, 0f), true, Character.Factions.Player);
+            WatcherEyesTalisman.Diagnostic = true; // the head bone is named in the log
             try
             {
                 carrier.Inventory.ReceiveItemReward(WatcherEyesTalisman.ItemID, 1, false);
                 Engine.Tick(WatcherEyesTalisman.CheckIntervalSeconds + 0.1f);
-                Assert.NotNull(carrier.transform.Find("ElattEndlessVFX_GhostEyes"));
+                Transform head = carrier.Animator.GetBoneTransform(HumanBodyBones.Head);
+                Assert.NotNull(head.Find("ElattEndlessVFX_GhostEyes"));
+                Assert.Contains("[WatcherEyes] Head bone is '" + head.name + "'", game.Log);
                 Assert.Contains("[WatcherEyes] Opened on Eye Carrier", game.Log);
 
                 carrier.Inventory.RemoveItem(WatcherEyesTalisman.ItemID, 1);
                 Engine.Tick(WatcherEyesTalisman.CheckIntervalSeconds + 0.1f);
-                Assert.Null(carrier.transform.Find("ElattEndlessVFX_GhostEyes"));
+                Assert.Null(head.Find("ElattEndlessVFX_GhostEyes"));
             }
             finally
             {
+                WatcherEyesTalisman.Diagnostic = false;
                 Gone(carrier);
             }
         }

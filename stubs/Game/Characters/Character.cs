@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (the Character component: identity, damage, blocking, casting) so the plug-in can run here.
+// Stand-in for the game's own assembly (the Character component: identity, what it carries, damage, blocking, casting) so the plug-in can run here.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -99,6 +99,18 @@ public partial class Character : Photon.MonoBehaviour
         {
             go.AddComponent<PhotonView>().viewID = PhotonNetwork.AllocateViewID();
         }
+        // The locking point the targeting finds it by, at its centre.
+        GameObject point = new GameObject("LockingPoint");
+        point.transform.SetParent(go.transform, false);
+        point.transform.localPosition = Vector3.up;
+        point.AddComponent<SphereCollider>();
+        point.AddComponent<LockingPoint>();
+        // Its over-head health bar, and its animator with the head bone at head height.
+        go.AddComponent<CharacterBarManager>().BarDisplayPrefab = CharacterBarManager.BarDisplay;
+        Transform head = new GameObject("Head").transform;
+        head.SetParent(go.transform, false);
+        head.localPosition = new Vector3(0f, 1.7f, 0f);
+        go.AddComponent<Animator>().boneMap[HumanBodyBones.Head] = head;
         if (_localPlayer)
         {
             c.CharacterUI = go.AddComponent<CharacterUI>();
@@ -225,13 +237,11 @@ public partial class Character : Photon.MonoBehaviour
         }
     }
 
+    // A blocked weapon blow goes on as a block of its total.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReceiveBlock(Weapon _weapon, DamageList _damage, Vector3 _hitDir, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
     {
-        if (Stats != null && _damage != null)
-        {
-            Stats.AffectStamina(-_damage.TotalDamage * 0.5f);
-        }
+        ReceiveBlock(_weapon, _damage != null ? _damage.TotalDamage : 0f, _hitDir, _angle, _angleDir, _dealerChar, _knockBack);
     }
 
     public void ReceiveDamage(float _damage, Vector3 _hitVec, bool _syncIfClient)

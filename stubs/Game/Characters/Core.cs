@@ -67,7 +67,7 @@ public partial class CharacterManager
         {
             if (m_characterVisualsPresets == null)
             {
-                m_characterVisualsPresets = ScriptableObject.CreateInstance<CharacterVisualsPresets>();
+                m_characterVisualsPresets = CharacterVisualsPresets.Load();
             }
             return m_characterVisualsPresets;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (status effects: add, build-up, refresh, lifespan, remove) so the plug-in can run here.
+// Stand-in for the game's own assembly (status effects: add, build-up, refresh, lifespan, their FX on the wearer, remove) so the plug-in can run here.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -67,6 +67,7 @@ public partial class StatusEffect : EffectSynchronizer
     private float m_refreshTimer;
     private Character m_affectedCharacter;
     private Character m_sourceCharacter;
+    private Transform m_fx;
 
     public StatusData StatusData = new StatusData();
     public float RefreshRate;
@@ -119,6 +120,18 @@ public partial class StatusEffect : EffectSynchronizer
         m_statusStack = new List<StatusData> { new StatusData(StatusData) };
         m_remainingTime = StartLifespan;
         m_refreshTimer = 0f;
+        // Its FX is worn at its offset while it lasts.
+        if (FXPrefab != null && _affected != null)
+        {
+            m_fx = Instantiate(FXPrefab, _affected.CharacterFXs);
+            m_fx.localPosition = FxOffset;
+            m_fx.gameObject.SetActive(true);
+            VFXSystem vfx = m_fx.GetComponent<VFXSystem>();
+            if (vfx != null)
+            {
+                vfx.Play(_affected);
+            }
+        }
         ActivateEffects();
     }
 
@@ -181,6 +194,10 @@ public partial class StatusEffect : EffectSynchronizer
         }
         m_remainingTime = 0f;
         m_statusStack.Clear();
+        if (m_fx != null)
+        {
+            Destroy(m_fx.gameObject);
+        }
         if (m_affectedCharacter != null && m_affectedCharacter.StatusEffectMngr != null)
         {
             m_affectedCharacter.StatusEffectMngr.Detach(this);

@@ -1,7 +1,9 @@
 // Stand-in for the game's own assembly (character creation, bars, menus, render and VFX holders; nothing is drawn) so the plug-in can run here.
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public partial class IntSelector : MonoBehaviour
@@ -75,6 +77,30 @@ public partial class CharacterCreationDisplay : MonoBehaviour
     public bool UseMaxLimit;
     public bool interactable = true;
     private IntSelector m_intSelector;
+
+    // A control on the panel: its selector with the two arrows, ranging from 1 to the count.
+    internal static CharacterCreationDisplay Create(string _name, Transform _panel, int _count)
+    {
+        GameObject go = new GameObject(_name);
+        go.transform.SetParent(_panel, false);
+        CharacterCreationDisplay display = go.AddComponent<CharacterCreationDisplay>();
+        display.MinLimit = 1;
+        display.MaxLimit = _count;
+        display.UseMinLimit = true;
+        display.UseMaxLimit = true;
+        display.m_intSelector = go.AddComponent<IntSelector>();
+        display.m_intSelector.IncreaseButton = Arrow("Increase", go.transform);
+        display.m_intSelector.DecreaseButton = Arrow("Decrease", go.transform);
+        return display;
+    }
+
+    private static Button Arrow(string _name, Transform _parent)
+    {
+        GameObject go = new GameObject(_name);
+        go.transform.SetParent(_parent, false);
+        go.AddComponent<EventTrigger>();
+        return go.AddComponent<Button>();
+    }
 }
 
 public partial class CharacterCreationPanel : MonoBehaviour
@@ -90,6 +116,15 @@ public partial class CharacterCreationPanel : MonoBehaviour
     private int m_hairColor;
 
     public bool IsDisplayed => m_displayed;
+
+    // Its face, hair-style and hair-colour controls, over what the presets offer.
+    private void Awake()
+    {
+        CharacterVisualsPresets presets = CharacterManager.CharacterVisualsPresets;
+        m_faceSelector = CharacterCreationDisplay.Create("Face", transform, presets.MHeadsWhite.Length);
+        m_hairStyleSelector = CharacterCreationDisplay.Create("HairStyle", transform, presets.Hairs.Length);
+        m_hairColorSelector = CharacterCreationDisplay.Create("HairColor", transform, presets.HairMaterials.Length);
+    }
 
     public void Show()
     {
@@ -156,6 +191,24 @@ public partial class CharacterVisualsPresets : ScriptableObject
     public Material[] HairMaterials = new Material[0];
     public Material[] MSkins = new Material[0];
     public Material[] FSkins = new Material[0];
+
+    // The game's asset, with a few heads, hairs and hair colours (blank placeholders).
+    internal static CharacterVisualsPresets Load()
+    {
+        CharacterVisualsPresets presets = CreateInstance<CharacterVisualsPresets>();
+        presets.MHeadsWhite = Enumerable.Range(0, 4).Select(i => Asset("Head" + i)).ToArray();
+        presets.Hairs = Enumerable.Range(0, 6).Select(i => Asset("Hair" + i)).ToArray();
+        presets.HairMaterials = Enumerable.Range(0, 4).Select(i => new Material(Shader.Find("Standard"))).ToArray();
+        return presets;
+    }
+
+    private static GameObject Asset(string _name)
+    {
+        GameObject go = new GameObject(_name);
+        go.SetActive(false);
+        DontDestroyOnLoad(go);
+        return go;
+    }
 }
 
 public partial class CharacterBarDisplayHolder : MonoBehaviour
@@ -164,7 +217,24 @@ public partial class CharacterBarDisplayHolder : MonoBehaviour
 
 public partial class CharacterBarManager : MonoBehaviour
 {
+    private static GameObject s_barDisplay;
+
     public GameObject BarDisplayPrefab;
+
+    // The bar prefab every character's manager starts with (a blank placeholder).
+    internal static GameObject BarDisplay
+    {
+        get
+        {
+            if (s_barDisplay == null)
+            {
+                s_barDisplay = new GameObject("CharacterBarDisplay");
+                s_barDisplay.SetActive(false);
+                DontDestroyOnLoad(s_barDisplay);
+            }
+            return s_barDisplay;
+        }
+    }
 }
 
 public partial class CharacterBarListener : MonoBehaviour
