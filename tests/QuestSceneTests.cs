@@ -112,10 +112,23 @@ namespace Tests
                 Assert.Null(caber.TargetingSystem.LockedCharacter);
                 Assert.True(Vector3.Distance(player.transform.position, caber.transform.position) < 24f);
 
-                // 40 m away he is brought up to just behind the player.
-                player.Teleport(caberAt + Vector3.forward * 40f, Quaternion.identity);
+                // 60 m away he is brought up to just behind the player.
+                player.Teleport(caberAt + Vector3.forward * 60f, Quaternion.identity);
                 Engine.Tick(1.1f);
                 Assert.True(Vector3.Distance(player.transform.position, caber.transform.position) < 2f);
+
+                // He walks faster the further he falls behind: from 9 m he closes on his flank
+                // spot more than from 3 m.
+                float Closing(float behind)
+                {
+                    player.Teleport(caber.transform.position + Vector3.forward * behind, Quaternion.identity);
+                    Vector3 flank = player.transform.position + QuestEscort.FollowOffset;
+                    Engine.Tick(QuestEscort.FollowRefreshTime); // he has set off
+                    float from = Vector3.Distance(flank, caber.transform.position);
+                    Engine.Tick(0.25f);
+                    return from - Vector3.Distance(flank, caber.transform.position);
+                }
+                Assert.True(Closing(9f) > Closing(3f) + 0.2f);
 
                 RelicHunterQuest.EndEscort();
                 Assert.False(QuestEscort.IsEscorting(CandleKnightNpc.UID));
@@ -453,13 +466,15 @@ namespace Tests
                 Assert.Equal(1, caber.Inventory.ItemCount(catalyst));
                 Assert.True(caber.Inventory.SkillKnowledge.IsItemLearned(Champions_of_Elatt.Paladin.RitesOfAscensionSkill.RitesOfAscensionID));
 
-                // He walks to the leyline and performs the rite; the player waits beside the spot.
+                // He walks to the leyline at his walking pace and performs the rite; the player
+                // waits beside the spot.
                 player.Teleport(RitualDirector.RitualSpot + Vector3.right * 2f, Quaternion.identity);
                 float away = Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position);
                 Engine.Tick(1f);
                 float nearer = Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position);
-                Assert.True(nearer < away - 2f && nearer > RitualDirector.ArriveRadius);
-                Engine.Tick(9f);
+                Assert.Equal(caber.GetComponent<UnityEngine.AI.NavMeshAgent>().speed * RitualDirector.WalkSpeed, away - nearer, 1);
+                Assert.True(nearer > RitualDirector.ArriveRadius);
+                Engine.Tick(10f);
                 Assert.True(Vector3.Distance(RitualDirector.RitualSpot, caber.transform.position) < 0.01f);
                 Assert.Equal(3, RelicHunterQuest.Stage);
                 List<string> lines = Listen(() => Engine.Tick(Champions_of_Elatt.Paladin.RitesOfAscensionRitual.TotalDuration + RitualDirector.AftermathStartDelay));

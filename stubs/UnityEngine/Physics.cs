@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine so the plug-in can run here: colliders, bodies, overlap queries by distance, animators (data only) and navigation agents walking straight to their destination.
+// Stand-in for UnityEngine so the plug-in can run here: colliders, bodies, overlap queries by distance, animators (data only) and navigation agents walking straight to their destination at the pace their driver sets.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -180,6 +180,8 @@ namespace UnityEngine.AI
         // The agents on their way to a destination; the engine moves them each frame.
         private static readonly List<NavMeshAgent> walking = new List<NavMeshAgent>();
         private Vector3 dest;
+        // The share of its speed it walks at, set by the game's AI that drives it.
+        internal float pace = 1f;
 
         public float speed { get; set; } = 3.5f;
 
@@ -204,8 +206,8 @@ namespace UnityEngine.AI
             walking.Remove(this);
         }
 
-        // Each enabled agent on its way moves toward its destination at its speed, in a straight
-        // line (there is no mesh to path on), and stops there.
+        // Each enabled agent on its way moves toward its destination at its speed and pace, in a
+        // straight line (there is no mesh to path on), and stops there.
         internal static void Step(float deltaTime)
         {
             foreach (NavMeshAgent agent in walking.ToArray())
@@ -220,7 +222,7 @@ namespace UnityEngine.AI
                     continue;
                 }
                 Vector3 to = agent.dest - agent.transform.position;
-                float step = agent.speed * deltaTime;
+                float step = agent.speed * agent.pace * deltaTime;
                 if (to.magnitude <= step)
                 {
                     agent.transform.position = agent.dest;

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (character control and AI: plain data, but for walking to a destination and following) so the plug-in can run here.
+// Stand-in for the game's own assembly (character control and AI: plain data, but for walking to a destination at its pace and following) so the plug-in can run here.
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -44,6 +44,17 @@ public partial class CharacterAI : CharacterControl
     public AIState CurrentAiState => m_currentAiState;
     public NavMeshAgent NavMeshAgent => GetComponent<NavMeshAgent>();
     public bool IsFighting => TargetingSystem != null && TargetingSystem.LockedCharacter != null;
+
+    // Its agent walks at SpeedModif, times a following wander's pace.
+    private void Update()
+    {
+        NavMeshAgent agent = NavMeshAgent;
+        if (agent != null)
+        {
+            AISWander wander = GetComponentInChildren<AISWander>(true);
+            agent.pace = SpeedModif * (wander != null ? wander.Pace() : 1f);
+        }
+    }
 
     public void SwitchAiState(int _stateIndex)
     {
@@ -101,6 +112,27 @@ public partial class AISWander : AIState
     public bool WanderFar;
     public float RefreshTime = 0.5f;
     private float m_nextRefresh;
+
+    // Following, its pace for how far it is from the followed one: SpeedAtRanges (multiplier,
+    // distance), read between the ranges either side and held past the first and the last.
+    internal float Pace()
+    {
+        if (m_wanderType != WanderType.Follow || FollowTransform == null || !isActiveAndEnabled || SpeedAtRanges == null || SpeedAtRanges.Length == 0)
+        {
+            return 1f;
+        }
+        float distance = Vector3.Distance(transform.position, FollowTransform.position);
+        Vector2 below = SpeedAtRanges[0];
+        foreach (Vector2 range in SpeedAtRanges)
+        {
+            if (distance <= range.y)
+            {
+                return range.y > below.y ? Mathf.Lerp(below.x, range.x, (distance - below.y) / (range.y - below.y)) : range.x;
+            }
+            below = range;
+        }
+        return below.x;
+    }
 
     // Following, it sends its character to FollowOffset in the followed one's frame every
     // RefreshTime, unless he is fighting.
