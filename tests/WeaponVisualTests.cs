@@ -395,12 +395,13 @@ namespace Tests
             {
                 carrier.Inventory.ReceiveItemReward(WatcherEyesTalisman.ItemID, 1, false);
                 Engine.Tick(WatcherEyesTalisman.CheckIntervalSeconds + 0.1f);
-                Assert.NotNull(carrier.transform.Find("ElattEndlessVFX_GhostEyes"));
+                Transform head = carrier.Animator.GetBoneTransform(HumanBodyBones.Head);
+                Assert.NotNull(head.Find("ElattEndlessVFX_GhostEyes"));
                 Assert.Contains("[WatcherEyes] Opened on Eye Carrier", game.Log);
 
                 carrier.Inventory.RemoveItem(WatcherEyesTalisman.ItemID, 1);
                 Engine.Tick(WatcherEyesTalisman.CheckIntervalSeconds + 0.1f);
-                Assert.Null(carrier.transform.Find("ElattEndlessVFX_GhostEyes"));
+                Assert.Null(head.Find("ElattEndlessVFX_GhostEyes"));
             }
             finally
             {

@@ -228,7 +228,8 @@ public partial class ResourcesPrefabManager
     private static readonly string[] LOADED_EFFECTS =
     {
         "GhostEyes", "HolyBlazeVFX", "JinxProjectile_VFXScorch", "DispersionFire", "DispersionBolt", "DispersionLight",
-        "GongStrikeLight", "GargoyleHolyExplosion", "Lightblast_HolyLight_Quest",
+        "GongStrikeLight", "GargoyleHolyExplosion", "Lightblast_HolyLight_Quest", "ForceRaiseLightning", "HexPoisonVFX",
+        "SlugHellCrystalProtectiveCloud", "SlugHellHealFX", "UnerringReadTriggerVFX",
     };
 
     private static readonly Dictionary<string, GameObject> s_loadedEffects = new Dictionary<string, GameObject>();
