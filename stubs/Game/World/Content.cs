@@ -149,6 +149,7 @@ public partial class ResourcesPrefabManager
         ("Prime", 563, BoonTime), ("Unerring Read", 562, BoonTime), ("Force Bubble", 57, BoonTime), ("Energized", 0, BoonTime),
         ("Elatt's Sanctuary", 0, BoonTime),
         ("Slow Down", 42, AfflictionTime), ("Confusion", 25, AfflictionTime), ("HolyBlaze", 614, AfflictionTime),
+        ("Burn", 0, AfflictionTime), ("Hampered", 0, 20f),
         ("Burning", 0, AfflictionTime), ("Chill", 0, AfflictionTime), ("Cripple", 0, AfflictionTime), ("Haunted", 0, AfflictionTime),
         ("Curse", 0, AfflictionTime), ("Doom", 0, AfflictionTime), ("Bleeding", 0, AfflictionTime), ("Bleeding +", 0, AfflictionTime),
         ("Poisoned", 0, AfflictionTime), ("Poisoned +", 0, AfflictionTime), ("Food Poisoned", 0, AfflictionTime),

@@ -30,10 +30,6 @@ public partial class ResourcesPrefabManager
         GetOrCreateItemPrefab(8205280, typeof(PassiveSkill));
         // The game's soul item that Reveal Soul summons into the world: a plain item.
         GetOrCreateItemPrefab(8000000, typeof(Item));
-        // The game's own statuses the plug-in's skills add by identifier.
-        GetOrCreateStatusPrefab("Burn", typeof(StatusEffect));
-        // Hampered is a timed debuff in the game, not a permanent one.
-        GetOrCreateStatusPrefab("Hampered", typeof(StatusEffect)).StatusData.LifeSpan = 20f;
         LoadContent();
     }
 
