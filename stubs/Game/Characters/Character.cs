@@ -100,15 +100,13 @@ public partial class Character : Photon.MonoBehaviour
             go.AddComponent<PhotonView>().viewID = PhotonNetwork.AllocateViewID();
         }
         // The locking point the targeting finds it by, at its centre.
-        GameObject point = new GameObject("LockingPoint");
-        point.transform.SetParent(go.transform, false);
-        point.transform.localPosition = Vector3.up;
-        point.AddComponent<SphereCollider>();
-        point.AddComponent<LockingPoint>();
+        Transform point = ResourcesPrefabManager.NewChild("LockingPoint", go.transform);
+        point.localPosition = Vector3.up;
+        point.gameObject.AddComponent<SphereCollider>();
+        point.gameObject.AddComponent<LockingPoint>();
         // Its over-head health bar, and its animator with the head bone at head height.
         go.AddComponent<CharacterBarManager>().BarDisplayPrefab = CharacterBarManager.BarDisplay;
-        Transform head = new GameObject("Head").transform;
-        head.SetParent(go.transform, false);
+        Transform head = ResourcesPrefabManager.NewChild("Head", go.transform);
         head.localPosition = new Vector3(0f, 1.7f, 0f);
         go.AddComponent<Animator>().boneMap[HumanBodyBones.Head] = head;
         if (_localPlayer)

@@ -386,7 +386,7 @@ public partial class ResourcesPrefabManager
         }
     }
 
-    private static Transform NewChild(string name, Transform parent)
+    internal static Transform NewChild(string name, Transform parent)
     {
         Transform t = new GameObject(name).transform;
         t.SetParent(parent, false);

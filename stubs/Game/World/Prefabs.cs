@@ -100,7 +100,7 @@ public partial class ResourcesPrefabManager
         return item;
     }
 
-    private static GameObject NewPrefabObject(string name)
+    internal static GameObject NewPrefabObject(string name)
     {
         GameObject go = new GameObject(name);
         go.SetActive(false);

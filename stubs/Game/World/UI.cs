@@ -81,8 +81,7 @@ public partial class CharacterCreationDisplay : MonoBehaviour
     // A control on the panel: its selector with the two arrows, ranging from 1 to the count.
     internal static CharacterCreationDisplay Create(string _name, Transform _panel, int _count)
     {
-        GameObject go = new GameObject(_name);
-        go.transform.SetParent(_panel, false);
+        GameObject go = ResourcesPrefabManager.NewChild(_name, _panel).gameObject;
         CharacterCreationDisplay display = go.AddComponent<CharacterCreationDisplay>();
         display.MinLimit = 1;
         display.MaxLimit = _count;
@@ -96,8 +95,7 @@ public partial class CharacterCreationDisplay : MonoBehaviour
 
     private static Button Arrow(string _name, Transform _parent)
     {
-        GameObject go = new GameObject(_name);
-        go.transform.SetParent(_parent, false);
+        GameObject go = ResourcesPrefabManager.NewChild(_name, _parent).gameObject;
         go.AddComponent<EventTrigger>();
         return go.AddComponent<Button>();
     }
@@ -196,18 +194,10 @@ public partial class CharacterVisualsPresets : ScriptableObject
     internal static CharacterVisualsPresets Load()
     {
         CharacterVisualsPresets presets = CreateInstance<CharacterVisualsPresets>();
-        presets.MHeadsWhite = Enumerable.Range(0, 4).Select(i => Asset("Head" + i)).ToArray();
-        presets.Hairs = Enumerable.Range(0, 6).Select(i => Asset("Hair" + i)).ToArray();
+        presets.MHeadsWhite = Enumerable.Range(0, 4).Select(i => ResourcesPrefabManager.NewPrefabObject("Head" + i)).ToArray();
+        presets.Hairs = Enumerable.Range(0, 6).Select(i => ResourcesPrefabManager.NewPrefabObject("Hair" + i)).ToArray();
         presets.HairMaterials = Enumerable.Range(0, 4).Select(i => new Material(Shader.Find("Standard"))).ToArray();
         return presets;
-    }
-
-    private static GameObject Asset(string _name)
-    {
-        GameObject go = new GameObject(_name);
-        go.SetActive(false);
-        DontDestroyOnLoad(go);
-        return go;
     }
 }
 
@@ -228,9 +218,7 @@ public partial class CharacterBarManager : MonoBehaviour
         {
             if (s_barDisplay == null)
             {
-                s_barDisplay = new GameObject("CharacterBarDisplay");
-                s_barDisplay.SetActive(false);
-                DontDestroyOnLoad(s_barDisplay);
+                s_barDisplay = ResourcesPrefabManager.NewPrefabObject("CharacterBarDisplay");
             }
             return s_barDisplay;
         }
