@@ -33,7 +33,6 @@ namespace Tests
             Character ally = Make("SoF Ally", new Vector3(1002f, 0f, 0f), player: false);
             Character cool = Make("SoF Cool Ally", new Vector3(998f, 0f, 0f));
             Character foe = Character.Create("SoF Foe", new Vector3(1000f, 0f, 1.5f), false, Character.Factions.Bandits);
-            caster.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             try
             {
                 cool.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Cool"), null);
@@ -294,7 +293,6 @@ namespace Tests
             Character caster = Make("Guardians Caster", new Vector3(1500f, 0f, 0f));
             Character foe = Character.Create("Guardians Foe", new Vector3(1502.5f, 0f, 0f), false, Character.Factions.Bandits);
             Character ally = Make("Guardians Ally", new Vector3(1497.5f, 0f, 0f), player: false);
-            caster.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             try
             {
                 Skill guardians = Learn(caster, SpiritGuardiansSkill.SpiritGuardiansID);

@@ -92,27 +92,23 @@ namespace Tests
         [Fact]
         public void A_health_bar_whose_character_is_gone_is_cleared_by_the_sweep_and_a_live_ones_bar_is_kept()
         {
-            Character target = Character.Create("Barred", new Vector3(4000f, 0f, 0f), false, Character.Factions.Bandits);
-            GameObject holder = new GameObject("Bar Holder", typeof(CharacterBarDisplayHolder));
-            CharacterBarListener Bar(Character c)
-            {
-                var bar = new GameObject("Bar", typeof(CharacterBarListener)).GetComponent<CharacterBarListener>();
-                bar.transform.SetParent(holder.transform);
-                bar.TargetCharacter = c;
-                return bar;
-            }
+            Character kept = Character.Create("Barred", new Vector3(4000f, 0f, 0f), false, Character.Factions.Bandits);
+            Character gone = Character.Create("Gone", new Vector3(4002f, 0f, 0f), false, Character.Factions.Bandits);
+            Engine.Frame();
+            CharacterBarListener[] Bars() => game.Player.GetComponentInChildren<CharacterBarDisplayHolder>().GetComponentsInChildren<CharacterBarListener>(true);
             try
             {
-                CharacterBarListener kept = Bar(target);
-                CharacterBarListener orphan = Bar(null);
+                CharacterBarListener keptBar = Bars().Single(b => b.TargetCharacter == kept);
+                CharacterBarListener orphan = Bars().Single(b => b.TargetCharacter == gone);
+                Object.Destroy(gone.gameObject);
                 Engine.Tick(40f); // the holder search retries every 30 s; two 5 s sweeps after it
                 Assert.False(Alive(orphan));
-                Assert.True(Alive(kept));
+                Assert.True(Alive(keptBar));
+                Assert.Contains("[NpcBars] Cleared 1 health bar(s) left behind by a character that no longer exists.", game.Log);
             }
             finally
             {
-                Object.Destroy(holder);
-                Object.Destroy(target.gameObject);
+                Object.Destroy(kept.gameObject);
                 Engine.Frame();
             }
         }

@@ -38,7 +38,6 @@ namespace Tests
             c.Stats.GetStat("MaxMana").BaseValue = 100f;
             c.Stats.UpdateStats();
             c.Stats.FullMana();
-            c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
         }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Champions_of_Elatt;
+using Champions_of_Elatt.Cleric;
 using Champions_of_Elatt.NPCs;
 using Champions_of_Elatt.Paladin;
 using SideLoader;
@@ -38,7 +39,6 @@ namespace Tests
             c.Stats.GetStat("MaxMana").BaseValue = 100f;
             c.Stats.UpdateStats();
             c.Stats.FullMana();
-            c.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             made.Add(c);
             return c;
         }
@@ -177,12 +177,16 @@ namespace Tests
             Engine.Tick(3f); // the merchant's pack goes on a moment after he appears
             int Worn(string uid, EquipmentSlot.EquipmentSlotIDs slot) =>
                 Npc(uid).Inventory.Equipment.GetEquippedItem(slot).ItemID;
+            // The story NPCs have no over-head bar in the player's bar holder.
+            CharacterBarListener[] bars = game.Player.GetComponentInChildren<CharacterBarDisplayHolder>().GetComponentsInChildren<CharacterBarListener>(true);
+            foreach (string uid in new[] { LeftPriestNpc.UID, RightPriestNpc.UID, PaladinTrainer.UID, ClericTrainer.UID, CandleKnightNpc.UID })
+            {
+                Character npc = Npc(uid);
+                Assert.NotNull(npc);
+                Assert.DoesNotContain(bars, b => b.TargetCharacter == npc);
+            }
             foreach (string priest in new[] { LeftPriestNpc.UID, RightPriestNpc.UID })
             {
-                // The story NPCs stand with their over-head bar switched off.
-                CharacterBarManager bar = Npc(priest).GetComponent<CharacterBarManager>();
-                Assert.False(bar.enabled);
-                Assert.Null(bar.BarDisplayPrefab);
                 Assert.Equal(3000063, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Helmet));
                 Assert.Equal(3000060, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Chest));
                 Assert.Equal(3000062, Worn(priest, EquipmentSlot.EquipmentSlotIDs.Foot));

@@ -34,7 +34,6 @@ namespace Tests
         {
             WeaponChargeConfig cfg = WeaponCharge.ByBaseId(baseId);
             Character wielder = Character.Create(baseId + " Wielder", at, true, Character.Factions.Player);
-            wielder.TargetingSystem.TargetableFactions = new[] { Character.Factions.Bandits };
             Character foe = Character.Create(baseId + " Foe", at + new Vector3(0f, 0f, 3f), false, Character.Factions.Bandits);
             Weapon weapon = EquipCharged(wielder, cfg);
             return (wielder, foe, weapon);
@@ -86,9 +85,15 @@ namespace Tests
         [Fact]
         public void Exalted_Blade_primed_by_five_hits_bursts_on_an_opening_heavy_and_damages_only_enemies_around()
         {
+            // The host's own player, as the game made it, wields the blade.
             WeaponChargeConfig cfg = WeaponCharge.ForWeapon(WeaponCharges.ExaltedBladeID);
-            var (wielder, foe, weapon) = Arm(cfg.BaseId, new Vector3(2000f, 0f, 0f));
+            Character wielder = game.Player;
+            Vector3 home = wielder.transform.position;
+            wielder.Teleport(new Vector3(2000f, 0f, 0f), Quaternion.identity);
+            Character foe = Character.Create("Lightshot Foe", new Vector3(2000f, 0f, 3f), false, Character.Factions.Bandits);
+            Weapon weapon = EquipCharged(wielder, cfg);
             Character friend = Character.Create("Lightshot Friend", new Vector3(2002f, 0f, 0f), false, Character.Factions.Player);
+            float wielderBefore = wielder.Stats.CurrentHealth;
             try
             {
                 LandHits(weapon, foe, WeaponCharges.Lightshot.MaxStacks - 1);
@@ -105,11 +110,14 @@ namespace Tests
                 Engine.Tick(0.4f);
                 Assert.Equal(foeBefore - WeaponCharges.Lightshot.Damage, foe.Stats.CurrentHealth);
                 Assert.Equal(friendBefore, friend.Stats.CurrentHealth);
-                Assert.Equal(wielder.Stats.MaxHealth, wielder.Stats.CurrentHealth);
+                Assert.Equal(wielderBefore, wielder.Stats.CurrentHealth);
             }
             finally
             {
-                Gone(wielder, foe, friend);
+                wielder.Inventory.UnequipItem(weapon, false);
+                Object.Destroy(weapon.gameObject);
+                wielder.Teleport(home, Quaternion.identity);
+                Gone(foe, friend);
             }
         }
 

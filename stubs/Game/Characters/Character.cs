@@ -88,7 +88,7 @@ public partial class Character : Photon.MonoBehaviour
         }
         if (c.GetComponentInChildren<TargetingSystem>(true) == null)
         {
-            go.AddComponent<TargetingSystem>();
+            go.AddComponent<TargetingSystem>().TargetableFactions = HostileTo(_faction);
         }
         if (c.Inventory == null)
         {
@@ -109,13 +109,25 @@ public partial class Character : Photon.MonoBehaviour
         Transform head = ResourcesPrefabManager.NewChild("Head", go.transform);
         head.localPosition = new Vector3(0f, 1.7f, 0f);
         go.AddComponent<Animator>().boneMap[HumanBodyBones.Head] = head;
+        // A local player's UI, with the bar holder the characters' over-head bars go into.
         if (_localPlayer)
         {
             c.CharacterUI = go.AddComponent<CharacterUI>();
+            ResourcesPrefabManager.NewChild("CharacterBarDisplayHolder", go.transform).gameObject.AddComponent<CharacterBarDisplayHolder>();
             go.AddComponent<NodeCanvas.DialogueTrees.DialogueActor>().SetName(_name);
         }
         c.Register();
         return c;
+    }
+
+    // The factions hostile to a faction: the player's side and the wild ones target each other.
+    private static Factions[] HostileTo(Factions _faction)
+    {
+        if (_faction == Factions.NONE)
+        {
+            return new Factions[0];
+        }
+        return _faction == Factions.Player ? new[] { Factions.Bandits, Factions.Monsters, Factions.Undead, Factions.Animals } : new[] { Factions.Player };
     }
 
     internal void Register()

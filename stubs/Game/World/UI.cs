@@ -219,8 +219,25 @@ public partial class CharacterBarManager : MonoBehaviour
             if (s_barDisplay == null)
             {
                 s_barDisplay = ResourcesPrefabManager.NewPrefabObject("CharacterBarDisplay");
+                s_barDisplay.AddComponent<CharacterBarListener>();
             }
             return s_barDisplay;
+        }
+    }
+
+    // Started enabled and with its prefab: puts the character's bar in each player's bar holder.
+    // Nothing takes the bar away when the character goes.
+    private void Start()
+    {
+        if (BarDisplayPrefab == null)
+        {
+            return;
+        }
+        foreach (CharacterBarDisplayHolder holder in FindObjectsOfType<CharacterBarDisplayHolder>())
+        {
+            GameObject bar = Instantiate(BarDisplayPrefab, holder.transform);
+            bar.SetActive(true);
+            bar.GetComponent<CharacterBarListener>().TargetCharacter = GetComponent<Character>();
         }
     }
 }
