@@ -100,11 +100,13 @@ namespace Tests
             {
                 CharacterBarListener keptBar = Bars().Single(b => b.TargetCharacter == kept);
                 CharacterBarListener orphan = Bars().Single(b => b.TargetCharacter == gone);
+                Engine.Tick(40f); // the holder search retries every 30 s; earlier tests' bars are cleared
+                int from = game.Log.Length;
                 Object.Destroy(gone.gameObject);
-                Engine.Tick(40f); // the holder search retries every 30 s; two 5 s sweeps after it
+                Engine.Tick(11f); // two 5 s sweeps
                 Assert.False(Alive(orphan));
                 Assert.True(Alive(keptBar));
-                Assert.Contains("[NpcBars] Cleared 1 health bar(s) left behind by a character that no longer exists.", game.Log);
+                Assert.Contains("[NpcBars] Cleared 1 health bar(s) left behind by a character that no longer exists.", game.Log.Substring(from));
             }
             finally
             {
