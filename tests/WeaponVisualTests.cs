@@ -91,6 +91,7 @@ namespace Tests
             Vector3 home = wielder.transform.position;
             wielder.Teleport(new Vector3(2000f, 0f, 0f), Quaternion.identity);
             Character foe = Character.Create("Lightshot Foe", new Vector3(2000f, 0f, 3f), false, Character.Factions.Bandits);
+            Character second = Character.Create("Lightshot Second Foe", new Vector3(2001f, 0f, 4f), false, Character.Factions.Bandits);
             Weapon weapon = EquipCharged(wielder, cfg);
             Character friend = Character.Create("Lightshot Friend", new Vector3(2002f, 0f, 0f), false, Character.Factions.Player);
             float wielderBefore = wielder.Stats.CurrentHealth;
@@ -109,6 +110,7 @@ namespace Tests
                 Assert.Equal(foeBefore, foe.Stats.CurrentHealth); // lands only after the fire delay
                 Engine.Tick(0.4f);
                 Assert.Equal(foeBefore - WeaponCharges.Lightshot.Damage, foe.Stats.CurrentHealth);
+                Assert.Equal(second.Stats.MaxHealth - WeaponCharges.Lightshot.Damage, second.Stats.CurrentHealth);
                 Assert.Equal(friendBefore, friend.Stats.CurrentHealth);
                 Assert.Equal(wielderBefore, wielder.Stats.CurrentHealth);
             }
@@ -117,7 +119,7 @@ namespace Tests
                 wielder.Inventory.UnequipItem(weapon, false);
                 Object.Destroy(weapon.gameObject);
                 wielder.Teleport(home, Quaternion.identity);
-                Gone(foe, friend);
+                Gone(foe, second, friend);
             }
         }
 
