@@ -7,7 +7,7 @@ namespace Champions_of_Elatt.Cleric
 {
     /// <summary>
     /// Defines the "Guidance of The Winds" skill by cloning template 8200180. It gives "Shared
-    /// Guidance" to the caster and, through the mirror blast, to enemies within 5 m, and attaches
+    /// Guidance" to the caster and, through the mirror blast, to allies within 5 m, and attaches
     /// cast audio and VFX.
     /// </summary>
     public static class BlessedSkill
@@ -79,7 +79,7 @@ namespace Champions_of_Elatt.Cleric
                         {
                             CastPosition = Shooter.CastPositionType.Local,
                             LocalPositionAdd = new Vector3(0, 1f, 0),
-                            TargetType = Shooter.TargetTypes.Enemies,
+                            TargetType = Shooter.TargetTypes.Allies,
                             TransformName = "MirrorShooter",
                             BaseBlast = SL_ShootBlast.BlastPrefabs.ForcePush,
                             Radius = 5f,
