@@ -81,7 +81,7 @@ namespace Champions_of_Elatt.Cleric
 
                                 CastPosition = Shooter.CastPositionType.Appendage,
                                 LocalPositionAdd = new Vector3(0f, 1.0f, 0f),
-                                TargetType = Shooter.TargetTypes.Enemies,
+                                TargetType = Shooter.TargetTypes.Allies,
                                 TransformName = "ShooterTransform",
 
                                 BaseBlast             = SideLoader.SL_ShootBlast.BlastPrefabs.Runic_Holy,

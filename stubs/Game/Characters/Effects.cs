@@ -441,7 +441,7 @@ public partial class ShootBlast : Shooter
         }
         foreach (Character c in inRange)
         {
-            if (IsTarget(caster, c))
+            if (IsTarget(caster, c) && !(c == caster && BaseBlast != null && BaseBlast.IgnoreShooter))
             {
                 RunAll(effects, c, caster);
             }
