@@ -139,10 +139,11 @@ namespace Tests
         }
 
         // A shot of the game's kind: a projectile whose damage sits on a PunctualDamage child.
-        private static void Shoot(string name, Character shooter, Character at, float fire)
+        private static void Shoot(string name, Character shooter, Character at, float fire, bool unblockable = false)
         {
             var go = new GameObject(name);
             Projectile shot = go.AddComponent<Projectile>();
+            shot.Unblockable = unblockable;
             var hit = new GameObject("Damage");
             hit.transform.SetParent(go.transform);
             hit.AddComponent<PunctualDamage>().Damages = new[] { new DamageType(DamageType.Types.Fire, fire) };
@@ -151,7 +152,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Spellguard_sends_a_blocked_spell_back_at_the_shooter_for_its_damage_at_a_cost_to_the_ward_but_not_an_arrow()
+        public void Spellguard_sends_a_blocked_spell_back_at_the_shooter_for_its_damage_at_a_cost_to_the_ward_but_not_an_arrow_or_an_unblockable_spell()
         {
             var at = new Vector3(7300f, 0f, 0f);
             Character cleric = Make("Spell Warder", at);
@@ -172,6 +173,12 @@ namespace Tests
             Assert.Equal(80f, shooter.Stats.CurrentHealth, 3);
             Assert.Equal(100f, cleric.Stats.CurrentHealth);
             Assert.Equal(left - 1.5f, ward.RemainingLifespan, 2);
+
+            // An unblockable spell is neither sent back nor paid for from the ward.
+            Shoot("FireBolt", shooter, cleric, 20f, unblockable: true);
+            Engine.Tick(1.5f);
+            Assert.Equal(80f, shooter.Stats.CurrentHealth, 3);
+            Assert.Equal(left - 3f, ward.RemainingLifespan, 2);
         }
 
         [Fact]

@@ -424,9 +424,10 @@ namespace Champions_of_Elatt.Cleric
                     if (!_blocked) ret.Apply(_affectedCharacter);
                     return;
                 }
-                // A hit that was neither blocked nor met by a guard is left alone. A blocked hit
-                // goes on to Deflect, which checks the ward itself.
-                if (!_blocked && !Guarding(_affectedCharacter)) return;
+                // A hit that was neither blocked nor met by a guard, or that was unblockable and
+                // not blocked, is left alone. A blocked hit goes on to Deflect, which checks the
+                // ward itself.
+                if (!_blocked && (!Guarding(_affectedCharacter) || __instance.Unblockable)) return;
                 try { Deflect(_affectedCharacter, __instance); }
                 catch (Exception e) { Plugin.Log?.LogError("[Spellguard] A deflection failed and was contained: " + e); }
             }
