@@ -541,11 +541,11 @@ namespace Champions_of_Elatt.Cleric
             // The true argument includes inactive children, which the prefab may hold switched
             // off.
             foreach (var p in instance.GetComponentsInChildren<Projectile>(true))
-                UnityEngine.Object.Destroy(p);
+                UnityEngine.Object.DestroyImmediate(p);
             foreach (var col in instance.GetComponentsInChildren<Collider>(true))
-                UnityEngine.Object.Destroy(col);
+                UnityEngine.Object.DestroyImmediate(col);
             foreach (var rb in instance.GetComponentsInChildren<Rigidbody>(true))
-                UnityEngine.Object.Destroy(rb);
+                UnityEngine.Object.DestroyImmediate(rb);
 
             // The nested "ExplosionFX" child is removed outright.
             var explosionFX = instance.transform.Find("ExplosionFX");
