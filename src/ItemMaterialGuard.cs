@@ -87,7 +87,11 @@ namespace Champions_of_Elatt
             ItemVisual visual = item.CurrentVisual;
             if (visual == null) return;
 
-            foreach (var renderer in visual.GetComponentsInChildren<Renderer>(true))
+            Renderer[] renderers = visual.GetComponentsInChildren<Renderer>(true);
+            int slotCount = 0;
+            foreach (var r in renderers) slotCount += r.sharedMaterials.Length;
+
+            foreach (var renderer in renderers)
             {
                 // Unity reports an unused slot as a null entry in sharedMaterials, so skip those
                 Material[] mats = renderer.sharedMaterials;
@@ -112,7 +116,9 @@ namespace Champions_of_Elatt
                     // lookup, so an instance left uncorrected because no template was found is not
                     // retried on later passes.
                     if (!_fixed.Add(m.GetInstanceID())) continue;    // already handled this instance
-                    Material template = FindTemplateMaterial(e.ItemID);
+                    Material template = slotCount == 1
+                        ? FindTemplateMaterial(e.ItemID)
+                        : FindTemplateMaterial(e.ItemID, m.name);
                     if (template == null)
                         Plugin.Log?.LogMessage($"[MaterialGuard] {e.Label}: no tracked template material found - a freshly-worn instance was left uncorrected.");
                     else if (!ReferenceEquals(template, m))
@@ -144,9 +150,27 @@ namespace Champions_of_Elatt
                 var mats = SideLoader.CustomItemVisuals.GetMaterials(item, slot);
                 if (mats == null) continue;
                 // Only the first non-null material of the first matching visual type is returned.
-                // Every material slot on every renderer of the item is replaced with this same
-                // single template.
+                // Check uses this single template only when the visual has exactly one material slot.
                 foreach (var m in mats) if (m != null) return m;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Tracked template material whose name matches the given material name, ignoring Unity's
+        /// instance suffix; null when none matches.
+        /// </summary>
+        private static Material FindTemplateMaterial(int itemID, string name)
+        {
+            var item = ResourcesPrefabManager.Instance.GetItemPrefab(itemID);
+            if (item == null) return null;
+            string baseName = name.Replace(" (Instance)", "");
+            foreach (var type in VisualTypes)
+            {
+                var mats = SideLoader.CustomItemVisuals.GetMaterials(item, type);
+                if (mats == null) continue;
+                foreach (var t in mats)
+                    if (t != null && t.name.Replace(" (Instance)", "") == baseName) return t;
             }
             return null;
         }
