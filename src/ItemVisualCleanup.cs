@@ -808,11 +808,13 @@ namespace Champions_of_Elatt
                 if (ps == null) continue;
                 GameObject go = ps.gameObject;
 
-                // Destroying this object would also remove the mesh it carries, so the system is
-                // only silenced in place.
-                if (go.GetComponent<MeshRenderer>() != null || go.GetComponent<SkinnedMeshRenderer>() != null)
+                // Destroying this object would also remove the visual root or any mesh it or its
+                // children carry, so the system is only silenced in place.
+                if (go == visual.gameObject
+                    || go.GetComponentInChildren<MeshRenderer>(true) != null
+                    || go.GetComponentInChildren<SkinnedMeshRenderer>(true) != null)
                 {
-                    // Shares its object with a mesh: silence it but keep the mesh renderer intact.
+                    // Shares its object or subtree with a mesh, or is the root: silence it but keep the mesh renderer intact.
                     ParticleSystem.EmissionModule em = ps.emission;
                     em.enabled = false;
                     // Stop with StopEmittingAndClear also clears the system, so this earlier Clear
