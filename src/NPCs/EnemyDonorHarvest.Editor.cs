@@ -729,12 +729,16 @@ namespace Champions_of_Elatt.NPCs
                     if (root == null) continue;
 
                     // A root with no Character anywhere beneath it, inactive ones included, is
-                    // pure scenery. It is switched off only if it renders something and is still
-                    // active. Roots that hold a creature stay active so the creature can be
+                    // pure scenery. It is switched off only if it renders something, or holds a
+                    // camera, light or audio listener, and is still active. Roots that hold a
+                    // creature stay active so the creature can be
                     // copied, and only their cameras, lights and listeners are silenced.
                     if (root.GetComponentInChildren<Character>(true) == null)
                     {
-                        if (root.activeSelf && root.GetComponentInChildren<Renderer>(true) != null)
+                        if (root.activeSelf && (root.GetComponentInChildren<Renderer>(true) != null
+                            || root.GetComponentInChildren<Camera>(true) != null
+                            || root.GetComponentInChildren<Light>(true) != null
+                            || root.GetComponentInChildren<AudioListener>(true) != null))
                         {
                             root.SetActive(false);
                             scenery++;
