@@ -265,14 +265,22 @@ namespace Tests
             EquipMace(ally);
             // The game's Mace Infusion: a successful parry imbues the main hand.
             var parry = (CounterAbsorbSkill)Learn(paladin, SacredWeaponAbsorb.Absorbers[0].SkillID);
+            object[] fireHit = { new DamageList(DamageType.Types.Fire, 10f) };
 
-            Assert.True(parry.CounterSuccess(new object[0]));
+            Assert.True(parry.CounterSuccess(fireHit));
             Engine.Tick(0.5f);
             Assert.True(paladin.CurrentWeapon.Imbued);
             Assert.False(ally.CurrentWeapon.Imbued);
 
             Learn(paladin, SacredWeaponSkill.SacredWeaponID);
-            Assert.True(parry.CounterSuccess(new object[0]));
+            // Parrying a plain physical hit absorbs nothing, so the imbue already held is not shared.
+            int seen = game.Log.Length;
+            Assert.True(parry.CounterSuccess(new object[] { new DamageList(DamageType.Types.Physical, 10f) }));
+            Engine.Tick(0.5f);
+            Assert.Contains("the hit carried no element this skill absorbs", game.Log.Substring(seen));
+            Assert.False(ally.CurrentWeapon.Imbued);
+
+            Assert.True(parry.CounterSuccess(fireHit));
             Engine.Tick(0.5f);
             Assert.Equal(paladin.CurrentWeapon.FirstImbue.ImbuedEffectPrefab.PresetID, ally.CurrentWeapon.FirstImbue.ImbuedEffectPrefab.PresetID);
             Assert.InRange(ally.CurrentWeapon.FirstImbue.RemainingLifespan, 58f, 60f);
@@ -281,7 +289,7 @@ namespace Tests
             paladin.Inventory.ReceiveItemReward(ShieldID, 1, true);
             ally.Inventory.ReceiveItemReward(ShieldID, 1, true);
             var shieldParry = (CounterAbsorbSkill)Learn(paladin, SacredWeaponAbsorb.Absorbers[1].SkillID);
-            Assert.True(shieldParry.CounterSuccess(new object[0]));
+            Assert.True(shieldParry.CounterSuccess(fireHit));
             Engine.Tick(0.5f);
             Assert.Equal(paladin.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID, ally.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID);
         }

@@ -140,6 +140,7 @@ namespace Champions_of_Elatt.Paladin
                     if (a == null) continue;
                     if (a.Condition != null && a.Condition.Valid) return true;
                 }
+                return false;
             }
             catch { }
             return true;

@@ -125,7 +125,7 @@ public partial class ResourcesPrefabManager
         { 8200110, "Rage" }, { 8200120, "Discipline" }, { 8200130, "Warm" }, { 8200140, "Cool" }, { 8200170, "Mist" }, { 8200190, "Possessed" },
     };
 
-    // The game's infusion counters: a successful parry imbues the hand with the preset.
+    // The game's infusion counters: a parry that absorbs an element imbues the hand with the preset.
     private static readonly Dictionary<int, (int PresetID, Weapon.WeaponSlot Slot)> INFUSION_SKILLS = new Dictionary<int, (int, Weapon.WeaponSlot)>
     {
         { 8100270, (208, Weapon.WeaponSlot.MainHand) },
@@ -308,6 +308,7 @@ public partial class ResourcesPrefabManager
                 ImbueWeapon imbue = NewChild("BlockEffects", skill.transform).gameObject.AddComponent<ImbueWeapon>();
                 imbue.ImbuedEffect = (ImbueEffectPreset)GetEffectPreset(infusion.PresetID);
                 imbue.AffectSlot = infusion.Slot;
+                ((CounterAbsorbSkill)skill).Absorbs = new[] { new CounterAbsorb { Condition = new AbsorbCondition() } };
             }
         }
         foreach (var e in GAME_ENCHANTMENTS)

@@ -121,12 +121,19 @@ public partial class CounterAbsorbSkill : CounterSkill
 {
     public CounterAbsorb[] Absorbs = new CounterAbsorb[0];
 
+    // The parry went through. An absorb's condition holds when the parried hit (a DamageList
+    // among the infos) carries an element, and the block effects apply only when one holds.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CounterSuccess(object[] _infos)
     {
+        bool element = System.Array.Exists(_infos, i => i is DamageList hit && hit.List.Exists(d => d.Type != DamageType.Types.Physical && d.Damage > 0f));
         bool absorbed = false;
         foreach (CounterAbsorb absorb in Absorbs)
         {
+            if (absorb != null && absorb.Condition != null)
+            {
+                absorb.Condition.Valid = element;
+            }
             if (absorb != null && (absorb.Condition == null || absorb.Condition.Valid))
             {
                 absorbed = true;
@@ -136,7 +143,7 @@ public partial class CounterAbsorbSkill : CounterSkill
         {
             SynchronizeEffects(EffectCategories.Block, OwnerCharacter);
         }
-        return absorbed || Absorbs.Length == 0;
+        return true;
     }
 }
 
