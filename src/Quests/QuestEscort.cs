@@ -287,6 +287,7 @@ namespace Champions_of_Elatt.Quests
             escort.Escorting = false;
             escort.Suspended = false;
             escort.Wandering = false;
+            if (escort.Docile) { escort.Docile = false; escort.Unpacify(); }
             escort.ApplyHold();
 
             Plugin.Log?.LogMessage($"[QuestEscort] '{npc.Name}' has stopped following.");
