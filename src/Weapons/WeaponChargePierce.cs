@@ -25,11 +25,11 @@ namespace Champions_of_Elatt.Weapons
     [HarmonyPatch(typeof(RaycastProjectile), "Explode", new System.Type[] { typeof(Collider), typeof(Vector3), typeof(Vector3), typeof(bool) })]
     public static class RaycastProjectilePiercePatch
     {
-        private static bool Prefix(RaycastProjectile __instance)
+        private static bool Prefix(RaycastProjectile __instance, Collider __0)
         {
             // Returning false skips the original Explode, so a piercing shot does not detonate on
-            // impact.
-            return !WeaponChargePierce.IsPiercing(__instance);
+            // a character.
+            return !WeaponChargePierce.IsPiercing(__instance) || __0 == null || UnityEngineExtensions.GetCharacterOwner(__0) == null;
         }
     }
 
@@ -69,10 +69,12 @@ namespace Champions_of_Elatt.Weapons
     public static class ProjectilePiercePatch
     {
         // The base Projectile class is patched too, so piercing also covers subclasses that do not
-        // override Explode.
-        private static bool Prefix(Projectile __instance)
+        // override Explode. A raycast shot that reaches it from its own Explode is let through
+        // on the same terms as there.
+        private static bool Prefix(Projectile __instance, Collider __0)
         {
-            return !WeaponChargePierce.IsPiercing(__instance);
+            return !WeaponChargePierce.IsPiercing(__instance)
+                || (__instance is RaycastProjectile && (__0 == null || UnityEngineExtensions.GetCharacterOwner(__0) == null));
         }
     }
 }
