@@ -114,17 +114,17 @@ namespace Champions_of_Elatt.Weapons
             int count = 0;
 
             // Direct children first: each child with a ParticleSystem in its subtree and no
-            // renderer of its own.
+            // mesh renderer anywhere in that subtree.
             for (int i = 0; i < src.childCount; i++)
             {
                 Transform node = src.GetChild(i);
                 // Direct children with no particle system anywhere below them are left out of the
                 // copy.
                 if (node.GetComponentInChildren<ParticleSystem>(true) == null) { continue; }
-                // Nodes that carry a mesh renderer are skipped so the item's model is never
-                // copied, only its effects.
-                if (node.GetComponent<MeshRenderer>() != null) { continue; }
-                if (node.GetComponent<SkinnedMeshRenderer>() != null) { continue; }
+                // Nodes with a mesh renderer in their subtree are skipped so the item's model is
+                // never copied, only its effects.
+                if (node.GetComponentInChildren<MeshRenderer>(true) != null) { continue; }
+                if (node.GetComponentInChildren<SkinnedMeshRenderer>(true) != null) { continue; }
                 CopyFXNode(node, src, holderT, shapeLengthScale, positionOffset);
                 count++;
             }
@@ -243,23 +243,23 @@ namespace Champions_of_Elatt.Weapons
             copy.SetActive(true);
         }
 
-        // Walks up from `ps` (excluding `source` itself) to the highest ancestor that is still not a
-        // renderer. Returns null when `ps` is `source` or carries a renderer itself.
+        // Walks up from `ps` (excluding `source` itself) to the highest ancestor with no mesh
+        // renderer in its subtree. Returns null when `ps` is `source` or holds a mesh renderer.
         private static Transform TopmostNonMeshAncestor(Transform ps, Transform source)
         {
             // The visual root itself is never returned, because copying it would bring the mesh
             // along with it.
             if (ps == source) { return null; }
-            if (ps.GetComponent<MeshRenderer>() != null) { return null; }
-            if (ps.GetComponent<SkinnedMeshRenderer>() != null) { return null; }
+            if (ps.GetComponentInChildren<MeshRenderer>(true) != null) { return null; }
+            if (ps.GetComponentInChildren<SkinnedMeshRenderer>(true) != null) { return null; }
 
             Transform best = ps;
             for (Transform hop = ps.parent; hop != null && hop != source; hop = hop.parent)
             {
-                // The walk stops below the first mesh ancestor, so the copied subtree never
-                // includes a renderer.
-                if (hop.GetComponent<MeshRenderer>() != null) { break; }
-                if (hop.GetComponent<SkinnedMeshRenderer>() != null) { break; }
+                // The walk stops below the first ancestor that holds a mesh, so the copied
+                // subtree never includes a renderer.
+                if (hop.GetComponentInChildren<MeshRenderer>(true) != null) { break; }
+                if (hop.GetComponentInChildren<SkinnedMeshRenderer>(true) != null) { break; }
                 best = hop;
             }
             return best;
