@@ -11,7 +11,7 @@ namespace Champions_of_Elatt
 
         public static readonly Alias[] Aliases = new Alias[]
         {
-            new Alias("ElattImmaculateWard", "EliteImmaculate", "BlockFX"),
+            new Alias(ImmaculateWard, "EliteImmaculate", "BlockFX"),
         };
 
         private static readonly Dictionary<string, GameObject> _found =

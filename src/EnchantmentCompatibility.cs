@@ -59,10 +59,10 @@ namespace Champions_of_Elatt
 
             // Weapons.
             new Pairing(43, "Unsuspected Strength", -1963),
-            new Pairing(47, "War Memento", -1947),
+            new Pairing(47, "War Memento", Weapons.WeaponCharges.LightreaverHalberdID),
 
-            new Pairing(38, "Isolated Rumination", -1951),
-            new Pairing(90, "Redemption", -1961),
+            new Pairing(38, "Isolated Rumination", Weapons.WeaponCharges.DevoteesMaceID),
+            new Pairing(90, "Redemption", Weapons.WeaponCharges.ExaltedBladeID),
 
             new Pairing(88, "Rainbow Hex",   -1922),
             new Pairing(13, "Foggy Memories", -1922),

@@ -209,16 +209,16 @@ namespace Champions_of_Elatt
 
             // Existing particles are removed before copying, so the copy is not layered on top of
             // the ones already on the item.
-            ItemVisualCleanup.RemoveParticles(-1961);
+            ItemVisualCleanup.RemoveParticles(Weapons.WeaponCharges.ExaltedBladeID);
             // The filter is read once at pack load, so changing ExaltedBladeVfxFilter takes effect
             // only on the next load.
-            ItemVisualCleanup.CopyParticles(2000265, -1961, ExaltedBladeVfxFilter.Value, null, null, null);
+            ItemVisualCleanup.CopyParticles(2000265, Weapons.WeaponCharges.ExaltedBladeID, ExaltedBladeVfxFilter.Value, null, null, null);
             // Particles are removed from -1965, but the copy that follows targets -1960.
             ItemVisualCleanup.RemoveParticles(-1965);
-            ItemVisualCleanup.CopyParticles(2120125, -1960, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
-            ItemVisualCleanup.CopyParticles(2020115, -1951, "FireParticlesEmber", null, null, null);
-            ItemVisualCleanup.CopyParticles(2130265, -1946, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
-            ItemVisualCleanup.CopyParticles(2150095, -1947, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
+            ItemVisualCleanup.CopyParticles(2120125, Weapons.WeaponCharges.MightyGavelID, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
+            ItemVisualCleanup.CopyParticles(2020115, Weapons.WeaponCharges.DevoteesMaceID, "FireParticlesEmber", null, null, null);
+            ItemVisualCleanup.CopyParticles(2130265, Weapons.WeaponCharges.LightlanceID, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
+            ItemVisualCleanup.CopyParticles(2150095, Weapons.WeaponCharges.LightreaverHalberdID, "FireParticlesEmber", ItemVisualCleanup.WhiteBlue, null, null);
             ItemVisualCleanup.StripPhysics(-1950);
             SpectralGlowRecolour.ApplyAll();
 
@@ -301,28 +301,28 @@ namespace Champions_of_Elatt
         /// </summary>
         private static void ApplyAllSkillIcons()
         {
-            CustomSkillIcon.Apply(-1991, "-1991_Protection From Evil and Good");
-            CustomSkillIcon.Apply(-1998, "-1998_Wrathful Smite");
-            CustomSkillIcon.Apply(-1997, "-1997_Searing Smite");
-            CustomSkillIcon.Apply(-1993, "-1993_Aura of Protection");
-            CustomSkillIcon.Apply(-1999, "-1999_Divine Smite");
-            CustomSkillIcon.Apply(-1996, "-1996_Vow of Emnity");
-            CustomSkillIcon.Apply(-1995, "-1995_Sacred Weapon");
-            CustomSkillIcon.Apply(-1994, "-1994_Divine Sense");
-            CustomSkillIcon.Apply(-1992, "-1992_Lay on Hands");
-            CustomSkillIcon.Apply(-1913, "-1913_Sanctified Hands");
-            CustomSkillIcon.Apply(-1910, "-1910_Rites of Ascension");
-            CustomSkillIcon.Apply(-1911, "-1911_Ascendants Mark");
-            CustomSkillIcon.Apply(-1990, "-1990_Shield of Faith");
-            CustomSkillIcon.Apply(-1989, "-1989_Preserve Life");
-            CustomSkillIcon.Apply(-1988, "-1988_Revitalize");
-            CustomSkillIcon.Apply(-1987, "-1987_Bless");
-            CustomSkillIcon.Apply(-1986, "-1986_Spiritual Weapon");
-            CustomSkillIcon.Apply(-1985, "-1985_Spirit Guardians");
-            CustomSkillIcon.Apply(-1984, "-1984_Blessed Conduit");
-            CustomSkillIcon.Apply(-1983, "-1983_Aura of Vitality");
-            CustomSkillIcon.Apply(-1982, "-1982_Divine Momentum");
-            CustomSkillIcon.Apply(-1981, "-1981_Sanctuary");
+            CustomSkillIcon.Apply(Paladin.ProtectionFromEvilAndGoodPassive.ProtectionFromEvilAndGoodID, "-1991_Protection From Evil and Good");
+            CustomSkillIcon.Apply(Paladin.WrathfulSmitePassive.WrathfulSmiteID, "-1998_Wrathful Smite");
+            CustomSkillIcon.Apply(Paladin.SearingSmitePassive.SearingSmiteID, "-1997_Searing Smite");
+            CustomSkillIcon.Apply(Paladin.AuraOfProtectionPassive.AuraOfProtectionID, "-1993_Aura of Protection");
+            CustomSkillIcon.Apply(Paladin.DivineSmiteSkill.DivineSmiteID, "-1999_Divine Smite");
+            CustomSkillIcon.Apply(Paladin.VowOfEmnitySkill.VowOfEmnityID, "-1996_Vow of Emnity");
+            CustomSkillIcon.Apply(Paladin.SacredWeaponSkill.SacredWeaponID, "-1995_Sacred Weapon");
+            CustomSkillIcon.Apply(Paladin.DivineSenseSkill.DivineSenseID, "-1994_Divine Sense");
+            CustomSkillIcon.Apply(Paladin.LayOnHandsSkill.LayOnHandsID, "-1992_Lay on Hands");
+            CustomSkillIcon.Apply(Paladin.SanctifiedHandsPassive.SanctifiedHandsID, "-1913_Sanctified Hands");
+            CustomSkillIcon.Apply(Paladin.RitesOfAscensionSkill.RitesOfAscensionID, "-1910_Rites of Ascension");
+            CustomSkillIcon.Apply(Paladin.AscendantsMarkPassive.AscendantsMarkID, "-1911_Ascendants Mark");
+            CustomSkillIcon.Apply(Cleric.ShieldOfFaithSkill.ShieldOfFaithID, "-1990_Shield of Faith");
+            CustomSkillIcon.Apply(Cleric.PreserveLifeSkill.PreserveLifeID, "-1989_Preserve Life");
+            CustomSkillIcon.Apply(Cleric.RevitalizeSkill.RevitalizeID, "-1988_Revitalize");
+            CustomSkillIcon.Apply(Cleric.BlessedSkill.BlessedID, "-1987_Bless");
+            CustomSkillIcon.Apply(Cleric.SpiritualWeaponSkill.SpiritualWeaponID, "-1986_Spiritual Weapon");
+            CustomSkillIcon.Apply(Cleric.SpiritGuardiansSkill.SpiritGuardiansID, "-1985_Spirit Guardians");
+            CustomSkillIcon.Apply(Cleric.BlessedConduitPassive.ID, "-1984_Blessed Conduit");
+            CustomSkillIcon.Apply(Cleric.AuraOfVitalityPassive.ID, "-1983_Aura of Vitality");
+            CustomSkillIcon.Apply(Cleric.DivineMomentumPassive.ID, "-1982_Divine Momentum");
+            CustomSkillIcon.Apply(Cleric.SanctuarySkill.SanctuaryID, "-1981_Sanctuary");
         }
 
         internal void Update()
