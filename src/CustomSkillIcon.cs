@@ -80,18 +80,18 @@ namespace Champions_of_Elatt
             // Textures are resolved relative to the plugin assembly, for example
             // <pluginDir>/SideLoader/Items/<subfolder>/Textures/skillicon.png.
             string dir = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "SideLoader", "Items", subfolderName, "Textures");
-            string path = Path.Combine(dir, "skillicon.png");            // skill tree circular-frame icon
+            string skillTreePath = Path.Combine(dir, "skillicon.png");    // skill tree circular-frame icon
             string itemPath = Path.Combine(dir, "icon.png");             // HUD equipment-slot icon (permanent convention, not an arbitrary filename)
             // Persistent Sprites created once at apply time and reapplied from
             // those same instances afterwards - NOT a fresh one per s_entries scan.
             var entry = new Entry
             {
                 Id = skill.ItemID,
-                SkillTree = LoadPersistentSprite(path, CustomTextures.SpriteBorderTypes.SkillTreeIcon),
+                SkillTree = LoadPersistentSprite(skillTreePath, CustomTextures.SpriteBorderTypes.SkillTreeIcon),
                 Item = LoadPersistentSprite(itemPath, CustomTextures.SpriteBorderTypes.ItemIcon),
             };
             Plugin.Log?.LogMessage($"[SkillIcon] Apply skillID={skill.ItemID} subfolder='{subfolderName}' dir='{dir}' -> " +
-                $"skillTreeSprite={(entry.SkillTree != null ? "OK" : "NULL")} (path exists={File.Exists(path)}), " +
+                $"skillTreeSprite={(entry.SkillTree != null ? "OK" : "NULL")} (path exists={File.Exists(skillTreePath)}), " +
                 $"itemSprite={(entry.Item != null ? "OK" : "NULL")} (path exists={File.Exists(itemPath)})");
             // An entry is stored even when both sprites are null, and Assign then skips both
             // fields for it.

@@ -147,24 +147,24 @@ namespace Champions_of_Elatt
 
             // Billboard child - always faces the camera so it reads
             // correctly from the front AND the side.
-            GameObject bb = new GameObject("GlowBillboard");
-            bb.transform.SetParent(glow.transform, false);
-            SpriteRenderer sr = bb.AddComponent<SpriteRenderer>();
+            GameObject billboard = new GameObject("GlowBillboard");
+            billboard.transform.SetParent(glow.transform, false);
+            SpriteRenderer sr = billboard.AddComponent<SpriteRenderer>();
             sr.sprite = GetOrCreateGlowSprite();
             sr.color = color;
             // One material shared by every glow; each sprite's colour comes from
             // SpriteRenderer.color.
             sr.material = GetOrCreateAdditiveMaterial();
-            bb.AddComponent<GlowBillboard>();
+            billboard.AddComponent<GlowBillboard>();
 
             // Point light - gives a halo of actual scene-lighting too.
-            var pl = glow.AddComponent<Light>();
-            pl.type = LightType.Point;
-            pl.color = color;
-            pl.range = lightRange;
-            pl.intensity = lightIntensity;
+            var light = glow.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = color;
+            light.range = lightRange;
+            light.intensity = lightIntensity;
             // Shadows are off so the small light does not cast shadows from the item's own mesh.
-            pl.shadows = LightShadows.None;
+            light.shadows = LightShadows.None;
             return 1;
         }
 

@@ -21,7 +21,7 @@ namespace Champions_of_Elatt
         /// Instance IDs of materials already handled. This set is static and never cleared, so it
         /// is shared by every guard component and lasts for the whole process.
         /// </summary>
-        private static readonly HashSet<int> _fixed = new HashSet<int>();
+        private static readonly HashSet<int> _handled = new HashSet<int>();
 
         private float _nextSync;
 
@@ -115,7 +115,7 @@ namespace Champions_of_Elatt
                     // calls only repeat the WATCH log. The ID is recorded before the template
                     // lookup, so an instance left uncorrected because no template was found is not
                     // retried on later passes.
-                    if (!_fixed.Add(m.GetInstanceID())) continue;    // already handled this instance
+                    if (!_handled.Add(m.GetInstanceID())) continue;    // already handled this instance
                     Material template = slotCount == 1
                         ? FindTemplateMaterial(e.ItemID)
                         : FindTemplateMaterial(e.ItemID, m.name);
@@ -145,9 +145,9 @@ namespace Champions_of_Elatt
             // uncorrected.
             var item = ResourcesPrefabManager.Instance.GetItemPrefab(itemID);
             if (item == null) return null;
-            foreach (var slot in VisualTypes)
+            foreach (var type in VisualTypes)
             {
-                var mats = SideLoader.CustomItemVisuals.GetMaterials(item, slot);
+                var mats = SideLoader.CustomItemVisuals.GetMaterials(item, type);
                 if (mats == null) continue;
                 // Only the first non-null material of the first matching visual type is returned.
                 // Check uses this single template only when the visual has exactly one material slot.
@@ -169,8 +169,8 @@ namespace Champions_of_Elatt
             {
                 var mats = SideLoader.CustomItemVisuals.GetMaterials(item, type);
                 if (mats == null) continue;
-                foreach (var t in mats)
-                    if (t != null && t.name.Replace(" (Instance)", "") == baseName) return t;
+                foreach (var mat in mats)
+                    if (mat != null && mat.name.Replace(" (Instance)", "") == baseName) return mat;
             }
             return null;
         }

@@ -231,8 +231,8 @@ namespace Champions_of_Elatt
                 if (Plugin.Log != null)
                 {
                     StringBuilder names = new StringBuilder();
-                    foreach (ParticleSystem psName in child.GetComponentsInChildren<ParticleSystem>(true))
-                        names.Append((names.Length > 0 ? ", " : "") + psName.name);
+                    foreach (ParticleSystem ps in child.GetComponentsInChildren<ParticleSystem>(true))
+                        names.Append((names.Length > 0 ? ", " : "") + ps.name);
 
                     Plugin.Log?.LogMessage("[VisualCleanup] candidate FX child #" + candidates
                         + " '" + child.name + "' particles: [" + names + "]");
@@ -250,9 +250,9 @@ namespace Champions_of_Elatt
                         StringComparison.OrdinalIgnoreCase) >= 0;
                     if (!childMatches)
                     {
-                        foreach (ParticleSystem cps in child.GetComponentsInChildren<ParticleSystem>(true))
+                        foreach (ParticleSystem childSystem in child.GetComponentsInChildren<ParticleSystem>(true))
                         {
-                            if (cps.name.IndexOf(nameFilter, StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (childSystem.name.IndexOf(nameFilter, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 childMatches = true;
                                 break;

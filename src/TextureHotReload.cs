@@ -222,8 +222,8 @@ namespace Champions_of_Elatt
         static string GetTexturesFolder(Entry e)
         {
             // The folder is resolved next to this plugin's DLL, not the game's working directory.
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            return Path.Combine(path, "SideLoader", "Items", e.ItemFolderName, "Textures", e.MaterialFolderName);
+            string pluginDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            return Path.Combine(pluginDir, "SideLoader", "Items", e.ItemFolderName, "Textures", e.MaterialFolderName);
         }
 
         class Entry
