@@ -30,14 +30,14 @@ namespace Champions_of_Elatt
         /// </summary>
         public static readonly string SLPackName = ResolveSLPackName();
         public static string ModFolderName = SLPackName;
-        public static readonly string PluginFolderName = Directory.GetParent(typeof(Plugin).Assembly.Location).Name.ToString();
+        public static readonly string PluginFolderName = Directory.GetParent(typeof(Plugin).Assembly.Location).Name;
 
         // The pack name is pinned by SideLoader\manifest.txt when present, else the plugin folder name is used.
         private static string ResolveSLPackName()
         {
             // The folder name is computed before the try so any failure reading the manifest still
             // has a fallback.
-            string folderName = Directory.GetParent(typeof(Plugin).Assembly.Location).Name.ToString();
+            string folderName = Directory.GetParent(typeof(Plugin).Assembly.Location).Name;
             try
             {
                 string manifestPath = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), Path.Combine("SideLoader", "manifest.txt"));
