@@ -295,8 +295,7 @@ namespace Champions_of_Elatt.Quests
             if (player == null || player.Inventory == null) return;
             try
             {
-                // The same id as ConfluxBattle.ExaltedBladeID.
-                player.Inventory.ReceiveItemReward(-1961, 1, false);
+                player.Inventory.ReceiveItemReward(ConfluxBattle.ExaltedBladeID, 1, false);
                 Plugin.Log?.LogMessage("[Aftermath] The Exalted Blade passed to the player.");
             }
             catch (System.Exception ex)

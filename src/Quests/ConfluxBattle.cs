@@ -274,9 +274,9 @@ namespace Champions_of_Elatt.Quests
         {
             yield return new WaitForSeconds(VictoryPauseSeconds);
 
-            QuestDirector.Fade(true, 0.6f, VictoryFadeOwner, true);
-            // Waits for the 0.6 second fade-out to finish, so the removals happen off-screen.
-            yield return new WaitForSeconds(0.6f);
+            QuestDirector.Fade(true, QuestDirector.FadeSeconds, VictoryFadeOwner, true);
+            // Waits for the FadeSeconds fade-out to finish, so the removals happen off-screen.
+            yield return new WaitForSeconds(QuestDirector.FadeSeconds);
 
             // Only the host removes the shared characters.
             if (CoopGate.HasHostAuthority())
@@ -299,8 +299,8 @@ namespace Champions_of_Elatt.Quests
                 Plugin.Log?.LogWarning("[Conflux] The aftermath was still building after " + MaxBuildWaitSeconds + "s - fading back in anyway rather than holding the screen black. Check the [Sacrifice] lines above for what stalled.");
 
             // A short hold after the build before fading back in.
-            yield return new WaitForSeconds(0.5f);
-            QuestDirector.Fade(false, 0.6f, VictoryFadeOwner, true);
+            yield return new WaitForSeconds(QuestDirector.HoldBlackSeconds);
+            QuestDirector.Fade(false, QuestDirector.FadeSeconds, VictoryFadeOwner, true);
         }
 
         public static void DebugMarkWon()

@@ -387,7 +387,7 @@ namespace Champions_of_Elatt.Quests
             CoopVFX.PlayAt(BlessingBurst, BlessingGroundPoint, null, 6f);
             CoopVFX.PlayBundleAudioAt(BlessingAudioBundle, BlessingGroundPoint);
             CoopVFX.PlayAt("Lightblast_HolyLight_Quest", CaberMark, null, 6f);
-            SceneFX.Hide("Conflux", 1.5f);
+            SceneFX.Hide("Conflux", ConfluxScenery.FadeOutSeconds);
 
             for (int i = 0; i < BlessingRingCount; i++)
             {

@@ -173,8 +173,8 @@ namespace Champions_of_Elatt.Quests
         {
             var c = CharacterManager.Instance != null ? CharacterManager.Instance.GetFirstLocalCharacter() : null;
             if (c == null || c.Inventory == null) { Plugin.Log?.LogWarning("[Quest] GiveRitesSkill: no local player."); return; }
-            // Grants one of item id -1910 to the first local character without a notification.
-            c.Inventory.ReceiveItemReward(-1910, 1, false);
+            // Grants one of item id RitesOfAscensionID to the first local character without a notification.
+            c.Inventory.ReceiveItemReward(Paladin.RitesOfAscensionSkill.RitesOfAscensionID, 1, false);
             Plugin.Log?.LogMessage("[Quest] DEV: granted Rites of Ascension.");
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using SideLoader;
 using SideLoader.Managers;
+using Champions_of_Elatt.Weapons;
 
 namespace Champions_of_Elatt.Quests
 {
@@ -28,10 +29,10 @@ namespace Champions_of_Elatt.Quests
 
         public static readonly Relic[] Relics = new[]
         {
-            new Relic { ItemID = -1960, Key = "gavel",    Name = "Mighty Gavel" },
-            new Relic { ItemID = -1951, Key = "mace",     Name = "Devotee's Mace" },
-            new Relic { ItemID = -1946, Key = "lance",    Name = "Elatt's Lightlance" },
-            new Relic { ItemID = -1947, Key = "halberd",  Name = "Lightreaver Halberd" },
+            new Relic { ItemID = WeaponCharges.MightyGavelID,        Key = "gavel",    Name = "Mighty Gavel" },
+            new Relic { ItemID = WeaponCharges.DevoteesMaceID,       Key = "mace",     Name = "Devotee's Mace" },
+            new Relic { ItemID = WeaponCharges.LightlanceID,         Key = "lance",    Name = "Elatt's Lightlance" },
+            new Relic { ItemID = WeaponCharges.LightreaverHalberdID, Key = "halberd",  Name = "Lightreaver Halberd" },
         };
 
         /// <summary>

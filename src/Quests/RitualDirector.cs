@@ -93,7 +93,7 @@ namespace Champions_of_Elatt.Quests
         public static Vector3 RitualSpot => RitesOfAscensionRequirements.RitualPosition;
 
         /// <summary>The Catalyst the rite consumes.</summary>
-        public static int CatalystItemID => 2000150;
+        public static int CatalystItemID => RitesOfAscensionRequirements.RequiredWeaponID;
 
         /// <summary>
         /// Returns null when there is no CharacterManager. Every caller checks for that before
@@ -145,10 +145,9 @@ namespace Champions_of_Elatt.Quests
 
             CharacterSkillKnowledge knowledge = player.Inventory.SkillKnowledge;
             // If the skill knowledge is missing, the rite is granted anyway rather than skipped.
-            // -1910 is the rite's item ID here and in TeachCaber.
-            if (knowledge == null || !knowledge.IsItemLearned(-1910))
+            if (knowledge == null || !knowledge.IsItemLearned(RitesOfAscensionSkill.RitesOfAscensionID))
             {
-                player.Inventory.ReceiveSkillReward(-1910);
+                player.Inventory.ReceiveSkillReward(RitesOfAscensionSkill.RitesOfAscensionID);
                 Plugin.Log?.LogMessage("[Ritual] Player taught Rites of Ascension.");
                 // The toast is cosmetic, so a failing UI must not stop the choice from being
                 // recorded below.
@@ -226,7 +225,7 @@ namespace Champions_of_Elatt.Quests
 
             try
             {
-                caber.Inventory.ReceiveSkillReward(-1910);
+                caber.Inventory.ReceiveSkillReward(RitesOfAscensionSkill.RitesOfAscensionID);
                 Plugin.Log?.LogMessage("[Ritual] Caber taught Rites of Ascension.");
             }
             catch (Exception ex)

@@ -472,7 +472,7 @@ namespace Champions_of_Elatt.Quests
 
             // The two items are checked on their own, so a player carrying both sees both options.
             bool hasCatalyst = RelicHunterQuest.PlayerHasItem(2000151);
-            bool hasAscension = RelicHunterQuest.PlayerHasItem(2000150);
+            bool hasAscension = RelicHunterQuest.PlayerHasItem(RitualDirector.CatalystItemID);
 
             if (hasCatalyst)
             {

@@ -24,7 +24,7 @@ namespace Champions_of_Elatt.Quests
         /// Cast as a spell type and passed to CastSpell with the Immobilized modifier, so whoever
         /// takes it holds still in the vigil pose.
         /// </summary>
-        public const Character.SpellCastType VigilPose = (Character.SpellCastType)55;
+        public const Character.SpellCastType VigilPose = CaberConversationPose.Kneel;
 
         public const int EverlightID = -1912;
         public const int BackpackID = -1937;
@@ -576,10 +576,10 @@ namespace Champions_of_Elatt.Quests
             GiveTheEverlight(player);
             GiveTheBackpack(player);
 
-            // The wait matches the 0.6 s fade-in, so Caber despawns behind a full black screen.
+            // The wait matches the FadeSeconds fade-in, so Caber despawns behind a full black screen.
             // Only the host despawns him.
-            QuestDirector.Fade(true, 0.6f, FarewellFadeOwner, true);
-            yield return new UnityEngine.WaitForSeconds(0.6f);
+            QuestDirector.Fade(true, QuestDirector.FadeSeconds, FarewellFadeOwner, true);
+            yield return new UnityEngine.WaitForSeconds(QuestDirector.FadeSeconds);
 
             if (CoopGate.HasHostAuthority())
             {
@@ -587,8 +587,8 @@ namespace Champions_of_Elatt.Quests
                 NpcSpawnManager.Despawn("ChampionsOfElatt_CandleKnight");
             }
 
-            yield return new UnityEngine.WaitForSeconds(0.5f);
-            QuestDirector.Fade(false, 0.6f, FarewellFadeOwner, true);
+            yield return new UnityEngine.WaitForSeconds(QuestDirector.HoldBlackSeconds);
+            QuestDirector.Fade(false, QuestDirector.FadeSeconds, FarewellFadeOwner, true);
 
             // The quest completes after the fade out starts, whether or not this machine could
             // despawn Caber.
