@@ -148,10 +148,10 @@ namespace Champions_of_Elatt.Quests
             // before the new one is spawned under the same UID.
             if (existing != null) SideLoader.CustomCharacters.DestroyCharacterRPC(existing);
 
-            float placedAt = Time.realtimeSinceStartup;
+            float waitStartedAt = Time.realtimeSinceStartup;
             // Gives up after BodyAppearTimeout seconds and spawns anyway rather than hang the
             // coroutine.
-            while (cm.GetCharacter("ChampionsOfElatt_CandleKnight") != null && Time.realtimeSinceStartup - placedAt < BodyAppearTimeout)
+            while (cm.GetCharacter("ChampionsOfElatt_CandleKnight") != null && Time.realtimeSinceStartup - waitStartedAt < BodyAppearTimeout)
                 yield return null;
 
             if (!SideLoader.CustomCharacters.Templates.TryGetValue("ChampionsOfElatt_CandleKnight", out var template) || template == null)
@@ -167,8 +167,8 @@ namespace Champions_of_Elatt.Quests
             {
                 template.Spawn(BodyPosition, BodyRotation);
                 // The timeout is measured again from the spawn, not from the removal wait above.
-                placedAt = Time.realtimeSinceStartup;
-                while (body == null && Time.realtimeSinceStartup - placedAt < BodyAppearTimeout)
+                waitStartedAt = Time.realtimeSinceStartup;
+                while (body == null && Time.realtimeSinceStartup - waitStartedAt < BodyAppearTimeout)
                 {
                     body = cm.GetCharacter("ChampionsOfElatt_CandleKnight");
                     // The spawn shows up in CharacterManager only on a later frame, so this polls

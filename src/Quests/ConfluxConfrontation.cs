@@ -436,9 +436,9 @@ namespace Champions_of_Elatt.Quests
                 if (boon.What == Boon.Kind.WeaponImbue)
                 {
                     // A missing or non-imbue preset gives null here and is logged, not thrown.
-                    var prefab = ResourcesPrefabManager.Instance.GetEffectPreset(boon.PresetID) as ImbueEffectPreset;
+                    var preset = ResourcesPrefabManager.Instance.GetEffectPreset(boon.PresetID) as ImbueEffectPreset;
 
-                    if (prefab == null)
+                    if (preset == null)
                     {
                         Plugin.Log?.LogWarning("[Conflux] '" + boon.Label + "': there is no imbue preset "
                             + boon.PresetID + ".");
@@ -451,7 +451,7 @@ namespace Champions_of_Elatt.Quests
                     // statuses.
                     if (weapon == null) return;
 
-                    weapon.AddImbueEffect(prefab, BlessingImbueSeconds, null);
+                    weapon.AddImbueEffect(preset, BlessingImbueSeconds, null);
                     return;
                 }
 

@@ -562,18 +562,18 @@ namespace Champions_of_Elatt.Quests
             if (locked == null || !locked.Alive) return;
 
             // Drop a far target when a hostile is much closer to him.
-            Character mine = FindNearestHostile();
-            if (mine == null || mine == locked) return;
+            Character nearest = FindNearestHostile();
+            if (nearest == null || nearest == locked) return;
 
             float dLocked = Vector3.Distance(Npc.transform.position, locked.transform.position);
-            float dMine = Vector3.Distance(Npc.transform.position, mine.transform.position);
+            float dNearest = Vector3.Distance(Npc.transform.position, nearest.transform.position);
             // Only switches when the locked target is more than 8 m further than the nearest
             // hostile, e.g. 15 m locked vs 6 m nearest; 13 m vs 6 m keeps it.
-            if (dLocked > dMine + RetargetMargin)
+            if (dLocked > dNearest + RetargetMargin)
             {
                 // Only releases; picking the nearer hostile is left to his own AI.
                 targeting.ReleaseTarget();
-                Plugin.Log?.LogMessage($"[QuestEscort] '{Npc.Name}' dropped a target {dLocked:0}m away for one {dMine:0}m away.");
+                Plugin.Log?.LogMessage($"[QuestEscort] '{Npc.Name}' dropped a target {dLocked:0}m away for one {dNearest:0}m away.");
             }
         }
 

@@ -74,11 +74,11 @@ namespace Champions_of_Elatt.Quests
             Item built = ResourcesPrefabManager.Instance.GetItemPrefab(ItemID);
 
             // -1 means no built item; 0 means an item with no QuestProgress or no signature list.
-            int expected = -1;
+            int carried = -1;
             if (built != null)
             {
                 QuestProgress progress = built.GetComponent<QuestProgress>();
-                expected = progress != null && progress.EditorLogSignatures != null
+                carried = progress != null && progress.EditorLogSignatures != null
                     ? progress.EditorLogSignatures.Count : 0;
             }
 
@@ -86,13 +86,13 @@ namespace Champions_of_Elatt.Quests
             {
                 Plugin.Log?.LogWarning("[Quest] Journal entry " + ItemID + " ('" + Name + "') = MISSING - it will never appear in the journal.");
             }
-            else if (expected < Objectives.Length)
+            else if (carried < Objectives.Length)
             {
-                Plugin.Log?.LogWarning("[Quest] Journal entry " + ItemID + " ('" + Name + "') = built, but carries " + expected + " of " + Objectives.Length + " objective signature(s) - the missing lines can never appear.");
+                Plugin.Log?.LogWarning("[Quest] Journal entry " + ItemID + " ('" + Name + "') = built, but carries " + carried + " of " + Objectives.Length + " objective signature(s) - the missing lines can never appear.");
             }
             else
             {
-                Plugin.Log?.LogMessage("[Quest] Journal entry " + ItemID + " ('" + Name + "') = OK (" + expected + " objective line(s)).");
+                Plugin.Log?.LogMessage("[Quest] Journal entry " + ItemID + " ('" + Name + "') = OK (" + carried + " objective line(s)).");
             }
         }
 

@@ -441,8 +441,8 @@ namespace Champions_of_Elatt.Quests
             yield return new WaitForSeconds(AftermathStartDelay);
 
             Character caber = null;
-            float waited = Time.realtimeSinceStartup;
-            while (Time.realtimeSinceStartup - waited < CaberWaitSeconds)
+            float waitStartedAt = Time.realtimeSinceStartup;
+            while (Time.realtimeSinceStartup - waitStartedAt < CaberWaitSeconds)
             {
                 caber = CharacterManager.Instance != null ? CharacterManager.Instance.GetCharacter("ChampionsOfElatt_CandleKnight") : null;
                 if (caber != null) break;

@@ -366,23 +366,23 @@ namespace Champions_of_Elatt.Quests
 
         private void BuildAccepted(Graph graph)
         {
-            var tmp = new System.Collections.Generic.List<string>();
-            var nodeTmp = new System.Collections.Generic.List<Node>();
+            var labels = new System.Collections.Generic.List<string>();
+            var targets = new System.Collections.Generic.List<Node>();
 
             // While escorting, the only movement option ends the escort. Otherwise "Wait here"
             // does nothing and "Let's go" starts it.
             if (QuestEscort.IsEscorting("ChampionsOfElatt_CandleKnight"))
             {
-                tmp.Add(WaitHereLabel);
-                nodeTmp.Add(MakeQuestActionNode(graph, QuestActionType.EndEscort));
+                labels.Add(WaitHereLabel);
+                targets.Add(MakeQuestActionNode(graph, QuestActionType.EndEscort));
             }
             else
             {
-                tmp.Add(WaitHereLabel);
-                nodeTmp.Add(MakeQuestActionNode(graph, QuestActionType.None));
+                labels.Add(WaitHereLabel);
+                targets.Add(MakeQuestActionNode(graph, QuestActionType.None));
 
-                tmp.Add(LetsGoLabel);
-                nodeTmp.Add(MakeQuestActionNode(graph, QuestActionType.BeginEscort));
+                labels.Add(LetsGoLabel);
+                targets.Add(MakeQuestActionNode(graph, QuestActionType.BeginEscort));
             }
 
             if (RelicHunterQuest.PlayerHasGavel())
@@ -401,12 +401,12 @@ namespace Champions_of_Elatt.Quests
 
                 var entry = BuildStatementChain(graph, FoundItLines, closingEntry, CaberVoice.FoundIt) ?? closingEntry;
 
-                tmp.Add(FoundItLabel);
-                nodeTmp.Add(entry);
+                labels.Add(FoundItLabel);
+                targets.Add(entry);
             }
 
-            var question = NpcDialogue.MakeMultipleChoiceNode(graph, tmp.ToArray());
-            NpcDialogue.ConnectMultipleChoices(graph, question, nodeTmp.ToArray());
+            var question = NpcDialogue.MakeMultipleChoiceNode(graph, labels.ToArray());
+            NpcDialogue.ConnectMultipleChoices(graph, question, targets.ToArray());
 
             // The full speech needs both the dungeon scene and no earlier meeting there. Anywhere
             // else, or on a later visit, the short greeting plays.
@@ -467,8 +467,8 @@ namespace Champions_of_Elatt.Quests
 
         private void BuildExaltedBladeWaiting(Graph graph)
         {
-            var tmp = new System.Collections.Generic.List<string>();
-            var nodeTmp = new System.Collections.Generic.List<Node>();
+            var labels = new System.Collections.Generic.List<string>();
+            var targets = new System.Collections.Generic.List<Node>();
 
             // The two items are checked on their own, so a player carrying both sees both options.
             bool hasCatalyst = RelicHunterQuest.PlayerHasItem(2000151);
@@ -476,30 +476,30 @@ namespace Champions_of_Elatt.Quests
 
             if (hasCatalyst)
             {
-                var rusted = NpcDialogue.MakeVoicedLine(graph, Name, ExaltedBladeWaitingLine, "restore the sword and bring it here", 1.1f).Entry;
-                var resolve = NpcDialogue.MakeStatementNode(graph, Name, RustedCatalystLine);
+                var waiting = NpcDialogue.MakeVoicedLine(graph, Name, ExaltedBladeWaitingLine, "restore the sword and bring it here", 1.1f).Entry;
+                var rustedReply = NpcDialogue.MakeStatementNode(graph, Name, RustedCatalystLine);
                 // The rusted-sword reply flows into the waiting line and completes no quest
                 // action.
-                NpcDialogue.ChainNodes(graph, resolve, rusted);
-                tmp.Add(RustedCatalystLabel);
-                nodeTmp.Add(resolve);
+                NpcDialogue.ChainNodes(graph, rustedReply, waiting);
+                labels.Add(RustedCatalystLabel);
+                targets.Add(rustedReply);
             }
 
             if (hasAscension)
             {
-                tmp.Add(RestoredCatalystLabel);
-                nodeTmp.Add(BuildRitualBranch(graph));
+                labels.Add(RestoredCatalystLabel);
+                targets.Add(BuildRitualBranch(graph));
             }
 
             // With neither item, no choice is offered and only the waiting line plays.
-            if (tmp.Count == 0)
+            if (labels.Count == 0)
             {
                 graph.primeNode = NpcDialogue.MakeVoicedLine(graph, Name, ExaltedBladeWaitingLine, "restore the sword and bring it here", 1.1f).Entry;
                 return;
             }
 
-            var question = NpcDialogue.MakeMultipleChoiceNode(graph, tmp.ToArray());
-            NpcDialogue.ConnectMultipleChoices(graph, question, nodeTmp.ToArray());
+            var question = NpcDialogue.MakeMultipleChoiceNode(graph, labels.ToArray());
+            NpcDialogue.ConnectMultipleChoices(graph, question, targets.ToArray());
 
             var greeting = NpcDialogue.MakeVoicedLine(graph, Name, ExaltedBladeGreetingLine,
                 "well met friend have you restored", 1.1f);
@@ -561,9 +561,9 @@ namespace Champions_of_Elatt.Quests
         /// </summary>
         private static ActionNode MakeQuestActionNode(Graph graph, QuestActionType action, bool grantRecipes = true, bool pledged = false)
         {
-            var question = graph.AddNode<ActionNode>();
-            question.action = new QuestDialogueAction { Action = action, GrantRecipes = grantRecipes, Pledged = pledged };
-            return question;
+            var node = graph.AddNode<ActionNode>();
+            node.action = new QuestDialogueAction { Action = action, GrantRecipes = grantRecipes, Pledged = pledged };
+            return node;
         }
 
         /// <summary>

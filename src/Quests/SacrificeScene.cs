@@ -243,18 +243,18 @@ namespace Champions_of_Elatt.Quests
 
             QuestEscort.End("ChampionsOfElatt_CandleKnight");
 
-            float cleared = UnityEngine.Time.realtimeSinceStartup;
+            float clearStartedAt = UnityEngine.Time.realtimeSinceStartup;
             while (manager.GetCharacter("ChampionsOfElatt_CandleKnight") != null
-                && UnityEngine.Time.realtimeSinceStartup - cleared < OldBodyClearTimeout)
+                && UnityEngine.Time.realtimeSinceStartup - clearStartedAt < OldBodyClearTimeout)
                 yield return null;
 
             if (!CustomCharacters.Templates.TryGetValue(
-                    "ChampionsOfElatt_CandleKnight", out SL_Character t) || t == null)
+                    "ChampionsOfElatt_CandleKnight", out SL_Character template) || template == null)
             {
                 Plugin.Log?.LogError("[Sacrifice] No Caber template - cannot place him.");
                 yield break;
             }
-            t.Spawn(LivingCaberPosition, LivingCaberRotation, null);
+            template.Spawn(LivingCaberPosition, LivingCaberRotation, null);
 
             float started = UnityEngine.Time.realtimeSinceStartup;
             Character caber = null;
@@ -288,9 +288,9 @@ namespace Champions_of_Elatt.Quests
 
             QuestEscort.End("ChampionsOfElatt_CandleKnight");
 
-            float cleared = UnityEngine.Time.realtimeSinceStartup;
+            float clearStartedAt = UnityEngine.Time.realtimeSinceStartup;
             while (manager.GetCharacter("ChampionsOfElatt_CandleKnight") != null
-                && UnityEngine.Time.realtimeSinceStartup - cleared < OldBodyClearTimeout)
+                && UnityEngine.Time.realtimeSinceStartup - clearStartedAt < OldBodyClearTimeout)
                 yield return null;
 
             // Past the timeout, the code only logs a warning and still tries the spawn.
@@ -300,7 +300,7 @@ namespace Champions_of_Elatt.Quests
                 Plugin.Log?.LogMessage("[Sacrifice] The old Caber is gone; placing his body.");
 
             if (!CustomCharacters.Templates.TryGetValue(
-                    "ChampionsOfElatt_CandleKnight", out SL_Character t) || t == null)
+                    "ChampionsOfElatt_CandleKnight", out SL_Character template) || template == null)
             {
                 Plugin.Log?.LogError("[Sacrifice] No Caber template - cannot place his body.");
                 yield break;
@@ -311,7 +311,7 @@ namespace Champions_of_Elatt.Quests
             SL_QuestGiver.SuppressRevive = true;
             try
             {
-                t.Spawn(CaberBodyPosition, CaberBodyRotation, null);
+                template.Spawn(CaberBodyPosition, CaberBodyRotation, null);
 
                 float started = UnityEngine.Time.realtimeSinceStartup;
                 Character body = null;
@@ -438,22 +438,22 @@ namespace Champions_of_Elatt.Quests
         {
             foreach (var spot in spots)
             {
-                RelicHeralds.Herald h = FindHerald(spot.NameContains);
-                if (h == null) { Plugin.Log?.LogWarning($"[Sacrifice] No herald matching '{spot.NameContains}'."); continue; }
-                Character c = RelicHeralds.SummonUnarmedAt(h, spot.Position, spot.Rotation, VigilPose);
-                if (c == null) continue;
+                RelicHeralds.Herald herald = FindHerald(spot.NameContains);
+                if (herald == null) { Plugin.Log?.LogWarning($"[Sacrifice] No herald matching '{spot.NameContains}'."); continue; }
+                Character summoned = RelicHeralds.SummonUnarmedAt(herald, spot.Position, spot.Rotation, VigilPose);
+                if (summoned == null) continue;
                 // The first herald that actually spawns hosts the narration pages. A herald that
                 // is missing or fails to spawn is skipped.
-                if (_dialogueHost == null) _dialogueHost = c;
+                if (_dialogueHost == null) _dialogueHost = summoned;
                 yield return null;
             }
         }
 
         private static RelicHeralds.Herald FindHerald(string nameContains)
         {
-            foreach (var h in RelicHeralds.Heralds)
-                if (h != null && !string.IsNullOrEmpty(h.Name) && h.Name.IndexOf(nameContains, StringComparison.OrdinalIgnoreCase) >= 0)
-                    return h;
+            foreach (var herald in RelicHeralds.Heralds)
+                if (herald != null && !string.IsNullOrEmpty(herald.Name) && herald.Name.IndexOf(nameContains, StringComparison.OrdinalIgnoreCase) >= 0)
+                    return herald;
             return null;
         }
 
