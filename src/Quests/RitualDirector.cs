@@ -282,8 +282,6 @@ namespace Champions_of_Elatt.Quests
             // Progress counts only when he beats his best distance by ProgressEpsilon. Going 4s
             // without that ends the walk. For example, a best of 10.0m needs under 9.85m to reset
             // the timer.
-            const float stuckSeconds = StuckSeconds;
-
             float closest = float.MaxValue;
             float lastProgress = Time.realtimeSinceStartup;
             // Reports are throttled to one every 2s.
@@ -302,10 +300,10 @@ namespace Champions_of_Elatt.Quests
                     closest = remaining;
                     lastProgress = Time.realtimeSinceStartup;
                 }
-                else if (Time.realtimeSinceStartup - lastProgress > stuckSeconds)
+                else if (Time.realtimeSinceStartup - lastProgress > StuckSeconds)
                 {
                     stalled = true;
-                    if (Plugin.Log != null) Plugin.Log.LogMessage("[Ritual] Caber has stopped closing (" + remaining.ToString("0.0") + "m out, no progress for " + stuckSeconds + "s) - treating that as arrived. He got as far as " + caber.transform.position + " - if this repeats, THAT is the reachable spot.");
+                    if (Plugin.Log != null) Plugin.Log.LogMessage("[Ritual] Caber has stopped closing (" + remaining.ToString("0.0") + "m out, no progress for " + StuckSeconds + "s) - treating that as arrived. He got as far as " + caber.transform.position + " - if this repeats, THAT is the reachable spot.");
                     break;
                 }
 
