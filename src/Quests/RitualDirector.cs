@@ -39,8 +39,8 @@ namespace Champions_of_Elatt.Quests
         /// <summary>The offset reported with his arrival facing.</summary>
         public const float ArrivalFacingOffsetDegrees = 0f;
         /// <summary>
-        /// Yaw in degrees used for his arrival facing. This constant is never read by the shown
-        /// code: FaceOutward levels his current facing instead.
+        /// Yaw in degrees used for his arrival facing. This constant is not read anywhere:
+        /// FaceOutward levels his current facing instead.
         /// </summary>
         public const float ArrivalFacingAbsoluteDegrees = -1f;
 
@@ -63,7 +63,7 @@ namespace Champions_of_Elatt.Quests
         public const float CaberWaitSeconds = 45f;
 
         /// <summary>
-        /// Not read in the shown code: ForceDialogue is given no timeout here.
+        /// Not read anywhere: ForceDialogue is given no timeout here.
         /// </summary>
         private const float DialogueTimeoutSeconds = 8f;
 
