@@ -119,7 +119,7 @@ namespace Champions_of_Elatt.Cleric
             // A set, so a character found twice is halved once; the caster is always included.
             HashSet<Character> visited = new HashSet<Character>();
             visited.Add(caster);
-            foreach (Character ally in GetAlliesInRadius(caster, 15f))
+            foreach (Character ally in GetAlliesInRadius(caster, RevitalizeSkill.Radius))
                 if (ally != null) visited.Add(ally);
             foreach (Character target in visited)
             {
@@ -252,7 +252,7 @@ namespace Champions_of_Elatt.Cleric
             }
 
             // Scope.AlliesInRadius: played once per ally within 15 m, then broadcast by UID.
-            List<Character> allies = GetAlliesInRadius(caster, 15f);
+            List<Character> allies = GetAlliesInRadius(caster, RevitalizeSkill.Radius);
             // No allies means nothing plays and nothing is broadcast.
             if (allies.Count == 0) return;
             string[] uids = new string[allies.Count];

@@ -9,7 +9,7 @@ namespace Champions_of_Elatt.Cleric
     // status and then synchronized, so every client applies it.
     public static class SharedGuidanceMirror
     {
-        const int GuideOfWindsItemID = -1987;
+        const int GuideOfWindsItemID = BlessedSkill.BlessedID;
 
         // Returns false when the player holds no such skill, so the caller can
         // fall back to the relay.
@@ -28,11 +28,11 @@ namespace Champions_of_Elatt.Cleric
                 }
 
                 // Found BY NAME under the skill.
-                var transform = skill.transform.Find("BlockEffects_GuideOfWindsMirror");
+                var transform = skill.transform.Find(BlessedSkill.MirrorTransformName);
 
                 if (transform == null)
                 {
-                    Plugin.Log?.LogWarning("[SharedGuidance] '" + "BlockEffects_GuideOfWindsMirror" + "' is missing from the skill - the mirror cannot be delivered. Was the transform renamed? Its name must still contain \"Block\".");
+                    Plugin.Log?.LogWarning("[SharedGuidance] '" + BlessedSkill.MirrorTransformName + "' is missing from the skill - the mirror cannot be delivered. Was the transform renamed? Its name must still contain \"Block\".");
                     return false;
                 }
 

@@ -83,7 +83,7 @@ namespace Champions_of_Elatt.Cleric
     [HarmonyPatch(typeof(Skill), "HasAllRequirements")]
     public static class ShieldOfFaithRequirementPatch
     {
-        private const int ShieldOfFaithItemID = -1990;
+        private const int ShieldOfFaithItemID = ShieldOfFaithSkill.ShieldOfFaithID;
 
         private static void Postfix(Skill __instance, bool _tryingToActivate, ref bool __result)
         {

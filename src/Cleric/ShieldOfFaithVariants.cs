@@ -200,7 +200,7 @@ namespace Champions_of_Elatt.Cleric
             if (grants == null || string.IsNullOrEmpty(grants.Hex)) { return null; }
             var tinted = ItemVisualCleanup.Hex(grants.Hex);
             // A missing opacity defaults to 0.5; any value is clamped into the 0 to 1 range.
-            tinted.a = Mathf.Clamp01(grants.Opacity ?? 0.5f);
+            tinted.a = Mathf.Clamp01(grants.Opacity ?? SharedGuidanceTrigger.Opacity);
             return tinted;
         }
 
@@ -239,7 +239,7 @@ namespace Champions_of_Elatt.Cleric
             var inRange = new List<Character>();
             // The 5m radius is measured from the caster's centre position at the moment the delay
             // ends, not where the cast began.
-            CharacterManager.Instance.FindCharactersInRange(caster.CenterPosition, 5f, ref inRange);
+            CharacterManager.Instance.FindCharactersInRange(caster.CenterPosition, ShieldOfFaithSkill.AllyRadius, ref inRange);
 
             // One group per distinct guard among the allies in range.
             var byGuard = new Dictionary<string, List<Character>>();
@@ -275,7 +275,7 @@ namespace Champions_of_Elatt.Cleric
             // skipped.
             if (byGuard.Count == 0)
             {
-                Plugin.Log?.LogMessage("[ShieldOfFaith] no ally within " + 5f + "m had a shield to receive.");
+                Plugin.Log?.LogMessage("[ShieldOfFaith] no ally within " + ShieldOfFaithSkill.AllyRadius + "m had a shield to receive.");
                 yield break;
             }
             foreach (var entry in byGuard)
@@ -330,7 +330,7 @@ namespace Champions_of_Elatt.Cleric
                 {
                     // Only the skill with ItemID -1990 is altered; every other skill passes
                     // through this prefix untouched.
-                    if (__instance == null || __instance.ItemID != -1990) { return; }
+                    if (__instance == null || __instance.ItemID != ShieldOfFaithSkill.ShieldOfFaithID) { return; }
                     Character caster = __instance.OwnerCharacter;
                     if (caster == null) { return; }
                     string wanted = ShieldFor(caster);

@@ -173,7 +173,7 @@ namespace Champions_of_Elatt.Cleric
             {
                 Vector3 at = blocker.transform.position + blocker.transform.forward * CatchBlastForward + Vector3.up * LaunchHeight;
                 CoopVFX.PlayAt(CatchBlast, at, CatchTint, 6f,
-                    Quaternion.LookRotation(blocker.transform.forward, Vector3.up), 0.5f);
+                    Quaternion.LookRotation(blocker.transform.forward, Vector3.up), CatchBlastOpacity);
                 foreach (string effect in CatchVFX)
                     if (!string.IsNullOrEmpty(effect)) CoopVFX.PlayOn(effect, blocker, CatchTint, 6f, 0f, true);
                 CoopVFX.PlayBundleAudioOn(CatchAudioBundle, blocker, CatchAudioVolume);
@@ -321,7 +321,7 @@ namespace Champions_of_Elatt.Cleric
             try
             {
                 Skill skill = (character.Inventory != null && character.Inventory.SkillKnowledge != null)
-                    ? character.Inventory.SkillKnowledge.GetItemFromItemID(-1990) as Skill
+                    ? character.Inventory.SkillKnowledge.GetItemFromItemID(ShieldOfFaithSkill.ShieldOfFaithID) as Skill
                     : null;
                 if (skill == null) return null;
                 Effect[] effects = skill.GetComponentsInChildren<Effect>(true);

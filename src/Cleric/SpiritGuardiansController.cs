@@ -74,7 +74,7 @@ namespace Champions_of_Elatt.Cleric
         {
             // 30 s matches SpiritGuardiansStatusEffect.Lifespan, so the ring and the buff end
             // together.
-            _endTime = Time.time + 30f;
+            _endTime = Time.time + SpiritGuardiansSkill.Duration;
 
             var prefab = SL_ShootProjectile.GetProjectilePrefab(SpiritGuardiansSkill.Visual);
             if (prefab == null)
@@ -85,7 +85,7 @@ namespace Champions_of_Elatt.Cleric
             }
 
             // Five orbs, so the ring spacing is 360 / 5 = 72 degrees.
-            int count = Mathf.Max(1, 5);
+            int count = Mathf.Max(1, SpiritGuardiansSkill.ProjectileCount);
             for (int i = 0; i < count; i++)
             {
                 // Parented to the controller, so destroying the controller removes every orb and
@@ -95,7 +95,7 @@ namespace Champions_of_Elatt.Cleric
                 // Remove everything that makes it hurtful before it is activated.
                 StripToVisual(obj);
 
-                obj.transform.localScale = prefab.transform.localScale * 1f;
+                obj.transform.localScale = prefab.transform.localScale * SpiritGuardiansSkill.VisualScale;
                 obj.SetActive(true);
                 UseTrailSpace(obj);
                 DumpTrails(obj, "guardian");
@@ -115,7 +115,7 @@ namespace Champions_of_Elatt.Cleric
             Plugin.Log?.LogMessage("[SpiritGuardians] Ring spawned for " + (_caster != null ? _caster.Name : "?")
                 + " - visualOnly=" + _visualOnly + ", orbs=" + _guardians.Count
                 + ", local=" + (_caster != null && _caster.IsPhotonPlayerLocal)
-                + ", companion=" + true + "."
+                + ", companion=" + SpiritGuardiansSkill.CompanionEnabled + "."
             );
         }
 
@@ -181,7 +181,7 @@ namespace Champions_of_Elatt.Cleric
         private void UseTrailSpace(GameObject root)
         {
             if (root == null) return;
-            var mode = SpiritGuardiansSkill.TrailHandling.Stock;
+            var mode = SpiritGuardiansSkill.TrailMode;
             if (mode == SpiritGuardiansSkill.TrailHandling.Stock) return;
 
             var target = TrailSpace();
@@ -234,9 +234,9 @@ namespace Champions_of_Elatt.Cleric
                             if (mode == SpiritGuardiansSkill.TrailHandling.RebaseNoTrails)
                             {
                                 var em = ps.emission;
-                                em.rateOverTimeMultiplier *= 2f;
-                                em.rateOverDistanceMultiplier *= 2f;
-                                main.startLifetimeMultiplier *= 4f;
+                                em.rateOverTimeMultiplier *= SpiritGuardiansSkill.EmissionBoost;
+                                em.rateOverDistanceMultiplier *= SpiritGuardiansSkill.EmissionBoost;
+                                main.startLifetimeMultiplier *= SpiritGuardiansSkill.LifetimeBoost;
                             }
                         }
                     }
@@ -281,12 +281,12 @@ namespace Champions_of_Elatt.Cleric
                 StripToVisual(charm);
                 charm.transform.localPosition = Vector3.zero;
                 charm.transform.localRotation = Quaternion.identity;
-                charm.transform.localScale = companionPrefab.transform.localScale * 1f;
+                charm.transform.localScale = companionPrefab.transform.localScale * SpiritGuardiansSkill.CompanionScale;
 
-                const string companionTint = "fff0d9";
+                const string companionTint = SpiritGuardiansSkill.CompanionTintHex;
                 if (!string.IsNullOrEmpty(companionTint))
                     ItemVisualCleanup.TintHierarchy(charm, ItemVisualCleanup.Hex(companionTint), "SpiritGuardians companion", false);
-                ItemVisualCleanup.FadeHierarchy(charm, 0.75f, "SpiritGuardians companion");
+                ItemVisualCleanup.FadeHierarchy(charm, SpiritGuardiansSkill.CompanionOpacity, "SpiritGuardians companion");
 
                 // Activated only after stripping, tinting and fading, so it never shows in its
                 // stock state.
@@ -314,7 +314,7 @@ namespace Champions_of_Elatt.Cleric
             }
 
             // Detonate the visuals just before the stat buff is about to expire.
-            if (!_finalePlayed && Time.time >= _endTime - 1f)
+            if (!_finalePlayed && Time.time >= _endTime - SpiritGuardiansSkill.ExpiryVFXLeadTime)
             {
                 _finalePlayed = true;
                 PlayExpiryVFX();
@@ -322,7 +322,7 @@ namespace Champions_of_Elatt.Cleric
 
             // 60 degrees per second gives one full turn every 6 seconds. Scaling by deltaTime
             // keeps the speed independent of frame rate.
-            _baseAngleDeg -= 60f * Time.deltaTime;
+            _baseAngleDeg -= SpiritGuardiansSkill.AngularSpeedDegPerSec * Time.deltaTime;
             PositionGuardians();
             // Visual-only rings still orbit and play the finale, but skip contact damage.
             if (!_visualOnly) DamageTouchedEnemies();
@@ -352,10 +352,10 @@ namespace Champions_of_Elatt.Cleric
                 float a = (_baseAngleDeg + i * step) * Mathf.Deg2Rad;
                 // Radius 2.5 on the ground plane. Example: base angle 0 and i = 1 give 72°, an
                 // offset of about (0.77, 0, 2.38).
-                var off = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 2.5f;
+                var off = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * SpiritGuardiansSkill.Radius;
                 var pos = center + off;
                 // Orbs float 0.75 above the caster's pivot.
-                pos.y += 0.75f;
+                pos.y += SpiritGuardiansSkill.GroundHeight;
                 _guardians[i].position = pos;
             }
         }
@@ -368,7 +368,7 @@ namespace Champions_of_Elatt.Cleric
             // slack, so any enemy an orb can reach is among the candidates.
             CharacterManager.Instance.FindCharactersInRange(_caster.transform.position, gatherRadius, ref _candidates);
 
-            const float contactRadius = 1.75f;
+            const float contactRadius = SpiritGuardiansSkill.ContactRadius;
             // The squared radius (3.0625) is compared against the squared distance, avoiding a
             // square root per orb.
             float range2 = contactRadius * contactRadius;
@@ -404,7 +404,7 @@ namespace Champions_of_Elatt.Cleric
                 ApplyHit(enemy, hitFrom);
                 // The cooldown is set even if ReceiveHit threw, because ApplyHit catches its own
                 // errors.
-                _nextHitTime[enemy] = Time.time + 1f;
+                _nextHitTime[enemy] = Time.time + SpiritGuardiansSkill.HitCooldownPerEnemy;
                 if (report)
                 {
                     _nextReport = Time.time + 1f; // log at most once per second
@@ -423,14 +423,14 @@ namespace Champions_of_Elatt.Cleric
             {
                 // 5 electric damage per hit. With the 1 s cooldown, that is at most 5 per second
                 // per enemy.
-                var dl = new DamageList(DamageType.Types.Electric, 5f);
+                var dl = new DamageList(DamageType.Types.Electric, SpiritGuardiansSkill.Damage);
                 Vector3 dir = (enemy.CenterPosition - fromPos).normalized;
                 // normalized returns zero when the enemy centre coincides with the orb. The push
                 // then falls back to straight behind the enemy's facing.
                 if (dir == Vector3.zero) dir = enemy.transform.forward * -1f;
 
                 // Must be a nonzero knockback force, otherwise the hit produces no impulse.
-                enemy.ReceiveHit((UnityEngine.Object)null, dl, dir, enemy.CenterPosition, 45f, 1f, _caster, 25f, true);
+                enemy.ReceiveHit((UnityEngine.Object)null, dl, dir, enemy.CenterPosition, 45f, 1f, _caster, SpiritGuardiansSkill.Knockback, true);
             }
             catch (Exception e) { Plugin.Log?.LogMessage("[SpiritGuardians] ReceiveHit error: " + e.Message); }
 
@@ -444,7 +444,7 @@ namespace Champions_of_Elatt.Cleric
                 {
                     _nextCrippleLog = Time.time + 2f;
                     bool statusImmune = enemy.Stats != null && enemy.Stats.HasStatusImmunity(cripple.InheritedTags);
-                    Plugin.Log?.LogMessage("[SpiritGuardians] Cripple +" + 20f
+                    Plugin.Log?.LogMessage("[SpiritGuardians] Cripple +" + SpiritGuardiansSkill.CrippleBuildup
                         + " -> " + enemy.Name
                         + " | id='" + cripple.IdentifierName + "'"
                         + " local=" + enemy.IsPhotonPlayerLocal
@@ -455,12 +455,12 @@ namespace Champions_of_Elatt.Cleric
                 }
 
                 // 20 buildup per hit, so at most 20 per second per enemy.
-                try { mngr.AddStatusEffectBuildUp(cripple, 20f, _caster); }
+                try { mngr.AddStatusEffectBuildUp(cripple, SpiritGuardiansSkill.CrippleBuildup, _caster); }
                 catch (Exception e) { Plugin.Log?.LogMessage("[SpiritGuardians] Cripple buildup error: " + e.Message); }
             }
 
             // Plays on every hit, whether or not the damage or the buildup went through.
-            CoopVFX.PlayOnCenter("HexTouchDoomBlast", enemy, null, 6f);
+            CoopVFX.PlayOnCenter(SpiritGuardiansSkill.ImpactVFX, enemy, null, 6f);
         }
 
         private float _nextCrippleLog;
@@ -486,9 +486,9 @@ namespace Champions_of_Elatt.Cleric
                 string name = se.name ?? "";
                 // The first loaded StatusEffect whose identifier or asset name contains "Cripple",
                 // case-insensitively, wins. Iteration order decides among several matches.
-                if (id.Equals("Cripple", StringComparison.OrdinalIgnoreCase)
-                    || id.IndexOf("Cripple", StringComparison.OrdinalIgnoreCase) >= 0
-                    || name.IndexOf("Cripple", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (id.Equals(SpiritGuardiansSkill.CrippleIdentifier, StringComparison.OrdinalIgnoreCase)
+                    || id.IndexOf(SpiritGuardiansSkill.CrippleIdentifier, StringComparison.OrdinalIgnoreCase) >= 0
+                    || name.IndexOf(SpiritGuardiansSkill.CrippleIdentifier, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     s_cripple = se;
                     break;
@@ -507,7 +507,7 @@ namespace Champions_of_Elatt.Cleric
         /// </summary>
         private void PlayExpiryVFX()
         {
-            const string vfxName = "VFXBoonBolt";
+            const string vfxName = SpiritGuardiansSkill.ExpiryVFX;
 
             for (int i = 0; i < _guardians.Count; i++)
             {
@@ -515,7 +515,7 @@ namespace Champions_of_Elatt.Cleric
                 // Slightly below the orb.
                 Vector3 pos = _guardians[i].position;
                 // 0.6 below an orb at 0.75 puts the burst 0.15 above the caster's pivot height.
-                pos.y -= 0.6f;
+                pos.y -= SpiritGuardiansSkill.ExpiryVFXHeightDrop;
 
                 // Plays at 29 s. The orbs themselves stay until Cleanup at 30 s.
                 Champions_of_Elatt.Paladin.VFXPlayer.Play(vfxName, pos, null, 6f);
