@@ -152,17 +152,17 @@ namespace Champions_of_Elatt.Cleric
                 SubfolderName = "Preserve Life",
                 EffectBehaviour = SideLoader.EditBehaviours.Override,
 
-                CastType = new Character.SpellCastType?(Character.SpellCastType.GreaterHeal),
-                CastModifier = new Character.SpellCastModifier?(Character.SpellCastModifier.Immobilized),
-                CastLocomotionEnabled = new bool?(false),
-                MobileCastMovementMult = new float?(-1f),
-                CastSheatheRequired = new int?(0),
+                CastType = Character.SpellCastType.GreaterHeal,
+                CastModifier = Character.SpellCastModifier.Immobilized,
+                CastLocomotionEnabled = false,
+                MobileCastMovementMult = -1f,
+                CastSheatheRequired = 0,
 
-                Cooldown = new float?(Cooldown),
-                StaminaCost = new float?(StaminaCost),
-                ManaCost = new float?(ManaCost),
-                DurabilityCost = new float?(0f),
-                DurabilityCostPercent = new float?(0f),
+                Cooldown = Cooldown,
+                StaminaCost = StaminaCost,
+                ManaCost = ManaCost,
+                DurabilityCost = 0f,
+                DurabilityCostPercent = 0f,
                 RequiredWeaponTypes = new Weapon.WeaponType[0],
 
                 EffectTransforms = new SideLoader.SL_EffectTransform[]
@@ -252,11 +252,9 @@ namespace Champions_of_Elatt.Cleric
                         Effect e = baseEffects[i];
                         if (e == null) continue;
 
-                        string nm = e.gameObject.name;
-
                         // Template effects whose object name contains "Hit" are removed so the
                         // projectile's hits apply only the heal added below.
-                        if (nm.Contains("Hit"))
+                        if (e.gameObject.name.Contains("Hit"))
                             UnityEngine.Object.DestroyImmediate(e);
                     }
 

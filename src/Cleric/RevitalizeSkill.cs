@@ -46,17 +46,17 @@ namespace Champions_of_Elatt.Cleric
                 SubfolderName = "Revitalize",
                 EffectBehaviour = SideLoader.EditBehaviours.Override,
 
-                CastType = new Character.SpellCastType?(Character.SpellCastType.Serenity),
-                CastModifier = new Character.SpellCastModifier?(Character.SpellCastModifier.Immobilized),
-                CastLocomotionEnabled = new bool?(false),
-                MobileCastMovementMult = new float?(-1f),
-                CastSheatheRequired = new int?(0),
+                CastType = Character.SpellCastType.Serenity,
+                CastModifier = Character.SpellCastModifier.Immobilized,
+                CastLocomotionEnabled = false,
+                MobileCastMovementMult = -1f,
+                CastSheatheRequired = 0,
 
-                Cooldown = new float?(Cooldown),
-                StaminaCost = new float?(0f),
-                ManaCost = new float?(ManaCost),
-                DurabilityCost = new float?(0f),
-                DurabilityCostPercent = new float?(0f),
+                Cooldown = Cooldown,
+                StaminaCost = 0f,
+                ManaCost = ManaCost,
+                DurabilityCost = 0f,
+                DurabilityCostPercent = 0f,
                 RequiredWeaponTypes = new Weapon.WeaponType[0],
 
                 EffectTransforms = new SideLoader.SL_EffectTransform[]

@@ -27,15 +27,15 @@ namespace Champions_of_Elatt.Cleric
                 SubfolderName = "Sanctuary",
                 EffectBehaviour = SideLoader.EditBehaviours.Override,
 
-                IsUsable = new bool?(false),
-                CastType = new Character.SpellCastType?(Character.SpellCastType.NONE),
-                CastModifier = new Character.SpellCastModifier?(Character.SpellCastModifier.Immobilized),
-                CastLocomotionEnabled = new bool?(false),
-                MobileCastMovementMult = new float?(-1f),
+                IsUsable = false,
+                CastType = Character.SpellCastType.NONE,
+                CastModifier = Character.SpellCastModifier.Immobilized,
+                CastLocomotionEnabled = false,
+                MobileCastMovementMult = -1f,
 
-                Cooldown = new float?(0f),
-                StaminaCost = new float?(0f),
-                ManaCost = new float?(0f),
+                Cooldown = 0f,
+                StaminaCost = 0f,
+                ManaCost = 0f,
 
                 EffectTransforms = new SideLoader.SL_EffectTransform[]
                 {

@@ -87,11 +87,9 @@ namespace Champions_of_Elatt.Cleric
                 // One boon per seat per Update: a vanishing set first, then a
                 // combination completed by a new status, then a single boon.
 
-                SharedGuidanceTrigger.Boon vanished = CheckVanishing(key, current);
-
                 // Vanishing is checked every frame even when nothing appeared, because its trigger
                 // is statuses leaving.
-                SharedGuidanceTrigger.Boon fire = vanished;
+                SharedGuidanceTrigger.Boon fire = CheckVanishing(key, current);
                 if (fire == null)
                 {
                     foreach (string n in appeared)

@@ -143,10 +143,10 @@ public class ShieldOfFaithSkill
         // the template lacks one.
         var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
 
-        ((Component)go).gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>()
+        go.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>()
             .WeaponType = ForcedGripWeaponType;
 
-        ((Component)go).gameObject.AddComponent<ClericPlaceholderSound>()
+        go.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
 
         // Hidden children are included because the blast transforms may be inactive on the prefab.
@@ -157,7 +157,7 @@ public class ShieldOfFaithSkill
             MakeBlastInvisible(shootBlasts[0]);
             if (shootBlasts[0].BaseBlast.transform.Find("Effects") is Transform blastEffectsTransform)
             {
-                ((Component)blastEffectsTransform).gameObject.AddComponent<ShieldOfFaithImbueVFXEffect>();
+                blastEffectsTransform.gameObject.AddComponent<ShieldOfFaithImbueVFXEffect>();
             }
         }
 

@@ -280,7 +280,7 @@ namespace Champions_of_Elatt.Cleric
                 for (int i = 0; i < punctuals.Length; i++)
                 {
                     if (punctuals[i] == null || punctuals[i].Damages == null) continue;
-                    total.Add((System.Collections.Generic.IList<DamageType>)punctuals[i].Damages);
+                    total.Add(punctuals[i].Damages);
                 }
             }
             catch {}

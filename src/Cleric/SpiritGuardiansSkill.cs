@@ -253,9 +253,9 @@ public static class SpiritGuardiansSkill
         // Cast audio and visual effects are kept on ActivationEffects so they play at activation,
         // separate from the Effects transform.
         var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-        ((Component)go).gameObject.AddComponent<ClericPlaceholderSound>()
+        go.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
-        ((Component)go).gameObject.AddComponent<SpiritGuardiansVFXEffect>();
+        go.gameObject.AddComponent<SpiritGuardiansVFXEffect>();
 
         return skill;
     }

@@ -93,7 +93,7 @@ public static class SpiritualWeaponSkill
 
         // Reuses or creates ActivationEffects to host the cast sound.
         var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-        ((Component)go).gameObject.AddComponent<ClericPlaceholderSound>()
+        go.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
 
         return skill;

@@ -90,7 +90,7 @@ public static class SpiritualWeaponSkills
             }
 
             var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-            ((Component)go).gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>().WeaponType = def.Grip;
+            go.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>().WeaponType = def.Grip;
 
             // The base skill's extra activation conditions are removed both as a child object and
             // as the cached field, so neither path still gates activation.
@@ -99,7 +99,7 @@ public static class SpiritualWeaponSkills
             {
                 // DestroyImmediate is used so the object is gone before the field is reset in the
                 // same frame.
-                UnityEngine.Object.DestroyImmediate(((Component)additionalConditions).gameObject);
+                UnityEngine.Object.DestroyImmediate(additionalConditions.gameObject);
             }
 
             // An empty array rather than null clears the conditions the skill checks.
