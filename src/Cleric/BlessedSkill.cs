@@ -113,8 +113,8 @@ namespace Champions_of_Elatt.Cleric
 
             // Fetched or created under the skill prefab, so calling Init again reuses the same
             // ActivationEffects node.
-            var xActivationEffect = TinyGameObjectManager.GetOrMake(skillPrefab.transform, "ActivationEffects", true, false);
-            var placeholderComp = xActivationEffect.gameObject.AddComponent<ClericPlaceholderSound>();
+            var activationEffects = TinyGameObjectManager.GetOrMake(skillPrefab.transform, "ActivationEffects", true, false);
+            var placeholderComp = activationEffects.gameObject.AddComponent<ClericPlaceholderSound>();
             placeholderComp.BundleName = CastAudioBundle;
             placeholderComp.DelaySeconds = BundleAudioDelay;
 
@@ -131,7 +131,7 @@ namespace Champions_of_Elatt.Cleric
                 Plugin.Log?.LogMessage("[GuideOfWinds] The mirror's delivery blast has been silenced - only the trigger's own coloured blast is seen and heard now.");
             }
 
-            xActivationEffect.gameObject.AddComponent<GuideOfWindsCastEffect>();
+            activationEffects.gameObject.AddComponent<GuideOfWindsCastEffect>();
             return skillPrefab;
         }
     }

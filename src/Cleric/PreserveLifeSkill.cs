@@ -280,8 +280,8 @@ namespace Champions_of_Elatt.Cleric
         private static void SilenceVanillaAudio(Projectile baseProjectile)
         {
             if (baseProjectile == null) return;
-            Transform ss = baseProjectile.transform.Find("ShootSound");
-            if (ss != null) UnityEngine.Object.Destroy(ss.gameObject);
+            Transform shootSound = baseProjectile.transform.Find("ShootSound");
+            if (shootSound != null) UnityEngine.Object.Destroy(shootSound.gameObject);
         }
     }
 }

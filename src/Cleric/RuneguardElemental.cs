@@ -241,8 +241,8 @@ namespace Champions_of_Elatt.Cleric
                 {
                     // Read in the prefix, from a private field by name, so the list is taken
                     // before DealBlock itself runs.
-                    var shifted = SideLoader.At.GetField<PunctualDamage>(__instance, "m_tempList") as DamageList;
-                    Answer(_targetCharacter, shifted);
+                    var blockedDamage = SideLoader.At.GetField<PunctualDamage>(__instance, "m_tempList") as DamageList;
+                    Answer(_targetCharacter, blockedDamage);
                 }
                 catch (Exception error)
                 {

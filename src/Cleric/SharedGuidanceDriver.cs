@@ -178,13 +178,13 @@ namespace Champions_of_Elatt.Cleric
         static Dictionary<string, float> Snapshot(Character character)
         {
             var result    = new Dictionary<string, float>();
-            var pending   = character.StatusEffectMngr.Statuses;
+            var statuses  = character.StatusEffectMngr.Statuses;
 
-            if (pending == null) return result;
+            if (statuses == null) return result;
 
-            for (int i = 0; i < pending.Count; i++)
+            for (int i = 0; i < statuses.Count; i++)
             {
-                StatusEffect effect = pending[i];
+                StatusEffect effect = statuses[i];
                 if (effect == null || string.IsNullOrEmpty(effect.IdentifierName)) continue;
 
                 float remaining = -1f;

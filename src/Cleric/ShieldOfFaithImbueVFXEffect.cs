@@ -42,10 +42,10 @@ namespace Champions_of_Elatt.Cleric
             // Self-casts get the extra chime entry appended after the common sequence.
             if (hitChar != null && OwnerCharacter != null && hitChar == OwnerCharacter)
             {
-                List<VFXPlayer.Entry> fpc = new List<VFXPlayer.Entry>(Sequence);
+                List<VFXPlayer.Entry> selfCastSequence = new List<VFXPlayer.Entry>(Sequence);
                 foreach (VFXPlayer.Entry entry in CasterOnlySequence)
-                    fpc.Add(entry);
-                ShieldOfFaithVFXRunner.StartFor(hitChar, fpc.ToArray());
+                    selfCastSequence.Add(entry);
+                ShieldOfFaithVFXRunner.StartFor(hitChar, selfCastSequence.ToArray());
                 return;
             }
 

@@ -141,12 +141,12 @@ public class ShieldOfFaithSkill
         CustomSkillIcon.Apply(skill, "-1990_Shield of Faith");
         // The grip selector and cast sound hang off the ActivationEffects child, created here if
         // the template lacks one.
-        var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
+        var activationEffects = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
 
-        go.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>()
+        activationEffects.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>()
             .WeaponType = ForcedGripWeaponType;
 
-        go.gameObject.AddComponent<ClericPlaceholderSound>()
+        activationEffects.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
 
         // Hidden children are included because the blast transforms may be inactive on the prefab.

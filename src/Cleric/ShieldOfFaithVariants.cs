@@ -185,7 +185,7 @@ namespace Champions_of_Elatt.Cleric
             if (string.IsNullOrEmpty(boon)) { return "Shield of Faith"; }
             // The boon lookup ignores case; a boon missing from the table falls back to the plain
             // shield name.
-            return Shields.TryGetValue(boon, out var edge) ? edge : "Shield of Faith";
+            return Shields.TryGetValue(boon, out var guard) ? guard : "Shield of Faith";
         }
 
         /// <summary>

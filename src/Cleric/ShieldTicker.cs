@@ -187,9 +187,9 @@ namespace Champions_of_Elatt.Cleric
                 try { uidKey = wearer.UID.ToString(); } catch { uidKey = null; }
                 // Take also empties the bank, so the same damage is never paid out twice. Example:
                 // 120 dealt at fraction 0.25 gives back 30 health.
-                var health = ShieldDamageLedger.Take(uidKey);
-                value = health * shield.ExpiryHealFraction;
-                Plugin.Log?.LogMessage($"[Shields] {shield.Identifier} dealt {health} over its life - giving back {value:0.#} health.");
+                var dealt = ShieldDamageLedger.Take(uidKey);
+                value = dealt * shield.ExpiryHealFraction;
+                Plugin.Log?.LogMessage($"[Shields] {shield.Identifier} dealt {dealt} over its life - giving back {value:0.#} health.");
             }
 
             // A zero or negative amount stops here, so no effect or sound plays for an empty fade.
@@ -331,9 +331,9 @@ namespace Champions_of_Elatt.Cleric
             // Zero or negative amounts are ignored and report 0, not the running total.
             if (string.IsNullOrEmpty(uid) || amount <= 0f) return 0f;
             // A missing key counts from zero, so Add works without a Start first.
-            _dealt.TryGetValue(uid, out float so); so += amount;
-            _dealt[uid] = so;
-            return so;
+            _dealt.TryGetValue(uid, out float total); total += amount;
+            _dealt[uid] = total;
+            return total;
         }
 
         public static float Take(string uid)

@@ -63,8 +63,8 @@ namespace Champions_of_Elatt.Cleric
             // Stays empty unless the shot homes and a hostile is found. An empty UID fires the
             // copy straight ahead.
             string preyUID = "";
-            RaycastProjectile rc = incoming as RaycastProjectile;
-            if (rc != null && rc.Homing)
+            RaycastProjectile ray = incoming as RaycastProjectile;
+            if (ray != null && ray.Homing)
             {
                 Character prey = NearestHostile(blocker);
                 if (prey != null)

@@ -252,10 +252,10 @@ public static class SpiritGuardiansSkill
 
         // Cast audio and visual effects are kept on ActivationEffects so they play at activation,
         // separate from the Effects transform.
-        var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-        go.gameObject.AddComponent<ClericPlaceholderSound>()
+        var activationEffects = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
+        activationEffects.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
-        go.gameObject.AddComponent<SpiritGuardiansVFXEffect>();
+        activationEffects.gameObject.AddComponent<SpiritGuardiansVFXEffect>();
 
         return skill;
     }

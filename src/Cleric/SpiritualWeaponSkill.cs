@@ -92,8 +92,8 @@ public static class SpiritualWeaponSkill
         }
 
         // Reuses or creates ActivationEffects to host the cast sound.
-        var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-        go.gameObject.AddComponent<ClericPlaceholderSound>()
+        var activationEffects = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
+        activationEffects.gameObject.AddComponent<ClericPlaceholderSound>()
             .BundleName = CastAudioBundle;
 
         return skill;

@@ -89,8 +89,8 @@ public static class SpiritualWeaponSkills
                 continue;
             }
 
-            var go = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-            go.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>().WeaponType = def.Grip;
+            var activationEffects = TinyHelper.TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
+            activationEffects.gameObject.AddComponent<CustomGrip.WeaponSkillAnimationSelector>().WeaponType = def.Grip;
 
             // The base skill's extra activation conditions are removed both as a child object and
             // as the cached field, so neither path still gates activation.
