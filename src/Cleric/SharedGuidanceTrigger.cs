@@ -19,8 +19,7 @@ namespace Champions_of_Elatt.Cleric
         public const float RageOpacity   = 0.9f;
         /// <summary>
         /// VanishWindow and HealAllies on a boon are in seconds and health points; these two
-        /// constants are not read anywhere in this file, so changing them alone alters nothing
-        /// here.
+        /// constants are not read anywhere, so changing them alone alters nothing.
         /// </summary>
         public const float RunicHealVanishWindow = 1.5f;
         public const float RunicHealAmount = 40f;
@@ -70,7 +69,7 @@ namespace Champions_of_Elatt.Cleric
             public string  Identifier;   // StatusEffect.IdentifierName
             public int    PresetID;
             /// <summary>
-            /// Stored as given and not checked anywhere in this file.
+            /// Stored as given; SharedGuidanceDriver checks it before the boon fires.
             /// </summary>
             public int    RequiresSkillID;   // 0 = any source
             public string Blast;             // null = the default

@@ -10,7 +10,7 @@ namespace Champions_of_Elatt.Cleric
     {
         public const string ShieldIdentifier = "Spellguard";
         /// <summary>
-        /// Not read by the code shown; Guarding is always applied.
+        /// Not read anywhere; Guarding is always applied.
         /// </summary>
         public const bool RequireGuarding = true;
         /// <summary>
