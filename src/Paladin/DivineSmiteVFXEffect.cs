@@ -398,7 +398,7 @@ namespace Champions_of_Elatt.Paladin
         {
             if (caster == null) return false;
             return TinyHelper.SkillRequirements.SafeHasSkillKnowledge(
-                caster, -1997);
+                caster, SearingSmitePassive.SearingSmiteID);
         }
 
         /// <summary>Whether the caster knows the final upgrade of the skill.</summary>
@@ -406,7 +406,7 @@ namespace Champions_of_Elatt.Paladin
         {
             if (caster == null) return false;
             return TinyHelper.SkillRequirements.SafeHasSkillKnowledge(
-                caster, -1998);
+                caster, WrathfulSmitePassive.WrathfulSmiteID);
         }
     }
 }

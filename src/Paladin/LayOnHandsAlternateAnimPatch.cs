@@ -11,13 +11,13 @@ namespace Champions_of_Elatt.Paladin
         [HarmonyPostfix]
         public static void Postfix(Item __instance, ref bool __result)
         {
-            if (__instance.ItemID != -1992)
+            if (__instance.ItemID != LayOnHandsSkill.LayOnHandsID)
                 return;
 
             Character owner = __instance.OwnerCharacter;
             // The alternate animation shows only while an ally is within 1.75 units of the owner,
             // and never with no owner.
-            __result = owner != null && LayOnHandsSkill.FindNearbyAlly(owner, 1.75f) != null;
+            __result = owner != null && LayOnHandsSkill.FindNearbyAlly(owner, LayOnHandsHealEffect.AllyRange) != null;
         }
     }
 }

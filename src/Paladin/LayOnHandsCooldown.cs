@@ -31,7 +31,7 @@ public static class LayOnHandsCooldown
             // even when the cooldown cannot be set.
             try
             {
-                if (__instance == null || __instance.ItemID != -1992)
+                if (__instance == null || __instance.ItemID != LayOnHandsSkill.LayOnHandsID)
                 { return; }
                 Character castBy = __instance.OwnerCharacter;
                 if (castBy == null)
@@ -39,8 +39,8 @@ public static class LayOnHandsCooldown
 
                 // The cooldown is re-evaluated on every cast, so learning Sanctified Hands takes
                 // effect at the next cast without rebuilding the skill.
-                bool sanctifiedHands = SkillRequirements.SafeHasSkillKnowledge(castBy, -1913);
-                float desiredCooldown = (sanctifiedHands)? 140.0f : 60.0f;
+                bool sanctifiedHands = SkillRequirements.SafeHasSkillKnowledge(castBy, SanctifiedHandsPassive.SanctifiedHandsID);
+                float desiredCooldown = (sanctifiedHands)? LayOnHandsSkill.SanctifiedCooldown : LayOnHandsSkill.BaseCooldown;
                 // A tolerance of 0.01 seconds treats values like 60.0 and 60.0000001 as equal, so
                 // an unchanged cooldown is neither rewritten nor logged again.
                 if (Math.Abs(__instance.Cooldown - desiredCooldown) < .01f)

@@ -20,7 +20,7 @@ namespace Champions_of_Elatt.Paladin
 
             // With no ally in range the caster heals themselves.
             Character target = LayOnHandsSkill.FindNearbyAlly(caster, AllyRange) ?? caster;
-            bool sanctified = SkillRequirements.SafeHasSkillKnowledge(caster, -1913);
+            bool sanctified = SkillRequirements.SafeHasSkillKnowledge(caster, SanctifiedHandsPassive.SanctifiedHandsID);
 
             if (sanctified)
             {
@@ -28,15 +28,15 @@ namespace Champions_of_Elatt.Paladin
                 // 40 stamina gives 8; a full pool gets nothing.
                 float healthToRestore = target.Stats.ActiveMaxHealth - target.Stats.CurrentHealth;
                 float staminaToRestore = target.Stats.ActiveMaxStamina - target.Stats.CurrentStamina;
-                if (healthToRestore > 0f) { target.Stats.AffectHealth(healthToRestore * 0.6f); }
-                if (staminaToRestore > 0f) { target.Stats.AffectStamina(staminaToRestore * 0.2f); }
+                if (healthToRestore > 0f) { target.Stats.AffectHealth(healthToRestore * LayOnHandsSkill.HealMissingHealthPct); }
+                if (staminaToRestore > 0f) { target.Stats.AffectStamina(staminaToRestore * LayOnHandsSkill.HealMissingStaminaPct); }
                 CureDiseases(target);
             }
             else
             {
                 // Base form gives a flat 10 whatever is missing.
-                target.Stats.AffectHealth(10f);
-                target.Stats.AffectStamina(10f);
+                target.Stats.AffectHealth(LayOnHandsSkill.BaseHealthRestore);
+                target.Stats.AffectStamina(LayOnHandsSkill.BaseStaminaRestore);
             }
 
             // Runs for both forms, after the heal.

@@ -53,7 +53,7 @@ namespace Champions_of_Elatt.Paladin
 				// Target is picked the same way as in LayOnHandsHealEffect, so the visuals land on
 				// the one who is healed.
 				Character target = LayOnHandsSkill.FindNearbyAlly(caster, LayOnHandsHealEffect.AllyRange) ?? caster;
-				bool sanctified = TinyHelper.SkillRequirements.SafeHasSkillKnowledge(caster, -1913);
+				bool sanctified = TinyHelper.SkillRequirements.SafeHasSkillKnowledge(caster, SanctifiedHandsPassive.SanctifiedHandsID);
 
 				StartCoroutine(PlaySequence(target, Sequence, sanctified, HealingPalette.CastTint(caster)));
 			}

@@ -79,7 +79,7 @@ namespace Champions_of_Elatt.Paladin
         private static void Postfix(Skill __instance, bool _tryingToActivate, ref bool __result)
         {
             if (__instance == null) return;
-            if (__instance.ItemID != -1910) return;
+            if (__instance.ItemID != RitesOfAscensionSkill.RitesOfAscensionID) return;
             // If the game already refused, its own reason stands and no ritual notice is added.
             if (!__result) return;
 

@@ -73,7 +73,7 @@ namespace Champions_of_Elatt.Paladin
                     Absorber absorber = Find(((Item)__instance).ItemID);
                     if (absorber == null) return;
 
-                    if (!TinyHelper.SkillRequirements.SafeHasSkillKnowledge(owner, -1995)) return;
+                    if (!TinyHelper.SkillRequirements.SafeHasSkillKnowledge(owner, SacredWeaponSkill.SacredWeaponID)) return;
 
                     if (!AnythingAbsorbed(__instance))
                     {
