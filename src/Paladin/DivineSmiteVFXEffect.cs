@@ -89,7 +89,7 @@ namespace Champions_of_Elatt.Paladin
             new Entry("VFXFinisherBlow", 0f, Pos.OnPlayer),
             new Entry("VFXCounter", 0.65f, Pos.OnPlayer),
             new Entry("VFXJuggernaut", 0f, Pos.OnPlayer),
-            new Entry("VFXJuggernaut", RunicBladeLead, Pos.OnPlayer),
+            new Entry("VFXJuggernaut", 0.2f, Pos.OnPlayer),
             new Entry("VFXJuggernaut", 0.4f, Pos.OnPlayer),
             new Entry("VFXJuggernaut", 0.6f, Pos.OnPlayer),
             new Entry("VFXJuggernaut", 0.8f, Pos.OnPlayer),
