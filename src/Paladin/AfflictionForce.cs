@@ -45,9 +45,9 @@ namespace Champions_of_Elatt.Paladin
                         return;
                     Character ch = (__instance != null) ? __instance.GetComponent<Character>() : null;
                     if (ch == null) return;
-                    string uid2;
-                    try { uid2 = ch.UID.ToString(); } catch { return; }
-                    if (uid2 != _uid) return;
+                    string characterUid;
+                    try { characterUid = ch.UID.ToString(); } catch { return; }
+                    if (characterUid != _uid) return;
                     // A target that already takes some build-up keeps its own modifier; only a
                     // full block becomes 1.
                     if (__result > 0f) return;

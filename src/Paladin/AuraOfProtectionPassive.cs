@@ -92,8 +92,8 @@ namespace Champions_of_Elatt.Paladin
 
         private static void ApplyBuffIcon()
         {
-            var aspect = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Aura of Protection");
-            if (aspect == null) return;
+            var buff = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Aura of Protection");
+            if (buff == null) return;
             
             // The icon is read from beside the plugin assembly; if the file is missing or cannot
             // be decoded, the template's icon stays.
@@ -102,7 +102,7 @@ namespace Champions_of_Elatt.Paladin
             
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (!tex.LoadImage(File.ReadAllBytes(texturePath))) return;
-            aspect.OverrideIcon = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+            buff.OverrideIcon = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
 
         // ------------------------------------------------------------------
@@ -169,26 +169,26 @@ namespace Champions_of_Elatt.Paladin
                 statusStack[0] = statusData;
             }
 
-            // Step 5: Find and destroy _missingSignature
-            var missingSigning = statusEffect.GetComponentInChildren<EffectSignature>();
-            if (missingSigning != null)
+            // Step 5: Find and destroy clonedSignature
+            var clonedSignature = statusEffect.GetComponentInChildren<EffectSignature>();
+            if (clonedSignature != null)
             {
                 // The cloned signature would still carry the source status's effects and UID.
-                GameObject.Destroy(missingSigning.gameObject);
+                GameObject.Destroy(clonedSignature.gameObject);
             }
 
             // Step 6: Create custom EffectSignature with fresh UID
             var sigGo = TinyHelper.TinyGameObjectManager.MakeFreshObject("Signature", true, true);
             sigGo.transform.SetParent(statusEffect.transform);
-            var customSigning = sigGo.AddComponent<EffectSignature>();
-            customSigning.SignatureUID = UID.Generate();
+            var customSignature = sigGo.AddComponent<EffectSignature>();
+            customSignature.SignatureUID = UID.Generate();
 
             // Step 7: Wire up signature to both StatusData and Family
-            statusData.EffectSignature = customSigning;
-            connectedFamily.EffectSignature = customSigning;
+            statusData.EffectSignature = customSignature;
+            connectedFamily.EffectSignature = customSignature;
 
             // Step 8: Create Effects child and attach our VFX + ShootBlast components
-            var effectsGo = TinyHelper.TinyGameObjectManager.MakeFreshObject("Effects", true, true, customSigning.transform);
+            var effectsGo = TinyHelper.TinyGameObjectManager.MakeFreshObject("Effects", true, true, customSignature.transform);
             var vfx = effectsGo.AddComponent<AuraOfProtectionEffect>();
             // UseOnce false lets the aura effect run on every pulse, not only the first.
             vfx.UseOnce = false;
@@ -231,7 +231,7 @@ namespace Champions_of_Elatt.Paladin
             MakeBlastInvisible(sb);
 
             // Step 9: Wire up the EffectSignature to hold both effect components
-            customSigning.Effects = new List<Effect>() { sb, vfx };
+            customSignature.Effects = new List<Effect>() { sb, vfx };
         }
 
         private static void MakeBlastInvisible(ShootBlast shootBlast)

@@ -136,7 +136,7 @@ namespace Champions_of_Elatt.Paladin
             }
             ItemVisualCleanup.TintHierarchy(instance, tint.Value, null, false);
         }
-        private static void Attach(GameObject instance, string label)
+        private static void AttachDiagnostic(GameObject instance, string label)
         {
             if (instance == null) return;
             instance.AddComponent<VFXDiagnostic>().Label = label;
@@ -320,7 +320,7 @@ namespace Champions_of_Elatt.Paladin
                     vfxSys.Play(followChar, null);
                 ForcePlayVisuals(instance, followChar, forceEmission);
                 FilterParts(instance, hideParts, hideMeshParts, name);
-                if (diagnose) Attach(instance, name);
+                if (diagnose) AttachDiagnostic(instance, name);
                 UnityEngine.Object.Destroy(instance, cleanupAfter);
             }
             catch (Exception ex)
@@ -392,7 +392,7 @@ namespace Champions_of_Elatt.Paladin
                     vfxSys.Play(followChar, null);
                 ForcePlayVisuals(instance, followChar, forceEmission);
                 FilterParts(instance, hideParts, hideMeshParts, prefab.ToString());
-                if (diagnose) Attach(instance, prefab.ToString());
+                if (diagnose) AttachDiagnostic(instance, prefab.ToString());
                 UnityEngine.Object.Destroy(instance, cleanupAfter);
             }
             catch (Exception ex)
@@ -425,7 +425,7 @@ namespace Champions_of_Elatt.Paladin
                 AimBlast(instance, pos, rot, cleanupAfter, prefab.ToString());
                 ForcePlayVisuals(instance, followChar, forceEmission);
                 FilterParts(instance, hideParts, hideMeshParts, prefab.ToString());
-                if (diagnose) Attach(instance, prefab.ToString());
+                if (diagnose) AttachDiagnostic(instance, prefab.ToString());
                 UnityEngine.Object.Destroy(instance, cleanupAfter);
             }
             catch (Exception ex)
@@ -720,7 +720,7 @@ namespace Champions_of_Elatt.Paladin
             CharacterManager.Instance.FindCharactersInRange(caster.CenterPosition, range, ref nearby);
 
             Character best = null;
-            float bestDist = float.MaxValue;
+            float bestSqrDist = float.MaxValue;
             Vector3 origin = caster.CenterPosition;
             foreach (Character c in nearby)
             {
@@ -728,9 +728,9 @@ namespace Champions_of_Elatt.Paladin
                 // Squared distances are compared, which keeps the same order as true distances
                 // without a square root. With equal distances, the earlier character found is
                 // kept.
-                float d = (c.CenterPosition - origin).sqrMagnitude;
-                if (d >= bestDist) continue;
-                bestDist = d;
+                float sqrDist = (c.CenterPosition - origin).sqrMagnitude;
+                if (sqrDist >= bestSqrDist) continue;
+                bestSqrDist = sqrDist;
                 best = c;
             }
             return best;

@@ -140,8 +140,8 @@ namespace Champions_of_Elatt.Paladin
             // been applied.
             testerSkill.ApplyTemplate();
 
-            Transform effectsRoot = (ResourcesPrefabManager.Instance.GetItemPrefab(id) as Skill).transform;
-            GameObject effectsGO  = TinyGameObjectManager.GetOrMake(effectsRoot, "Effects", true, false).gameObject;
+            Transform skillRoot = (ResourcesPrefabManager.Instance.GetItemPrefab(id) as Skill).transform;
+            GameObject effectsGO  = TinyGameObjectManager.GetOrMake(skillRoot, "Effects", true, false).gameObject;
             // One TesterPlayEffect per skill, and its Category decides which selection the cast
             // plays.
             TesterPlayEffect te   = effectsGO.AddComponent<TesterPlayEffect>();

@@ -135,9 +135,9 @@ namespace Champions_of_Elatt.Paladin
             Skill skill = ResourcesPrefabManager.Instance.GetItemPrefab(VowOfEmnityID) as Skill;
             // The same child name used by Rites; GetOrMake reuses an existing child instead of
             // adding a duplicate.
-            Transform prep = TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
-            prep.gameObject.AddComponent<VowOfEmnitySoundEffect>();
-            prep.gameObject.AddComponent<VowOfEmnityVFXEffect>();
+            Transform activationEffects = TinyGameObjectManager.GetOrMake(skill.transform, "ActivationEffects", true, false);
+            activationEffects.gameObject.AddComponent<VowOfEmnitySoundEffect>();
+            activationEffects.gameObject.AddComponent<VowOfEmnityVFXEffect>();
 
             // Matches TransformName "Effects" above, so the auto-target component sits next to the
             // projectile shooter.

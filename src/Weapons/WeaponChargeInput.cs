@@ -55,9 +55,9 @@ namespace Champions_of_Elatt.Weapons
         {
             if (c == null) return;
             // The previous swings are read before this one is recorded.
-            float aTime; int aType; bool aHas = WeaponChargeAttackLog.TryGet(c, 0, out aTime, out aType);
-            float bTime; int bType; bool bHas = WeaponChargeAttackLog.TryGet(c, 1, out bTime, out bType);
-            float cTime; int cType; bool cHas = WeaponChargeAttackLog.TryGet(c, 2, out cTime, out cType);
+            float oneBackTime; int oneBackType; bool hasOneBack = WeaponChargeAttackLog.TryGet(c, 0, out oneBackTime, out oneBackType);
+            float twoBackTime; int twoBackType; bool hasTwoBack = WeaponChargeAttackLog.TryGet(c, 1, out twoBackTime, out twoBackType);
+            float threeBackTime; int threeBackType; bool hasThreeBack = WeaponChargeAttackLog.TryGet(c, 2, out threeBackTime, out threeBackType);
             WeaponChargeAttackLog.Record(c, type);
 
             if (type != HeavyAttackType) return;
@@ -70,12 +70,12 @@ namespace Champions_of_Elatt.Weapons
 
             // ---- ORDER READING ----
             float now = Time.time;
-            bool lightJustBefore = aHas && aType == LightAttackType && now - aTime <= cfg.ComboWindow;
+            bool lightJustBefore = hasOneBack && oneBackType == LightAttackType && now - oneBackTime <= cfg.ComboWindow;
             // Measured between the two earlier swings, not against now, so each link in the chain
             // gets its own window.
-            bool lightTwoBack = bHas && bType == LightAttackType && aTime - bTime <= cfg.ComboWindow;
-            bool heavyJustBefore = aHas && aType == HeavyAttackType && now - aTime <= cfg.ComboWindow;
-            bool lightThreeBack = cHas && cType == LightAttackType && bTime - cTime <= cfg.ComboWindow;
+            bool lightTwoBack = hasTwoBack && twoBackType == LightAttackType && oneBackTime - twoBackTime <= cfg.ComboWindow;
+            bool heavyJustBefore = hasOneBack && oneBackType == HeavyAttackType && now - oneBackTime <= cfg.ComboWindow;
+            bool lightThreeBack = hasThreeBack && threeBackType == LightAttackType && twoBackTime - threeBackTime <= cfg.ComboWindow;
 
             bool fire;
             switch (cfg.Trigger)
@@ -88,10 +88,10 @@ namespace Champions_of_Elatt.Weapons
                     break;
                 default:
                     // An opening heavy: no swing within the opening window before it.
-                    fire = (aHas ? now - aTime : float.MaxValue) >= cfg.OpeningWindow;
+                    fire = (hasOneBack ? now - oneBackTime : float.MaxValue) >= cfg.OpeningWindow;
                     if (fire && cfg.LightComboLockout > 0f)
                     {
-                        bool recentLight = aHas && aType == LightAttackType && now - aTime <= cfg.LightComboLockout;
+                        bool recentLight = hasOneBack && oneBackType == LightAttackType && now - oneBackTime <= cfg.LightComboLockout;
                         // A heavy chained from a combo, or following a recent light, is never
                         // treated as an opening heavy even past the opening window.
                         if (fromCombo || recentLight) fire = false;

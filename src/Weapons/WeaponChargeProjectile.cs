@@ -137,10 +137,10 @@ namespace Champions_of_Elatt.Weapons
                         rb.angularDrag = 0f;
                     }
                 }
-                if (projectile is RaycastProjectile caster)
+                if (projectile is RaycastProjectile raycastBolt)
                 {
-                    caster.GravitySpeedIncrease   = 0f;
-                    caster.LifetimeSpeedReduction = 0f;
+                    raycastBolt.GravitySpeedIncrease   = 0f;
+                    raycastBolt.LifetimeSpeedReduction = 0f;
                 }
             }
 
@@ -213,21 +213,21 @@ namespace Champions_of_Elatt.Weapons
 
             for (int i = 0; i < _candidates.Count; i++)
             {
-                var hit = _candidates[i];
+                var candidate = _candidates[i];
                 // The shooter and characters already dead or dying are never hit.
-                if (hit == null || hit == Shooter || !hit.Alive || hit.IsDead || hit.IsUndyingDead) continue;
+                if (candidate == null || candidate == Shooter || !candidate.Alive || candidate.IsDead || candidate.IsUndyingDead) continue;
 
                 // The shooter's allies are skipped.
-                if (!CombatTargeting.IsValidHostileTarget(Shooter, hit)) continue;
+                if (!CombatTargeting.IsValidHostileTarget(Shooter, candidate)) continue;
                 // Before the distance test, so a character already hit costs no segment math.
-                if (_alreadyHit.Contains(hit)) continue;
-                float sq = SqrDistanceToSegment(hit.CenterPosition, from, now);
+                if (_alreadyHit.Contains(candidate)) continue;
+                float sq = SqrDistanceToSegment(candidate.CenterPosition, from, now);
                 if (sq > rSq) continue;
 
                 // A piercing bolt hits every character within the radius this frame; a
                 // non-piercing bolt keeps only the closest one.
-                if (Config.Piercing) Hit(hit);
-                else if (sq < nearestSq) { nearestSq = sq; nearest = hit; }
+                if (Config.Piercing) Hit(candidate);
+                else if (sq < nearestSq) { nearestSq = sq; nearest = candidate; }
             }
 
             // A non-piercing bolt ends on its first hit: one target, then destroyed.
