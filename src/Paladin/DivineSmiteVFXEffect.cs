@@ -153,10 +153,9 @@ namespace Champions_of_Elatt.Paladin
             list.Add(fire ? ShrapnelFire : ShrapnelHoly);
             if (fire)
             {
-                var bolt = new Entry("VFXBoonFire", BlastClusterDelay, Pos.InFront);
                 list.AddRange(new[]
                 {
-                    bolt,
+                    new Entry("VFXBoonFire", BlastClusterDelay, Pos.InFront),
                     new Entry("FireLinger", BlastClusterDelay, Pos.InFront,
                               lifetime: 0.5f),
                     new Entry("VFXAnkleBlow", 0.0f, Pos.OnPlayer)

@@ -47,7 +47,7 @@ namespace Champions_of_Elatt.Paladin
 
 		public override void ActivateLocally(Character character, object[] _infos)
 		{
-			Character caster = (base.OwnerCharacter as Character);
+			Character caster = OwnerCharacter;
 			if (caster != null)
 			{
 				// Target is picked the same way as in LayOnHandsHealEffect, so the visuals land on

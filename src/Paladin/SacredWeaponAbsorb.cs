@@ -63,14 +63,14 @@ namespace Champions_of_Elatt.Paladin
                 try
                 {
                     if (!__result || __instance == null) return;
-                    Character owner = ((Item)__instance).OwnerCharacter;
+                    Character owner = __instance.OwnerCharacter;
                     if (owner == null || !owner.Alive) return;
 
                     // Only the local player's client runs this, so a parry is shared once rather
                     // than by every client.
                     if (!owner.IsPhotonPlayerLocal) return;
 
-                    Absorber absorber = Find(((Item)__instance).ItemID);
+                    Absorber absorber = Find(__instance.ItemID);
                     if (absorber == null) return;
 
                     if (!TinyHelper.SkillRequirements.SafeHasSkillKnowledge(owner, SacredWeaponSkill.SacredWeaponID)) return;

@@ -19,10 +19,8 @@ namespace Champions_of_Elatt.Paladin
 
             // Without Infuse Light the whole effect does nothing, for the caster and for allies
             // alike.
-            bool casterKnowsInfuse = SkillRequirements.SafeHasSkillKnowledge(caster, InfuseLightSkillID);
-
             // No skill - nothing to upcast; and don't even resolve the preset.
-            if (!casterKnowsInfuse)
+            if (!SkillRequirements.SafeHasSkillKnowledge(caster, InfuseLightSkillID))
                 return;
 
             // Divine Light is a vanilla preset, resolved straight from the manager.

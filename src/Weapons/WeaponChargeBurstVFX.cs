@@ -36,14 +36,13 @@ namespace Champions_of_Elatt.Weapons
         public static void ScheduleVFX(Character wielder, WeaponChargeConfig cfg)
         {
             if (wielder == null || cfg == null || cfg.BurstVFX == null) return;
-            // Copied into a local so each delayed callback plays its own entry.
-            foreach (ChargeVFX entry in cfg.BurstVFX) { if (string.IsNullOrEmpty(entry.Name)) continue; ChargeVFX e = entry;
-                WeaponChargeDriver.RunDelayed(Mathf.Max(0f, e.Delay), delegate
+            foreach (ChargeVFX entry in cfg.BurstVFX) { if (string.IsNullOrEmpty(entry.Name)) continue;
+                WeaponChargeDriver.RunDelayed(Mathf.Max(0f, entry.Delay), delegate
                 {
                     if (wielder == null || !wielder.Alive) return;
                     // The position is resolved when the entry plays, so the effect follows where
                     // the wielder is at that moment, not where they stood at the swing.
-                    WeaponChargeBurstVFX.PlayOne(cfg, wielder, WeaponChargeBurstVFX.ResolvePosition(wielder, cfg), e);
+                    WeaponChargeBurstVFX.PlayOne(cfg, wielder, WeaponChargeBurstVFX.ResolvePosition(wielder, cfg), entry);
                 });
             }
         }

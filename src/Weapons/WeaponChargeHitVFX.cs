@@ -47,13 +47,9 @@ namespace Champions_of_Elatt.Weapons
                 {
                     Character target = targets[t];
                     if (target == null) { continue; }
-                    // The loop variables are copied into locals so each delayed callback keeps its
-                    // own target and entry instead of sharing the loop's variables.
-                    Character localTarget = target;
-                    ChargeVFX local = entry;
                     // A negative delay is clamped to 0, meaning the effect plays immediately.
-                    WeaponChargeDriver.RunDelayed(Mathf.Max(0f, local.Delay), () =>
-                        PlayOne(cfg, localTarget, local));
+                    WeaponChargeDriver.RunDelayed(Mathf.Max(0f, entry.Delay), () =>
+                        PlayOne(cfg, target, entry));
                 }
             }
         }
