@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using Champions_of_Elatt.Cleric;
+using Champions_of_Elatt.Paladin;
 using Champions_of_Elatt.Quests;
 using SideLoader;
 using SideLoader.Model;
@@ -63,13 +65,13 @@ namespace Champions_of_Elatt.NPCs
                 FollowerStamina = CandleKnightNpc.CompanionStamina,
                 FollowerMana = CandleKnightNpc.CompanionMana,
 
-                SkillIDs = new List<int> { -1992, -1999, -1995, 8200100, -1993, -1990, 8205090, 8100520, 8100350, 8200310, 8100290 },
+                SkillIDs = new List<int> { LayOnHandsSkill.LayOnHandsID, DivineSmiteSkill.DivineSmiteID, SacredWeaponSkill.SacredWeaponID, SacredWeaponUpcastEffect.InfuseLightSkillID, AuraOfProtectionPassive.AuraOfProtectionID, ShieldOfFaithSkill.ShieldOfFaithID, 8205090, 8100520, 8100350, 8200310, 8100290 },
 
                 SkillNames = new List<string> { "The Technique" },
 
-                SelfCastSkillIDs = new List<int> { -1992
-                                 , 8200100
-                                 , -1990 },
+                SelfCastSkillIDs = new List<int> { LayOnHandsSkill.LayOnHandsID
+                                 , SacredWeaponUpcastEffect.InfuseLightSkillID
+                                 , ShieldOfFaithSkill.ShieldOfFaithID },
                 RangedSkillIDs    = new List<int> { 8200310 },
 
                 PermanentStatusIdentifiers = new List<string> { "Discipline", "Bless", "Relic Hunter's Vigour" },
@@ -84,7 +86,7 @@ namespace Champions_of_Elatt.NPCs
                 Chest_ID = -1967,
                 Boots_ID = -1966,
 
-                NpcBackpackID = -1937,
+                NpcBackpackID = SacrificeScene.BackpackID,
 
                 CharacterVisualsData = new SL_Character.VisualData
                 {

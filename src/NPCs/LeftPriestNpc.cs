@@ -23,7 +23,7 @@ namespace Champions_of_Elatt.NPCs
                 SpawnPosition = new Vector3(1575.091f, 26.769f, 725.41f),
                 SpawnRotation = new Vector3(0f, 60f, 0f),
 
-                StartingPose = (Character.SpellCastType)55,
+                StartingPose = CaberConversationPose.Kneel,
 
                 Helmet_ID = 3000063,
                 Chest_ID  = 3000060,

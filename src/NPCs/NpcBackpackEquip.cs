@@ -15,7 +15,7 @@ namespace Champions_of_Elatt.NPCs
         public Character Owner;
         public int BackpackID;
         /// <summary>0 (or -1) = backpack only, no lantern installed.</summary>
-        public int LanternID = -1;
+        public int LanternID = SL_NpcCharacter.NoItem;
         public float Delay = 1.5f;
 
         private float _spawnTime;
@@ -66,7 +66,7 @@ namespace Champions_of_Elatt.NPCs
             bag.ForceUpdateParentChange();
 
             // Both 0 and -1 mean no lantern.
-            if (LanternID != -1 && LanternID != 0)
+            if (LanternID != SL_NpcCharacter.NoItem && LanternID != 0)
             {
                 Transform content = bag.transform.Find("Content");
                 // HasItem looks only at direct children, and it stops a re-run from adding a

@@ -2,7 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using Champions_of_Elatt.Cleric;
+using Champions_of_Elatt.Paladin;
 using Champions_of_Elatt.Quests;
+using Champions_of_Elatt.Weapons;
 using NodeCanvas.DialogueTrees;
 using NodeCanvas.Framework;
 using SideLoader;
@@ -29,11 +32,11 @@ namespace Champions_of_Elatt.NPCs
             public string RelicKey;
             public string Name;
             public string Line;
-            public int    HelmetID = -1;
-            public int    ChestID  = -1;
-            public int    BootsID  = -1;
-            public int    WeaponID = -1;
-            public int    OffhandID = -1;
+            public int    HelmetID = Empty;
+            public int    ChestID  = Empty;
+            public int    BootsID  = Empty;
+            public int    WeaponID = Empty;
+            public int    OffhandID = Empty;
 
             public float Health  = 400f;
             public float Stamina = 500f;
@@ -101,17 +104,17 @@ namespace Champions_of_Elatt.NPCs
                 HelmetID = -1900,
                 ChestID  = -1901,
                 BootsID  = -1902,
-                WeaponID = -1960,
+                WeaponID = WeaponCharges.MightyGavelID,
 
                 SkillIDs = new[]
                 {
                     8100310,
                     8100020,
-                    -1999,
-                    -1992,
-                    -1996,
-                    -1998,
-                    -1993,
+                    DivineSmiteSkill.DivineSmiteID,
+                    LayOnHandsSkill.LayOnHandsID,
+                    VowOfEmnitySkill.VowOfEmnityID,
+                    WrathfulSmitePassive.WrathfulSmiteID,
+                    AuraOfProtectionPassive.AuraOfProtectionID,
                 },
 
                 PermanentStatuses = new[]
@@ -161,17 +164,17 @@ namespace Champions_of_Elatt.NPCs
                 HelmetID  = -1909,
                 ChestID   = -1904,
                 BootsID   = -1902,
-                WeaponID  = -1951,
+                WeaponID  = WeaponCharges.DevoteesMaceID,
                 OffhandID = -1905,
 
                 SkillIDs = new[]
                 {
-                    -1990,
-                    -1989,
-                    -1988,
+                    ShieldOfFaithSkill.ShieldOfFaithID,
+                    PreserveLifeSkill.PreserveLifeID,
+                    RevitalizeSkill.RevitalizeID,
                     8100190,
-                    -1984,
-                    -1983,
+                    BlessedConduitPassive.ID,
+                    AuraOfVitalityPassive.ID,
                 },
                 SpawnVFX   = new[] { "VFXForceBubble", "NewGhostOneHandedAlly_v_VFXDeathGhost", "VFXCageBossMultiStrikeWind" },
                 DespawnVFX = new[] { "VFXForceRaise" },
@@ -199,17 +202,17 @@ namespace Champions_of_Elatt.NPCs
                 HelmetID = -1909,
                 ChestID  = -1903,
                 BootsID  = -1902,
-                WeaponID = -1946,
+                WeaponID = WeaponCharges.LightlanceID,
 
                 SkillIDs = new[]
                 {
                     8100350,
-                    -1986,
-                    -1985,
-                    -1990,
-                    -1989,
-                    -1984,
-                    -1982,
+                    SpiritualWeaponSkill.SpiritualWeaponID,
+                    SpiritGuardiansSkill.SpiritGuardiansID,
+                    ShieldOfFaithSkill.ShieldOfFaithID,
+                    PreserveLifeSkill.PreserveLifeID,
+                    BlessedConduitPassive.ID,
+                    DivineMomentumPassive.ID,
                 },
                 SkillNames = new[] { "Vicious Cycle" },
                 PermanentStatuses = new[] { "Discipline" },
@@ -239,16 +242,16 @@ namespace Champions_of_Elatt.NPCs
                 HelmetID = -1907,
                 ChestID  = -1906,
                 BootsID  = -1902,
-                WeaponID = -1947,
+                WeaponID = WeaponCharges.LightreaverHalberdID,
 
                 SkillIDs = new[]
                 {
                     8100320,
                     8100561,
-                    -1999,
-                    -1992,
-                    -1993,
-                    -1997,
+                    DivineSmiteSkill.DivineSmiteID,
+                    LayOnHandsSkill.LayOnHandsID,
+                    AuraOfProtectionPassive.AuraOfProtectionID,
+                    SearingSmitePassive.SearingSmiteID,
                 },
                 SpawnVFX   = new[] { "VFXForceBubble", "NewGhostOneHandedAlly_v_VFXDeathGhost", "VFXCageBossMultiStrikeWind" },
                 DespawnVFX = new[] { "VFXForceRaise" },

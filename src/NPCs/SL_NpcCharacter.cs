@@ -13,9 +13,9 @@ namespace Champions_of_Elatt.NPCs
     public class SL_NpcCharacter : SL_Character
     {
         [XmlIgnore]
-        public int NpcBackpackID = -1;
+        public int NpcBackpackID = NoItem;
         [XmlIgnore]
-        public int NpcBackpackLanternID = -1;
+        public int NpcBackpackLanternID = NoItem;
 
         public string DialogueGreeting;
         public string[] DialogueOptionLabels;
@@ -26,7 +26,7 @@ namespace Champions_of_Elatt.NPCs
         /// <summary>
         /// Both -1 and 0 are treated as "no item".
         /// </summary>
-        protected static bool HasItem(int itemID) => itemID != -1 && itemID != 0;
+        protected static bool HasItem(int itemID) => itemID != NoItem && itemID != 0;
 
         public override void SetStats(Character character)
         {

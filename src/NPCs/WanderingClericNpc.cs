@@ -1,3 +1,4 @@
+using Champions_of_Elatt.Cleric;
 using SideLoader;
 using System.Collections.Generic;
 using UnityEngine;
@@ -43,8 +44,8 @@ namespace Champions_of_Elatt.NPCs
 
                 SkillIDs = new List<int>
                 {
-                    -1989,
-                    -1985,
+                    PreserveLifeSkill.PreserveLifeID,
+                    SpiritGuardiansSkill.SpiritGuardiansID,
 
                     8100250,
 

@@ -1,3 +1,4 @@
+using Champions_of_Elatt.Paladin;
 using SideLoader;
 using System.Collections.Generic;
 using UnityEngine;
@@ -42,10 +43,10 @@ namespace Champions_of_Elatt.NPCs
                 {
                     8100190,
                     8100290,
-                    -1992,
-                    -1995,
-                    -1996,
-                    -1999
+                    LayOnHandsSkill.LayOnHandsID,
+                    SacredWeaponSkill.SacredWeaponID,
+                    VowOfEmnitySkill.VowOfEmnityID,
+                    DivineSmiteSkill.DivineSmiteID
                 }
             });
         }
