@@ -230,8 +230,8 @@ namespace Champions_of_Elatt.NPCs
             {
                 // The actor may sit on a child object, so the Character is looked up through the
                 // parents.
-                var go = actor.transform;
-                return go != null ? go.GetComponentInParent<Character>() : null;
+                var actorTransform = actor.transform;
+                return actorTransform != null ? actorTransform.GetComponentInParent<Character>() : null;
             }
             catch { return null; }
         }

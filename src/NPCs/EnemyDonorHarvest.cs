@@ -467,14 +467,14 @@ namespace Champions_of_Elatt.NPCs
                     // A visit cut short is not counted as tried, so it can run again later.
                     if (Interrupted) _tried.Remove(sceneName);
 
-                    // Despite its name, this ends up true only when every effect and every wanted
-                    // body is cached. That is the signal to stop early.
-                    bool stillMissing = SceneFXLibrary.HasAll;
-                    if (stillMissing)
+                    // This ends up true only when every effect and every wanted body is cached.
+                    // That is the signal to stop early.
+                    bool allCached = SceneFXLibrary.HasAll;
+                    if (allCached)
                         foreach (var n in missing)
-                            if (!EnemyTemplates.Has(n)) { stillMissing = false; break; }
+                            if (!EnemyTemplates.Has(n)) { allCached = false; break; }
 
-                    if (stillMissing)
+                    if (allCached)
                     {
                         Plugin.Log?.LogMessage("[Ambush] Everything fetched after " + donorsDone + " scene(s).");
                         yield break;
@@ -490,19 +490,19 @@ namespace Champions_of_Elatt.NPCs
                 }
 
                 {
-                    List<string> donorGone = SceneFXLibrary.Missing();
-                    if (donorGone.Count > 0)
+                    List<string> fxStillMissing = SceneFXLibrary.Missing();
+                    if (fxStillMissing.Count > 0)
                         Plugin.Log?.LogWarning("[SceneFX] Still missing after " + donorsDone
-                            + " scene(s): " + string.Join(", ", donorGone.ToArray())
+                            + " scene(s): " + string.Join(", ", fxStillMissing.ToArray())
                             + ". Either the scene in SceneFXLibrary.Catalogue is wrong for them, or the name has "
                             + "changed - find it again with the World FX Tester (-1914).");
 
-                    var donorStillGone = new List<string>();
+                    var bodiesStillMissing = new List<string>();
                     foreach (var n in missing)
-                        if (!EnemyTemplates.Has(n)) donorStillGone.Add(n);
-                    if (donorStillGone.Count > 0)
+                        if (!EnemyTemplates.Has(n)) bodiesStillMissing.Add(n);
+                    if (bodiesStillMissing.Count > 0)
                         Plugin.Log?.LogWarning("[Ambush] Still missing after " + donorsDone
-                            + " donor scene(s): " + string.Join(", ", donorStillGone.ToArray())
+                            + " donor scene(s): " + string.Join(", ", bodiesStillMissing.ToArray())
                             + ". Either the donor scene in EnemyDonorHarvest.Donors is wrong for them, or their "
                             + "name does not match what the game calls them - press F11 while you can SEE "
                             + "one to get its exact name.");

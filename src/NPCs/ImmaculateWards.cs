@@ -105,8 +105,8 @@ namespace Champions_of_Elatt.NPCs
         {
             if (string.IsNullOrEmpty(bodyKey)) return false;
 
-            foreach (var uid in Wearers)
-                if (bodyKey.StartsWith(uid, System.StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (var prefix in Wearers)
+                if (bodyKey.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase)) return true;
 
             return false;
         }
@@ -126,9 +126,9 @@ namespace Champions_of_Elatt.NPCs
             // Polls once a frame for up to ten seconds of real time, so a paused or slowed game
             // does not stretch the wait.
             const float timeoutSeconds = 10f;
-            var waited = Time.realtimeSinceStartup;
+            var start = Time.realtimeSinceStartup;
 
-            while (Time.realtimeSinceStartup - waited < timeoutSeconds)
+            while (Time.realtimeSinceStartup - start < timeoutSeconds)
             {
                 // A Unity object that has been destroyed compares equal to null, so this stops the
                 // wait if the NPC is removed meanwhile.

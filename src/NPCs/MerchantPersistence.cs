@@ -131,14 +131,14 @@ namespace Champions_of_Elatt.NPCs
                 return;
             }
 
-            var file = LoadFile();
+            var records = LoadFile();
             // Replaces the cache entry and then rewrites every merchant, not just this one.
-            file[data.Key] = data;
+            records[data.Key] = data;
 
             try
             {
                 var sb = new StringBuilder();
-                foreach (var saved in file.Values)
+                foreach (var saved in records.Values)
                 {
                     if (saved == null) continue;
 
@@ -166,7 +166,7 @@ namespace Champions_of_Elatt.NPCs
                 // Writes the whole file at once; a write error leaves the cache ahead of what is
                 // on disk.
                 File.WriteAllText(FilePath, sb.ToString());
-                Plugin.Log?.LogMessage("[MerchantStock] Save: wrote " + file.Count + " merchant(s) to disk; this entry ('" + data.Key + "') has " + data.ItemIDs.Count + " items, silver=" + data.Silver + " -> " + FilePath);
+                Plugin.Log?.LogMessage("[MerchantStock] Save: wrote " + records.Count + " merchant(s) to disk; this entry ('" + data.Key + "') has " + data.ItemIDs.Count + " items, silver=" + data.Silver + " -> " + FilePath);
             }
             catch (System.Exception e)
             {

@@ -218,9 +218,9 @@ namespace Champions_of_Elatt.NPCs
                 float buyMod = 1f;
                 try
                 {
-                    ItemStats stats2 = GetStats(it);
-                    if (stats2 != null)
-                        value = Convert.ToInt32(At.GetField<ItemStats>(stats2, "m_baseValue"));
+                    ItemStats stats = GetStats(it);
+                    if (stats != null)
+                        value = Convert.ToInt32(At.GetField<ItemStats>(stats, "m_baseValue"));
                     buyMod = Convert.ToSingle(At.GetField<Item>(it, "m_overrideBuyModifier"));
                 }
                 catch {}

@@ -26,22 +26,22 @@ public class NpcCoopJoinGuard : MonoBehaviour
 
     private void Poll()
     {
-        int now = CurrentPlayerCount();
+        int count = CurrentPlayerCount();
         // The first poll only records a baseline, so a room that already has players at load is
         // not taken as a join.
-        if (_lastPlayerCount < 0) { _lastPlayerCount = now; return; }
-        if (now == _lastPlayerCount) return;
+        if (_lastPlayerCount < 0) { _lastPlayerCount = count; return; }
+        if (count == _lastPlayerCount) return;
 
-        bool playerJoined = now > _lastPlayerCount;
+        bool playerJoined = count > _lastPlayerCount;
         // The count is stored before the authority and direction checks, so a leave or a non-host
         // poll still moves the baseline.
-        _lastPlayerCount = now;
+        _lastPlayerCount = count;
         if (!CoopGate.HasHostAuthority()) return;
         if (!playerJoined) return;
         // A join that lands while a restore is running does not despawn again. That restore's own
         // respawn covers it.
         if (_restoring) return;
-        Plugin.Log?.LogMessage($"[NpcJoinGuard] A player is joining ({now} in room) - despawning the mod's NPCs so the guest has no custom characters or items to sync during its load.");
+        Plugin.Log?.LogMessage($"[NpcJoinGuard] A player is joining ({count} in room) - despawning the mod's NPCs so the guest has no custom characters or items to sync during its load.");
         SpawningSuppressed = true;
         // The escort state is read before DespawnAll, because despawning ends it.
         bool caberWasEscorting = Quests.QuestEscort.IsEscorting("ChampionsOfElatt_CandleKnight");

@@ -157,17 +157,17 @@ namespace Champions_of_Elatt.NPCs
 
         /// <summary>
         /// The train option is always first; question labels follow in ExtraDialogue order, and the
-        /// entry array must line up index for index with ExtraDialogue.
+        /// entries array must line up index for index with ExtraDialogue.
         /// </summary>
-        private MultipleChoiceNodeExt BuildMenu(Graph graph, Node trainNode, Node[] entry, int exclude)
+        private MultipleChoiceNodeExt BuildMenu(Graph graph, Node trainNode, Node[] entries, int exclude)
         {
             var labels = new List<string> { TrainOptionLabel };
             var targets = new List<Node> { trainNode };
-            for (int i = 0; i < entry.Length; i++)
+            for (int i = 0; i < entries.Length; i++)
             {
                 if (i == exclude) continue;
                 labels.Add(ExtraDialogue[i].Question);
-                targets.Add(entry[i]);
+                targets.Add(entries[i]);
             }
 
             var menu = NpcDialogue.MakeMultipleChoiceNode(graph, labels.ToArray());

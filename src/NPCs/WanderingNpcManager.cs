@@ -50,7 +50,7 @@ namespace Champions_of_Elatt.NPCs
         /// </summary>
         public static SL_Character Setup(WanderingNpcConfig cfg)
         {
-            var ch = new SL_Character
+            var template = new SL_Character
             {
                 UID = cfg.UID,
                 Name = cfg.Name,
@@ -81,10 +81,10 @@ namespace Champions_of_Elatt.NPCs
 
             // OnSpawn runs for every spawn of this template; each time it adds new components to
             // that character.
-            ch.OnSpawn += (character, _) => ApplyOnSpawn(character, cfg);
+            template.OnSpawn += (character, _) => ApplyOnSpawn(character, cfg);
 
-            ch.ApplyTemplate();
-            return ch;
+            template.ApplyTemplate();
+            return template;
         }
 
         // CanDodge/CanBlock stay TRUE so the NPC can still engage if the player attacks them.
@@ -154,7 +154,7 @@ namespace Champions_of_Elatt.NPCs
                     status.StatusIdentifiers = cfg.PermanentStatusIdentifiers;
                 }
 
-                // Off-hand fills a second hand slot; body armor/main weapon go through sl.Weapon_ID etc.
+                // Off-hand fills a second hand slot; body armor/main weapon go through the template's Weapon_ID etc.
                 if (cfg.OffHandWeaponID.HasValue)
                 {
                     var equip = character.gameObject.AddComponent<WanderingNpcEquip>();
