@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Champions_of_Elatt.NPCs
 {
@@ -177,8 +176,7 @@ namespace Champions_of_Elatt.NPCs
         {
             try
             {
-                Scene s = m.gameObject.scene;
-                return s.name;
+                return m.gameObject.scene.name;
             }
             catch
             {

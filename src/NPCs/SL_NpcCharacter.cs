@@ -57,12 +57,11 @@ namespace Champions_of_Elatt.NPCs
 
             // The queued callback checks the character again because it may have been destroyed
             // before the queue reaches it.
-            var self = this;
             NpcBuildQueue.Enqueue($"interaction:{Name}", () =>
             {
                 if (character != null)
                 {
-                    self.BuildInteraction(character);
+                    BuildInteraction(character);
                 }
             });
         }

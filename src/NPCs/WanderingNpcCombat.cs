@@ -31,12 +31,12 @@ namespace Champions_of_Elatt.NPCs
 
         private void Update()
         {
-            if ((UnityEngine.Object)Owner == (UnityEngine.Object)null)
+            if (Owner == null)
             {
                 Owner = this.GetComponent<Character>();
             }
 
-            if ((UnityEngine.Object)Owner == (UnityEngine.Object)null || !Owner.Alive)
+            if (Owner == null || !Owner.Alive)
             {
                 return;
             }
@@ -53,11 +53,11 @@ namespace Champions_of_Elatt.NPCs
                 TeachSkills();
             }
 
-            if ((UnityEngine.Object)_ai == (UnityEngine.Object)null)
+            if (_ai == null)
             {
                 _ai = Owner.CharacterControl as CharacterAI;
             }
-            if ((UnityEngine.Object)_ai == (UnityEngine.Object)null || !_ai.IsFighting)
+            if (_ai == null || !_ai.IsFighting)
             {
                 return;
             }
@@ -80,7 +80,7 @@ namespace Champions_of_Elatt.NPCs
             // With no locked target the distance is float.MaxValue, so only self-cast skills can
             // be picked.
             Character target = (_ai.TargetingSystem != null) ? _ai.TargetingSystem.LockedCharacter : null;
-            float dist = ((UnityEngine.Object)target != (UnityEngine.Object)null)
+            float dist = (target != null)
                 ? UnityEngine.Vector3.Distance(Owner.transform.position, target.transform.position)
                 : float.MaxValue;
 
@@ -128,8 +128,8 @@ namespace Champions_of_Elatt.NPCs
 
         private void TeachSkills()
         {
-            if ((UnityEngine.Object)Owner.Inventory == (UnityEngine.Object)null
-                || (UnityEngine.Object)Owner.Inventory.SkillKnowledge == (UnityEngine.Object)null)
+            if (Owner.Inventory == null
+                || Owner.Inventory.SkillKnowledge == null)
             {
                 return;
             }

@@ -90,7 +90,7 @@ namespace Champions_of_Elatt.NPCs
         // CanDodge/CanBlock stay TRUE so the NPC can still engage if the player attacks them.
         private static SL_CharacterAIMelee BuildWanderAI(WanderingNpcConfig cfg)
         {
-            var ai = new SL_CharacterAIMelee
+            return new SL_CharacterAIMelee
             {
                 CanDodge = true,
                 CanBlock = true,
@@ -100,13 +100,12 @@ namespace Champions_of_Elatt.NPCs
                 Wander_Type = AISWander.WanderType.Wander,
                 Wander_Speed = cfg.WanderSpeed
             };
-            return ai;
         }
 
         // ---- OnSpawn (host only) ----
         private static void ApplyOnSpawn(Character character, WanderingNpcConfig cfg)
         {
-            if ((UnityEngine.Object)character == (UnityEngine.Object)null)
+            if (character == null)
             {
                 return;
             }

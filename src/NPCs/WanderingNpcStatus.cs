@@ -19,7 +19,7 @@ namespace Champions_of_Elatt.NPCs
 
         private void Update()
         {
-            if ((UnityEngine.Object)Owner == (UnityEngine.Object)null || !Owner.Alive || StatusIdentifiers == null)
+            if (Owner == null || !Owner.Alive || StatusIdentifiers == null)
             {
                 return;
             }
@@ -32,7 +32,7 @@ namespace Champions_of_Elatt.NPCs
             _nextCheck = UnityEngine.Time.time + CheckInterval;
 
             StatusEffectManager mgr = Owner.StatusEffectMngr;
-            if ((UnityEngine.Object)mgr == (UnityEngine.Object)null)
+            if (mgr == null)
             {
                 return;
             }
