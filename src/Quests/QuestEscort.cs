@@ -626,7 +626,7 @@ namespace Champions_of_Elatt.Quests
             {
                 Character owner = cm.GetCharacter(OwnerUID);
                 // Falls through to the local character when the stored UID no longer resolves.
-                if (owner != null && owner != null) return owner;
+                if (owner != null) return owner;
             }
 
             // Can be null, in which case Update does nothing that tick.
