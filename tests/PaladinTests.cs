@@ -263,7 +263,7 @@ namespace Tests
             Character ally = Make("Armed", Vector3.right * (SacredWeaponInfusion.Radius - 1f));
             EquipMace(paladin);
             EquipMace(ally);
-            // The game's Mace Infusion: a successful parry imbues the main hand.
+            // The game's Mace Infusion: a parry that absorbs an element imbues the main hand.
             var parry = (CounterAbsorbSkill)Learn(paladin, SacredWeaponAbsorb.Absorbers[0].SkillID);
             object[] fireHit = { new DamageList(DamageType.Types.Fire, 10f) };
 
