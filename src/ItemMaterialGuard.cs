@@ -116,9 +116,7 @@ namespace Champions_of_Elatt
                     // lookup, so an instance left uncorrected because no template was found is not
                     // retried on later passes.
                     if (!_handled.Add(m.GetInstanceID())) continue;    // already handled this instance
-                    Material template = slotCount == 1
-                        ? FindTemplateMaterial(e.ItemID)
-                        : FindTemplateMaterial(e.ItemID, m.name);
+                    Material template = FindTemplateMaterial(e.ItemID, slotCount == 1 ? null : m.name);
                     if (template == null)
                         Plugin.Log?.LogMessage($"[MaterialGuard] {e.Label}: no tracked template material found - a freshly-worn instance was left uncorrected.");
                     else if (!ReferenceEquals(template, m))
@@ -137,40 +135,24 @@ namespace Champions_of_Elatt
 
         /// <summary>
         /// Known-correct template material from SideLoader's tracked material map for the item's
-        /// custom visual prefabs; returns the first non-null material found.
+        /// custom visual prefabs; returns the first non-null material found or, given a material
+        /// name, the first whose name matches it, ignoring Unity's instance suffix.
         /// </summary>
-        private static Material FindTemplateMaterial(int itemID)
+        private static Material FindTemplateMaterial(int itemID, string name = null)
         {
             // An item ID with no prefab gives null, and Check then logs that the instance was left
             // uncorrected.
             var item = ResourcesPrefabManager.Instance.GetItemPrefab(itemID);
             if (item == null) return null;
+            string baseName = name?.Replace(" (Instance)", "");
             foreach (var type in VisualTypes)
             {
                 var mats = SideLoader.CustomItemVisuals.GetMaterials(item, type);
                 if (mats == null) continue;
-                // Only the first non-null material of the first matching visual type is returned.
-                // Check uses this single template only when the visual has exactly one material slot.
-                foreach (var m in mats) if (m != null) return m;
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Tracked template material whose name matches the given material name, ignoring Unity's
-        /// instance suffix; null when none matches.
-        /// </summary>
-        private static Material FindTemplateMaterial(int itemID, string name)
-        {
-            var item = ResourcesPrefabManager.Instance.GetItemPrefab(itemID);
-            if (item == null) return null;
-            string baseName = name.Replace(" (Instance)", "");
-            foreach (var type in VisualTypes)
-            {
-                var mats = SideLoader.CustomItemVisuals.GetMaterials(item, type);
-                if (mats == null) continue;
-                foreach (var mat in mats)
-                    if (mat != null && mat.name.Replace(" (Instance)", "") == baseName) return mat;
+                // Only the first such material of the first matching visual type is returned.
+                // Check asks for any material only when the visual has exactly one material slot.
+                foreach (var m in mats)
+                    if (m != null && (baseName == null || m.name.Replace(" (Instance)", "") == baseName)) return m;
             }
             return null;
         }
