@@ -19,6 +19,12 @@ namespace Champions_of_Elatt.Weapons
             // Piercing.
             return bolt != null && bolt.Config != null && bolt.Config.Piercing;
         }
+
+        // A collider that belongs to a character, which a piercing shot passes through.
+        internal static bool IsCharacter(Collider collider)
+        {
+            return collider != null && UnityEngineExtensions.GetCharacterOwner(collider) != null;
+        }
     }
 
     // RaycastProjectile - blocking Explode() keeps a piercing shot alive.
@@ -29,7 +35,7 @@ namespace Champions_of_Elatt.Weapons
         {
             // Returning false skips the original Explode, so a piercing shot does not detonate on
             // a character.
-            return !WeaponChargePierce.IsPiercing(__instance) || __0 == null || UnityEngineExtensions.GetCharacterOwner(__0) == null;
+            return !WeaponChargePierce.IsPiercing(__instance) || !WeaponChargePierce.IsCharacter(__0);
         }
     }
 
@@ -43,7 +49,7 @@ namespace Champions_of_Elatt.Weapons
             if (!WeaponChargePierce.IsPiercing(__instance)) { return; }
             // Only hits on characters are cancelled, so a piercing shot still stops on walls and
             // terrain.
-            if (_hit.collider != null && UnityEngineExtensions.GetCharacterOwner(_hit.collider) != null)
+            if (WeaponChargePierce.IsCharacter(_hit.collider))
             {
                 __result = false;
                 // The hit info is cleared as well, so the caller does not read stale collider data
@@ -74,7 +80,7 @@ namespace Champions_of_Elatt.Weapons
         private static bool Prefix(Projectile __instance, Collider __0)
         {
             return !WeaponChargePierce.IsPiercing(__instance)
-                || (__instance is RaycastProjectile && (__0 == null || UnityEngineExtensions.GetCharacterOwner(__0) == null));
+                || (__instance is RaycastProjectile && !WeaponChargePierce.IsCharacter(__0));
         }
     }
 }
